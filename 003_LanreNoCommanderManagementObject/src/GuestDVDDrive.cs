@@ -1,5 +1,4 @@
 using System.Management;
-using LanreNo.Commander.ManagementObjectModel.Properties;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.ManagementObjectModel

@@ -1,6 +1,5 @@
 using System;
 using System.Management;
-using LanreNo.Commander.ManagementObjectModel.Properties;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.ManagementObjectModel

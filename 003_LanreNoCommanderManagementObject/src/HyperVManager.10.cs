@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using System.Xml;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 using LanreNo.Commander.ManagementObjectModel.AssemblyResources;
 
@@ -562,7 +563,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // Older hosts and generation 1 machines have no firmware boot sources, so the BIOS
             // update alone counts as success.
-            if (FunctionalityLevel.Level < HyperVFunctionalityLevel.Level.RTM2012 || context.Generation < 2)
+            if (FunctionalityLevel.Level < HyperVVersion.HV20012 || context.Generation < 2)
             {
                 return true;
             }

@@ -99,7 +99,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // interface query uses.
                 var query = new System.Management.ObjectQuery(string.Format(
                     "SELECT * FROM MsVM_ResourceAllocationSettingData WHERE instanceId Like 'Microsoft:{0}%' AND ResourceType = {1}",
-                    container.Id, (ushort)ResourceType.SerialPort));
+                    container.Id, (ushort)ResourceType.SerialportV3));
 
                 using (var search = new System.Management.ManagementObjectSearcher(Scope, query))
                 {
@@ -233,7 +233,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     resourceAllocationSettingData, syntheticFlopyDriveResourceSubType))
                 using (System.Management.ManagementObject systemSettings = this.GetSystemSettingsDataV3(id))
                 using (System.Management.ManagementObject newSettings = this.GetResourceAllocationsettingDataDefault(
-                    Scope, ResourceType.LogicalDisk, virtualFloppySubTypeV2, null))
+                    Scope, ResourceType.HardDiskImage, virtualFloppySubTypeV2, null))
                 {
                     // The new disk resource is attached under the machine's synthetic floppy
                     // drive, so that drive must already exist.
@@ -260,7 +260,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         private void GetSerialPortSettingsV3(ManagementPropertyContainer container)
         {
             // Only name and connection are fetched, since that is all a SerialPort is built from.
-            var queryString = string.Format("SELECT ElementName, Connection FROM MsVM_ResourceAllocationSettingData WHERE instanceId Like 'Microsoft:{0}%' AND ResourceType = {1}", container.Id, (ushort)ResourceType.SerialPort);
+            var queryString = string.Format("SELECT ElementName, Connection FROM MsVM_ResourceAllocationSettingData WHERE instanceId Like 'Microsoft:{0}%' AND ResourceType = {1}", container.Id, (ushort)ResourceType.SerialportV3);
 
             var query = new System.Management.ObjectQuery(queryString);
             var list = new List<SerialPort>();
@@ -645,7 +645,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             bool succeeded = false;
             using (System.Management.ManagementObject resourceData = this.GetResourceAllocationsettingDataDefault(
-                Scope, controller.ResourceTypeV2, controller.ResourceSubtypeV2))
+                Scope, controller.ResourceTypeV2, controller.ResourceSubtypeV2, controller.OtherResourceType))
             {
                 // The relative class path is passed along so the service can build the new object
                 // from the serialized text.
@@ -807,7 +807,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return true;
             }
 
-            using (System.Management.ManagementObject storageExtent = GetResourceAllocationsettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype))
+            using (System.Management.ManagementObject storageExtent = GetResourceAllocationsettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
             {
                 if (storageExtent == null)
                 {
@@ -858,7 +858,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     "Msvm_VirtualSystemManagementService", this.Scope))
                 {
                     using (System.Management.ManagementObject resourceData = this.GetResourceAllocationsettingDataDefault(
-                        this.Scope, disk.ResourceTypeV2, disk.ResourceSubtypeV2))
+                        this.Scope, disk.ResourceTypeV2, disk.ResourceSubtypeV2, disk.OtherResourceType))
                     {
                         if (resourceData == null)
                         {
@@ -901,7 +901,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     GuestHardDiskDrive ghd = disk as GuestHardDiskDrive;
 
                     using (System.Management.ManagementObject resourceData = this.GetResourceAllocationsettingDataDefault(
-                        this.Scope, ResourceType.LogicalDisk, disk.ExtentResourceSubtypeV2))
+                        this.Scope, ResourceType.HardDiskImage, disk.ExtentResourceSubtypeV2, null))
                     {
                         if (resourceData == null)
                         {
@@ -918,7 +918,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             resourceData[poolIDProperty] = ghd.PoolID;
                             // The IOPS and persistent reservation properties are written only at
                             // the 2012 functionality level or higher.
-                            if (FunctionalityLevel.Level >= HyperVFunctionalityLevels.WindowsServer2012)
+                            if (FunctionalityLevel.Level >= HyperVVersion.HV20012)
                             {
                                 resourceData[IOPSLimitProperty] = ghd.IOPSLimit;
                                 resourceData[IOPSReservationProperty] = ghd.IOPSReservation;
@@ -1107,7 +1107,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 else
                 {
                     // need to create extent for controller
-                    using (System.Management.ManagementObject storageExtent = GetResourceAllocationsettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype))
+                    using (System.Management.ManagementObject storageExtent = GetResourceAllocationsettingDataDefault(ResourceType.StorageExtent, disk.ExtentResourceSubtype, null))
                     {
                         if (storageExtent == null)
                         {

@@ -6,10 +6,7 @@ using System.DirectoryServices;
 using LanreNo.Diagnostic;
 using System.Xml.Serialization;
 using LanreNo.Diagnostic.ExceptionHandling;
-using LanreNo.Commander.LicenseManagement;
 using System.Diagnostics;
-using LanreNo.ManagementObjectModel;
-using LanreNo.Diagnostic.Caching;
 using System.Security.Principal;
 
 namespace LanreNo.Commander.ManagementObjectModel
@@ -106,7 +103,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                         if (String.IsNullOrEmpty(disk.ExtentPath))
                         { // create a new extent
-                            using (ManagementObject resourceSettingData = GetResourceAllocationsettingDataDefault(Scope, ResourceType.StorageExtent, disk.ExtentResourceSubtypeV2))
+                            using (ManagementObject resourceSettingData = GetResourceAllocationsettingDataDefault(Scope, ResourceType.StorageExtent, disk.ExtentResourceSubtypeV2, null))
                             {
                                 if (resourceSettingData == null)
                                 {
@@ -157,7 +154,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     // The IOPS and persistent reservation properties are only set
                                     // on functionality level 4 or higher, unlike the create branch
                                     // above which always sets them.
-                                    if ((int)FunctionalityLevel.Level >= 4)
+                                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                                     {
                                         extent[IOPSLimitProperty] = guestDisk.IOPSLimit;
                                         extent[IOPSReservationProperty] = guestDisk.IOPSReservation;
@@ -439,10 +436,10 @@ namespace LanreNo.Commander.ManagementObjectModel
             }
             using (ManagementObject vsms = GetManagementService("Msvm_VirtualSystemManagementService", Scope))
             {
-                using (ManagementObject resourceSettingsData = GetResourceAllocationsettingDataDefault(Scope, adapter.ResourceType, adapter.ResourceSubtypeV2))
+                using (ManagementObject resourceSettingsData = GetResourceAllocationsettingDataDefault(Scope, adapter.ResourceType, adapter.ResourceSubtypeV2, adapter.OtherResourceType))
                 {
                     resourceSettingsData["ElementName"] = adapter.Name;
-                    if ((int)FunctionalityLevel.Level >= 4)
+                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     { // Cluster Monitored does not apply to older hyper-V
                         resourceSettingsData[clusterMonitoredProperty] = adapter.IsClusterMonitored;
                     }
@@ -624,7 +621,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 using (ManagementObject networkAdapter = new ManagementObject(adapter.Path))
                 {
-                    if ((int)FunctionalityLevel.Level >= 4)
+                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     { // Cluster Monitored does not apply to older hyper-V
                         networkAdapter[clusterMonitoredProperty] = adapter.IsClusterMonitored;
                     }
@@ -908,7 +905,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // External and unknown connections have no ACLs read for them.
             if (port.ConnectionType == VPortConnectionType.External
-                || port.ConnectionType == VPortConnectionType.Unknown)
+                || port.ConnectionType == VPortConnectionType.None)
             {
                 return;
             }

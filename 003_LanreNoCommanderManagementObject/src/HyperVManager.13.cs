@@ -921,17 +921,5 @@ namespace LanreNo.Commander.ManagementObjectModel
 			}
 			return result;
 		}
-
-		static string EscapeWqlString(string value)
-		{
-			if (value == null)
-			{
-				return null;
-			}
-			// Backslashes are doubled before quotes are escaped; reversing the order would double
-			// the backslash just added before each quote. For example, O'Neil\x becomes
-			// O\'Neil\\x.
-			return value.Replace("\\", "\\\\").Replace("'", "\\'");
-		}
 	}
 }

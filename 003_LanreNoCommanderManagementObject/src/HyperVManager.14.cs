@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Management;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.ManagementObjectModel
@@ -324,7 +325,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     return null;
                 }
                 ManagementObjectCollection relatedInstances;
-                if ((int)FunctionalityLevel.Level >= (int)HyperVLevel.R2012)
+                if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                 {
                     using (var replicationService = GetReplicationRelationship(computerSystem, isExtended))
                     {
@@ -524,7 +525,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 return JobCompleted(context.BackgroundJob);
             }
-            if ((ReturnCode)outParams[returnValueParam] == ReturnCode.OK)
+            if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
             {
                 return true;
             }
@@ -661,7 +662,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     using (var outParams = job.InvokeMethod(requestStateChangeMethod, inParams, null))
                     {
                         var result = (ReturnCode)outParams[returnValueParam];
-                        if (result != ReturnCode.Started && result != ReturnCode.OK)
+                        if (result != ReturnCode.Started && result != ReturnCode.Completed)
                         {
                             Tracer.TraceError("HyperVManager.RequestJobTermination failed, error code: {0}", result);
                             retVal = false;
@@ -931,7 +932,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                             hardDisk.PoolID = Utils.GetPropertyValue<string>(queryObj, poolIDProperty);
                             // These extra disk properties are read only from R2012 onward.
-                            if ((int)FunctionalityLevel.Level >= (int)HyperVLevel.R2012)
+                            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                             {
                                 hardDisk.PersistentReservationsSupported = Utils.GetPropertyValue<bool>(queryObj, persistentReservationsSupportedProperty);
                                 hardDisk.IOPSLimit = Utils.GetPropertyValue<ulong>(queryObj, IOPSLimitProperty);

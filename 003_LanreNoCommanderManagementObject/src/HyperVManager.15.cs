@@ -4,7 +4,6 @@ using System.IO;
 using System.Management;
 using System.Security;
 using System.Security.Principal;
-using LanreNo.Common;
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 using LanreNo.Commander.ManagementObjectModel.AssemblyResources;
@@ -39,7 +38,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // The cluster monitoring flag is only read at the BlueHyperV level or above, so on
             // older hosts it keeps its previous value.
-            if (FunctionalityLevel.Level >= HyperVFunctionalityLevel.BlueHyperV)
+            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
             {
                 adapter.IsClusterMonitored = Utils.GetPropertyValue<bool>(portSettings, clusterMonitoredProperty);
             }
@@ -450,7 +449,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     // The generation subtype is only written at the BlueHyperV level or above; a
                     // generation of zero or less is traced and the property left unset rather than
                     // failing the call.
-                    if (this.FunctionalityLevel.Level >= HyperVFunctionalityLevel.BlueHyperV)
+                    if (this.FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     {
                         if (context.Generation <= 0)
                         {
@@ -562,7 +561,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     {
                                         using (set)
                                         {
-                                            if (Convert.ToInt16(set["ValueRole"]) == (int)ValueRoleType.Default)
+                                            if (Convert.ToInt16(set["ValueRole"]) == (int)ValueRole.Default)
                                             {
                                                 currentSettings = new ManagementObject(scope, new ManagementPath(set["PartComponent"].ToString()), null);
                                                 // The break only leaves the innermost loop; later

@@ -9,7 +9,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.ServiceProcess;
-using LanreNo.Core;
+using LanreNo.Diagnostic;
 
 #endregion Usings
 

@@ -6,7 +6,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.ServiceProcess;
 using System.Diagnostics;
-using LanreNo.Commander.ManagementObjectModel.Core;
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 
@@ -508,7 +507,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             try
             {
-                ManagementObject gpuResource = GetResourceAllocationsettingDataDefault(ResourceType.Gpu, Synthetic3DDisplayController.GetResourceSubtype(), null);
+                ManagementObject gpuResource = GetResourceAllocationsettingDataDefault(ResourceType.GraphicsController, Synthetic3DDisplayController.GetResourceSubtype(), null);
                 // RemoteFx counts as available when a default GPU allocation exists for the 3D
                 // controller subtype. Any exception during the lookup makes it unavailable.
                 isRemoteFxAvailable = gpuResource != null;
@@ -612,7 +611,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 controllerSettings = settings.Path.Path;
             }
 
-            using (ManagementObject defaults = GetResourceAllocationsettingDataDefault(ResourceType.Gpu, Synthetic3DDisplayController.GetResourceSubtype(), null))
+            using (ManagementObject defaults = GetResourceAllocationsettingDataDefault(ResourceType.GraphicsController, Synthetic3DDisplayController.GetResourceSubtype(), null))
             using (ManagementObject s3DisplayControllerSettings = GetAdapterSettings(vmId, resourceAllocationSettingData, S3DisplayController.GetResourceSubtype()))
             {
                 if (defaults == null)
@@ -740,7 +739,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // 5353 (Microsoft Hyper-V Synthetic 3D Display Controller) only supports MaximumMonithors=1 and 
             // MaximumScreenResolution=Res19x12
-            using (ManagementObject defaults = GetResourceAllocationsettingDataDefault(ResourceType.Gpu, SyntheticDisplayController.GetResourceSubtype(), null))
+            using (ManagementObject defaults = GetResourceAllocationsettingDataDefault(ResourceType.GraphicsController, SyntheticDisplayController.GetResourceSubtype(), null))
             using (ManagementObject s3DisplayControllerSettings = GetAdapterSettings(vmId, resourceAllocationSettingData, S3DisplayController.GetResourceSubtype()))
             {
                 if (defaults == null)

@@ -43,7 +43,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         result = JobCompleted(returnParams, ref errors);
                     }
-                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }
@@ -113,7 +113,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             // On Win81 and later, settings are read from the primary replication
                             // relationship. Earlier levels read them from the computer system
                             // itself.
-                            if (FunctionalityLevel.Level >= HyperVVersionCodes.Win81)
+                            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                             {
                                 using (ManagementObject repObj = GetReplicationRelationship(systemObj, false))
                                 {
@@ -186,7 +186,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         settings.ApplicationConsistentSnapshotInterval = Utils.GetPropertyValue<int>(setting, HyperVManager.applicationConsistentSnapshotIntervalProperty);
 
                         settings.CompressData = Utils.GetPropertyValue<bool>(setting, HyperVManager.compressionEnabledProperty);
-                        if (FunctionalityLevel.Level >= HyperVVersionCodes.Win81)
+                        if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                         {
                             // The replication interval is read only on Win81 and later. At earlier
                             // levels it keeps its default.
@@ -264,7 +264,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     replObj[autoResynchronizeIntervalStartProperty] = ManagementDateTimeConverter.ToDmtfTimeInterval(settings.AutoResynchronizeIntervalStart);
                     replObj[autoResynchronizeIntervalEndProperty] = ManagementDateTimeConverter.ToDmtfTimeInterval(settings.AutoResynchronizeIntervalEnd);
 
-                    if (FunctionalityLevel.Level >= HyperVVersionCodes.Win81)
+                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     {
                         // A zero interval is not written, so the host keeps its current value.
                         if (settings.ReplicationInterval > 0)
@@ -284,7 +284,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             result = JobCompleted(returnParams, ref errors);
                         }
-                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -325,7 +325,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // Each method maps to a transfer type. Both online modes go over the network, the
                 // backup-copy modes use a backup, and offline uses an export.
-                if (settings.InitialReplicationMethod == InitialReplicationMethod.OnlineComplete || settings.InitialReplicationMethod == InitialReplicationMethod.OnlineScheduled)
+                if (settings.InitialReplicationMethod == InitialReplicationMethod.Online || settings.InitialReplicationMethod == InitialReplicationMethod.OnlineScheduled)
                 {
                     methodParams[initialReplicationTypeParam] = InitialReplicationType.OverNetwork;
                 }
@@ -346,7 +346,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         result = JobCompleted(returnParams, ref errors);
                     }
-                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }
@@ -503,7 +503,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         context.BackgroundJob = new BackgroundJob(returnParams) { Worker = context.Worker, Status = Resource.SyncReplicationAction };
                         result = JobCompleted(context.BackgroundJob);
                     }
-                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                    else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }
@@ -577,7 +577,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             result = JobCompleted(returnParams, ref perr);
                             context.BackgroundJob.Errors = perr;
                         }
-                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -616,7 +616,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 result = JobCompleted(returnParams, ref perr);
                             }
-                            else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                            else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 result = true;
                             }
@@ -651,7 +651,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 result = true;
                             }
-                            else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                            else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 result = true;
                             }
@@ -723,7 +723,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             result = JobCompleted(returnParams, ref errors);
                         }
-                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Success)
+                        else if ((ReturnCode)returnParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -759,7 +759,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // Replication relationships are queried only on Win81 and later. Earlier levels always
             // get null.
-            if (string.IsNullOrEmpty(systemId) || FunctionalityLevel.Level < HyperVVersionCodes.Win81)
+            if (string.IsNullOrEmpty(systemId) || FunctionalityLevel.Level < HyperVVersion.HV20012R2)
             {
                 return null;
             }
@@ -802,7 +802,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// <returns>The replication relationship object on success, otherwise NULL.</returns>
         private ManagementObject GetReplicationRelationship(ManagementObject systemObj, bool isExtended)
         {
-            if (systemObj == null || FunctionalityLevel.Level < HyperVVersionCodes.Win81)
+            if (systemObj == null || FunctionalityLevel.Level < HyperVVersion.HV20012R2)
             {
                 return null;
             }
@@ -828,13 +828,6 @@ namespace LanreNo.Commander.ManagementObjectModel
             }
 
             return null;
-        }
-
-        private static string EscapeWqlValue(string value)
-        {
-            // Backslashes must be doubled before quotes are escaped, or the backslash added in
-            // front of a quote would be doubled again. For example, a\b'c becomes a\\b\'c.
-            return value == null ? null : value.Replace("\\", "\\\\").Replace("'", "\\'");
         }
         #endregion
         #endregion

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Management;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.ManagementObjectModel
@@ -58,12 +59,12 @@ namespace LanreNo.Commander.ManagementObjectModel
         private ManagementObject GetMigrationSettings(MigrationType migrationType)
         {
             using (var migrationTypes = this.MigrationService.GetRelated(null, "Msvm_ElementCapabilities", null, null, "Capabilities", null, false, null))
-                foreach (var capabilityTypeObject in migrationTypes)
+                foreach (ManagementObject capabilityTypeObject in migrationTypes)
                 {
                     using (capabilityTypeObject)
                     {
                         using (var findMigrationTypeObject = capabilityTypeObject.GetRelated(null, "Msvm_SettingsDefineCapabilities", null, null, "PartComponent", null, false, null))
-                            foreach (var migrationTypeObject in findMigrationTypeObject)
+                            foreach (ManagementObject migrationTypeObject in findMigrationTypeObject)
                             {
                                 if (Utils.GetPropertyValue<MigrationType>(migrationTypeObject, "MigrationType") == migrationType)
                                     return migrationTypeObject;
@@ -114,7 +115,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             var newVhdResources = new List<ManagementObject>();
 
             using (var resourceCollection = newSystemSettings.GetRelated(HyperVManager.storageAllocationSettingData))
-                foreach (var resourceObject in resourceCollection)
+                foreach (ManagementObject resourceObject in resourceCollection)
                 {
                     // Only virtual hard disk image resources are collected. An empty result is
                     // returned as null rather than as an empty array.

@@ -8,7 +8,6 @@ namespace LanreNo.Commander.ManagementObjectModel
     using System.IO;
     using System.Linq;
     using System.Management;
-    using LanreNo.Commander.Commons;
     using LanreNo.Diagnostic;
     using LanreNo.Diagnostic.ExceptionHandling;
 
@@ -325,7 +324,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.MigratingVirtualMachine;
                     // A false result from the progress report ends the migration with no error
                     // text set.
-                    if (!this.ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
+                    if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
                     {
                         return false;
                     }
@@ -395,7 +394,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     // VM is planned already, we have to validate it and complete other settings.
                     jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.ValidatingMigrationConfiguration;
-                    if (!this.ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
+                    if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
                     {
                         return false;
                     }
@@ -420,7 +419,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     // Step 3 only: Migration should set up the planned system using both the Source Computer System Settings 
                     // and the Resource Allocation Setting Data.
                     jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.CreatingPannedSystemForMigration;
-                    if (!this.ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
+                    if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
                     {
                         return false;
                     }
@@ -476,7 +475,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // Check migration compatibility
                 jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.ValidatingMigrationConfiguration;
-                if (!this.ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
+                if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
                 {
                     return false;
                 }
@@ -497,7 +496,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     ref errors);
 
                 jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.MigratingVirtualMachine;
-                if (!this.ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
+                if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
                 {
                     return false;
                 }

@@ -80,7 +80,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     flag = manager.JobCompleted(outParams, ref errors);
                                 }
-                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Success)
+                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Completed)
                                 {
                                     flag = false;
                                     Tracer.TraceError("HyperVManager.FixupSnapshotError failed, error code {0}", outParams[returnValueParam]);
@@ -105,7 +105,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     flag = manager.JobCompleted(outParams, ref errors);
                                 }
-                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Success)
+                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Completed)
                                 {
                                     flag = false;
                                     // InvalidState is replaced with a readable resource message,
@@ -216,7 +216,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             success = this.JobCompleted(outParams, ref errors);
                         }
-                        else if ((uint)(ReturnCode)outParams[HyperVManager.returnValueParam] == (uint)ReturnCode.Success)
+                        else if ((uint)(ReturnCode)outParams[HyperVManager.returnValueParam] == (uint)ReturnCode.Completed)
                         {
                             success = true;
                         }
@@ -303,7 +303,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             }
 
             string settingPath, allocationPath;
-            using (ManagementObject settings = GetResourceAllocationsettingDataDefault(this.Scope, adapter.ResourceType, adapter.ResourceSubtypeV2))
+            using (ManagementObject settings = GetResourceAllocationsettingDataDefault(this.Scope, adapter.ResourceType, adapter.ResourceSubtypeV2, adapter.OtherResourceType))
             {
                 InitializeFcPortSettings(settings, adapter);
                 settings["ElementName"] = "Fibre Channel Adapter";
@@ -540,7 +540,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // instead of a new instance built from the pool.
                 if (pool.ResourceType == ResourceType.FibreChannelConnection && !IsServer)
                 {
-                    allocationSetting = this.GetSettingDefineCapabilities(ResourceType.FibreChannelConnection); 
+                    allocationSetting = this.GetSettingDefineCapabilities(ResourceType.FibreChannelConnection, ValueRole.Default, ValueRange.Default); 
                 }
                 else
                 {
@@ -563,7 +563,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Success)
+                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -630,7 +630,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Success)
+                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -655,7 +655,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 ManagementObject allocationSetting = null;
                 if (pool.ResourceType == ResourceType.FibreChannelConnection && !IsServer)
                 {
-                    allocationSetting = this.GetSettingDefineCapabilities(ResourceType.FibreChannelConnection); 
+                    allocationSetting = this.GetSettingDefineCapabilities(ResourceType.FibreChannelConnection, ValueRole.Default, ValueRange.Default); 
                 }
                 else
                 {
@@ -680,7 +680,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Success)
+                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -708,7 +708,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Success)
+                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }

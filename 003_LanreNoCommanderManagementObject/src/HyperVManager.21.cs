@@ -10,9 +10,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
     using System.ServiceProcess;
     using System.Threading;
     using LanreNo.Commander.ManagementObjectModel.AssemblyResources;
-    using LanreNo.Commander.Utilities;
     using LanreNo.Diagnostic;
-    using LanreNo.Diagnostic.ApplicationBlocks.ExceptionHandling.Logging;
     using LanreNo.Diagnostic.ExceptionHandling;
 
     public sealed partial class HyperVManager : IDisposable {

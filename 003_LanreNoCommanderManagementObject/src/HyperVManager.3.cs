@@ -122,7 +122,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     {
                                         jobSucceeded = JobCompleted(outParams, ref errors);
                                     }
-                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                     {
                                         jobSucceeded = true;
                                     }
@@ -182,7 +182,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 jobSucceeded = JobCompleted(outParams, ref errors);
                             }
-                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 jobSucceeded = true;
                             }
@@ -240,7 +240,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     {
                                         jobSucceeded = JobCompleted(outParams, ref errors);
                                     }
-                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                     {
                                         jobSucceeded = true;
                                     }
@@ -283,7 +283,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 jobSucceeded = JobCompleted(outParams, ref errors);
                             }
-                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 jobSucceeded = true;
                             }
@@ -330,7 +330,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             jobSucceeded = JobCompleted(outParams, ref errors);
                         }
-                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             jobSucceeded = true;
                         }
@@ -365,7 +365,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // Extended replication exists only at WindowsServer2012 functionality or above.
                 // Below that level, ExceptionPolicy is invoked before any WMI call is made.
                 HyperVFunctionalityLevel functionalityLevel = FunctionalityLevel;
-                if ((Int32)functionalityLevel.Level < (Int32)HyperVFunctionalityLevel.WindowsServer2012)
+                if (functionalityLevel.Level < HyperVVersion.HV20012)
                     ExceptionPolicy.RaiseException(new InvalidOperationException("Extended replication is not supported"));
                 ManagementObject guestObject = null;
                 // guestObject is an out value and is disposed alongside the relationship by the
@@ -389,7 +389,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     jobSucceeded = JobCompleted(outParams, ref errors);
                                 }
-                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                 {
                                     jobSucceeded = true;
                                 }
@@ -408,7 +408,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 // If replication setting data ended up removing the extended replication setting data forcefully already 
                 // we don't want to return false.
-                if ((Int32)FunctionalityLevel.Level >= (Int32)HyperVFunctionalityLevel.WindowsServer2012)
+                if (FunctionalityLevel.Level >= HyperVVersion.HV20012)
                 {
                     RemoveReplication(guestId, true, out errors);
                     errors = String.Empty;
@@ -427,7 +427,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 jobSucceeded = JobCompleted(outParams, ref errors);
                             }
-                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 jobSucceeded = true;
                             }
@@ -556,7 +556,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     jobSucceeded = true;
                                 }
-                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                 {
                                     jobSucceeded = true;
                                 }
@@ -619,7 +619,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 jobSucceeded = JobCompleted(outParams, ref errors);
                             }
-                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 jobSucceeded = true;
                             }
@@ -687,7 +687,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             jobSucceded = JobCompleted(outParams, ref errors);
                         }
-                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             jobSucceded = true;
                         }
@@ -717,7 +717,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             jobSucceded = true;
                         }
-                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             jobSucceded = true;
                         }
@@ -765,7 +765,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     jobSucceeded = JobCompleted(outParams, ref errors);
                                 }
-                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                                else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                 {
                                     jobSucceeded = true;
                                 }
@@ -796,7 +796,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             jobSucceeded = JobCompleted(outParams, ref errors);
                         }
-                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             jobSucceeded = true;
                         }
@@ -844,7 +844,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             jobSucceeded = JobCompleted(outParams, ref errors);
                         }
-                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Succeed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             jobSucceeded = true;
                         }

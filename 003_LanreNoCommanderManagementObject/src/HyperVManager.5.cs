@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Management;
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
-using definitionsV3 = LanreNo.Commander.ManagementObjectModel.Contracts.V3;
 using System.Linq;
 using System.Collections;
 
@@ -566,7 +565,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 List<ReplicationStatisticsInstance> statisticsList = new List<ReplicationStatisticsInstance>(statisticsXml.Length);
                                 foreach (string statisticsXmlData in statisticsXml)
                                 {
-                                    ReplicationStatisticsInstance instance = this.GetReplicationStatisticsInstance(statisticsXmlData);
+                                    ReplicationStatisticsInstance instance = GetReplicationStatisticsInstance(statisticsXmlData);
                                     if (null != instance)
                                     {
                                         statisticsList.Add(instance);
@@ -658,7 +657,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 List<ReplicationStatisticsInstance> statisticsList = new List<ReplicationStatisticsInstance>(statisticsXml.Length);
                                 foreach (string statisticsXmlData in statisticsXml)
                                 {
-                                    ReplicationStatisticsInstance instance = this.GetReplicationStatisticsInstance(statisticsXmlData);
+                                    ReplicationStatisticsInstance instance = GetReplicationStatisticsInstance(statisticsXmlData);
                                     if (null != instance)
                                     {
                                         statisticsList.Add(instance);

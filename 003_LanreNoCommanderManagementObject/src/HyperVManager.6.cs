@@ -63,7 +63,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
         using (ManagementBaseObject outParams = shutdownService.InvokeMethod(initiateShutdownMethod, inParams, null)) {
           // Any return code other than Success, including Started, is raised as a failure; no job
           // is waited on here.
-          if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Success) {
+          if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Completed) {
             ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to shutdown guest OS."));        
           }            
         }  //using (ManagementBaseObject outParams ...)
@@ -465,7 +465,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
             if((ReturnCode)outParams[returnValueParam] == ReturnCode.Started) {
               result = JobCompleted(outParams, ref errors);
             }
-            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Success) {
+            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Completed) {
               result = true;
             }
             else {
@@ -506,7 +506,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
             if((ReturnCode)outParams[returnValueParam] == ReturnCode.Started) {
               result = JobCompleted(outParams, ref errors);
             }
-            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Success) {
+            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Completed) {
               result = true;
             }
             else {
@@ -555,7 +555,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
             if((ReturnCode)outParams[returnValueParam] == ReturnCode.Started) {
               result = JobCompleted(outParams, ref errors);
             }
-            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Success) {
+            else if((ReturnCode)outParams[returnValueParam] ==  ReturnCode.Completed) {
               result = true;
             }
             else {
@@ -637,13 +637,5 @@ namespace LanreNo.Commander.ManagementObjectModel {
       return false;
     }
     #endregion
-
-    /// <summary>
-    /// Backslashes are escaped before quotes; the reverse order would double the backslash added
-    /// for each quote.
-    /// </summary>
-    static string EscapeWqlValue(string value) {
-      return value == null ? null : value.Replace("\\", "\\\\").Replace("'", "\\'");
-    }
   }
 }

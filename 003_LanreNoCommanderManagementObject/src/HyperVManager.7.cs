@@ -7,7 +7,6 @@ using System.Management;
 
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
-using LanreNo.Commander.Abstraction.Infrastructure;
 
 namespace LanreNo.Commander.ManagementObjectModel
 {
@@ -15,7 +14,7 @@ namespace LanreNo.Commander.ManagementObjectModel
     {
         #region Public methods
         /// <summary>
-        /// Entry point for newer hosts: fills in an Auto format, then sends physical-disk sources
+        /// Entry point for newer hosts: fills in an unset format, then sends physical-disk sources
         /// and each disk type to their own creation routine.
         /// </summary>
         public bool CreateVirtualDiskV3(VirtualDiskOperationContext context)
@@ -23,9 +22,9 @@ namespace LanreNo.Commander.ManagementObjectModel
             if (context == null || string.IsNullOrEmpty(context.Path))
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid creation context", nameof(context)));
 
-            // Auto is resolved before any management call, so every later branch sees a concrete
-            // format.
-            if (context.Format == VirtualDiskFormat.Auto)
+            // An unset (Invalid) format is taken from the path before any management call, so
+            // every later branch sees a concrete format.
+            if (context.Format == VirtualDiskFormat.Invalid)
                 context.Format = InferVHDFormat(context);
          
             using (ManagementObject managementService = GetManagementService(vmImageManagementServiceName, Scope))

@@ -7,10 +7,6 @@ using System.Reflection;
 using Microsoft.Win32;
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
-using LanreNo.Diagnostic.Tracing;
-using LanreNo.Net;
-using LanreNo.ApplicationBlocks.CredentialStore;
-using LanreNo.Eventing.EventMonitor;
 
 
 namespace LanreNo.Commander.ManagementObjectModel
@@ -44,7 +40,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             bool ret = false;
 
-            using (ManagementObject vsms = HyperVManager.GetManagementService("Msvm_VirtualSystemManagementService", HyperVManager.Scope))
+            using (ManagementObject vsms = this.GetManagementService("Msvm_VirtualSystemManagementService", this.Scope))
             {
                 // The number of addresses requested is taken from the length of the caller's
                 // array; its contents on input are ignored.
@@ -117,7 +113,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 string.Format("SELECT * FROM Msvm_ElementAllocatedFromPool WHERE Dependent = '{0}'",
                 path.Replace("\\", "\\\\").Replace("'", "\\'")));
 
-            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(HyperVManager.Scope, q))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(this.Scope, q))
             {
                 // Only the first association is used; when the device has none, the method falls
                 // through and returns null.
@@ -148,7 +144,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return null;
             }
 
-            using(ManagementObject dev = new ManagementObject(HyperVManager.Scope, new ManagementPath(path), null))
+            using(ManagementObject dev = new ManagementObject(this.Scope, new ManagementPath(path), null))
             {
                 return GetAllocatedResourcePath(dev, out allocationSettingsPath);    
             }           
@@ -229,7 +225,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 if (virtualSystemService == null)
                 {
-                    virtualSystemService = HyperVManager.GetManagementService("Msvm_VirtualSystemManagementService");
+                    virtualSystemService = this.GetManagementService("Msvm_VirtualSystemManagementService");
                 }
 
                 return virtualSystemService;
@@ -245,7 +241,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 if (migrationService == null)
                 {
-                    migrationService = HyperVManager.GetManagementService("Msvm_VirtualSystemMigrationService", HyperVManager.Scope);
+                    migrationService = this.GetManagementService("Msvm_VirtualSystemMigrationService", this.Scope);
                 }
 
                 return migrationService;
@@ -261,7 +257,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 if (replicationService == null)
                 {
-                    replicationService = HyperVManager.GetManagementService("Msvm_ReplicationService", HyperVManager.Scope);
+                    replicationService = this.GetManagementService("Msvm_ReplicationService", this.Scope);
                 }
 
                 return replicationService;
@@ -278,9 +274,9 @@ namespace LanreNo.Commander.ManagementObjectModel
                 if (switchManagementService == null)
                 {
                     switchManagementService =
-                   HyperVManager.GetManagementService(
+                   this.GetManagementService(
                        "Msvm_VirtualEthernetSwitchManagementService",
-                       HyperVManager.Scope);
+                       this.Scope);
                 }
 
                 return switchManagementService;
@@ -297,9 +293,9 @@ namespace LanreNo.Commander.ManagementObjectModel
                 if (resourcePoolConfigurationService == null)
                 {
                     resourcePoolConfigurationService =
-                        HyperVManager.GetManagementService(
+                        this.GetManagementService(
                         "Msvm_ResourcePoolConfigurationService",
-                        HyperVManager.Scope);
+                        this.Scope);
                 }
 
                 return resourcePoolConfigurationService;
@@ -342,7 +338,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             
             // For a host URL "h1" this gives \\h1\root\virtualization, and
             // \\h1\root\virtualization\v2 on 6.2 and later.
-            string scope = string.Format("\\\\{0}\\root\\virtualization", HyperVManager.hostUrl);
+            string scope = string.Format("\\\\{0}\\root\\virtualization", this.hostUrl);
             
             // Available starting with Windows 8 / Windows Server 2012, Hyper-V V3.
             if (new PlatformVersionInfo(6, 2).CompareTo(host.VersionInfo) <= 0)
@@ -351,7 +347,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             }
 
             // Create a cached scope.
-            HyperVManager.Scope = HyperVManager.IsLocalHyperVServer ? 
+            this.Scope = this.IsLocalHyperVServer ? 
                 new ManagementScope(scope) :
                 new ManagementScope(scope, options);
         }
@@ -367,7 +363,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // An unknown host, or one registered with a null entry, is reported as a failed delete
             // rather than raising an error.
-            if (!HyperVManager.knownHosts.TryGetValue(HyperVManager.hostUrl, out host) || host == null)
+            if (!HyperVManager.knownHosts.TryGetValue(this.hostUrl, out host) || host == null)
             {
                 return false;
             }
@@ -387,7 +383,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             HyperVHost host = null;
 
             // An unknown host is reported as an unspecified failure, without attempting the copy.
-            if (!HyperVManager.knownHosts.TryGetValue(HyperVManager.hostUrl, out host) || host == null)
+            if (!HyperVManager.knownHosts.TryGetValue(this.hostUrl, out host) || host == null)
             {
                 return FileSystemErrors.UnspecifiedFailure;
             }
@@ -409,7 +405,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             HyperVHost host = null;
 
-            if (!HyperVManager.knownHosts.TryGetValue(HyperVManager.hostUrl, out host) || host == null)
+            if (!HyperVManager.knownHosts.TryGetValue(this.hostUrl, out host) || host == null)
             {
                 return false;
             }
@@ -450,7 +446,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // A forward-only enumeration is enough, because the results are walked only once.
                 using (ManagementObjectSearcher searcher = 
-                    new ManagementObjectSearcher(HyperVManager.Scope, q, new EnumerationOptions() { Rewindable = false }))
+                    new ManagementObjectSearcher(this.Scope, q, new EnumerationOptions() { Rewindable = false }))
                 {
                     foreach (ManagementObject item in searcher.Get())
                     {
@@ -512,7 +508,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                                     // Detailed replication settings are read only when the
                                     // relationship reports an applicable state.
-                                    if (settings.ReplicationState != ReplicationState.NotApplicable)
+                                    if (settings.ReplicationState != ReplicationState.Disabled)
                                     {
                                         this.GetReplicationSettings(oReplRel, settings);
                                     }
@@ -530,7 +526,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             ObjectQuery q2 = new ObjectQuery(string.Format("SELECT * FROM MsVM_VirtualSystemSettingData WHERE ConfigurationID='{0}' AND VirtualSystemType='{1}'", container.Id.Replace("\\", "\\\\").Replace("'", "\\'"), "Microsoft:Hyper-V:System:Realized"));
                             string settingsPath = null;
 
-                            using (ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(HyperVManager.Scope, q2))
+                            using (ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(this.Scope, q2))
                             {
                                 foreach (ManagementObject item2 in searcher2.Get())
                                 {
@@ -592,7 +588,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     using (obj)
                                     {
-                                        container.InitializeProperty("CreationTime", this.DateTimeFromCIMDateTime(obj["CreationTime"]));
+                                        container.InitializeProperty("CreationTime", HyperVManager.DateTimeFromCIMDateTime(obj["CreationTime"]));
                                         container.InitializeProperty(obj, HyperVManager.thumbnailImageProperty, "MediumThumbnailImage");
                                         container.InitializeProperty(obj, "ProcessorLoadHistory", "ProcessorLoadHistory");
 
@@ -771,7 +767,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 Utils.GetPropertyValue<string>(obj, "Caption"),
                                 Utils.GetPropertyValue<string>(obj, "Description"),
                                 Utils.GetPropertyValue<string>(obj, HyperVManager.errorDescription),
-                                this.DateTimeFromCIMDateTime(Utils.GetPropertyValue<string>(obj, "StartTime")),
+                                HyperVManager.DateTimeFromCIMDateTime(Utils.GetPropertyValue<string>(obj, "StartTime")),
                                 Utils.GetPropertyValue<ushort>(obj, "PercentComplete"),
                                 Utils.GetPropertyValue<ushort>(obj, "ErrorCode"),
                                 Utils.GetPropertyValue<JobState>(obj, HyperVManager.jobStateProperty))
@@ -813,7 +809,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     "Microsoft:Hyper-V:System:Realized"));
                 
                 using (ManagementObjectSearcher searcher = 
-                    new ManagementObjectSearcher(HyperVManager.Scope, q, new EnumerationOptions(){Rewindable = false}))
+                    new ManagementObjectSearcher(this.Scope, q, new EnumerationOptions(){Rewindable = false}))
                 {
                     foreach (ManagementObject item in searcher.Get())
                     {
@@ -895,7 +891,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             string subType;
             // The subtype property is read only on 6.3 and later; older hosts always report
             // generation 1.
-            if (FunctionalityLevel.Level >= Product.Server6_3)
+            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
             {
                 subType = Utils.GetPropertyValue<string>(settings, HyperVManager.virtualSystemSubTypeProperty);
                 if (string.Equals(subType, "Microsoft:Hyper-V:SubType:2", StringComparison.OrdinalIgnoreCase))
@@ -978,8 +974,8 @@ namespace LanreNo.Commander.ManagementObjectModel
                                             // the first failure the method returns, and components
                                             // already changed stay changed.
                                             rasd["EnabledState"] = servicesOffered.Get(i) ?
-                                                (int)HyperVManager.EnabledState.Enabled :
-                                                (int)HyperVManager.EnabledState.Disabled;
+                                                (int)EnabledState.Enabled :
+                                                (int)EnabledState.Disabled;
 
                                             // Convert the resource setting to an array of strings to pass to modifying method.
                                             string[] resources = new string[] { rasd.GetText(TextFormat.CimDtd20)};
@@ -1028,7 +1024,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             bool ret = false;
 
-            using (ManagementObject vsms = HyperVManager.GetManagementService(HyperVManager.snapshotServiceClassName, HyperVManager.Scope))
+            using (ManagementObject vsms = this.GetManagementService(HyperVManager.snapshotServiceClassName, this.Scope))
             {                
                 using (ManagementBaseObject inPars = vsms.GetMethodParameters(HyperVManager.createSnapshotMethod))
                 {
@@ -1074,7 +1070,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             errors = String.Empty;
             bool ret = false;
 
-            using (ManagementObject vsms = HyperVManager.GetManagementService(HyperVManager.snapshotServiceClassName, HyperVManager.Scope))
+            using (ManagementObject vsms = this.GetManagementService(HyperVManager.snapshotServiceClassName, this.Scope))
             {
                 using (ManagementBaseObject inPars = vsms.GetMethodParameters(HyperVManager.applySnapshotMethod))
                 {
@@ -1116,7 +1112,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             errors = String.Empty;
             bool ret = false;
 
-            using (ManagementObject vsms = HyperVManager.GetManagementService(HyperVManager.snapshotServiceClassName, HyperVManager.Scope))
+            using (ManagementObject vsms = this.GetManagementService(HyperVManager.snapshotServiceClassName, this.Scope))
             {
                 using (ManagementBaseObject inPars = vsms.GetMethodParameters(HyperVManager.destroySnapshotMethod))
                 {
@@ -1191,7 +1187,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                     // Disk details are filled only from the State text that the host returns, and
                     // only after the call succeeded.
-                    return this.UpdateDiskInfo(diskInfo, outPars["State"] as string, ref errors);
+                    return HyperVManager.UpdateDiskInfo(diskInfo, outPars["State"] as string, ref errors);
                 }
             }
         }

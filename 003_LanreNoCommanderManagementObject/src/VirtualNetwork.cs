@@ -8,7 +8,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
-using LanreNo.Commander.ManagementObjectModel.Properties;
 
 namespace LanreNo.Commander.ManagementObjectModel
 {

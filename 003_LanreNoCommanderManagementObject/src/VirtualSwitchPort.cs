@@ -1,5 +1,4 @@
 using System;
-using LanreNo.Commander.ManagementObjectModel.Properties;
 
 namespace LanreNo.Commander.ManagementObjectModel
 {
