@@ -551,8 +551,9 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             this.LogicalCPUs = logicalCPUs;
 
-            // Resolved outside the try block, so a DNS failure always propagates to the caller.
-            this.FullDNSName = Dns.GetHostEntry(this.manager.HyperVHost).HostName;
+            // Resolved outside the try block, so a DNS failure always propagates to the caller. "."
+            // names no host to resolve, so the local machine is resolved by its name.
+            this.FullDNSName = Dns.GetHostEntry(this.manager.HyperVHost == "." ? Environment.MachineName : this.manager.HyperVHost).HostName;
         }
 
         /// <summary>
