@@ -509,9 +509,10 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return false;
             }
 
-            // The cached Generation must be a boxed UInt32; the unboxing cast throws for any other
-            // type. Values below 2 take the BIOS path.
-            UInt32 generation = (UInt32)container.GetCachedProperty("Generation");
+            // Generation must be a boxed UInt32; the unboxing cast throws for any other type. It is
+            // fetched with the general settings when it was not read. Values below 2 take the BIOS
+            // path.
+            UInt32 generation = (UInt32)container.GetProperty("Generation");
             if (generation < 2) // Handle Gen 1 VM
             {
                 return UpdateBIOSV3(container.Id, container.GetCachedProperty("Bios") as BIOS, ref errors);

@@ -696,7 +696,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 settings["MaximumMonitors"] = adapter.MaximumMonitors;
                 settings["MaximumScreenResolution"] = adapter.MaximumScreenResolution;
                 string[] inArgs = new string[] { settings.GetText(TextFormat.CimDtd20) };
-                return ModifySystemResources(managementService, definedSystem.Path.Path, inArgs, ref errors);
+                return IsHyperV3() ? ModifyResourceSettings(managementService, inArgs, ref errors) : ModifySystemResources(managementService, definedSystem.Path.Path, inArgs, ref errors);
             }
         }
 

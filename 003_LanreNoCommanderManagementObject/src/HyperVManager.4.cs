@@ -171,7 +171,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                         Name = Utils.GetPropertyValue<string>(vmssd, "ElementName"),
                                         InstanceId = vmssd.Path.Path,
                                         ParentInstanceId = Utils.GetPropertyValue<string>(vmssd, "Parent"),
-                                        Notes = Utils.GetPropertyValue<string>(vmssd, propertyNotes),
+                                        Notes = string.Join(Environment.NewLine, Utils.GetPropertyValue<string[]>(vmssd, propertyNotes) ?? new string[0]),
                                         Created = DateTimeFromCIMDateTime(vmssd["CreationTime"])
                                     }
                                 );
@@ -903,7 +903,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// a\b'c becomes a\\b\'c. A null input returns null, and string.Format then puts an empty
         /// literal into the query.
         /// </summary>
-        private static string EscapeWqlString(string value)
+        internal static string EscapeWqlString(string value)
         {
             if (value == null)
                 return null;

@@ -825,7 +825,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         container.InitializeProperty(item, "SnapshotDataRoot", "SnapshotDataRoot");
                         container.InitializeProperty(item, "SwapFileDataRoot", "SwapFileDataRoot");
                         container.InitializeProperty(item, "ConfigurationDataRoot", "ConfigurationDataRoot");
-                        container.InitializeProperty(item, HyperVManager.propertyNotes, HyperVManager.propertyNotes);
+                        container.InitializeProperty(HyperVManager.propertyNotes, string.Join(Environment.NewLine, Utils.GetPropertyValue<string[]>(item, HyperVManager.propertyNotes) ?? new string[0]));
 
                         // System services collection is initially cleared.
                         BitArray availableComponents = new BitArray(integrationComponentData.Length);

@@ -1,10 +1,17 @@
 using System;
 using System.ComponentModel.Design;
+using System.Linq;
 using System.Drawing;
 using System.Windows.Forms;
 using LanreNo.Commander.AssemblyResources;
+using LanreNo.Commander.Controls.Monitor;
+using LanreNo.Commander.Dialogs;
 using LanreNo.Commander.ManagementObjectModel;
+using LanreNo.Commander.Monitoring;
 using LanreNo.Commander.Views;
+using LanreNo.Commander.Wizards.VirtualDiskManager;
+using LanreNo.Commander.Wizards.ImportGuest;
+using LanreNo.Commander.Wizards.EnableReplication;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander
@@ -21,6 +28,8 @@ namespace LanreNo.Commander
         private readonly ServiceContainer services;
         private readonly SplitContainer splitContainer;
         private readonly CommanderView[] views = new CommanderView[2];
+        private readonly MenuStrip menuStrip;
+        private GuestInfo selectedGuest;
 
         public MainForm(HyperVManager manager)
         {
@@ -36,6 +45,49 @@ namespace LanreNo.Commander
             this.services.AddService(typeof(IViewManagerService), this);
             this.services.AddService(typeof(UIService), new UIService(this));
             this.services.AddService(typeof(NotificationService), new NotificationService(this.services));
+            this.services.AddService(typeof(MonitoringService), (container, type) => new MonitoringService(this.manager.HyperVHost, MonitoringService.DefaultConfigurationFile));
+
+            this.services.AddService(typeof(EnvironmentCapabilities), (container, type) => new EnvironmentCapabilities());
+
+            this.menuStrip = new MenuStrip();
+            ToolStripMenuItem viewMenu = new ToolStripMenuItem("&View");
+            viewMenu.DropDownItems.Add("&Left Pane Source...", null, (sender, e) => this.OnSelectSource(ViewDesigantion.Left));
+            viewMenu.DropDownItems.Add("&Right Pane Source...", null, (sender, e) => this.OnSelectSource(ViewDesigantion.Right));
+            this.menuStrip.Items.Add(viewMenu);
+            ToolStripMenuItem monitorMenu = new ToolStripMenuItem("&Monitor");
+            monitorMenu.DropDownItems.Add("&Host Monitor", null, this.OnHostMonitor);
+            monitorMenu.DropDownItems.Add("Monitor &Settings...", null, this.OnMonitorSettings);
+            this.menuStrip.Items.Add(monitorMenu);
+            ToolStripMenuItem diskMenu = new ToolStripMenuItem("&Disk");
+            foreach (VirtualDiskOperation action in Enum.GetValues(typeof(VirtualDiskOperation)))
+            {
+                VirtualDiskOperation chosen = action;
+                diskMenu.DropDownItems.Add(action + " Virtual Hard Disk...", null, (sender, e) => VirtualDiskCommand.Run(this, this.manager, (UIService)this.services.GetService(typeof(UIService)), chosen));
+            }
+            this.menuStrip.Items.Add(diskMenu);
+            ToolStripMenuItem hostMenu = new ToolStripMenuItem("&Host");
+            hostMenu.DropDownItems.Add("Virtual &Network Manager...", null, (sender, e) => this.ShowManager(new Dialogs.NetworkManager(this.manager, (UIService)this.services.GetService(typeof(UIService)))));
+            hostMenu.DropDownItems.Add("&Storage Manager...", null, (sender, e) => this.ShowManager(new Dialogs.StorageManager(this.manager, (UIService)this.services.GetService(typeof(UIService)))));
+            hostMenu.DropDownItems.Add("&Import Virtual Machine...", null, (sender, e) => ImportCommand.Run(this, this.manager, (UIService)this.services.GetService(typeof(UIService))));
+            hostMenu.DropDownItems.Add("Import &Exported Folder...", null, (sender, e) => ImportCommand.RunSimple(this, this.manager, (UIService)this.services.GetService(typeof(UIService))));
+            ToolStripMenuItem networksMenu = new ToolStripMenuItem("Live &Migration Networks");
+            networksMenu.DropDownItems.Add("&Add...");
+            networksMenu.DropDownOpening += this.OnMigrationNetworksOpening;
+            hostMenu.DropDownItems.Add(networksMenu);
+            this.menuStrip.Items.Add(hostMenu);
+            ToolStripMenuItem machineMenu = new ToolStripMenuItem("M&achine");
+            machineMenu.DropDownItems.Add("Remove &Drives...", null, this.OnRemoveDrives);
+            machineMenu.DropDownItems.Add("Remove &Network Adapters...", null, this.OnRemoveNetworkAdapters);
+            machineMenu.DropDownItems.Add("Remove &Fibre Channel Adapters...", null, this.OnRemoveFcAdapters);
+            this.menuStrip.Items.Add(machineMenu);
+            ToolStripMenuItem replicationMenu = new ToolStripMenuItem("Re&plication");
+            replicationMenu.DropDownItems.Add("&Enable Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, this.manager, ui, guest, false)));
+            replicationMenu.DropDownItems.Add("Re&verse Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, this.manager, ui, guest, true)));
+            replicationMenu.DropDownItems.Add("&Failover...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.Failover(this, this.manager, ui, guest)));
+            replicationMenu.DropDownItems.Add("&Resume Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.ResumeReplication(this, this.manager, ui, guest)));
+            this.menuStrip.Items.Add(replicationMenu);
+            this.Controls.Add(this.menuStrip);
+            this.MainMenuStrip = this.menuStrip;
         }
 
         #region IViewManagerService Members
@@ -116,15 +168,223 @@ namespace LanreNo.Commander
         }
 
         /// <summary>
+        /// Shows the host monitor view in the right pane.
+        /// </summary>
+        private void OnHostMonitor(object sender, EventArgs e)
+        {
+            NotificationService notificationService = (NotificationService)this.services.GetService(typeof(NotificationService));
+            try
+            {
+                notificationService.OnViewTypeChanged(
+                    new ViewTypeCreationParams
+                    {
+                        Designation = ViewDesigantion.Right,
+                        ViewType = typeof(HostMonitorView),
+                        Context = new ViewInitializationContext { Target = this.HostName, Manager = this.manager }
+                    },
+                    null);
+            }
+            catch (Exception error)
+            {
+                if (ExceptionPolicy.HandleException(error))
+                {
+                    throw;
+                }
+
+                ((UIService)this.services.GetService(typeof(UIService))).ShowError(error);
+            }
+        }
+
+        /// <summary>
+        /// Opens the monitor settings dialog.
+        /// </summary>
+        private void OnMonitorSettings(object sender, EventArgs e)
+        {
+            using (MonitorSettingsDlg dialog = new MonitorSettingsDlg((MonitoringService)this.services.GetService(typeof(MonitoringService))))
+            {
+                ((UIService)this.services.GetService(typeof(UIService))).ShowDialog(this, dialog);
+            }
+        }
+
+        /// <summary>
+        /// Opens the source dialog for a pane: Hyper-V, File System or Server Management.
+        /// </summary>
+        /// <summary>
+        /// Lists the host's live-migration networks, each opening its editor, after "Add...".
+        /// </summary>
+        private void OnMigrationNetworksOpening(object sender, EventArgs e)
+        {
+            ToolStripMenuItem menu = (ToolStripMenuItem)sender;
+            UIService uiService = (UIService)this.services.GetService(typeof(UIService));
+            menu.DropDownItems.Clear();
+            menu.DropDownItems.Add("&Add...", null, (s, a) => Dialogs.MigrationNetworkCommand.Run(this, this.manager, uiService, null));
+            foreach (MigrationNetworkSetting network in this.manager.GetMigrationNetworkSettings())
+            {
+                MigrationNetworkSetting chosen = network;
+                menu.DropDownItems.Add(network.ToString(), null, (s, a) => Dialogs.MigrationNetworkCommand.Run(this, this.manager, uiService, chosen));
+            }
+        }
+
+        /// <summary>
+        /// Shows a manager of the host (Virtual Network Manager, Storage Manager) as a dialog.
+        /// </summary>
+        private void ShowManager(Form dialog)
+        {
+            using (dialog)
+            {
+                dialog.ShowDialog(this);
+            }
+        }
+
+        private void OnSelectSource(ViewDesigantion pane)
+        {
+            using (var dialog = new Dialogs.SelectSourceDlg { TargetView = pane, ServiceProvider = this.services, Context = this.manager, Target = this.HostName })
+            {
+                ((UIService)this.services.GetService(typeof(UIService))).ShowDialog(this, dialog);
+            }
+        }
+
+        /// <summary>
         /// Passes a master view's state change to the result view in the other pane.
         /// </summary>
         private void OnViewStateChanged(object sender, ViewStateChangedEventArgs e)
         {
             CommanderView result = this.GetView(Utils.GetCounterpartDesignation(e.View.Designation));
+            if (e.View.IsMaster && e.NewState is GuestInfo)
+            {
+                this.selectedGuest = (GuestInfo)e.NewState;
+            }
             if (e.View.IsMaster && result != null && !result.IsMaster)
             {
                 result.OnMasterStateChanged(e);
             }
+        }
+
+        /// <summary>
+        /// Runs a replication command on the selected machine, if one is selected.
+        /// </summary>
+        private void OnReplication(Action<UIService, GuestInfo> command)
+        {
+            if (this.selectedGuest != null)
+            {
+                command((UIService)this.services.GetService(typeof(UIService)), this.selectedGuest);
+            }
+        }
+
+        /// <summary>
+        /// Removes the drives and SCSI controllers the user chooses from the selected machine.
+        /// </summary>
+        private void OnRemoveDrives(object sender, EventArgs e)
+        {
+            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
+            if (model != null)
+            {
+                using (SelectDrivesDlg dialog = new SelectDrivesDlg { Source = model.IDEControllers.Concat(model.SCSIControllers).ToArray() })
+                {
+                    string errors = null;
+                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveDrives(model, dialog, out errors), errors);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the network adapters the user chooses from the selected machine.
+        /// </summary>
+        private void OnRemoveNetworkAdapters(object sender, EventArgs e)
+        {
+            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
+            if (model != null)
+            {
+                using (SelectNetworksDlg dialog = new SelectNetworksDlg { Source = model.NetworkAdapters })
+                {
+                    string errors = null;
+                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveNetworkAdapters(model, dialog, out errors), errors);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Removes the Fibre Channel adapters the user chooses from the selected machine.
+        /// </summary>
+        private void OnRemoveFcAdapters(object sender, EventArgs e)
+        {
+            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
+            if (model != null)
+            {
+                using (SelectFcAdapterDlg dialog = new SelectFcAdapterDlg { Source = model.FcAdapters })
+                {
+                    string errors = null;
+                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveFcAdapters(model, dialog, out errors), errors);
+                }
+            }
+        }
+
+        private bool ShowRemoveDialog(Form dialog)
+        {
+            return ((UIService)this.services.GetService(typeof(UIService))).ShowDialog(this, dialog) == DialogResult.OK;
+        }
+
+        /// <summary>
+        /// Shows the errors of a failed removal, and the machine as it now is.
+        /// </summary>
+        private void OnHardwareRemoved(bool failed, string errors)
+        {
+            if (failed)
+            {
+                ((UIService)this.services.GetService(typeof(UIService))).ShowError(errors);
+            }
+            CommanderView details = this.GetView(ViewDesigantion.Right);
+            if (details != null && !details.IsMaster)
+            {
+                details.OnMasterStateChanged(new ViewStateChangedEventArgs { View = this.GetView(ViewDesigantion.Left), NewState = this.selectedGuest });
+            }
+        }
+
+        /// <summary>
+        /// Marks the drives and controllers chosen in the dialog deleted and saves the machine's
+        /// controllers: a drive is taken off its controller, a controller with its drives.
+        /// </summary>
+        internal static bool RemoveDrives(GuestDefinition model, SelectDrivesDlg dialog, out string errors)
+        {
+            foreach (DiskDrive disk in dialog.SelectedDisks)
+            {
+                disk.Status |= DeviceStatus.Deleted;
+                disk.Owner.Status |= DeviceStatus.Modified;
+            }
+            foreach (Controller controller in dialog.SelectedControllers)
+            {
+                controller.Status |= DeviceStatus.Deleted;
+            }
+            model.IDEControllers = (Controller[])model.IDEControllers.Clone();
+            model.SCSIControllers = (Controller[])model.SCSIControllers.Clone();
+            return model.Save(out errors);
+        }
+
+        /// <summary>
+        /// Marks the network adapters chosen in the dialog deleted and saves the machine's adapters.
+        /// </summary>
+        internal static bool RemoveNetworkAdapters(GuestDefinition model, SelectNetworksDlg dialog, out string errors)
+        {
+            foreach (NetworkAdapter adapter in dialog.SelectedAdapters)
+            {
+                adapter.Status |= DeviceStatus.Deleted;
+            }
+            model.NetworkAdapters = (NetworkAdapter[])model.NetworkAdapters.Clone();
+            return model.Save(out errors);
+        }
+
+        /// <summary>
+        /// Marks the Fibre Channel adapters chosen in the dialog deleted and saves the machine's
+        /// adapters.
+        /// </summary>
+        internal static bool RemoveFcAdapters(GuestDefinition model, SelectFcAdapterDlg dialog, out string errors)
+        {
+            foreach (FcAdapter adapter in dialog.SelectedAdapters)
+            {
+                adapter.Status |= DeviceStatus.Deleted;
+            }
+            model.FcAdapters = (FcAdapter[])model.FcAdapters.Clone();
+            return model.Save(out errors);
         }
     }
 }

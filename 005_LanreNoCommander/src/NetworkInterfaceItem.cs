@@ -2,8 +2,10 @@ using System;
 using System.Collections.ObjectModel;
 using System.Windows.Forms;
 
+using LanreNo.Commander.Dialogs;
 using LanreNo.Commander.ManagementObjectModel;
 using LanreNo.Commander.NetworkConfigurator;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander {

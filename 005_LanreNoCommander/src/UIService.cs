@@ -7,7 +7,7 @@ namespace LanreNo.Commander
     /// <summary>
     /// Shows messages and dialogs over the main window and sets its cursor.
     /// </summary>
-    internal sealed class UIService
+    internal sealed class UIService : RalnoTor.UIExtensions.Wizards.IWizardUIService
     {
         private readonly Form owner;
 

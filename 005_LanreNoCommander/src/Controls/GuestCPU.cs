@@ -82,7 +82,7 @@ namespace LanreNo.Commander.Controls
                 nupLogicalProcessors.Value = Math.Min(model.CPU.LogicalProcessors, nupLogicalProcessors.Maximum);
                 chbxLimitCPUID.Checked = model.CPU.LimitCPUID;
                 chbxLimitProcessorFeatures.Checked = model.CPU.LimitProcessorFeatures;
-                txtVMReserve.Text = Convert.ToString(model.CPU.Reservation);
+                txtVMReserve.Text = Convert.ToString(model.CPU.Reservation / 1000);
                 txtWeight.Text = Convert.ToString(model.CPU.Weight);
 
                 InitializeDerivedCPUData();
@@ -141,8 +141,8 @@ namespace LanreNo.Commander.Controls
             txtVMLimit.Text = Convert.ToString(model.CPU.Limit * 100 / 100000);
             txtLimitOfTotal.Text = Convert.ToString(model.CPU.LimitOfTotal * 100 / 100000);
 
-            // Unlike the others, this value is stored in percent and doesn't need format conversion
-            txtReserveOfTotal.Text = Convert.ToString(model.CPU.ReservationOfTotal);
+            // Reservation is kept in thousandths of a percent too.
+            txtReserveOfTotal.Text = Convert.ToString(model.CPU.ReservationOfTotal / 1000);
         }
 
         // Callback for resource value updates
@@ -161,8 +161,8 @@ namespace LanreNo.Commander.Controls
                 CPU cpu = new CPU(model.CPU);
                 cpu.LogicalProcessors = (ulong)nupLogicalProcessors.Value;
 
-                // CPU resource is stored in percent
-                cpu.Reservation = UInt64.Parse(txtVMReserve.Text);
+                // CPU reservation is stored in 1/1000 of percent
+                cpu.Reservation = UInt64.Parse(txtVMReserve.Text) * 1000;
 
                 // CPU limit is stored in 1/1000 of percent
                 cpu.Limit = UInt64.Parse(txtVMLimit.Text) * 1000;

@@ -8,6 +8,7 @@ namespace LanreNo.Commander.Controls
     using LanreNo.Commander.ManagementObjectModel;
     using LanreNo.Commander.Views;
     using LanreNo.Diagnostic.ExceptionHandling;
+    using Utils = LanreNo.Commander.Utils;
 
     internal class GuestExtendedReplicationHealth : UserControl, IReplicationCategoryContent
     {
@@ -187,7 +188,7 @@ namespace LanreNo.Commander.Controls
                     this.pbxHealth.Visible = true;
                     // OK and Warning have their own images; any other known value shows the
                     // critical image.
-                    var image = instance.MonitoringIntervalReplicationHealth == ReplicationHealth.OK ? AssemblyResources.Resource.StatusOKImage :
+                    var image = instance.MonitoringIntervalReplicationHealth == ReplicationHealth.Ok ? AssemblyResources.Resource.StatusOKImage :
                         (instance.MonitoringIntervalReplicationHealth == ReplicationHealth.Warning ? AssemblyResources.Resource.StatusWarningImage : AssemblyResources.Resource.StatusCriticalImage);
                     // Magenta pixels become transparent.
                     image.MakeTransparent(Color.Magenta);

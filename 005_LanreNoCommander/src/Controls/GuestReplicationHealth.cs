@@ -20,7 +20,7 @@ namespace LanreNo.Commander.Controls
         {
             InitializeComponent();
 
-            lastHealth = ReplicationHealth.Undefined;
+            lastHealth = ReplicationHealth.Unknown;
 
             Bitmap img = Resource.GuestReplicationImage;
             img.MakeTransparent();
@@ -146,7 +146,7 @@ namespace LanreNo.Commander.Controls
 
             // A replica shows its recovery connection under the replica label. Every other mode
             // shows the primary connection.
-            if (statistics.ReplicationMode == ReplicationMode.Replica)
+            if (statistics.ReplicationMode == ReplicationMode.Recovery)
             {
                 this.lServer.Text = Resource.ReplicaServerLabel;
                 this.lServerData.Text = statistics.RecoveryConnection;
@@ -183,7 +183,7 @@ namespace LanreNo.Commander.Controls
                 this.lvCounters.Items.Clear();
                 return;
             }
-            if (lastInstance.MonitoringIntervalReplicationHealth != ReplicationHealth.Undefined)
+            if (lastInstance.MonitoringIntervalReplicationHealth != ReplicationHealth.Unknown)
             {
                 this.lReplicationHealthData.Text =
                     Utils.GetReplicationHealthAsString(lastInstance.MonitoringIntervalReplicationHealth);
@@ -197,7 +197,7 @@ namespace LanreNo.Commander.Controls
 
                     // Any defined health other than Normal or Warning gets the critical icon.
                     Bitmap healthImage =
-                        (lastInstance.MonitoringIntervalReplicationHealth == ReplicationHealth.Normal) ?
+                        (lastInstance.MonitoringIntervalReplicationHealth == ReplicationHealth.Ok) ?
                             Resource.StatusOKImage :
                             ((lastInstance.MonitoringIntervalReplicationHealth == ReplicationHealth.Warning) ?
                                 Resource.StatusWarningImage :
@@ -266,7 +266,7 @@ namespace LanreNo.Commander.Controls
 
         private void ClearData()
         {
-            lastHealth = ReplicationHealth.Undefined;
+            lastHealth = ReplicationHealth.Unknown;
             // An absent or null model shows the loading text rather than empty fields.
             this.lTypeData.Text = Resource.LoadingData;
             this.lStateData.Text = string.Empty;

@@ -84,19 +84,19 @@ namespace LanreNo.Commander.Controls
             string data = string.Empty;
             switch (level)
             {
-                case AutomaticUpdatesNotificationLevel.NotConfigured:
+                case AutomaticUpdatesNotificationLevel.aunlNotConfigured:
                     data = Resource.UpdatesNotConfigured;
                     break;
-                case AutomaticUpdatesNotificationLevel.Disabled:
+                case AutomaticUpdatesNotificationLevel.aunlDisabled:
                     data = Resource.UpdatesDisabled;
                     break;
-                case AutomaticUpdatesNotificationLevel.NotifyBeforeDownload:
+                case AutomaticUpdatesNotificationLevel.aunlNotifyBeforeDownload:
                     data = Resource.UpdatesNotifyBeforeDownload;
                     break;
-                case AutomaticUpdatesNotificationLevel.NotifyBeforeInstallation:
+                case AutomaticUpdatesNotificationLevel.aunlNotifyBeforeInstallation:
                     data = Resource.UpdatesNotifyBeforeInstallation;
                     break;
-                case AutomaticUpdatesNotificationLevel.ScheduledInstallation:
+                case AutomaticUpdatesNotificationLevel.aunlScheduledInstallation:
                     data = Resource.UpdatesScheduledInstallation;
                     break;
                 // Levels not listed above are shown with the same text as NotConfigured.

@@ -249,7 +249,7 @@ namespace LanreNo.Commander.Dialogs
             // separately.
             this.Settings = new MigrationNetworkSetting 
             {
-                Status = DeviceStatus.Ok,
+                Status = DeviceStatus.Added,
                 Tags = new string[] { "Microsoft:UserManaged" },
                 SubnetNumber = subnet,
                 PrefixLength = prefixLength

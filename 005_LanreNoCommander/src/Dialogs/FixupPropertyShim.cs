@@ -195,9 +195,8 @@ namespace LanreNo.Commander.Dialogs
                 if (this.DiskDrive == null)
                     return String.Empty;
 
-                // A disk that lost communication shows the removal resolution instead of its
-                // connection.
-                if ((this.DiskDrive.Status & DeviceStatus.LostCommunication) == DeviceStatus.LostCommunication)
+                // A disk marked Deleted shows the removal resolution instead of its connection.
+                if ((this.DiskDrive.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                     return Resource.RemoveVHDResolution;
 
                 return this.DiskDrive.Connection;
@@ -266,9 +265,9 @@ namespace LanreNo.Commander.Dialogs
                 if (this.FcAdapter == null)
                     return String.Empty;
 
-                // An adapter that lost communication shows the removal resolution instead of its
-                // switch name.
-                if ((this.FcAdapter.Status & DeviceStatus.LostCommunication) == DeviceStatus.LostCommunication)
+                // An adapter marked Deleted shows the removal resolution instead of its switch
+                // name.
+                if ((this.FcAdapter.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                     return Resource.RemoveFcAdapterResolution;
 
                 return this.FcAdapter.FcSwitchName;
@@ -346,9 +345,9 @@ namespace LanreNo.Commander.Dialogs
                     Boolean outOfVmemory = false;
                     foreach (CompatibilityConflict conflict in context.Conflicts)
                     {
-                        // Only the first SmartPagingInvalid conflict gets an entry. Later ones are
+                        // Only the first Snapshots conflict gets an entry. Later ones are
                         // skipped, so the grid shows a single snapshot row.
-                        if (conflict.Category == CompatibilityCategory.SmartPagingInvalid)
+                        if (conflict.Category == CompatibilityCategory.Snapshots)
                         {
                             if (outOfVmemory)
                                 continue;
@@ -376,13 +375,13 @@ namespace LanreNo.Commander.Dialogs
 
             switch (conflict.Category)
             {
-                case CompatibilityCategory.InsufficientMemory:
+                case CompatibilityCategory.Memory:
                     return new MemoryConflictDescriptor(typeof(Memory), Resource.MemoryConflictName, Resource.MemoryConflictCategory, conflict.Message, conflict, context);
 
-                case CompatibilityCategory.InsufficientCpu:
+                case CompatibilityCategory.Processor:
                     return new ProcessorConflictDescriptor(typeof(CPU), Resource.CPUConflictName, Resource.CPUConflictCategory, conflict.Message, conflict, context);
 
-                case CompatibilityCategory.NoMatchingNetwork:
+                case CompatibilityCategory.Network:
                     {
                         HyperVManager vmms = context.TargetManager;
                         // With no target manager the proposed adapter is null, and the entry then
@@ -401,16 +400,16 @@ namespace LanreNo.Commander.Dialogs
                         // name.
                         return new NetworkConflictDescriptor(typeof(NetworkAdapter), propertyName, Resource.NetworkConflictCategory, conflict.Message, conflict, context);
                     }
-                case CompatibilityCategory.UnsupportedDiskLocation:
+                case CompatibilityCategory.Storage:
                     return new StorageConflictDescriptor(typeof(DiskDrive), Resource.StorageConflictName, Resource.StorageConflictCategory, conflict.Message, conflict, context);
 
-                case CompatibilityCategory.FibreChannelInstall:
+                case CompatibilityCategory.SynthFc:
                     return new FcConflictDescriptor(typeof(FcAdapter), Resource.FcConflictName, Resource.FcConflictCategory, conflict.Message, conflict, context);
 
-                case CompatibilityCategory.RemoteFxAdapterNotSupported:
+                case CompatibilityCategory.RemoteFx:
                     return new RemoteFxConflictDescriptor(typeof(String), Resource.RemoteFxConflictName, Resource.RemoteFxConflictCategory, conflict.Message, conflict, context);
 
-                case CompatibilityCategory.SmartPagingInvalid:
+                case CompatibilityCategory.Snapshots:
                     return new SnapshotConflictDescriptor(typeof(String), Resource.SnapshotConflictName, Resource.SnapshotConflictCategory, conflict.Message, conflict, context);
             }
 

@@ -41,8 +41,8 @@ namespace LanreNo.Commander.Dialogs
         }
 
         /// <summary>
-        /// Added alone does not count; an added pool is dirty only while InApply is also set. E.g.
-        /// Added|InApply gives true, Added gives false.
+        /// Added alone does not count; an added pool is dirty only while Modified is also set. E.g.
+        /// Added|Modified gives true, Added gives false.
         /// </summary>
         public override bool IsDirty
         {
@@ -53,10 +53,10 @@ namespace LanreNo.Commander.Dialogs
                     return false;
                 }
 
-                return (pool.Status & VirtualResourceStatus.Modified) == VirtualResourceStatus.Modified
-                    || (pool.Status & VirtualResourceStatus.PendingApplyChanges) == VirtualResourceStatus.PendingApplyChanges
-                    || ((pool.Status & VirtualResourceStatus.Added) == VirtualResourceStatus.Added
-                    && (pool.Status & VirtualResourceStatus.InApply) == VirtualResourceStatus.InApply);
+                return (pool.Status & DeviceStatus.Modified) == DeviceStatus.Modified
+                    || (pool.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted
+                    || ((pool.Status & DeviceStatus.Added) == DeviceStatus.Added
+                    && (pool.Status & DeviceStatus.Modified) == DeviceStatus.Modified);
             }
             // Dirtiness comes only from the pool's status flags, so assignments are ignored.
             protected set

@@ -204,7 +204,7 @@ namespace LanreNo.Commander.Dialogs
             lvPools.BeginUpdate();
             lvPools.Items.Clear();
 
-            var pools = NetworkManager.VirtualNetworkManager.GetResourcePools(DeviceStatus.Unknown, DeviceStatus.Lost_Communication);
+            var pools = NetworkManager.VirtualNetworkManager.GetResourcePools(DeviceStatus.Unknown, DeviceStatus.LostCommunication);
             foreach (var pool in pools)
             {
                 // Skipped so a pool cannot be offered as its own parent.
@@ -240,7 +240,7 @@ namespace LanreNo.Commander.Dialogs
             lvSwitches.BeginUpdate();
             lvSwitches.Items.Clear();
 
-            var switches = NetworkManager.VirtualNetworkManager.GetVirtualNetworks(DeviceStatus.OK, DeviceStatus.Lost_Communication);
+            var switches = NetworkManager.VirtualNetworkManager.GetVirtualNetworks(DeviceStatus.Existing, DeviceStatus.LostCommunication);
 
             IEnumerable<VirtualNetwork> filteredSwitches;
             if (ResourcePool.Parent != null)
@@ -369,7 +369,7 @@ namespace LanreNo.Commander.Dialogs
 
             // The manager is told of the edit unless the new status has the Lost_Communication
             // flag set.
-            if (((e.NewStatus & DeviceStatus.Lost_Communication) != DeviceStatus.Lost_Communication))
+            if (((e.NewStatus & DeviceStatus.LostCommunication) != DeviceStatus.LostCommunication))
             {
                 NetworkManager.OnViewModified(this);
             }

@@ -108,14 +108,14 @@ namespace LanreNo.Commander.Dialogs
 
                 // Update bind info
                 network.UpdateBindInfo(new LanreNo.Commander.ManagementObjectModel.VirtualNetwork.VirtualNetworkBindingInfo(/*The network*/network.Name,
-                    /*Network type*/this.rbutExternal.Checked ? ManagementObjectModel.VPortConnectionType.External : (this.rbutInternal.Checked ? ManagementObjectModel.VPortConnectionType.Internal : ManagementObjectModel.VPortConnectionType.Private),
+                    /*Network type*/this.rbutExternal.Checked ? ManagementObjectModel.VPortConnectionType.External : (this.rbutInternal.Checked ? ManagementObjectModel.VPortConnectionType.Internal : ManagementObjectModel.VPortConnectionType.None),
                     /*Found device?*/found,
-                    /*Always OK (Logical device)*/(ushort)ManagementObjectModel.DeviceStatus.OK,
+                    /*No VLAN*/(ushort)0,
                     /*Logical device*/ logicalDevice,
                     /*All physical devices*/null)
                 );
                 // Update status
-                network.Status = LanreNo.Commander.ManagementObjectModel.DeviceStatus.ReadyToUse;
+                network.Status = LanreNo.Commander.ManagementObjectModel.DeviceStatus.Added;
                 // Add virtual network
                 ManagementObjectModel.VirtualNetwork newNetwork = this.NetworkManager.VirtualNetworkManager.AddVirtualNetwork(network);
                 // If add network succeded

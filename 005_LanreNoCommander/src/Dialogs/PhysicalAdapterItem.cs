@@ -39,8 +39,8 @@ namespace LanreNo.Commander.Dialogs
             this.ConnectionName = physicalNIC.ConnectionName;
             // Speed and status are turned into display strings once, here. The item keeps no
             // reference to physicalNIC, so later changes to the adapter are not reflected.
-            this.Speed = LanreNo.Commander.Dialogs.Utils.GetNetworkConnectionSpeedAsString(physicalNIC.Speed);
-            this.ConnectionStatus = LanreNo.Commander.Dialogs.Utils.GetConnectionStatusAsString(physicalNIC.NetConnectionStatus);
+            this.Speed = LanreNo.Commander.Utils.GetNetworkConnectionSpeedAsString(physicalNIC.Speed);
+            this.ConnectionStatus = LanreNo.Commander.Utils.GetConnectionStatusAsString(physicalNIC.NetConnectionStatus);
             this.MACAddress = physicalNIC.MACAddress;
             this.DNSDomain = physicalNIC.DNSDomain;
             this.IPv4Address = physicalNIC.IPv4Address;

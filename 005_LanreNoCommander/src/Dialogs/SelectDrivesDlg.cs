@@ -81,7 +81,7 @@ namespace LanreNo.Commander.Dialogs
                 foreach (var controller in dataSource)
                 {
                     // Status is a flag set, so other flags may be present alongside Deleted.
-                    if ((controller.Status & ManagementObjectModel.Status.Deleted) == ManagementObjectModel.Status.Deleted)
+                    if ((controller.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                         continue;
 
                     var imageIndex = GetControllerImageIndex(controller);
@@ -89,7 +89,7 @@ namespace LanreNo.Commander.Dialogs
 
                     foreach (var disk in controller.Disks)
                     {
-                        if ((disk.Status & ManagementObjectModel.Status.Deleted) == ManagementObjectModel.Status.Deleted)
+                        if ((disk.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                             continue;
 
                         imageIndex = GetDiskImageIndex(disk);

@@ -99,12 +99,12 @@ namespace LanreNo.Commander.Dialogs
 				{
 					if (string.IsNullOrEmpty(fcAdapter.Name)) return;
 
-					// Only adapters without the PhysicalAdapter flag are listed.
-					if ((fcAdapter.Status & AdapterStatusFlags.PhysicalAdapter) != AdapterStatusFlags.PhysicalAdapter)
+					// Adapters flagged Deleted are not listed.
+					if ((fcAdapter.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)
 					{
 						ListViewItem item = new ListViewItem(fcAdapter.Name) { Name = fcAdapter.Name };
 
-						const string virtualSan = null;
+						string virtualSan = fcAdapter.FcSwitchName;
 						item.SubItems.Add(new ListViewItem.ListViewSubItem
 						{
 							Name = "SAN",
@@ -228,7 +228,7 @@ namespace LanreNo.Commander.Dialogs
 			// butCancel
 			//
 			butCancel.Anchor = AnchorStyles.Bottom | AnchorStyles.Right;
-			butCancel.DialogResult = DialogResult.OK;
+			butCancel.DialogResult = DialogResult.Cancel;
 			butCancel.FlatStyle = FlatStyle.System;
 			butCancel.Location = new Point(328, 337);
 			butCancel.Name = "butCancel";

@@ -104,7 +104,7 @@ namespace LanreNo.Commander.Dialogs
                 {
                     if (string.IsNullOrEmpty(adapter.Name))
                         return;
-                    if ((adapter.Status & ManagementObjectModel.Status.Deleted) == ManagementObjectModel.Status.Deleted)
+                    if ((adapter.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                         continue;
 
                     item = new ListViewItem(adapter.Name) { Name = adapter.Name };

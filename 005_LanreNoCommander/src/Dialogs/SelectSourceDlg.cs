@@ -10,6 +10,7 @@ namespace LanreNo.Commander.Dialogs
 	using LanreNo.Commander.AssemblyResources;
 	using LanreNo.Commander.Controls;
 	using LanreNo.Commander.Views;
+	using LanreNo.Diagnostic;
 	using LanreNo.Diagnostic.ExceptionHandling;
 
 	[SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "Cross class/namespace coupling is fine here because of the nature of the dialog box implemented.")]

@@ -56,8 +56,8 @@ namespace LanreNo.Commander.Dialogs
         }
 
         /// <summary>
-        /// Derived from Status flags only; the setter discards its value. ToBeDeleted or
-        /// ToBeModified alone is enough, while ToBeAdded counts only together with NotSaved.
+        /// Derived from Status flags only; the setter discards its value. Deleted or
+        /// Modified alone is enough, while Added counts only together with Modified.
         /// </summary>
         public override bool IsDirty
         {
@@ -66,14 +66,14 @@ namespace LanreNo.Commander.Dialogs
                 if (virtualNetwork == null)
                     return false;
 
-                return (ChangeableResourceState.ToBeDeleted ==
-                        (virtualNetwork.Status & ChangeableResourceState.ToBeDeleted))
-                       || (ChangeableResourceState.ToBeModified ==
-                           (virtualNetwork.Status & ChangeableResourceState.ToBeModified))
-                       || ((ChangeableResourceState.NotSaved ==
-                            (virtualNetwork.Status & ChangeableResourceState.NotSaved))
-                           && (ChangeableResourceState.ToBeAdded ==
-                               (virtualNetwork.Status & ChangeableResourceState.ToBeAdded)));
+                return (DeviceStatus.Deleted ==
+                        (virtualNetwork.Status & DeviceStatus.Deleted))
+                       || (DeviceStatus.Modified ==
+                           (virtualNetwork.Status & DeviceStatus.Modified))
+                       || ((DeviceStatus.Modified ==
+                            (virtualNetwork.Status & DeviceStatus.Modified))
+                           && (DeviceStatus.Added ==
+                               (virtualNetwork.Status & DeviceStatus.Added)));
             }
 
             // ReSharper disable ValueParameterNotUsed

@@ -163,7 +163,7 @@ namespace LanreNo.Commander.Dialogs
 					// While SR-IOV is preferred on an initialized switch, the connection type
 					// cannot leave External.
 					if (VirtualNetwork.IOVPreferred &&
-						  ((VirtualNetwork.Status & DeviceStatus.Initialized) == DeviceStatus.Initialized))
+						  ((VirtualNetwork.Status & DeviceStatus.Existing) == DeviceStatus.Existing))
 					{
 						rbutInternal.Enabled	= false;
 						rbutPrivate.Enabled		= false;
@@ -177,7 +177,7 @@ namespace LanreNo.Commander.Dialogs
 
 				// Any unknown type is shown as Private.
 				default:
-				case VPortConnectionType.Private:
+				case VPortConnectionType.None:
           rbutPrivate.Checked   = true;
 					break;
 			}
@@ -252,7 +252,7 @@ namespace LanreNo.Commander.Dialogs
 			}
 
 			var	internalInterfaces	= (from port in VirtualNetwork.Ports
-																where (port.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+																where (port.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																			 port.ConnectionType == VPortConnectionType.Internal
 															select	new SwitchEthernetPort()
 																	{
@@ -294,20 +294,20 @@ namespace LanreNo.Commander.Dialogs
 			if (connectionType == VPortConnectionType.Internal)
 			{
 				portsToRemove	=
-					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																					 p.ConnectionType == VPortConnectionType.External).ToArray();
 			}
 			else if ((connectionType	== VPortConnectionType.External) &&
 				(!allowHostAccess))
 			{
 				portsToRemove	=
-					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																					 p.ConnectionType == VPortConnectionType.Internal).ToArray();
 			}
-			else if (connectionType == VPortConnectionType.Private)
+			else if (connectionType == VPortConnectionType.None)
 			{
 				portsToRemove	=
-					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+					VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																					(p.ConnectionType == VPortConnectionType.External ||
 																					 p.ConnectionType == VPortConnectionType.Internal)).ToArray();
 			}
@@ -315,7 +315,7 @@ namespace LanreNo.Commander.Dialogs
 			if ((connectionType == VPortConnectionType.Internal) ||
 				  ((connectionType == VPortConnectionType.External) && allowHostAccess))
 			{
-        if (!VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+        if (!VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																					 p.ConnectionType == VPortConnectionType.Internal))
         {
 					portsToAdd	= new VirtualSwitchPort[]
@@ -340,7 +340,7 @@ namespace LanreNo.Commander.Dialogs
 					var	temp	= (portsToRemove != null) ? new List<VirtualSwitchPort>(portsToRemove) :
 						new List<VirtualSwitchPort>();
 
-          temp.AddRange(VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+          temp.AddRange(VirtualNetwork.Ports.Where(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
                                                         p.ConnectionType == VPortConnectionType.External));
 
 					portsToRemove	= temp.ToArray();
@@ -365,7 +365,7 @@ namespace LanreNo.Commander.Dialogs
 			}
 
 			var	internalAdapters	=
-				VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+				VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																		   p.ConnectionType == VPortConnectionType.Internal);
 
 			// Host sharing is taken from the ports that exist after the changes, not from the
@@ -410,7 +410,7 @@ namespace LanreNo.Commander.Dialogs
 		{
 			return	(rbutExternal.Checked) ? VPortConnectionType.External :
 				(rbutInternal.Checked) ? VPortConnectionType.Internal :
-				VPortConnectionType.Private;
+				VPortConnectionType.None;
 		}
 
 		/// <summary>
@@ -453,7 +453,7 @@ namespace LanreNo.Commander.Dialogs
 			try
 			{
 				if ((VirtualNetwork == null) ||
-					  ((VirtualNetwork.Status & DeviceStatus.Remove) == DeviceStatus.Remove))
+					  ((VirtualNetwork.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted))
 				{
 					butPorts.Enabled							= false;
 					butExtensions.Enabled					= false;
@@ -468,7 +468,7 @@ namespace LanreNo.Commander.Dialogs
 					// For External, Ports is enabled only once an external port exists.
 					butPorts.Enabled							= (connectionType != VPortConnectionType.External) ||
 																					VirtualNetwork.Ports.Any(p =>
-																					(p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+																					(p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																					p.ConnectionType == VPortConnectionType.External);
 					butExtensions.Enabled					= IsHyperV3;
 				}
@@ -563,13 +563,13 @@ namespace LanreNo.Commander.Dialogs
 			// Marks the initialized host ports for update so they pick up the new VLAN. Both the
 			// checkbox and the spinner raise this handler.
 			var	ports	= VirtualNetwork.Ports.Where(p =>
-				(p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
-				((p.Status & DeviceStatus.Initialized) == DeviceStatus.Initialized) &&
+				(p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
+				((p.Status & DeviceStatus.Existing) == DeviceStatus.Existing) &&
 				p.ConnectionType == VPortConnectionType.Internal).ToArray();
 
 			foreach (var p in ports)
 			{
-				p.Status			|= DeviceStatus.Update;
+				p.Status			|= DeviceStatus.Modified;
 			}
 
 			UpdateBindingInfo();
@@ -605,21 +605,21 @@ namespace LanreNo.Commander.Dialogs
 				var	oldBindInfo	= VirtualNetwork.GetBindingInfo();
 
         var hasModifiedPorts  = VirtualNetwork.Ports.Any(p =>
-                                  (p.Status & DeviceStatus.Remove) == DeviceStatus.Remove ||
-                                  (p.Status & DeviceStatus.Add) == DeviceStatus.Add);
+                                  (p.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted ||
+                                  (p.Status & DeviceStatus.Added) == DeviceStatus.Added);
 
         if (hasModifiedPorts)
         {
 					var	hasInternalAdapters	=
-						VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Add) != DeviceStatus.Add &&
+						VirtualNetwork.Ports.Any(p => (p.Status & DeviceStatus.Added) != DeviceStatus.Added &&
 																				 p.ConnectionType == VPortConnectionType.Internal);
 					var	type	= oldBindInfo.ConnectionType;
 
 					if ((type == VPortConnectionType.Internal) && (!hasInternalAdapters))
 					{
-						type	= VPortConnectionType.Private;
+						type	= VPortConnectionType.None;
 					}
-					else if (type == VPortConnectionType.Private)
+					else if (type == VPortConnectionType.None)
 					{
 						if (hasInternalAdapters)
 						{
@@ -678,8 +678,8 @@ namespace LanreNo.Commander.Dialogs
 
 			// Only a status change on an initialized port that is not newly added marks the view
 			// modified.
-			if ((((e.NewStatus & DeviceStatus.Initialized) == DeviceStatus.Initialized) &&
-					 ((e.NewStatus & DeviceStatus.Add) != DeviceStatus.Add)))
+			if ((((e.NewStatus & DeviceStatus.Existing) == DeviceStatus.Existing) &&
+					 ((e.NewStatus & DeviceStatus.Added) != DeviceStatus.Added)))
       {
 				NetworkManager.OnViewModified(this);
 			}

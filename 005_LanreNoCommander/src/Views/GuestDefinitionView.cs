@@ -1,20 +1,25 @@
 using System;
 using System.Windows.Forms;
 using LanreNo.Commander.AssemblyResources;
+using LanreNo.Commander.Controls;
 using LanreNo.Commander.ManagementObjectModel;
 using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.Views
 {
     /// <summary>
-    /// Shows the settings of the virtual machine chosen in the master view as a property list:
-    /// name, state, processors, memory and devices, read through the machine's
-    /// <see cref="GuestDefinition"/>.
+    /// Shows the settings of the virtual machine chosen in the master view, read through the
+    /// machine's <see cref="GuestDefinition"/>, by category: the summary, a property list of
+    /// name, state, processors, memory and devices, and the category pages
+    /// (<see cref="ICategoryContent"/>) that edit the definition; Apply saves their changes.
     /// </summary>
     internal sealed class GuestDefinitionView : CommanderView
     {
         private readonly Label lHeader;
         private readonly ListView lvProperties;
+        private readonly ListBox lbCategories;
+        private readonly Button butApply;
+        private GuestDefinition model;
 
         public GuestDefinitionView()
         {
@@ -29,8 +34,63 @@ namespace LanreNo.Commander.Views
 
             this.lHeader = new Label { Dock = DockStyle.Top, Height = 24, TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Text = "Choose a virtual machine to see its settings." };
 
+            this.lbCategories = new ListBox { Dock = DockStyle.Left, Width = 140, IntegralHeight = false };
+            this.lbCategories.SelectedIndexChanged += this.OnCategoryChanged;
+
+            this.butApply = new Button { Text = "&Apply", Dock = DockStyle.Right, Enabled = false };
+            this.butApply.Click += this.OnApply;
+            Panel footer = new Panel { Dock = DockStyle.Bottom, Height = 30, Padding = new Padding(3) };
+            footer.Controls.Add(this.butApply);
+
             this.Controls.Add(this.lvProperties);
+            this.Controls.Add(this.lbCategories);
+            this.Controls.Add(footer);
             this.Controls.Add(this.lHeader);
+
+            this.AddCategory("Summary", this.lvProperties);
+            this.AddCategory("Processor", new GuestCPU());
+            this.AddCategory("Replication", new GuestStatusPart());
+            this.lbCategories.SelectedIndex = 0;
+        }
+
+        /// <summary>
+        /// Adds a category with the control that shows it; a page (<see cref="ICategoryContent"/>)
+        /// is bound to each machine shown.
+        /// </summary>
+        private void AddCategory(string name, Control content)
+        {
+            content.Dock = DockStyle.Fill;
+            content.Visible = false;
+            if (!this.Controls.Contains(content))
+            {
+                this.Controls.Add(content);
+                this.Controls.SetChildIndex(content, 0);
+            }
+            this.lbCategories.Items.Add(new Category { Name = name, Content = content });
+        }
+
+        private void OnCategoryChanged(object sender, EventArgs e)
+        {
+            foreach (Category category in this.lbCategories.Items)
+            {
+                category.Content.Visible = category == this.lbCategories.SelectedItem;
+            }
+        }
+
+        /// <summary>
+        /// Saves the changes the pages made to the machine's definition.
+        /// </summary>
+        private void OnApply(object sender, EventArgs e)
+        {
+            string errors;
+            if (this.model.Save(out errors))
+            {
+                this.Bind(this.model);
+            }
+            else if (this.UIService != null)
+            {
+                this.UIService.ShowError(errors);
+            }
         }
 
         /// <summary>
@@ -47,7 +107,11 @@ namespace LanreNo.Commander.Views
 
         private void Bind(GuestDefinition model)
         {
+            this.model = model;
             this.lHeader.Text = model.Name;
+            // The definition is edited while the machine is off.
+            model.CanAcceptChanges = model.State == GuestState.Off;
+            this.butApply.Enabled = model.CanAcceptChanges;
 
             Cursor oldCursor = Cursors.Default;
             if (this.UIService != null)
@@ -70,6 +134,15 @@ namespace LanreNo.Commander.Views
                 foreach (NetworkAdapter adapter in model.NetworkAdapters ?? new NetworkAdapter[0])
                 {
                     this.AddRow(adapter.Name, string.IsNullOrEmpty(adapter.VirtualSwitchName) ? Resource.NotConnected : adapter.VirtualSwitchName);
+                }
+
+                foreach (Category category in this.lbCategories.Items)
+                {
+                    ICategoryContent page = category.Content as ICategoryContent;
+                    if (page != null)
+                    {
+                        page.Model = model;
+                    }
                 }
             }
             catch (Exception error)
@@ -113,6 +186,20 @@ namespace LanreNo.Commander.Views
         private void AddRow(string name, string value)
         {
             this.lvProperties.Items.Add(new ListViewItem(new[] { name, value }));
+        }
+
+        /// <summary>
+        /// A category of the list: its name and the control that shows it.
+        /// </summary>
+        private sealed class Category
+        {
+            public string Name;
+            public Control Content;
+
+            public override string ToString()
+            {
+                return this.Name;
+            }
         }
     }
 }

@@ -33,7 +33,8 @@ namespace System.Management
     ///                                       then any Name=value (without spaces)
     /// </code>
     /// In values, $HOST is the host's computer name, $ID(tag) a GUID fixed for the host and tag,
-    /// $NOW the time the host is loaded, and "" an empty string.
+    /// $NOW the time the host is loaded, $AGO(minutes) that many minutes before it, and "" an
+    /// empty string.
     /// </remarks>
     internal static class Seed
     {
@@ -88,6 +89,7 @@ namespace System.Management
         private static string Substitute(string text, WmiHost host)
         {
             text = text.Replace("$HOST", host.Name).Replace("$NOW", ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now));
+            text = Regex.Replace(text, @"\$AGO\((\d+)\)", match => ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now.AddMinutes(-int.Parse(match.Groups[1].Value))));
             return Regex.Replace(text, @"\$ID\(([^)]*)\)", match =>
             {
                 using (var md5 = MD5.Create())

@@ -76,12 +76,18 @@ namespace System.Management
         {
             lock (this.SyncRoot)
             {
+                if (HostFiles.Provides(namespaceName, className))
+                {
+                    return HostFiles.Instances(this).Where(i => i.Class.IsA(className)).ToList();
+                }
                 List<CimInstance> instances;
                 if (!this.namespaces.TryGetValue(namespaceName, out instances))
                 {
                     return new List<CimInstance>();
                 }
-                return className == null ? instances.ToList() : instances.Where(i => i.Class.IsA(className)).ToList();
+                var result = className == null ? instances.ToList() : instances.Where(i => i.Class.IsA(className)).ToList();
+                PerformanceCounters.Update(this, namespaceName, result);
+                return result;
             }
         }
 
@@ -99,6 +105,10 @@ namespace System.Management
             if (string.IsNullOrEmpty(path.ClassName) || !this.HasNamespace(ns))
             {
                 return null;
+            }
+            if (HostFiles.Provides(ns, path.ClassName))
+            {
+                return HostFiles.Find(this, path);
             }
             var keys = path.Keys;
             return this.InstancesOf(ns, path.ClassName).FirstOrDefault(i => i.HasKeys(keys));
@@ -131,13 +141,29 @@ namespace System.Management
         }
 
         /// <summary>
+        /// Removes a stored instance and the associations that name it.
+        /// </summary>
+        public void Remove(CimInstance instance)
+        {
+            lock (this.SyncRoot)
+            {
+                foreach (var end in this.AssociationsOf(instance, null, null))
+                {
+                    this.namespaces[end.Key.Namespace].Remove(end.Key);
+                }
+                this.namespaces[instance.Namespace].Remove(instance);
+            }
+        }
+
+        /// <summary>
         /// Gets the associations (of a class, where given) that name an instance, each with the
         /// role (reference property) that names it.
         /// </summary>
         public List<KeyValuePair<CimInstance, string>> AssociationsOf(CimInstance instance, string relationshipClass, string thisRole)
         {
             var result = new List<KeyValuePair<CimInstance, string>>();
-            foreach (CimInstance association in this.InstancesOf(instance.Namespace, relationshipClass).Where(a => a.Class.IsAssociation))
+            var candidates = HostFiles.IsFile(instance) ? HostFiles.AssociationsOf(this, instance) : this.InstancesOf(instance.Namespace, relationshipClass);
+            foreach (CimInstance association in candidates.Where(a => a.Class.IsAssociation && (relationshipClass == null || a.Class.IsA(relationshipClass))))
             {
                 foreach (CimProperty role in ReferencesOf(association))
                 {

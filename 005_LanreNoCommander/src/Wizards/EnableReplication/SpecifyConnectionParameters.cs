@@ -12,6 +12,7 @@ using LanreNo.Commander.AssemblyResources;
 using LanreNo.Commander.Controls;
 using LanreNo.Commander.ManagementObjectModel;
 using LanreNo.Diagnostic.ExceptionHandling;
+using RalnoTor.UIExtensions.Wizards;
 
 using Resource = LanreNo.Commander.AssemblyResources.Resource;
 
@@ -105,7 +106,7 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             get
             {
-                return (this.rbutUseIntegratedAuthentication.Checked == true) ? ReplicationAuthentication.Kerberos : ReplicationAuthentication.Certificate;
+                return (this.rbutUseIntegratedAuthentication.Checked == true) ? ReplicationAuthentication.Integrated : ReplicationAuthentication.Certificate;
             }
         }
 

@@ -235,7 +235,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
             string path = ImportContext.Manager.GetDefaultVMLocation();
             ImportContext.ItemsToMove[0] = new MigrationItem()
             {
-                Type = MigrationItemType.MachineItem,
+                Type = MigrationItemType.Configuration,
                 Path = path,
                 NewPath = path,
                 DisplayName = AssemblyResources.Resource.ConfigurationSetting,
@@ -244,7 +244,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
 
             ImportContext.ItemsToMove[1] = new MigrationItem()
             {
-                Type = MigrationItemType.SnapshotItem,
+                Type = MigrationItemType.Snapshots,
                 Path = path,
                 NewPath = path,
                 DisplayName = AssemblyResources.Resource.SnapshotsToMove,
@@ -253,7 +253,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
 
             ImportContext.ItemsToMove[2] = new MigrationItem()
             {
-                Type = MigrationItemType.SmartPagingItem,
+                Type = MigrationItemType.SecondLevelPage,
                 Path = path,
                 NewPath = path,
                 DisplayName = AssemblyResources.Resource.SecondLevelPagingToMove,
@@ -264,7 +264,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
             path = ImportContext.Manager.GetDefaultVHDLocation();
             ImportContext.ItemsToMove[3] = new MigrationItem()
             {
-                Type = MigrationItemType.VirtualHardDiskItem,
+                Type = MigrationItemType.VHD,
                 Path = path,
                 NewPath = path,
                 DisplayName = AssemblyResources.Resource.VHDImportTargetFolder,

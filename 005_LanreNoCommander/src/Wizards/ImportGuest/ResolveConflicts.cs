@@ -114,7 +114,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                     InitializeFromConflicts();
                     return;
                 }
-                else if(!Manager.ValidatePlannedSystem(ImportContext, out output) && 
+                else if(!Manager.ValidatePlannedSystem(ImportContext, out output) || 
                     HasUnresolvedConflicts())
                 {
                     if (!string.IsNullOrEmpty(output))
@@ -122,8 +122,8 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                         Wizard.UIService.ShowError(output);
                     }
 
-                    // A failed validation blocks the move only when some conflict is above the
-                    // Information category.
+                    // A failed validation, or a conflict above the Information category left
+                    // after it, blocks the move.
                     e.Cancel = isCancelable;
                     InitializeFromConflicts();
                     return;

@@ -2,7 +2,9 @@ using System;
 using System.Windows.Forms;
 using LanreNo.Commander.AssemblyResources;
 using LanreNo.Commander.ManagementObjectModel;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
+using RalnoTor.UIExtensions.Wizards;
 using System.IO;
 
 namespace LanreNo.Commander.Wizards.VirtualDisk
@@ -84,7 +86,7 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
 
             // Create shows action, type and location. Every other action lists the source disk
             // first.
-            if (vhdContext.Action == VirtualDiskOperation.CreateVirtualDisk)
+            if (vhdContext.Action == VirtualDiskOperation.Create)
             {
                 AddItem(Resource.ActionSetting, GetActionName(vhdContext.Action));
                 AddItem(Resource.TypeSetting,   GetTypeName(vhdContext.Type));
@@ -92,9 +94,9 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
 
                 // A differencing disk shows its parent path, held in Source as a string. A floppy
                 // disk shows neither a size nor a source drive.
-                if (vhdContext.Type == VirtualDiskType.DifferencingDisk)
+                if (vhdContext.Type == VirtualDiskType.Differencing)
                     AddItem(Resource.ParentSetting, vhdContext.Source as string);
-                else if (vhdContext.Type != VirtualDiskType.FloppyDisk)
+                else if (vhdContext.Type != VirtualDiskType.Floppy)
                 {
                     // A PhysicalDiskDrive in Source means a copy of that drive. Otherwise the
                     // requested size is shown.
@@ -111,7 +113,7 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
                 AddItem(Resource.VirtualDiskStting, GetSourceVHDSettings(vhdContext));
                 AddItem(Resource.ActionSetting, GetActionName(vhdContext.Action));
                 // Compact has no target settings, so it gets no configuration row.
-                if (vhdContext.Action != VirtualDiskOperation.CompactVirtualDisk)
+                if (vhdContext.Action != VirtualDiskOperation.Compact)
                     AddItem(Resource.ConfigurationSetting, GetConfiguration(vhdContext));
             }
         }
@@ -153,22 +155,22 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
 
             switch (action)
             {
-                case VirtualDiskOperation.CreateVirtualDisk:
+                case VirtualDiskOperation.Create:
                     item = Resource.CreateVirtualDiskAction;
                     break;
-                case VirtualDiskOperation.CompactVirtualDisk:
+                case VirtualDiskOperation.Compact:
                     item = Resource.CompactAction;
                     break;
-                case VirtualDiskOperation.ConvertVirtualDisk:
+                case VirtualDiskOperation.Convert:
                     item = Resource.ConvertAction;
                     break;
-                case VirtualDiskOperation.ExpandVirtualDisk:
+                case VirtualDiskOperation.Expand:
                     item = Resource.ExpandAction;
                     break;
-                case VirtualDiskOperation.MergeVirtualDisk:
+                case VirtualDiskOperation.Merge:
                     item = Resource.MergeAction;
                     break;
-                case VirtualDiskOperation.ReconnectVirtualDisk:
+                case VirtualDiskOperation.Reconnect:
                     item = Resource.ReconnectAction;
                     break;
             }
@@ -188,16 +190,16 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
 
             switch (type)
             {
-                case VirtualDiskType.FloppyDisk:
+                case VirtualDiskType.Floppy:
                     item = Resource.FloppyDiskTypeName;
                     break;
-                case VirtualDiskType.FixedDisk:
+                case VirtualDiskType.Fixed:
                     item = Resource.FixedDiskTypeName;
                     break;
-                case VirtualDiskType.DynamicDisk:
+                case VirtualDiskType.Dynamic:
                     item = Resource.DynamicDiskTypeName;
                     break;
-                case VirtualDiskType.DifferencingDisk:
+                case VirtualDiskType.Differencing:
                     item = Resource.DifferencingDiskTypeName;
                     break;
             }
@@ -223,13 +225,13 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
                 // when expanding.
                 VirtualDiskOperationContext target = vhdContext.Target as VirtualDiskOperationContext;
 
-                if (vhdContext.Action == VirtualDiskOperation.ExpandVirtualDisk)    // expanding
+                if (vhdContext.Action == VirtualDiskOperation.Expand)    // expanding
                     configuration = string.Format("{0} {1}", Resource.ExpandConfigurationOption,
                         target == null ? string.Empty : Utils.FormatSize(target.MaxSize, UOM.GB));
-                else if (vhdContext.Action == VirtualDiskOperation.ConvertVirtualDisk)  // converting - display new path + type
+                else if (vhdContext.Action == VirtualDiskOperation.Convert)  // converting - display new path + type
                     configuration = string.Format("{0} {1} ({2})", Resource.ConvertConfigurationOption, 
                         target == null ? string.Empty : target.Path, target == null ? string.Empty : GetTypeName(target.Type));
-                else if (vhdContext.Action == VirtualDiskOperation.MergeVirtualDisk)      // merging - parent + name + type
+                else if (vhdContext.Action == VirtualDiskOperation.Merge)      // merging - parent + name + type
                 {
                     // Without a target, a merge is shown as going into the parent, whose path must
                     // be a string in Source. A null Source makes FileInfo throw, and the row is
@@ -241,7 +243,7 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
                         configuration = string.Format("{0} {1} ({2})", Resource.MergeConfigurationOption, 
                             new FileInfo(target.Path).Name, GetTypeName(target.Type));
                 }
-                else if (vhdContext.Action == VirtualDiskOperation.ReconnectVirtualDisk)  // reconnecting - parent + name
+                else if (vhdContext.Action == VirtualDiskOperation.Reconnect)  // reconnecting - parent + name
                     configuration = string.Format("{0} {1} {2}", Resource.ReconnectConfigurationOption, Resource.Parent, 
                         target == null ? string.Empty : new FileInfo(target.Path).Name);
             }

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 using LanreNo.Commander.AssemblyResources;
 using LanreNo.Commander.FileBrowser;
 using LanreNo.Commander.ManagementObjectModel;
+using RalnoTor.UIExtensions.Wizards;
 using System.IO;
 
 namespace LanreNo.Commander.Wizards.VirtualDisk
@@ -58,7 +59,7 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
 
             // Any type other than fixed gets the dynamic wording, matching the opposite-type rule
             // applied when the target is built.
-            if (vhdContext != null && vhdContext.Type == VirtualDiskType.FixedDisk)
+            if (vhdContext != null && vhdContext.Type == VirtualDiskType.Fixed)
                 lDescription.Text = Resource.PathToConvertFixedVHD;
             else
                 lDescription.Text = Resource.PathToConvertDynamicVHD;
@@ -138,7 +139,7 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
             VirtualDiskOperationContext target = new VirtualDiskOperationContext();
             target.Path = newPath;
             // Only a dynamic source becomes fixed. Every other type becomes dynamic.
-            target.Type = (context.Type == VirtualDiskType.DynamicDisk) ? VirtualDiskType.FixedDisk : VirtualDiskType.DynamicDisk;  // convert to opposite
+            target.Type = (context.Type == VirtualDiskType.Dynamic) ? VirtualDiskType.Fixed : VirtualDiskType.Dynamic;  // convert to opposite
             // A fresh target replaces the previous one on each edit.
             context.Target = target;
             

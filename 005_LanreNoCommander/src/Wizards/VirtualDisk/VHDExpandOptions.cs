@@ -1,6 +1,7 @@
 using System.Windows.Forms;
 using LanreNo.Commander.AssemblyResources;
 using LanreNo.Commander.ManagementObjectModel;
+using RalnoTor.UIExtensions.Wizards;
 using System;
 
 namespace LanreNo.Commander.Wizards.VirtualDisk

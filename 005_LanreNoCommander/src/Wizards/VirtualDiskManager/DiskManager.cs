@@ -5,7 +5,9 @@ using LanreNo.Commander.AssemblyResources;
 using LanreNo.Commander.ManagementObjectModel;
 using LanreNo.Commander.Extendibility;
 using LanreNo.Commander.Dialogs;
+using LanreNo.Diagnostic;
 using LanreNo.Diagnostic.ExceptionHandling;
+using RalnoTor.UIExtensions.Wizards;
 
 namespace LanreNo.Commander.Wizards.VirtualDiskManager
 {
@@ -139,7 +141,7 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
 
                 // A non-null Target selects conversion; otherwise the disk is merged. Neither
                 // branch reconnects.
-                case VirtualDiskOperation.MergeOrConvertOrReconnect:
+                case VirtualDiskOperation.Merge:
                     if (vhdContext.Target != null)
                     {
                         // convert
@@ -203,7 +205,7 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                 case VirtualDiskOperation.Expand:
                     return Resource.ExpandingVHDMessage;
 
-                case VirtualDiskOperation.MergeOrConvertOrReconnect:
+                case VirtualDiskOperation.Merge:
                     // Merge and convert through this action both show the merge message.
                     return Resource.MergeVHDMessage;
 

@@ -63,6 +63,28 @@ namespace System.Management
             return call.CompletedJob("Changing the state of " + system["ElementName"], system);
         }
 
+        /// <summary>
+        /// RequestReplicationStateChange(RequestedState, TimeoutPeriod, out Job): changes the
+        /// replication state of the machine's primary relationship (ReplicationService.cs).
+        /// </summary>
+        [HostMethod("Msvm_ComputerSystem", "RequestReplicationStateChange")]
+        private static uint RequestReplicationStateChange(MethodCall call)
+        {
+            return ReplicationService.RequestStateChange(call, call.Target, ReplicationService.Relationship(call.Host, call.Target, false), call.In["RequestedState"]);
+        }
+
+        /// <summary>
+        /// RequestReplicationStateChangeEx(ReplicationRelationship, RequestedState, TimeoutPeriod,
+        /// out Job): changes the replication state of the relationship named.
+        /// </summary>
+        [HostMethod("Msvm_ComputerSystem", "RequestReplicationStateChangeEx")]
+        private static uint RequestReplicationStateChangeEx(MethodCall call)
+        {
+            CimInstance system;
+            CimInstance relationship = ReplicationService.NamedRelationship(call, out system);
+            return ReplicationService.RequestStateChange(call, system, relationship, call.In["RequestedState"]);
+        }
+
         private static KeyValuePair<ushort, ushort[]> Transition(ushort result, params ushort[] from)
         {
             return new KeyValuePair<ushort, ushort[]>(result, from);

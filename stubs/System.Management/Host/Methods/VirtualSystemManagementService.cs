@@ -45,9 +45,298 @@ namespace System.Management
         }
 
         /// <summary>
+        /// DefineSystem(SystemSettings, ResourceSettings, ReferenceConfiguration, out
+        /// ResultingSystem, out Job): stores a new machine, off, with its settings (a new id) and
+        /// the devices a new machine has: processor and memory, and for generation 1 two IDE
+        /// controllers, a diskette drive and two COM ports, each from its pool's default settings;
+        /// then the resources given.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "DefineSystem")]
+        private static uint DefineSystem(MethodCall call)
+        {
+            string id = Guid.NewGuid().ToString().ToUpperInvariant();
+            string now = ManagementDateTimeConverter.ToDmtfDateTime(DateTime.Now);
+            CimInstance settings = call.Create("Msvm_VirtualSystemSettingData");
+            if (call.In["SystemSettings"] != null)
+            {
+                settings.CopyFrom(CimXml.Parse((string)call.In["SystemSettings"]));
+            }
+            settings["InstanceID"] = "Microsoft:" + id;
+            settings["ConfigurationID"] = id;
+            settings["VirtualSystemIdentifier"] = id;
+            settings["VirtualSystemType"] = "Microsoft:Hyper-V:System:Realized";
+            settings["VirtualSystemSubType"] = settings["VirtualSystemSubType"] ?? "Microsoft:Hyper-V:SubType:1";
+            settings["CreationTime"] = now;
+            settings["VirtualNumaEnabled"] = settings["VirtualNumaEnabled"] ?? true;
+
+            CimInstance system = call.Create("Msvm_ComputerSystem");
+            system["CreationClassName"] = "Msvm_ComputerSystem";
+            system["Name"] = id;
+            system["ElementName"] = settings["ElementName"] ?? "New Virtual Machine";
+            system["Caption"] = "Virtual Machine";
+            system["EnabledState"] = 3;
+            system["HealthState"] = 5;
+            system["OperationalStatus"] = new ushort[] { 2 };
+            system["InstallDate"] = now;
+            system["TimeOfLastStateChange"] = now;
+            call.Host.Add(system);
+            call.Host.Add(settings);
+            Link(call, "Msvm_SettingsDefineState", system, settings);
+            Link(call, "Msvm_ElementSettingData", system, settings);
+
+            var devices = new List<string> { "Microsoft:Hyper-V:Processor", "Microsoft:Hyper-V:Memory" };
+            if ((string)settings["VirtualSystemSubType"] != "Microsoft:Hyper-V:SubType:2")
+            {
+                devices.AddRange(new[] { "Microsoft:Hyper-V:Emulated IDE Controller", "Microsoft:Hyper-V:Emulated IDE Controller", "Microsoft:Hyper-V:Synthetic Diskette Drive", "Microsoft:Hyper-V:Serial Port", "Microsoft:Hyper-V:Serial Port" });
+            }
+            var counts = new Dictionary<string, int>();
+            foreach (string subType in devices)
+            {
+                CimInstance resource = Default(call, subType).Clone();
+                int number = counts.ContainsKey(subType) ? counts[subType] : 0;
+                counts[subType] = number + 1;
+                if (subType.EndsWith("IDE Controller", StringComparison.Ordinal))
+                {
+                    resource["Address"] = number.ToString();
+                    resource["ElementName"] = "IDE Controller " + number;
+                }
+                else if (subType.EndsWith("Serial Port", StringComparison.Ordinal))
+                {
+                    resource["ElementName"] = "COM " + (number + 1);
+                }
+                AddResource(call, settings, resource);
+            }
+            foreach (string text in (string[])call.In["ResourceSettings"] ?? new string[0])
+            {
+                AddResource(call, settings, CimXml.Parse(text));
+            }
+            call.Out["ResultingSystem"] = system.Path;
+            return call.CompletedJob("Creating " + system["ElementName"], system);
+        }
+
+        /// <summary>
+        /// AddResourceSettings(AffectedConfiguration, ResourceSettings, out
+        /// ResultingResourceSettings, out Job): adds each resource to the machine's settings (the
+        /// configuration may also be named by its machine).
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "AddResourceSettings")]
+        private static uint AddResourceSettings(MethodCall call)
+        {
+            CimInstance settings = SettingsOf(call, call.Resolve((string)call.In["AffectedConfiguration"]));
+            if (settings == null)
+            {
+                return InvalidParameter;
+            }
+            var added = ((string[])call.In["ResourceSettings"] ?? new string[0]).Select(text => AddResource(call, settings, CimXml.Parse(text))).ToArray();
+            call.Out["ResultingResourceSettings"] = added.Select(resource => resource.Path).ToArray();
+            return call.CompletedJob("Adding resources", added);
+        }
+
+        /// <summary>
+        /// RemoveResourceSettings(ResourceSettings, out Job): removes each resource and the
+        /// resources below it (those whose Parent names it).
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "RemoveResourceSettings")]
+        private static uint RemoveResourceSettings(MethodCall call)
+        {
+            var resources = ((string[])call.In["ResourceSettings"] ?? new string[0]).Select(call.Resolve).ToList();
+            if (resources.Contains(null))
+            {
+                return InvalidParameter;
+            }
+            resources.ForEach(resource => RemoveResource(call, resource));
+            return call.CompletedJob("Removing resources");
+        }
+
+        /// <summary>
+        /// DestroySystem(AffectedSystem, out Job): removes the machine, its devices, its settings
+        /// and their resources.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "DestroySystem")]
+        private static uint DestroySystem(MethodCall call)
+        {
+            CimInstance system = call.Resolve((string)call.In["AffectedSystem"]);
+            if (system == null)
+            {
+                return InvalidParameter;
+            }
+            foreach (CimInstance settings in call.InstancesOf("CIM_SettingData").Where(s => s.Class.IsA("Msvm_VirtualSystemSettingData") && string.Equals((string)s["VirtualSystemIdentifier"], (string)system["Name"], StringComparison.OrdinalIgnoreCase)))
+            {
+                call.Host.Related(settings, null, "Msvm_VirtualSystemSettingDataComponent", "PartComponent", "GroupComponent").ForEach(call.Host.Remove);
+                call.Host.Remove(settings);
+            }
+            call.Host.Related(system, null, "Msvm_SystemDevice", "PartComponent", "GroupComponent").ForEach(call.Host.Remove);
+            call.Host.Remove(system);
+            return call.CompletedJob("Deleting " + system["ElementName"]);
+        }
+
+        /// <summary>
+        /// ModifyResourceSettings(ResourceSettings, out ResultingResourceSettings, out Job): copies
+        /// each resource's values onto the stored resource its keys name.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "ModifyResourceSettings")]
+        private static uint ModifyResourceSettings(MethodCall call)
+        {
+            var modified = new List<CimInstance>();
+            foreach (string text in (string[])call.In["ResourceSettings"] ?? new string[0])
+            {
+                CimInstance resource = CimXml.Parse(text);
+                CimInstance stored = call.Resolve(resource.RelativePath);
+                if (stored == null)
+                {
+                    return InvalidParameter;
+                }
+                stored.CopyFrom(resource);
+                modified.Add(stored);
+            }
+            call.Out["ResultingResourceSettings"] = modified.Select(resource => resource.Path).ToArray();
+            return call.CompletedJob("Modifying resources", modified.ToArray());
+        }
+
+        /// <summary>
+        /// ModifySystemSettings(SystemSettings, out Job): copies the values onto the stored
+        /// settings its keys name; the machine takes the settings' name.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "ModifySystemSettings")]
+        private static uint ModifySystemSettings(MethodCall call)
+        {
+            CimInstance settings = CimXml.Parse((string)call.In["SystemSettings"]);
+            CimInstance stored = call.Resolve(settings.RelativePath);
+            if (stored == null)
+            {
+                return InvalidParameter;
+            }
+            stored.CopyFrom(settings);
+            CimInstance system = call.InstancesOf("CIM_ComputerSystem").FirstOrDefault(s => string.Equals((string)s["Name"], (string)stored["VirtualSystemIdentifier"], StringComparison.OrdinalIgnoreCase));
+            if (system != null && stored["ElementName"] != null)
+            {
+                system["ElementName"] = stored["ElementName"];
+            }
+            return call.CompletedJob("Modifying " + stored["ElementName"], stored);
+        }
+
+        /// <summary>
+        /// AddFeatureSettings(AffectedConfiguration, FeatureSettings, out
+        /// ResultingFeatureSettings, out Job): adds each feature (offload, security, bandwidth,
+        /// VLAN) to the port of a machine's network adapter.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "AddFeatureSettings")]
+        private static uint AddFeatureSettings(MethodCall call)
+        {
+            CimInstance port = call.Resolve((string)call.In["AffectedConfiguration"]);
+            if (port == null)
+            {
+                return InvalidParameter;
+            }
+            var added = new List<CimInstance>();
+            foreach (string text in (string[])call.In["FeatureSettings"] ?? new string[0])
+            {
+                CimInstance values = CimXml.Parse(text);
+                CimInstance feature = call.Create(values.Class.Name);
+                feature.CopyFrom(values);
+                feature["InstanceID"] = port["InstanceID"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
+                call.Host.Add(feature);
+                Link(call, "Msvm_EthernetPortSettingDataComponent", port, feature);
+                added.Add(feature);
+            }
+            call.Out["ResultingFeatureSettings"] = added.Select(feature => feature.Path).ToArray();
+            return call.CompletedJob("Adding features", port);
+        }
+
+        /// <summary>
+        /// ModifyFeatureSettings(FeatureSettings, out ResultingFeatureSettings, out Job): copies
+        /// each feature's values onto the stored feature its keys name.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "ModifyFeatureSettings")]
+        private static uint ModifyFeatureSettings(MethodCall call)
+        {
+            var modified = new List<CimInstance>();
+            foreach (string text in (string[])call.In["FeatureSettings"] ?? new string[0])
+            {
+                CimInstance values = CimXml.Parse(text);
+                CimInstance stored = call.Resolve(values.RelativePath);
+                if (stored == null)
+                {
+                    return InvalidParameter;
+                }
+                stored.CopyFrom(values);
+                modified.Add(stored);
+            }
+            call.Out["ResultingFeatureSettings"] = modified.Select(feature => feature.Path).ToArray();
+            return call.CompletedJob("Changing features", modified.ToArray());
+        }
+
+        /// <summary>
+        /// ModifyServiceSettings(SettingData, out Job): sets the values given on the service's
+        /// setting data.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "ModifyServiceSettings")]
+        private static uint ModifyServiceSettings(MethodCall call)
+        {
+            CimInstance values = CimXml.Parse((string)call.In["SettingData"]);
+            CimInstance stored = call.InstancesOf("Msvm_VirtualSystemManagementServiceSettingData").First();
+            foreach (CimProperty property in values.Class.Properties.Where(p => values[p.Name] != null))
+            {
+                stored[property.Name] = values[property.Name];
+            }
+            return call.CompletedJob("Modifying the service settings", stored);
+        }
+
+        /// <summary>
+        /// Gets the settings of a machine, or the settings themselves.
+        /// </summary>
+        private static CimInstance SettingsOf(MethodCall call, CimInstance target)
+        {
+            if (target == null || target.Class.IsA("CIM_SettingData"))
+            {
+                return target;
+            }
+            return call.Host.Related(target, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Stores a resource of a machine's settings under a new InstanceID.
+        /// </summary>
+        private static CimInstance AddResource(MethodCall call, CimInstance settings, CimInstance values)
+        {
+            CimInstance resource = call.Create(values.Class.Name);
+            resource.CopyFrom(values);
+            resource["InstanceID"] = "Microsoft:" + settings["VirtualSystemIdentifier"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
+            call.Host.Add(resource);
+            Link(call, "Msvm_VirtualSystemSettingDataComponent", settings, resource);
+            return resource;
+        }
+
+        private static void RemoveResource(MethodCall call, CimInstance resource)
+        {
+            foreach (CimInstance child in call.InstancesOf("CIM_ResourceAllocationSettingData").Where(r => resource.IsNamedBy((string)r["Parent"])))
+            {
+                RemoveResource(call, child);
+            }
+            call.Host.Remove(resource);
+        }
+
+        /// <summary>
+        /// Gets a pool's default settings for a resource subtype.
+        /// </summary>
+        private static CimInstance Default(MethodCall call, string resourceSubType)
+        {
+            return call.InstancesOf("CIM_ResourceAllocationSettingData").First(r => ((string)r["InstanceID"]).EndsWith(@"\Default", StringComparison.Ordinal) && (string)r["ResourceSubType"] == resourceSubType);
+        }
+
+        private static void Link(MethodCall call, string associationName, CimInstance first, CimInstance second)
+        {
+            CimInstance link = call.Create(associationName);
+            var roles = WmiHost.ReferencesOf(link).ToArray();
+            link[roles[0].Name] = first.Path;
+            link[roles[1].Name] = second.Path;
+            call.Host.Add(link);
+        }
+
+        /// <summary>
         /// Fills one requested value. Values that only a running machine has (load, memory in
-        /// use, heartbeat, up time, guest system) stay empty while it is not running; codes
-        /// without a value here (thumbnails: the host has no screens) stay null.
+        /// use, heartbeat, up time, guest system, the RGB565 thumbnail of its screen, 80x60, 160x120
+        /// or 320x240, blank as the host shows no guest screens) stay empty while it is not running.
         /// </summary>
         private static void FillSummary(MethodCall call, CimInstance summary, uint code, CimInstance system, CimInstance setting)
         {
@@ -62,6 +351,12 @@ namespace System.Management
                     break;
                 case 2:
                     summary["CreationTime"] = setting["CreationTime"];
+                    break;
+                case 5:
+                case 6:
+                case 7:
+                    int scale = 1 << (int)(code - 5);
+                    summary["ThumbnailImage"] = running ? new byte[80 * scale * 60 * scale * 2] : null;
                     break;
                 case 4:
                     summary["NumberOfProcessors"] = Setting(call, setting, "Msvm_ProcessorSettingData", "VirtualQuantity");
@@ -119,6 +414,31 @@ namespace System.Management
         {
             CimInstance processor = call.Host.Related(system, "Msvm_Processor", "Msvm_SystemDevice", null, null).FirstOrDefault();
             return processor == null ? null : processor["LoadPercentage"];
+        }
+
+        /// <summary>
+        /// GenerateWwpn(NumberOfWwpns, out GeneratedWwpn): the lowest addresses of the host's WWPN
+        /// range that no Fibre Channel port setting uses yet.
+        /// </summary>
+        [HostMethod("Msvm_VirtualSystemManagementService", "GenerateWwpn")]
+        private static uint GenerateWwpn(MethodCall call)
+        {
+            CimInstance service = call.InstancesOf("Msvm_VirtualSystemManagementServiceSettingData").First();
+            ulong address = ulong.Parse((string)service["MinimumWWPNAddress"], Globalization.NumberStyles.HexNumber);
+            ulong maximum = ulong.Parse((string)service["MaximumWWPNAddress"], Globalization.NumberStyles.HexNumber);
+            var used = new HashSet<string>(call.InstancesOf(null).SelectMany(i => new[] { "VirtualPortWWPN", "SecondaryWWPN" }
+                .Where(name => i.Class.GetProperty(name) != null).Select(name => (string)i[name])).Where(text => text != null), StringComparer.OrdinalIgnoreCase);
+            var result = new List<string>();
+            for (; address <= maximum && result.Count < Convert.ToInt32(call.In["NumberOfWwpns"]); address++)
+            {
+                string text = address.ToString("X16", Globalization.CultureInfo.InvariantCulture);
+                if (!used.Contains(text))
+                {
+                    result.Add(text);
+                }
+            }
+            call.Out["GeneratedWwpn"] = result.ToArray();
+            return 0;
         }
 
         /// <summary>
