@@ -16,13 +16,14 @@ using Xunit;
 namespace LanreNo.Commander.Tests
 {
     /// <summary>
-    /// Hyper-V Replica between the local stand-in host (".") as primary and "localhost" as replica
-    /// server.
+    /// Hyper-V Replica between the local stand-in host (".") as primary and a second stand-in host
+    /// as replica server (127.0.0.5, so that the machines replicated there stay out of the other
+    /// tests' "localhost").
     /// </summary>
     [Collection("UI")]
     public class ReplicationTests : IDisposable
     {
-        internal const string ReplicaServer = "localhost";
+        private const string ReplicaServer = "127.0.0.5";
 
         private readonly HyperVManager primary = new HyperVManager(".", null, null);
         private readonly HyperVManager replica = new HyperVManager(ReplicaServer, null, null);
@@ -45,7 +46,7 @@ namespace LanreNo.Commander.Tests
         /// <summary>
         /// Makes a host a replica server that takes replication from any primary.
         /// </summary>
-        internal static void EnableReplicaServer(HyperVManager server)
+        private static void EnableReplicaServer(HyperVManager server)
         {
             string error;
             Assert.True(server.SetReplicationServiceSetting(new Hashtable { { "RecoveryServerEnabled", true }, { "AllowedAuthenticationType", 1 }, { "HttpPort", 80 } }, out error), error);
@@ -60,7 +61,7 @@ namespace LanreNo.Commander.Tests
         /// Enables replication of a machine of the primary to the replica server, after removing
         /// any replication an earlier test left on either side.
         /// </summary>
-        internal static string Enable(HyperVManager primary, HyperVManager replica, string name, InitialReplicationMethod method, string exportLocation = null)
+        private static string Enable(HyperVManager primary, HyperVManager replica, string name, InitialReplicationMethod method, string exportLocation = null)
         {
             string error;
             EnableReplicaServer(replica);
@@ -148,7 +149,7 @@ namespace LanreNo.Commander.Tests
         public void InitialReplicationExportedToAFolderIsImportedOnTheReplicaServer()
         {
             string folder = "Export" + Guid.NewGuid().ToString("N");
-            string id = Enable(this.primary, this.replica, "Build Agent", InitialReplicationMethod.Offline, @"C:\" + folder);
+            string id = Enable(this.primary, this.replica, "Web Server", InitialReplicationMethod.Offline, @"C:\" + folder);
             Assert.Equal(ReplicationState.WaitingToCompleteInitialReplication, this.primary.GetGuestReplicationState(id));
             Assert.Equal(ReplicationState.WaitingToCompleteInitialReplication, this.replica.GetGuestReplicationState(id));
 
@@ -252,21 +253,29 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
-        public void PlannedFailoverStartsTheReplicaAndReversesReplication()
+        public void PlannedFailoverOfAnOffPrimaryReversesReplication()
         {
-            string id = Enable(this.primary, this.replica, "Build Agent", InitialReplicationMethod.Online);
-            var context = new FailoverOperationContext(this.primary.GetReplicationSettings(id, false))
-            {
-                ReverseReplicationDirection = true, StartReplica = true, Worker = new BackgroundWorker { WorkerReportsProgress = true }
-            };
-            Assert.False(this.primary.PlannedFailover(context));
-            Assert.NotEmpty(context.BackgroundJob.Errors);
-
+            // The replica of "Web Server" fails over and replicates back, so that the primary is a
+            // machine that is off: the copy on the replica server.
+            string id = Enable(this.primary, this.replica, "Web Server", InitialReplicationMethod.Online);
             EnableReplicaServer(this.primary);
-            Assert.True(this.primary.PlannedFailover(context), context.BackgroundJob.Errors);
-            Assert.Equal(ReplicationMode.Primary, this.replica.GetReplicationSettings(id, false).ReplicationMode);
-            Assert.Equal(ReplicationMode.Recovery, this.primary.GetReplicationSettings(id, false).ReplicationMode);
-            Assert.Equal(GuestState.Running, this.replica.GetGuest().Single(g => g.Id == id).State);
+            Assert.True(this.replica.Failover(new ReplicationSettings { VirtualSystemId = id }, out this.errors), this.errors);
+            Assert.True(this.replica.CommitFailover(id, out this.errors), this.errors);
+            var reverse = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = ".", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated };
+            Assert.True(this.replica.EnableReverseReplication(reverse, out this.errors), this.errors);
+
+            var context = new FailoverOperationContext(this.replica.GetReplicationSettings(id, false))
+            {
+                ReverseReplicationDirection = true, Worker = new BackgroundWorker { WorkerReportsProgress = true }
+            };
+            Assert.False(this.replica.PlannedFailover(context));
+            Assert.Equal(LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.InvalidVMStateForPlannedFailover, context.BackgroundJob.Errors);
+
+            Assert.True(this.replica.ChangeGuestState(id, GuestState.Off, out this.errors), this.errors);
+            Assert.True(this.replica.PlannedFailover(context), context.BackgroundJob.Errors);
+            Assert.Equal(ReplicationMode.Primary, this.primary.GetReplicationSettings(id, false).ReplicationMode);
+            Assert.Equal(ReplicationMode.Recovery, this.replica.GetReplicationSettings(id, false).ReplicationMode);
+            Assert.Contains(this.primary.GetRecoveryPoints(id), p => p.Name.Contains("Recovery point"));
         }
 
         [Fact]
@@ -363,10 +372,10 @@ namespace LanreNo.Commander.Tests
         public void ReplicaExtendedToAThirdServerShowsTheExtendedHealth()
         {
             string id = Enable(this.primary, this.replica, "Web Server", InitialReplicationMethod.Online);
-            using (var third = new HyperVManager("127.0.0.1", null, null))
+            using (var third = new HyperVManager("127.0.0.6", null, null))
             {
                 EnableReplicaServer(third);
-                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.0.1", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
+                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.0.6", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
                 Assert.True(this.replica.EnableReplication(settings, out this.errors), this.errors);
                 Assert.Equal(ReplicationState.Replicating, this.replica.GetReplicationSettings(id, true).ReplicationState);
                 Assert.Equal(ReplicationMode.ExtendedReplica, third.GetReplicationSettings(id, false).ReplicationMode);
@@ -379,7 +388,7 @@ namespace LanreNo.Commander.Tests
                 GuestExtendedReplicationHealth health = part.Controls.OfType<GuestExtendedReplicationHealth>().Single();
                 Assert.True(health.Visible);
                 Assert.Equal("Replicating", Field<Label>(health, "lStateData").Text);
-                Assert.Equal("127.0.0.1", Field<Label>(health, "lReplicaServerData").Text);
+                Assert.Equal("127.0.0.6", Field<Label>(health, "lReplicaServerData").Text);
             }
             Assert.True(this.replica.RemoveReplication(id, true, out this.errors), this.errors);
             Assert.Equal(ReplicationState.Disabled, this.replica.GetReplicationSettings(id, true).ReplicationState);

@@ -100,9 +100,9 @@ namespace LanreNo.Commander.Dialogs
             resolutions.Add(resolve);
         }
 
-        protected override void OnClick(EventArgs e)
+        protected override void OnSelectedIndexChanged(EventArgs e)
         {
-            base.OnClick(e);
+            base.OnSelectedIndexChanged(e);
             Choose(SelectedIndex);
         }
 

@@ -407,6 +407,7 @@ namespace System.Management
             test["ReplicationState"] = 0;
             test["EnabledState"] = 3;
             SystemSettings(call.Host, test)["ElementName"] = test["ElementName"];
+            SystemSettings(call.Host, test)["Parent"] = point.Path;
             CimInstance dependency = call.Create("Msvm_ReplicaSystemDependency");
             dependency["Antecedent"] = system.Path;
             dependency["Dependent"] = test.Path;
@@ -950,9 +951,9 @@ namespace System.Management
                 {
                     CimInstance end = source.Resolve((string)association[role.Name], association.Namespace);
                     CimInstance mapped = end == null ? null : copies.ContainsKey(end) ? copies[end] : target.Find(end.Namespace, new ManagementPath(end.RelativePath));
-                    link = mapped == null ? null : link;
-                    if (link == null)
+                    if (mapped == null)
                     {
+                        link = null;
                         break;
                     }
                     link[role.Name] = mapped.Path;
