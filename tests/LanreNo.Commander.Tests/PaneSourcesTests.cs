@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -12,25 +13,26 @@ using Xunit;
 namespace LanreNo.Commander.Tests
 {
     [Collection("UI")]
-    public class PaneSourcesTests
+    public class PaneSourcesTests : IDisposable
     {
         private readonly string folder = "PaneSources" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        private readonly List<string> made = new List<string>();
 
-        public PaneSourcesTests()
+        public void Dispose()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
+            this.made.ForEach(path => Directory.Delete(path, true));
         }
 
         /// <summary>
-        /// Makes C:\folder\Sub, C:\folder\disk.vhdx (2048 bytes) and C:\folder\notes.txt on a host.
+        /// Makes C:\folder\Sub, C:\folder\disk.vhdx (2048 bytes) and C:\folder\notes.txt on a host,
+        /// under the hosts' root that the other tests use too (the folder's name is this test's own).
         /// </summary>
         private string MakeFiles(string host)
         {
-            string local = Path.Combine(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT"), host == "." ? Environment.MachineName : host.ToUpperInvariant(), "C", this.folder);
+            string root = Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT");
+            string local = Path.Combine(string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "LanreNoHosts") : root, host == "." ? Environment.MachineName : host.ToUpperInvariant(), "C", this.folder);
             Directory.CreateDirectory(Path.Combine(local, "Sub"));
+            this.made.Add(local);
             File.WriteAllBytes(Path.Combine(local, "disk.vhdx"), new byte[2048]);
             File.WriteAllText(Path.Combine(local, "notes.txt"), "notes");
             return @"C:\" + this.folder;
@@ -79,6 +81,7 @@ namespace LanreNo.Commander.Tests
             // This machine is read through System.IO: the files of a folder, filtered.
             string local = Path.Combine(Path.GetTempPath(), this.folder);
             Directory.CreateDirectory(local);
+            this.made.Add(local);
             File.WriteAllText(Path.Combine(local, "a.vhd"), "x");
             File.WriteAllText(Path.Combine(local, "b.txt"), "x");
             using (var browser = new LocalFileBrowser(FileBrowserOptions.Files))

@@ -17,13 +17,13 @@ namespace LanreNo.Commander.Tests
 {
     /// <summary>
     /// Hyper-V Replica between the local stand-in host (".") as primary and a second stand-in host
-    /// as replica server (127.0.0.5, so that the machines replicated there stay out of the other
+    /// as replica server (127.0.7.5, so that the machines replicated there stay out of the other
     /// tests' "localhost").
     /// </summary>
     [Collection("UI")]
     public class ReplicationTests : IDisposable
     {
-        private const string ReplicaServer = "127.0.0.5";
+        private const string ReplicaServer = "127.0.7.5";
 
         private readonly HyperVManager primary = new HyperVManager(".", null, null);
         private readonly HyperVManager replica = new HyperVManager(ReplicaServer, null, null);
@@ -372,10 +372,10 @@ namespace LanreNo.Commander.Tests
         public void ReplicaExtendedToAThirdServerShowsTheExtendedHealth()
         {
             string id = Enable(this.primary, this.replica, "Web Server", InitialReplicationMethod.Online);
-            using (var third = new HyperVManager("127.0.0.6", null, null))
+            using (var third = new HyperVManager("127.0.7.6", null, null))
             {
                 EnableReplicaServer(third);
-                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.0.6", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
+                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.7.6", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
                 Assert.True(this.replica.EnableReplication(settings, out this.errors), this.errors);
                 Assert.Equal(ReplicationState.Replicating, this.replica.GetReplicationSettings(id, true).ReplicationState);
                 Assert.Equal(ReplicationMode.ExtendedReplica, third.GetReplicationSettings(id, false).ReplicationMode);
@@ -388,7 +388,7 @@ namespace LanreNo.Commander.Tests
                 GuestExtendedReplicationHealth health = part.Controls.OfType<GuestExtendedReplicationHealth>().Single();
                 Assert.True(health.Visible);
                 Assert.Equal("Replicating", Field<Label>(health, "lStateData").Text);
-                Assert.Equal("127.0.0.6", Field<Label>(health, "lReplicaServerData").Text);
+                Assert.Equal("127.0.7.6", Field<Label>(health, "lReplicaServerData").Text);
             }
             Assert.True(this.replica.RemoveReplication(id, true, out this.errors), this.errors);
             Assert.Equal(ReplicationState.Disabled, this.replica.GetReplicationSettings(id, true).ReplicationState);
