@@ -551,10 +551,8 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// <returns>true if updated, false otherwise</returns>
         private bool WasAdapterUpdated()
         {
-            // The second test masks with Modified and then compares with Added, so it can only
-            // hold if those two flags share a bit value.
             return (this.Status & DeviceStatus.Modified) == DeviceStatus.Modified ||
-                (this.Status & DeviceStatus.Modified) == DeviceStatus.Added;
+                (this.Status & DeviceStatus.Added) == DeviceStatus.Added;
         }
     }
 }
