@@ -13,44 +13,37 @@ namespace LanreNo.Commander.ManagementObjectModel
 
     /// <summary>
     /// Msvm_EthernetSwitchPortAclSettingData.Action.
+    /// Only the values the code names are listed; other values have no name.
     /// </summary>
     public enum AclAction : int
     {
-        Allow = 1,
-        Deny = 2,
-        Meter = 3
+        Deny = 2
     }
 
     /// <summary>
     /// Msvm_EthernetSwitchPortAclSettingData.Direction.
+    /// Only the values the code names are listed; other values have no name.
     /// </summary>
     public enum AclDirection : int
     {
-        Incoming = 1,
-        Outgoing = 2
+        Incoming = 1
     }
 
     /// <summary>
     /// The kind of address an ACL rule matches: Msvm_EthernetSwitchPortAclSettingData.AclType.
+    /// Only the values the code names are listed; other values have no name.
     /// </summary>
     public enum AclType : int
     {
-        Mac = 1,
-        IPv4 = 2,
-        IPv6 = 3
+        IPv4 = 2
     }
 
     /// <summary>
     /// The primary OperationalStatus the host reports in a virtual machine's summary.
+    /// No value is named, since no code compares or shows one.
     /// </summary>
     public enum AggregatedSummaryStatus : ushort
     {
-        OK = 2,
-        Degraded = 3,
-        PredictiveFailure = 5,
-        Stopped = 10,
-        InService = 11,
-        Dormant = 15
     }
 
     /// <summary>
@@ -66,10 +59,10 @@ namespace LanreNo.Commander.ManagementObjectModel
 
     /// <summary>
     /// Msvm_BootSourceSettingData.BootSourceType.
+    /// Only the values the code names are listed; other values have no name.
     /// </summary>
     public enum BootSourceType : ushort
     {
-        Unknown = 0,
         Drive = 1,
         Network = 2,
         File = 3
@@ -191,21 +184,18 @@ namespace LanreNo.Commander.ManagementObjectModel
 
     /// <summary>
     /// Msvm_ComputerSystem.HealthState.
+    /// No value is named, since no code compares or shows one.
     /// </summary>
     public enum GuestHealthState : ushort
     {
-        OK = 5,
-        MajorFailure = 20,
-        CriticalFailure = 25
     }
 
     /// <summary>
     /// Msvm_EthernetSwitchPortVlanSettingData.OperationMode.
+    /// Only the values the code names are listed; other values have no name.
     /// </summary>
     public enum VlanOperationMode : int
     {
-        Access = 1,
-        Trunk = 2,
-        Private = 3
+        Access = 1
     }
 }

@@ -325,7 +325,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     return null;
                 }
                 ManagementObjectCollection relatedInstances;
-                if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
+                if ((int)FunctionalityLevel.Level >= (int)HyperVVersion.HV20012R2)
                 {
                     using (var replicationService = GetReplicationRelationship(computerSystem, isExtended))
                     {
@@ -932,7 +932,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                             hardDisk.PoolID = Utils.GetPropertyValue<string>(queryObj, poolIDProperty);
                             // These extra disk properties are read only from R2012 onward.
-                            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
+                            if ((int)FunctionalityLevel.Level >= (int)HyperVVersion.HV20012R2)
                             {
                                 hardDisk.PersistentReservationsSupported = Utils.GetPropertyValue<bool>(queryObj, persistentReservationsSupportedProperty);
                                 hardDisk.IOPSLimit = Utils.GetPropertyValue<ulong>(queryObj, IOPSLimitProperty);

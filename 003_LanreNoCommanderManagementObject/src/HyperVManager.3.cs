@@ -365,7 +365,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // Extended replication exists only at WindowsServer2012 functionality or above.
                 // Below that level, ExceptionPolicy is invoked before any WMI call is made.
                 HyperVFunctionalityLevel functionalityLevel = FunctionalityLevel;
-                if (functionalityLevel.Level < HyperVVersion.HV20012)
+                if ((Int32)functionalityLevel.Level < (Int32)HyperVVersion.HV20012)
                     ExceptionPolicy.RaiseException(new InvalidOperationException("Extended replication is not supported"));
                 ManagementObject guestObject = null;
                 // guestObject is an out value and is disposed alongside the relationship by the
@@ -408,7 +408,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 // If replication setting data ended up removing the extended replication setting data forcefully already 
                 // we don't want to return false.
-                if (FunctionalityLevel.Level >= HyperVVersion.HV20012)
+                if ((Int32)FunctionalityLevel.Level >= (Int32)HyperVVersion.HV20012)
                 {
                     RemoveReplication(guestId, true, out errors);
                     errors = String.Empty;

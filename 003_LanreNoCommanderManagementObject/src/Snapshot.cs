@@ -34,8 +34,6 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// </summary>
         public bool IsCurrentLeaf { get; set; }
 
-        public Snapshot Parent { get; private set; }
-
         public ReadOnlyCollection<Snapshot> Children
         {
             get { return this.children.AsReadOnly(); }
@@ -46,7 +44,6 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// </summary>
         public void AddChildSnapshot(Snapshot child)
         {
-            child.Parent = this;
             this.children.Add(child);
         }
     }

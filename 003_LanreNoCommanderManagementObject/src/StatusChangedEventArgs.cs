@@ -3,17 +3,18 @@ using System;
 namespace LanreNo.Commander.ManagementObjectModel
 {
     /// <summary>
-    /// Carries the status of a resource before and after an assignment to its Status.
+    /// Carries the status of a resource after an assignment to its Status.
     /// </summary>
     public class StatusChangedEventArgs : EventArgs
     {
+        /// <summary>
+        /// The raisers pass the status before the assignment too; no handler reads it, so it is
+        /// not kept.
+        /// </summary>
         public StatusChangedEventArgs(DeviceStatus oldStatus, DeviceStatus newStatus)
         {
-            this.OldStatus = oldStatus;
             this.NewStatus = newStatus;
         }
-
-        public DeviceStatus OldStatus { get; private set; }
 
         public DeviceStatus NewStatus { get; private set; }
     }

@@ -1,9 +1,8 @@
 using System;
+using LanreNo.Diagnostic.ExceptionHandling;
 
 namespace LanreNo.Commander.ManagementObjectModel
 {
-    using LanreNo.Diagnostic.ExceptionHandling;
-
     /// <summary>
     /// A resource pool of virtual hard disk storage: its resources are the host folders that hold
     /// the pool's virtual hard disks.

@@ -1,12 +1,14 @@
-namespace LanreNo.Commander.ManagementObjectModel {
-    using System.ComponentModel;
+using System.ComponentModel;
 
+namespace LanreNo.Commander.ManagementObjectModel
+{
     /// <summary>
     /// Options for an operation on a virtual hard disk, run as a background job that can be
     /// cancelled. Target, when the operation has one, is another context describing the result
     /// (a converted copy, the expanded size, the merge destination or the new parent).
     /// </summary>
-    public sealed class VirtualDiskOperationContext : IBackgroundJobTracker {
+    public sealed class VirtualDiskOperationContext : IBackgroundJobTracker
+    {
 
         #region properties
         public VirtualDiskOperation Action { get; set; }
@@ -49,8 +51,10 @@ namespace LanreNo.Commander.ManagementObjectModel {
         /// <summary>
         /// Only sets the cancel flag. Nothing happens if no job is attached.
         /// </summary>
-        public void CancelAsynch() {
-            if (this.BackgroundJob != null) {
+        public void CancelAsynch()
+        {
+            if (this.BackgroundJob != null)
+            {
                 this.BackgroundJob.WasCancelRequested = true;
             }
         }

@@ -207,9 +207,6 @@ namespace LanreNo.Commander
         }
 
         /// <summary>
-        /// Opens the source dialog for a pane: Hyper-V, File System or Server Management.
-        /// </summary>
-        /// <summary>
         /// Lists the host's live-migration networks, each opening its editor, after "Add...".
         /// </summary>
         private void OnMigrationNetworksOpening(object sender, EventArgs e)
@@ -236,6 +233,9 @@ namespace LanreNo.Commander
             }
         }
 
+        /// <summary>
+        /// Opens the source dialog for a pane: Hyper-V, File System or Server Management.
+        /// </summary>
         private void OnSelectSource(ViewDesigantion pane)
         {
             using (var dialog = new Dialogs.SelectSourceDlg { TargetView = pane, ServiceProvider = this.services, Context = this.manager, Target = this.HostName })

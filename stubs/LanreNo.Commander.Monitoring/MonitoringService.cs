@@ -58,7 +58,7 @@ namespace LanreNo.Commander.Monitoring
         /// <summary>
         /// Reads the counters now and adds them to the history; samples older than a month go.
         /// </summary>
-        public void Sample()
+        private void Sample()
         {
             var values = new Dictionary<Guid, float>();
             this.Read("Win32_PerfFormattedData_HvStats_HyperVHypervisorLogicalProcessor", values,

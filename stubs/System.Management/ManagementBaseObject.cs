@@ -177,7 +177,7 @@ namespace System.Management
                 case "__PROPERTY_COUNT":
                     return instance.Class.Properties.Count(p => this.visible == null || this.visible.Contains(p.Name));
                 default:
-                    throw new ManagementException(ManagementStatus.NotFound, "Not found: " + propertyName);
+                    throw new ManagementException("Not found: " + propertyName);
             }
         }
 
@@ -185,7 +185,7 @@ namespace System.Management
         {
             if ((this.visible != null && !this.visible.Contains(propertyName)) || this.Data.Class.GetProperty(propertyName) == null)
             {
-                throw new ManagementException(ManagementStatus.NotFound, "Not found: " + this.Data.Class.Name + "." + propertyName);
+                throw new ManagementException("Not found: " + this.Data.Class.Name + "." + propertyName);
             }
         }
     }

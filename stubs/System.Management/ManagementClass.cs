@@ -47,7 +47,7 @@ namespace System.Management
                 CimClass cimClass = Seed.GetClass(this.Path.ClassName);
                 if (cimClass == null)
                 {
-                    throw new ManagementException(ManagementStatus.NotFound, "Not found: class " + this.Path.ClassName);
+                    throw new ManagementException("Not found: class " + this.Path.ClassName);
                 }
                 return cimClass;
             }

@@ -86,7 +86,7 @@ namespace System.Management
                 WmiHost host = this.path.Server.Length > 0 ? WmiHost.Get(this.path.Server) : this.Scope.Connect();
                 if (!host.HasNamespace(this.NamespaceName))
                 {
-                    throw new ManagementException(ManagementStatus.InvalidNamespace, "Invalid namespace " + this.NamespaceName);
+                    throw new ManagementException("Invalid namespace " + this.NamespaceName);
                 }
                 return host;
             }
@@ -135,7 +135,7 @@ namespace System.Management
                 }
                 else
                 {
-                    throw new ManagementException(ManagementStatus.InvalidParameter, "Invalid parameter: the key properties of " + data.Class.Name + " have no value.");
+                    throw new ManagementException("Invalid parameter: the key properties of " + data.Class.Name + " have no value.");
                 }
                 this.path = new ManagementPath(stored.Path);
                 return this.path;
@@ -254,7 +254,7 @@ namespace System.Management
             CimInstance self = this.FindStored(host);
             if (self == null)
             {
-                throw new ManagementException(ManagementStatus.NotFound, "Not found: " + this.path.Path);
+                throw new ManagementException("Not found: " + this.path.Path);
             }
             return self;
         }
@@ -264,7 +264,7 @@ namespace System.Management
             CimMethod method = this.ObjectClass.GetMethod(methodName);
             if (method == null)
             {
-                throw new ManagementException(ManagementStatus.NotFound, "Not found: method " + this.ObjectClass.Name + "." + methodName);
+                throw new ManagementException("Not found: method " + this.ObjectClass.Name + "." + methodName);
             }
             return method;
         }

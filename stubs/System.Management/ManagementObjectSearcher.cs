@@ -43,7 +43,7 @@ namespace System.Management
             CimClass cimClass = Seed.GetClass(wql.ClassName);
             if (cimClass == null)
             {
-                throw new ManagementException(ManagementStatus.InvalidClass, "Invalid class " + wql.ClassName);
+                throw new ManagementException("Invalid class " + wql.ClassName);
             }
             wql.Check(cimClass);
 

@@ -124,7 +124,7 @@ namespace System.Management
                     int equals = text.IndexOf('=', position);
                     if (equals < 0)
                     {
-                        throw new ManagementException(ManagementStatus.InvalidObjectPath, "Invalid object path: " + this.Path);
+                        throw new ManagementException("Invalid object path: " + this.Path);
                     }
                     string name = text.Substring(position, equals - position);
                     position = equals + 1;

@@ -97,7 +97,7 @@ namespace System.Management
             WmiHost host = this.Host;
             if (!host.HasNamespace(this.NamespaceName))
             {
-                throw new ManagementException(ManagementStatus.InvalidNamespace, "Invalid namespace " + this.Path.Path);
+                throw new ManagementException("Invalid namespace " + this.Path.Path);
             }
             return host;
         }

@@ -83,7 +83,9 @@ namespace LanreNo.Commander.Dialogs
             base.OnShown(e);
             IBackgroundJobTracker tracker = context as IBackgroundJobTracker;
             if (tracker != null)
+            {
                 tracker.Worker = worker;
+            }
             worker.RunWorkerAsync();
         }
 
@@ -97,7 +99,9 @@ namespace LanreNo.Commander.Dialogs
             progress.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage));
             IBackgroundJobTracker tracker = context as IBackgroundJobTracker;
             if (tracker != null && tracker.BackgroundJob != null && !string.IsNullOrEmpty(tracker.BackgroundJob.Status))
+            {
                 lMessage.Text = tracker.BackgroundJob.Status;
+            }
         }
 
         private void OnWorkCompleted(object sender, RunWorkerCompletedEventArgs e)
@@ -111,7 +115,9 @@ namespace LanreNo.Commander.Dialogs
             {
                 CommandStatus status = e.Result as CommandStatus;
                 if (status != null && status.Message != null)
+                {
                     errors.Add(status.Message);
+                }
             }
             progress.Value = 100;
             DialogResult = errors.Count == 0 ? DialogResult.OK : DialogResult.Abort;
@@ -121,7 +127,9 @@ namespace LanreNo.Commander.Dialogs
         {
             IBackgroundJobTracker tracker = context as IBackgroundJobTracker;
             if (tracker != null)
+            {
                 tracker.CancelAsynch();
+            }
             worker.CancelAsync();
             butCancel.Enabled = false;
         }

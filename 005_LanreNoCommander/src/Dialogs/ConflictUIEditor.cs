@@ -38,7 +38,9 @@ namespace LanreNo.Commander.Dialogs
             IConflictSourceProvider source = context != null ? context.PropertyDescriptor as IConflictSourceProvider : null;
             IWindowsFormsEditorService service = provider != null ? provider.GetService(typeof(IWindowsFormsEditorService)) as IWindowsFormsEditorService : null;
             if (source == null || source.Conflict == null || service == null)
+            {
                 return value;
+            }
 
             using (T selector = new T())
             {
@@ -87,9 +89,13 @@ namespace LanreNo.Commander.Dialogs
         {
             Object chosen = index >= 0 && index < resolutions.Count ? resolutions[index]() : null;
             if (chosen != null)
+            {
                 Value = chosen;
+            }
             if (EditorService != null)
+            {
                 EditorService.CloseDropDown();
+            }
         }
 
         protected abstract void AddResolutions(HyperVManager manager, Object value);
@@ -144,7 +150,9 @@ namespace LanreNo.Commander.Dialogs
         {
             CPU cpu = value as CPU;
             if (cpu == null)
+            {
                 return;
+            }
             foreach (UInt64 count in new UInt64[] { 1, 2, 4, 8 })
             {
                 Add(count.ToString(), () => { cpu.LogicalProcessors = count; return cpu; });
@@ -161,7 +169,9 @@ namespace LanreNo.Commander.Dialogs
         {
             NetworkAdapter adapter = value as NetworkAdapter;
             if (adapter == null || manager == null)
+            {
                 return;
+            }
             Add(Resource.NotConnected, () => { adapter.HostResource = null; adapter.VirtualSwitchName = null; return adapter; });
             foreach (VirtualNetwork network in manager.GetVirtualNetworks(false))
             {
@@ -180,13 +190,17 @@ namespace LanreNo.Commander.Dialogs
         {
             DiskDrive disk = value as DiskDrive;
             if (disk == null || manager == null)
+            {
                 return;
+            }
             Add(Resource.RemoveVHDResolution, () => { disk.Status |= DeviceStatus.Deleted; return disk; });
             Add("Browse...", () =>
             {
                 String path = Browse(manager, SelectFileOptions.SelectFile);
                 if (path == null)
+                {
                     return null;
+                }
                 disk.Connection = path;
                 disk.Status &= ~DeviceStatus.Deleted;
                 return disk;
@@ -203,7 +217,9 @@ namespace LanreNo.Commander.Dialogs
         {
             Add(Resource.RemoveSnapshotsResolution, () => String.Empty);
             if (manager != null)
+            {
                 Add("Browse...", () => Browse(manager, SelectFileOptions.SelectDirectory));
+            }
         }
     }
 
@@ -216,9 +232,13 @@ namespace LanreNo.Commander.Dialogs
         {
             FcAdapter adapter = value as FcAdapter;
             if (adapter == null)
+            {
                 return;
+            }
             if (!String.IsNullOrEmpty(adapter.FcSwitchName))
+            {
                 Add(adapter.FcSwitchName, () => { adapter.Status &= ~DeviceStatus.Deleted; return adapter; });
+            }
             Add(Resource.RemoveFcAdapterResolution, () => { adapter.Status |= DeviceStatus.Deleted; return adapter; });
         }
     }

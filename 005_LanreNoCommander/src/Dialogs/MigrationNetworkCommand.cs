@@ -19,7 +19,9 @@ namespace LanreNo.Commander.Dialogs
             using (EditIPAddressDlg dialog = new EditIPAddressDlg { Settings = network, UIService = uiService })
             {
                 if (uiService.ShowDialog(owner, dialog) != DialogResult.OK || dialog.Settings == network)
+                {
                     return false;
+                }
 
                 string errors;
                 if (!Save(manager, network, dialog.Settings, out errors))

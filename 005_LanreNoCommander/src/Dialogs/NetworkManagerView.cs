@@ -33,21 +33,12 @@ namespace LanreNo.Commander.Dialogs
             get { return this.item == null ? null : this.item.NetworkManager; }
         }
 
-        /// <summary>
-        /// Shows the item's data again after it changed outside the view.
-        /// </summary>
-        public void OnDataChanged()
-        {
-            this.OnDataChangedCore();
-        }
-
         protected virtual void BindToDataCore()
         {
         }
 
         protected virtual void OnDataChangedCore()
         {
-            this.BindToDataCore();
         }
     }
 }

@@ -112,7 +112,9 @@ namespace LanreNo.Commander.FileBrowser
             this.listFiles.Items.Clear();
             var folder = this.treeFolders.SelectedNode != null ? this.treeFolders.SelectedNode.Tag as FileSystemEntry : null;
             if (!this.SelectsFile || folder == null)
+            {
                 return;
+            }
 
             foreach (var file in this.browser.GetChildren(folder, FileBrowserOptions.Files, this.CurrentFilter))
             {
@@ -138,9 +140,13 @@ namespace LanreNo.Commander.FileBrowser
             this.listFiles.Visible = this.comboFilter.Visible = this.SelectsFile;
             this.comboFilter.Items.Clear();
             foreach (var filter in this.filters)
+            {
                 this.comboFilter.Items.Add(filter);
+            }
             if (this.comboFilter.Items.Count > 0)
+            {
                 this.comboFilter.SelectedIndex = 0;
+            }
 
             try
             {
@@ -152,7 +158,9 @@ namespace LanreNo.Commander.FileBrowser
             catch (Exception ex)
             {
                 if (ExceptionPolicy.HandleException(ex))
+                {
                     throw;
+                }
                 MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
@@ -179,7 +187,9 @@ namespace LanreNo.Commander.FileBrowser
         private void OnFileSelected(object sender, EventArgs e)
         {
             if (this.listFiles.SelectedItems.Count > 0)
+            {
                 this.txtPath.Text = ((FileSystemEntry)this.listFiles.SelectedItems[0].Tag).FullName;
+            }
         }
 
         private void OnFilterChanged(object sender, EventArgs e)

@@ -45,7 +45,7 @@ namespace System.Management
                 CimProperty property = this.Class.GetProperty(name);
                 if (property == null)
                 {
-                    throw new ManagementException(ManagementStatus.NotFound, "Not found: " + this.Class.Name + "." + name);
+                    throw new ManagementException("Not found: " + this.Class.Name + "." + name);
                 }
                 this.values[property.Name] = property.Convert(value);
             }

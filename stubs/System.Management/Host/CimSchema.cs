@@ -95,7 +95,7 @@ namespace System.Management
             var source = value as Collections.IEnumerable;
             if (source == null || value is string)
             {
-                throw new ManagementException(ManagementStatus.TypeMismatch, "Type mismatch: " + this.Name + " is an array.");
+                throw new ManagementException("Type mismatch: " + this.Name + " is an array.");
             }
             var items = source.Cast<object>().Select(this.ConvertScalar).ToArray();
             Array result = Array.CreateInstance(this.ElementType, items.Length);
@@ -149,7 +149,7 @@ namespace System.Management
                 {
                     return new ManagementBaseObject(CimXml.Parse(text), null);
                 }
-                throw new ManagementException(ManagementStatus.TypeMismatch, "Type mismatch: " + this.Name + " takes an object.");
+                throw new ManagementException("Type mismatch: " + this.Name + " takes an object.");
             }
             try
             {
@@ -157,7 +157,7 @@ namespace System.Management
             }
             catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
             {
-                throw new ManagementException(ManagementStatus.TypeMismatch, "Type mismatch: " + this.Name + " takes " + this.TypeName + ".");
+                throw new ManagementException("Type mismatch: " + this.Name + " takes " + this.TypeName + ".");
             }
         }
     }

@@ -35,7 +35,7 @@ namespace System.Management
             }
             catch (Xml.XmlException)
             {
-                throw new ManagementException(ManagementStatus.InvalidParameter, "Invalid parameter: not an embedded instance.");
+                throw new ManagementException("Invalid parameter: not an embedded instance.");
             }
             return FromElement(element);
         }
@@ -97,7 +97,7 @@ namespace System.Management
             CimClass cimClass = Seed.GetClass(className);
             if (element.Name != "INSTANCE" || cimClass == null)
             {
-                throw new ManagementException(ManagementStatus.InvalidParameter, "Invalid parameter: unknown embedded class " + className);
+                throw new ManagementException("Invalid parameter: unknown embedded class " + className);
             }
 
             var instance = new CimInstance(cimClass, null, null);

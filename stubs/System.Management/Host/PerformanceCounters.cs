@@ -36,7 +36,7 @@ namespace System.Management
             foreach (CimInstance system in host.InstancesOf(@"root\virtualization\v2", "Msvm_ComputerSystem")
                 .Where(s => (string)s["Caption"] == "Virtual Machine" && Equals(s["EnabledState"], (ushort)2)))
             {
-                CimInstance setting = host.Related(system, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null).FirstOrDefault();
+                CimInstance setting = VirtualSystemDefinitions.SettingsOf(host, system);
                 CimInstance processorSetting = setting == null ? null : host.Related(setting, "Msvm_ProcessorSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null).FirstOrDefault();
                 CimInstance processor = host.Related(system, "Msvm_Processor", "Msvm_SystemDevice", null, null).FirstOrDefault();
                 double count = processorSetting == null ? 1 : Convert.ToDouble(processorSetting["VirtualQuantity"]);

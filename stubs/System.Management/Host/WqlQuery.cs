@@ -41,7 +41,7 @@ namespace System.Management
             }
             catch (Exception e) when (e is FormatException || e is ArgumentOutOfRangeException)
             {
-                throw new ManagementException(ManagementStatus.InvalidQuery, "Invalid query: " + text);
+                throw new ManagementException("Invalid query: " + text);
             }
             return query;
         }
@@ -55,7 +55,7 @@ namespace System.Management
             {
                 if (cimClass.GetProperty(name) == null)
                 {
-                    throw new ManagementException(ManagementStatus.InvalidQuery, "Invalid query: " + cimClass.Name + " has no property " + name);
+                    throw new ManagementException("Invalid query: " + cimClass.Name + " has no property " + name);
                 }
             }
         }
@@ -331,7 +331,7 @@ namespace System.Management
                 case ">": return order > 0;
                 case "<=": return order <= 0;
                 case ">=": return order >= 0;
-                default: throw new ManagementException(ManagementStatus.InvalidQuery, "Invalid query: operator " + op);
+                default: throw new ManagementException("Invalid query: operator " + op);
             }
         }
 

@@ -25,7 +25,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         public X509Certificate2 GetCertificateFromThumbprint(string thumbprint)
         {
             if (String.IsNullOrEmpty(thumbprint))
+            {
                 return null;
+            }
 
             X509Certificate2Collection found = Certificates().Find(X509FindType.FindByThumbprint, thumbprint, false);
             return found.Count > 0 ? found[0] : null;

@@ -36,7 +36,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             base.OnPageActivated(e);
             if (Settings == null)
+            {
                 return;
+            }
 
             InitialReplicationMethod method = Settings.InitialReplicationMethod;
             this.rbutExport.Checked = method == InitialReplicationMethod.Offline;
@@ -59,7 +61,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             base.OnPageDeactivated(isCancelable, e);
             if (Settings == null)
+            {
                 return;
+            }
 
             bool scheduled = this.rbutScheduled.Checked && !this.rbutExport.Checked;
             Settings.InitialReplicationMethod = this.rbutExport.Checked ? InitialReplicationMethod.Offline

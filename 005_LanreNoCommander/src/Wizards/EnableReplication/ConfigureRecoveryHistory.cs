@@ -31,7 +31,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             base.OnPageActivated(e);
             if (Settings == null)
+            {
                 return;
+            }
 
             this.rbutAdditional.Checked = Settings.RecoveryWindow > 0;
             this.rbutLatestOnly.Checked = Settings.RecoveryWindow == 0;
@@ -49,7 +51,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             base.OnPageDeactivated(isCancelable, e);
             if (Settings == null)
+            {
                 return;
+            }
 
             Settings.RecoveryWindow = this.rbutAdditional.Checked ? (ushort)this.nudRecoveryHours.Value : (ushort)0;
             Settings.ApplicationConsistentSnapshotInterval = this.rbutAdditional.Checked && this.chkSnapshots.Checked ? (int)this.nudSnapshotHours.Value : 0;

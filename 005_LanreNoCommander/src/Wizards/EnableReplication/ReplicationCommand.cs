@@ -61,9 +61,13 @@ namespace LanreNo.Commander.Wizards.EnableReplication
             result = null;
             ReplicationSettings settings = wizard != null ? wizard.TransientData as ReplicationSettings : null;
             if (settings == null || settings.Manager == null)
+            {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Invalid 'Enable Replication' Wizard definition."));
+            }
             if (wizard.UIService == null)
+            {
                 ExceptionPolicy.RaiseException(new InvalidOperationException("Invalid UIService."));
+            }
 
             string errors;
             bool enabled;
@@ -98,13 +102,17 @@ namespace LanreNo.Commander.Wizards.EnableReplication
             using (FailoverDlg dialog = new FailoverDlg { UIService = uiService, ReplicationSetting = settings })
             {
                 if (uiService.ShowDialog(owner, dialog) != DialogResult.OK || dialog.SelectedSnapshot == null)
+                {
                     return;
+                }
                 settings.RecoveryPoint = dialog.SelectedSnapshot.InstanceId;
             }
 
             string errors;
             if (!manager.Failover(settings, out errors))
+            {
                 uiService.ShowError(String.Format("{0} could not be failed over. {1}", guest.Name, errors));
+            }
         }
 
         /// <summary>
@@ -117,13 +125,19 @@ namespace LanreNo.Commander.Wizards.EnableReplication
             {
                 ReplicationState state = manager.GetGuestReplicationState(guest.Id);
                 if (state == ReplicationState.Critical || state == ReplicationState.WaitingForStartResynchronize || state == ReplicationState.ResynchronizeSuspended)
+                {
                     dialog.ForceCheckResynchronize();
+                }
                 if (uiService.ShowDialog(owner, dialog) != DialogResult.OK)
+                {
                     return;
+                }
 
                 string errors;
                 if (!manager.ResumeReplication(guest.Id, dialog.Resynchronize, out errors))
+                {
                     uiService.ShowError(String.Format("Replication of {0} could not be resumed. {1}", guest.Name, errors));
+                }
             }
         }
     }

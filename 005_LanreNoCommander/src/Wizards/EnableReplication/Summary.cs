@@ -33,7 +33,9 @@ namespace LanreNo.Commander.Wizards.EnableReplication
         {
             base.OnPageActivated(e);
             if (Settings == null)
+            {
                 return;
+            }
 
             this.lvSummary.BeginUpdate();
             this.lvSummary.Items.Clear();
@@ -49,14 +51,18 @@ namespace LanreNo.Commander.Wizards.EnableReplication
             this.lvSummary.EndUpdate();
 
             if (Wizard != null)
+            {
                 Wizard.SetCanFinish(true);
+            }
         }
 
         protected override void OnPageDeactivated(bool isCancelable, WizardPageEvent e)
         {
             base.OnPageDeactivated(isCancelable, e);
             if (Wizard != null && e.NewPageIndex < Index)
+            {
                 Wizard.SetCanFinish(false);
+            }
         }
 
         private void AddRow(string name, string value)

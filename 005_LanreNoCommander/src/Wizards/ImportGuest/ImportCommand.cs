@@ -29,7 +29,9 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                 dialog.TargetConnection = new TargetConnection(manager.HyperVHost, manager.Scope != null ? manager.Scope.Options : null);
                 dialog.Filters.Add(new FilterEntry { Name = "Virtual machine definitions", Filter = ".xml" });
                 if (uiService.ShowDialog(owner, dialog) != DialogResult.OK)
+                {
                     return;
+                }
                 file = dialog.SelectedEntry;
             }
 

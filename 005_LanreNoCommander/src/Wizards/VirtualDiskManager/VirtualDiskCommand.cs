@@ -27,7 +27,9 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
         {
             string path = Pick(owner, manager, uiService, action == VirtualDiskOperation.Create ? SelectFileOptions.SelectDirectory : SelectFileOptions.SelectFile);
             if (path == null)
+            {
                 return;
+            }
 
             VirtualDiskOperationContext context = new VirtualDiskOperationContext { Manager = manager, Action = action };
             if (action == VirtualDiskOperation.Create)
@@ -56,7 +58,9 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                 {
                     string parent = Pick(owner, manager, uiService, SelectFileOptions.SelectFile);
                     if (parent == null)
+                    {
                         return;
+                    }
                     context.Target = new VirtualDiskOperationContext { Path = parent };
                 }
             }

@@ -275,17 +275,11 @@ namespace System.Management
         }
 
         /// <summary>
-        /// Records the call as a job that ended in error (JobState 10) with the given description.
+        /// Records the call as a job that ended in error (JobState 10) with the given error.
         /// </summary>
         private static uint Failed(MethodCall call, string description, string error)
         {
-            uint result = call.CompletedJob(description);
-            CimInstance job = call.Resolve((string)call.Out["Job"]);
-            job["JobState"] = 10;
-            job["ErrorCode"] = 32768;
-            job["ErrorDescription"] = error;
-            job["Status"] = "Error";
-            return result;
+            return ConcreteJob.Failed(call, description, new[] { ConcreteJob.Error(call, 32768, error, null) });
         }
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for a WMI method invocation on a Hyper-V host: the Hyper-V host stand-in hands each
 // method its host, target and parameters, and makes the completed jobs methods return.
 using System.Collections.Generic;
+using System.Linq;
 
 namespace System.Management
 {
@@ -56,6 +57,20 @@ namespace System.Management
         public CimInstance Create(string className)
         {
             return new CimInstance(Seed.GetClass(className), this.Host, this.Namespace);
+        }
+
+        /// <summary>
+        /// Stores an association of a class between two instances, its references taken in
+        /// declared order.
+        /// </summary>
+        public CimInstance Link(string className, CimInstance first, CimInstance second)
+        {
+            CimInstance link = this.Create(className);
+            var roles = WmiHost.ReferencesOf(link).ToList();
+            link[roles[0].Name] = first.Path;
+            link[roles[1].Name] = second.Path;
+            this.Host.Add(link);
+            return link;
         }
 
         /// <summary>

@@ -47,7 +47,7 @@ namespace System.Management
                     return handler(call);
                 }
             }
-            throw new ManagementException(ManagementStatus.NotSupported, "Not supported: the host stand-in does not carry out " + cimClass.Name + "." + methodName);
+            throw new ManagementException("Not supported: the host stand-in does not carry out " + cimClass.Name + "." + methodName);
         }
     }
 }

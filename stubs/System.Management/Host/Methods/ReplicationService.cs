@@ -327,7 +327,7 @@ namespace System.Management
             {
                 return Refused(call, point == null && IsReplica(system) && call.In["SnapshotSettingData"] != null ? InvalidParameter : InvalidState);
             }
-            CimInstance settings = SystemSettings(call.Host, system);
+            CimInstance settings = VirtualSystemDefinitions.SettingsOf(call.Host, system);
             settings["Parent"] = point.Path;
             SetState(call.Host, system, relationship, 5);
             return call.CompletedJob("Failing over " + system["ElementName"], system);
@@ -350,7 +350,7 @@ namespace System.Management
             {
                 return Refused(call, InvalidState);
             }
-            SystemSettings(call.Host, system)["Parent"] = null;
+            VirtualSystemDefinitions.SettingsOf(call.Host, system)["Parent"] = null;
             SetState(call.Host, system, relationship, 3);
             return call.CompletedJob("Cancelling the failover of " + system["ElementName"], system);
         }
@@ -376,7 +376,7 @@ namespace System.Management
             {
                 call.Host.Remove(point);
             }
-            SystemSettings(call.Host, system)["Parent"] = null;
+            VirtualSystemDefinitions.SettingsOf(call.Host, system)["Parent"] = null;
             SetState(call.Host, system, relationship, 6);
             return call.CompletedJob("Committing the failover of " + system["ElementName"], system);
         }
@@ -406,8 +406,8 @@ namespace System.Management
             test["ReplicationMode"] = 3;
             test["ReplicationState"] = 0;
             test["EnabledState"] = 3;
-            SystemSettings(call.Host, test)["ElementName"] = test["ElementName"];
-            SystemSettings(call.Host, test)["Parent"] = point.Path;
+            VirtualSystemDefinitions.SettingsOf(call.Host, test)["ElementName"] = test["ElementName"];
+            VirtualSystemDefinitions.SettingsOf(call.Host, test)["Parent"] = point.Path;
             CimInstance dependency = call.Create("Msvm_ReplicaSystemDependency");
             dependency["Antecedent"] = system.Path;
             dependency["Dependent"] = test.Path;
@@ -566,11 +566,6 @@ namespace System.Management
         private static CimInstance SettingsOf(WmiHost host, CimInstance relationship)
         {
             return host.Related(relationship, "Msvm_ReplicationSettingData", "Msvm_ElementSettingData", null, null).FirstOrDefault();
-        }
-
-        private static CimInstance SystemSettings(WmiHost host, CimInstance system)
-        {
-            return host.Related(system, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null).First();
         }
 
         private static bool IsReplica(CimInstance system)
@@ -805,7 +800,7 @@ namespace System.Management
                 statistics["ReplicationSize"] = (ulong)statistics["ReplicationSize"] + DiskBytes(side.Host, side.System);
             }
 
-            CimInstance point = SystemSettings(replicaHost, replica).Clone();
+            CimInstance point = VirtualSystemDefinitions.SettingsOf(replicaHost, replica).Clone();
             CimInstance latest = RecoveryPoints(replicaHost, replica).OrderBy(p => (string)p["CreationTime"]).LastOrDefault();
             point["InstanceID"] = "Microsoft:" + Guid.NewGuid().ToString().ToUpperInvariant();
             point["VirtualSystemType"] = pointType;
@@ -821,7 +816,7 @@ namespace System.Management
         /// </summary>
         private static ulong DiskBytes(WmiHost host, CimInstance system)
         {
-            CimInstance settings = SystemSettings(host, system);
+            CimInstance settings = VirtualSystemDefinitions.SettingsOf(host, system);
             return (ulong)host.Related(settings, "Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null)
                 .SelectMany(disk => (string[])disk["HostResource"] ?? new string[0])
                 .Select(path => host.MapPath(path))
@@ -904,7 +899,7 @@ namespace System.Management
         {
             Directory.CreateDirectory(folder);
             File.WriteAllText(Path.Combine(folder, (string)system["Name"] + ".xml"), CimXml.Write(system, null, null));
-            CimInstance settings = SystemSettings(call.Host, system);
+            CimInstance settings = VirtualSystemDefinitions.SettingsOf(call.Host, system);
             foreach (string disk in call.Host.Related(settings, "Msvm_StorageAllocationSettingData", "Msvm_VirtualSystemSettingDataComponent", null, null)
                 .SelectMany(d => (string[])d["HostResource"] ?? new string[0]).Select(call.Host.MapPath).Where(File.Exists))
             {

@@ -42,7 +42,7 @@ namespace System.Management
             pool["AllocationUnits"] = parents[0]["AllocationUnits"];
             call.Host.Add(pool);
             call.Host.Add(settings);
-            Link(call, "Msvm_ElementSettingData", pool, settings);
+            call.Link("Msvm_ElementSettingData", pool, settings);
             ApplySettings(pool, settings);
             SetParents(call, pool, parents);
             SetAllocations(call, pool, (string[])call.In["AllocationSettings"]);
@@ -60,8 +60,8 @@ namespace System.Management
                 poolDefault["PoolID"] = pool["PoolID"];
                 call.Host.Add(capabilities);
                 call.Host.Add(poolDefault);
-                Link(call, "Msvm_ElementCapabilities", pool, capabilities);
-                CimInstance define = Link(call, "Msvm_SettingsDefineCapabilities", capabilities, poolDefault);
+                call.Link("Msvm_ElementCapabilities", pool, capabilities);
+                CimInstance define = call.Link("Msvm_SettingsDefineCapabilities", capabilities, poolDefault);
                 define["ValueRole"] = 0;
                 define["ValueRange"] = 0;
             }
@@ -144,7 +144,7 @@ namespace System.Management
         private static void SetParents(MethodCall call, CimInstance pool, System.Collections.Generic.List<CimInstance> parents)
         {
             call.Host.AssociationsOf(pool, "Msvm_ElementAllocatedFromPool", "Dependent").ForEach(end => call.Host.Remove(end.Key));
-            parents.ForEach(parent => Link(call, "Msvm_ElementAllocatedFromPool", parent, pool));
+            parents.ForEach(parent => call.Link("Msvm_ElementAllocatedFromPool", parent, pool));
         }
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace System.Management
                 allocation.CopyFrom(values);
                 allocation["InstanceID"] = pool["InstanceID"] + @"\" + number++;
                 call.Host.Add(allocation);
-                Link(call, "Msvm_ElementSettingData", pool, allocation);
+                call.Link("Msvm_ElementSettingData", pool, allocation);
             }
         }
 
@@ -173,16 +173,6 @@ namespace System.Management
         {
             return call.Host.Related(pool, "Msvm_AllocationCapabilities", null, null, null)
                 .SelectMany(c => call.Host.Related(c, null, "Msvm_SettingsDefineCapabilities", null, null)).FirstOrDefault();
-        }
-
-        private static CimInstance Link(MethodCall call, string className, CimInstance first, CimInstance second)
-        {
-            CimInstance link = call.Create(className);
-            var roles = WmiHost.ReferencesOf(link).ToList();
-            link[roles[0].Name] = first.Path;
-            link[roles[1].Name] = second.Path;
-            call.Host.Add(link);
-            return link;
         }
     }
 }

@@ -48,8 +48,8 @@ namespace System.Management
             vSwitch["OperationalStatus"] = new ushort[] { 2 };
             call.Host.Add(vSwitch);
             call.Host.Add(settings);
-            Link(call, "Msvm_SettingsDefineState", vSwitch, settings);
-            Link(call, "Msvm_ElementSettingData", vSwitch, settings);
+            call.Link("Msvm_SettingsDefineState", vSwitch, settings);
+            call.Link("Msvm_ElementSettingData", vSwitch, settings);
 
             foreach (CimInstance installed in call.InstancesOf("Msvm_InstalledEthernetSwitchExtension"))
             {
@@ -66,7 +66,7 @@ namespace System.Management
                 extension["Version"] = installed["VersionString"];
                 extension["EnabledState"] = 2;
                 call.Host.Add(extension);
-                Link(call, "Msvm_SystemDevice", vSwitch, extension);
+                call.Link("Msvm_SystemDevice", vSwitch, extension);
             }
             foreach (string port in (string[])call.In["ResourceSettings"] ?? new string[0])
             {
@@ -193,7 +193,7 @@ namespace System.Management
                 feature.CopyFrom(CimXml.Parse(text));
                 feature["InstanceID"] = port["InstanceID"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
                 call.Host.Add(feature);
-                Link(call, "Msvm_EthernetPortSettingDataComponent", port, feature);
+                call.Link("Msvm_EthernetPortSettingDataComponent", port, feature);
                 added.Add(feature);
             }
             call.Out["ResultingFeatureSettings"] = added.Select(feature => feature.Path).ToArray();
@@ -251,11 +251,11 @@ namespace System.Management
             port["ResourceSubType"] = "Microsoft:Hyper-V:Ethernet Connection";
             port["EnabledState"] = 2;
             call.Host.Add(port);
-            Link(call, "Msvm_VirtualSystemSettingDataComponent", settings, port);
+            call.Link("Msvm_VirtualSystemSettingDataComponent", settings, port);
 
             CimInstance switchPort = Device(call, "Msvm_EthernetSwitchPort", "Msvm_VirtualEthernetSwitch", switchId, portId, (string)port["ElementName"]);
-            Link(call, "Msvm_SystemDevice", vSwitch, switchPort);
-            Link(call, "Msvm_ElementSettingData", switchPort, port);
+            call.Link("Msvm_SystemDevice", vSwitch, switchPort);
+            call.Link("Msvm_ElementSettingData", switchPort, port);
 
             CimInstance target = call.Resolve(((string[])port["HostResource"] ?? new string[0]).FirstOrDefault());
             if (target != null && target.Class.IsA("Msvm_ComputerSystem"))
@@ -264,8 +264,8 @@ namespace System.Management
                 string mac = FreeMacAddress(call);
                 internalPort["PermanentAddress"] = mac;
                 internalPort["NetworkAddresses"] = new[] { mac };
-                Link(call, "Msvm_SystemDevice", target, internalPort);
-                Link(call, "Msvm_ActiveConnection", Endpoint(call, switchPort), Endpoint(call, internalPort));
+                call.Link("Msvm_SystemDevice", target, internalPort);
+                call.Link("Msvm_ActiveConnection", Endpoint(call, switchPort), Endpoint(call, internalPort));
             }
             else if (target != null && target.Class.IsA("Msvm_ExternalEthernetPort"))
             {
@@ -329,7 +329,7 @@ namespace System.Management
             endpoint["MACAddress"] = device["PermanentAddress"];
             endpoint["EnabledState"] = 2;
             call.Host.Add(endpoint);
-            Link(call, "Msvm_EthernetDeviceSAPImplementation", device, endpoint);
+            call.Link("Msvm_EthernetDeviceSAPImplementation", device, endpoint);
             return endpoint;
         }
 
@@ -360,15 +360,6 @@ namespace System.Management
         private static CimInstance Stored(MethodCall call, CimInstance values)
         {
             return call.InstancesOf(values.Class.Name).FirstOrDefault(i => string.Equals((string)i["InstanceID"], (string)values["InstanceID"], StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static void Link(MethodCall call, string className, CimInstance first, CimInstance second)
-        {
-            CimInstance link = call.Create(className);
-            var roles = WmiHost.ReferencesOf(link).ToList();
-            link[roles[0].Name] = first.Path;
-            link[roles[1].Name] = second.Path;
-            call.Host.Add(link);
         }
     }
 }

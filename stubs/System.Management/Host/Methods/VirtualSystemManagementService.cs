@@ -81,8 +81,8 @@ namespace System.Management
             system["TimeOfLastStateChange"] = now;
             call.Host.Add(system);
             call.Host.Add(settings);
-            Link(call, "Msvm_SettingsDefineState", system, settings);
-            Link(call, "Msvm_ElementSettingData", system, settings);
+            call.Link("Msvm_SettingsDefineState", system, settings);
+            call.Link("Msvm_ElementSettingData", system, settings);
 
             var devices = new List<string> { "Microsoft:Hyper-V:Processor", "Microsoft:Hyper-V:Memory" };
             if ((string)settings["VirtualSystemSubType"] != "Microsoft:Hyper-V:SubType:2")
@@ -236,7 +236,7 @@ namespace System.Management
                 feature.CopyFrom(values);
                 feature["InstanceID"] = port["InstanceID"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
                 call.Host.Add(feature);
-                Link(call, "Msvm_EthernetPortSettingDataComponent", port, feature);
+                call.Link("Msvm_EthernetPortSettingDataComponent", port, feature);
                 added.Add(feature);
             }
             call.Out["ResultingFeatureSettings"] = added.Select(feature => feature.Path).ToArray();
@@ -291,7 +291,7 @@ namespace System.Management
             {
                 return target;
             }
-            return call.Host.Related(target, "Msvm_VirtualSystemSettingData", "Msvm_SettingsDefineState", null, null).FirstOrDefault();
+            return VirtualSystemDefinitions.SettingsOf(call.Host, target);
         }
 
         /// <summary>
@@ -303,7 +303,7 @@ namespace System.Management
             resource.CopyFrom(values);
             resource["InstanceID"] = "Microsoft:" + settings["VirtualSystemIdentifier"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
             call.Host.Add(resource);
-            Link(call, "Msvm_VirtualSystemSettingDataComponent", settings, resource);
+            call.Link("Msvm_VirtualSystemSettingDataComponent", settings, resource);
             return resource;
         }
 
@@ -322,15 +322,6 @@ namespace System.Management
         private static CimInstance Default(MethodCall call, string resourceSubType)
         {
             return call.InstancesOf("CIM_ResourceAllocationSettingData").First(r => ((string)r["InstanceID"]).EndsWith(@"\Default", StringComparison.Ordinal) && (string)r["ResourceSubType"] == resourceSubType);
-        }
-
-        private static void Link(MethodCall call, string associationName, CimInstance first, CimInstance second)
-        {
-            CimInstance link = call.Create(associationName);
-            var roles = WmiHost.ReferencesOf(link).ToArray();
-            link[roles[0].Name] = first.Path;
-            link[roles[1].Name] = second.Path;
-            call.Host.Add(link);
         }
 
         /// <summary>
