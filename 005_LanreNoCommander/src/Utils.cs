@@ -27,8 +27,7 @@ namespace LanreNo.Commander
         /// </summary>
         public static T GetPropertyValue<T>(System.Collections.Hashtable settings, string propertyName)
         {
-            object value = settings == null ? null : settings[propertyName];
-            return value == null ? default(T) : value is T ? (T)value : (T)Convert.ChangeType(value, Nullable.GetUnderlyingType(typeof(T)) ?? typeof(T), CultureInfo.InvariantCulture);
+            return ManagementObjectModel.Utils.ConvertValueToType<T>(settings == null ? null : settings[propertyName]);
         }
 
         /// <summary>

@@ -181,23 +181,7 @@ namespace System.Management
         [HostMethod("Msvm_VirtualEthernetSwitchManagementService", "AddFeatureSettings")]
         private static uint AddFeatureSettings(MethodCall call)
         {
-            CimInstance port = call.Resolve((string)call.In["AffectedConfiguration"]);
-            if (port == null)
-            {
-                return InvalidParameter;
-            }
-            var added = new List<CimInstance>();
-            foreach (string text in (string[])call.In["FeatureSettings"] ?? new string[0])
-            {
-                CimInstance feature = call.Create(CimXml.Parse(text).Class.Name);
-                feature.CopyFrom(CimXml.Parse(text));
-                feature["InstanceID"] = port["InstanceID"] + @"\" + Guid.NewGuid().ToString().ToUpperInvariant();
-                call.Host.Add(feature);
-                call.Link("Msvm_EthernetPortSettingDataComponent", port, feature);
-                added.Add(feature);
-            }
-            call.Out["ResultingFeatureSettings"] = added.Select(feature => feature.Path).ToArray();
-            return call.CompletedJob("Adding features", port);
+            return VirtualSystemManagementService.AddFeatureSettings(call);
         }
 
         /// <summary>

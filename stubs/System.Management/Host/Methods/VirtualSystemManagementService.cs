@@ -221,7 +221,7 @@ namespace System.Management
         /// VLAN) to the port of a machine's network adapter.
         /// </summary>
         [HostMethod("Msvm_VirtualSystemManagementService", "AddFeatureSettings")]
-        private static uint AddFeatureSettings(MethodCall call)
+        internal static uint AddFeatureSettings(MethodCall call)
         {
             CimInstance port = call.Resolve((string)call.In["AffectedConfiguration"]);
             if (port == null)
