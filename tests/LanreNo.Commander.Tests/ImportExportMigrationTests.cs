@@ -18,35 +18,16 @@ namespace LanreNo.Commander.Tests
     {
         private readonly string folder = "Moves" + Guid.NewGuid().ToString("N");
 
-        public ImportExportMigrationTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
-        }
-
-        /// <summary>
-        /// The file on this machine that stands for a path on a host's drive.
-        /// </summary>
-        private static string Local(string host, string hostPath)
-        {
-            string file = Path.Combine(new[] { Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT"), host.ToUpperInvariant(), hostPath.Substring(0, 1) }
-                .Concat(hostPath.Substring(3).Split('\\')).ToArray());
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            return file;
-        }
-
         private GuestInfo Export(HyperVManager manager, string host, string name, out string definitionFile)
         {
             GuestInfo guest = manager.GetGuest().First(g => g.Name == name);
             foreach (GuestHardDiskDrive disk in manager.GetVMDiskImages(guest.Id))
             {
-                File.WriteAllText(Local(host, disk.Connection), name);
+                File.WriteAllText(TestHosts.Local(host, disk.Connection), name);
             }
             Assert.True(manager.ExportGuestV3(guest, @"C:\" + this.folder));
             definitionFile = @"C:\" + this.folder + @"\" + name + @"\Virtual Machines\" + guest.Id + ".xml";
-            Assert.True(File.Exists(Local(host, @"C:\" + this.folder + @"\" + name + @"\Virtual Hard Disks\" + name + ".vhdx")));
+            Assert.True(File.Exists(TestHosts.Local(host, @"C:\" + this.folder + @"\" + name + @"\Virtual Hard Disks\" + name + ".vhdx")));
             return guest;
         }
 
@@ -65,7 +46,7 @@ namespace LanreNo.Commander.Tests
                 GuestInfo guest = Export(manager, "127.0.0.2", "Build Agent", out file);
 
                 // The definition comes from a bigger host, with a switch this host lacks.
-                XElement definition = XElement.Load(Local("127.0.0.2", file));
+                XElement definition = XElement.Load(TestHosts.Local("127.0.0.2", file));
                 definition.Elements("INSTANCE").Single(i => (string)i.Attribute("CLASSNAME") == "Msvm_ProcessorSettingData")
                     .Elements().Single(p => (string)p.Attribute("NAME") == "VirtualQuantity").Element("VALUE").Value = "64";
                 definition.Elements("INSTANCE").Single(i => (string)i.Attribute("CLASSNAME") == "Msvm_MemorySettingData")
@@ -73,7 +54,7 @@ namespace LanreNo.Commander.Tests
                 definition.Elements("INSTANCE").Single(i => (string)i.Attribute("CLASSNAME") == "Msvm_EthernetPortAllocationSettingData")
                     .Elements().Single(p => (string)p.Attribute("NAME") == "HostResource").Descendants("VALUE").Single().Value =
                     @"\\127.0.0.2\root\virtualization\v2:Msvm_VirtualEthernetSwitch.CreationClassName=""Msvm_VirtualEthernetSwitch"",Name=""Lab""";
-                definition.Save(Local("127.0.0.2", file));
+                definition.Save(TestHosts.Local("127.0.0.2", file));
 
                 VMDefinitionReference reference = manager.GetVMDefinition(file);
                 Assert.Equal(guest.Id, reference.GuestId);
@@ -115,7 +96,7 @@ namespace LanreNo.Commander.Tests
                 Assert.Null(context.Conflicts);
 
                 context.ItemsToMove = Items(@"C:\" + this.folder + @"\Copy");
-                Local("127.0.0.2", @"C:\" + this.folder + @"\Copy\Build Agent.vhdx");
+                TestHosts.Local("127.0.0.2", @"C:\" + this.folder + @"\Copy\Build Agent.vhdx");
                 Assert.True(manager.AdjustImportedStorage(context, out errors), errors);
                 Assert.True(manager.ImportSystem(context, out errors), errors);
 
@@ -123,7 +104,7 @@ namespace LanreNo.Commander.Tests
                 Assert.Equal("Build Agent", copy.Name);
                 Assert.Contains(manager.GetGuest(), g => g.Id == guest.Id);
                 Assert.Equal(@"C:\" + this.folder + @"\Copy\Build Agent.vhdx", manager.GetVMDiskImages(copy.Id).Single().Connection);
-                Assert.Equal("Build Agent", File.ReadAllText(Local("127.0.0.2", @"C:\" + this.folder + @"\Copy\Build Agent.vhdx")));
+                Assert.Equal("Build Agent", File.ReadAllText(TestHosts.Local("127.0.0.2", @"C:\" + this.folder + @"\Copy\Build Agent.vhdx")));
             }
         }
 
@@ -135,17 +116,17 @@ namespace LanreNo.Commander.Tests
                 string file, errors;
                 Export(manager, "127.0.0.3", "Database", out file);
                 string dataDisk = @"C:\" + this.folder + @"\Database\Virtual Hard Disks\Database-Data.vhdx";
-                File.Delete(Local("127.0.0.3", dataDisk));
+                File.Delete(TestHosts.Local("127.0.0.3", dataDisk));
 
                 // The machine had a Fibre Channel adapter on a virtual SAN this host lacks.
-                XElement definition = XElement.Load(Local("127.0.0.3", file));
+                XElement definition = XElement.Load(TestHosts.Local("127.0.0.3", file));
                 XElement fibreChannel = new XElement(definition.Elements("INSTANCE").First(i => (string)i.Attribute("CLASSNAME") == "Msvm_EthernetPortAllocationSettingData"));
                 fibreChannel.SetAttributeValue("CLASSNAME", "Msvm_FcPortAllocationSettingData");
                 fibreChannel.Elements().Where(p => (string)p.Attribute("NAME") != "InstanceID").Remove();
                 fibreChannel.Element("PROPERTY").Element("VALUE").Value += "FC";
                 fibreChannel.Add(new XElement("PROPERTY", new XAttribute("NAME", "PoolID"), new XAttribute("TYPE", "string"), new XElement("VALUE", "Lab SAN")));
                 definition.Add(fibreChannel);
-                definition.Save(Local("127.0.0.3", file));
+                definition.Save(TestHosts.Local("127.0.0.3", file));
 
                 var context = new VMImportContext { Manager = manager, DefinitionFile = file, CreateNewId = true, RegisterInPlace = true, Location = @"C:\" + this.folder + @"\Database" };
                 Assert.True(manager.ImportSystemDefinition(context, out errors), errors);
@@ -165,7 +146,7 @@ namespace LanreNo.Commander.Tests
                 Assert.Null(context.PlannedSystemId);
                 Assert.True(manager.ImportSystemDefinition(context, out errors), errors);
                 Assert.NotEqual(planned, context.PlannedSystemId);
-                File.WriteAllText(Local("127.0.0.3", dataDisk), "data");
+                File.WriteAllText(TestHosts.Local("127.0.0.3", dataDisk), "data");
                 Assert.True(manager.ValidatePlannedSystem(context, out errors), errors);
                 san = context.Conflicts.Single();
                 FcAdapter adapter = manager.GetPlannedFcAdapter(san);
@@ -281,14 +262,14 @@ namespace LanreNo.Commander.Tests
 
                 GuestInfo agent = manager.GetGuest().First(g => g.Name == "Build Agent");
                 GuestHardDiskDrive disk = manager.GetVMDiskImages(agent.Id).Single();
-                File.WriteAllText(Local("127.0.0.6", disk.Connection), "agent");
+                File.WriteAllText(TestHosts.Local("127.0.0.6", disk.Connection), "agent");
                 context = Migration(agent, MigrationType.VirtualSystemAndStorage, target);
                 context.ItemsToMove = new[] { new MigrationItem { Type = MigrationItemType.VHD, SourceObject = disk, Path = @"D:\Hyper-V\Virtual Hard Disks", NewPath = @"C:\" + this.folder } };
                 Assert.True(manager.MigrateSystem(context, out errors), errors);
                 Assert.DoesNotContain(manager.GetGuest(), g => g.Id == agent.Id);
                 Assert.Equal(@"C:\" + this.folder + @"\Build Agent.vhdx", target.GetVMDiskImages(agent.Id).Single().Connection);
-                Assert.Equal("agent", File.ReadAllText(Local("127.0.0.7", @"C:\" + this.folder + @"\Build Agent.vhdx")));
-                Assert.False(File.Exists(Local("127.0.0.6", disk.Connection)));
+                Assert.Equal("agent", File.ReadAllText(TestHosts.Local("127.0.0.7", @"C:\" + this.folder + @"\Build Agent.vhdx")));
+                Assert.False(File.Exists(TestHosts.Local("127.0.0.6", disk.Connection)));
             }
         }
     }
@@ -313,22 +294,6 @@ namespace LanreNo.Commander.Tests
     public class ImportScreensTests
     {
         private readonly string folder = "Screens" + Guid.NewGuid().ToString("N");
-
-        public ImportScreensTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
-        }
-
-        private static string Local(string host, string hostPath)
-        {
-            string file = Path.Combine(new[] { Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT"), host, hostPath.Substring(0, 1) }
-                .Concat(hostPath.Substring(3).Split('\\')).ToArray());
-            Directory.CreateDirectory(Path.GetDirectoryName(file));
-            return file;
-        }
 
         private static T Find<T>(Control root, string name) where T : Control
         {
@@ -360,13 +325,13 @@ namespace LanreNo.Commander.Tests
             using (var manager = new HyperVManager(host, null, null))
             {
                 GuestInfo guest = manager.GetGuest().First(g => g.Name == "Build Agent");
-                File.WriteAllText(Local(host, manager.GetVMDiskImages(guest.Id).Single().Connection), "agent");
+                File.WriteAllText(TestHosts.Local(host, manager.GetVMDiskImages(guest.Id).Single().Connection), "agent");
                 Assert.True(manager.ExportGuestV3(guest, @"C:\" + this.folder));
                 string file = @"C:\" + this.folder + @"\Build Agent\Virtual Machines\" + guest.Id + ".xml";
-                XElement saved = XElement.Load(Local(host, file));
+                XElement saved = XElement.Load(TestHosts.Local(host, file));
                 saved.Elements("INSTANCE").Single(i => (string)i.Attribute("CLASSNAME") == "Msvm_ProcessorSettingData")
                     .Elements().Single(p => (string)p.Attribute("NAME") == "VirtualQuantity").Element("VALUE").Value = "16";
-                saved.Save(Local(host, file));
+                saved.Save(TestHosts.Local(host, file));
 
                 VMImportContext context = ImportCommand.Prepare(manager, file);
                 Assert.Null(context.Errors);
@@ -382,7 +347,7 @@ namespace LanreNo.Commander.Tests
                     object locations = Find<PropertyGrid>(destination, "pgLocations").SelectedObject;
                     PropertyDescriptor disks = TypeDescriptor.GetConverter(locations).GetProperties(locations)["Virtual Hard Disks"];
                     disks.SetValue(locations, @"C:\" + this.folder + @"\Imported");
-                    Local(host, @"C:\" + this.folder + @"\Imported\x");
+                    TestHosts.Local(host, @"C:\" + this.folder + @"\Imported\x");
 
                     wizard.MoveNext();
                     Assert.Empty(ui.Errors);

@@ -29,8 +29,7 @@ namespace LanreNo.Commander.Tests
         /// </summary>
         private string MakeFiles(string host)
         {
-            string root = Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT");
-            string local = Path.Combine(string.IsNullOrEmpty(root) ? Path.Combine(Path.GetTempPath(), "LanreNoHosts") : root, host == "." ? Environment.MachineName : host.ToUpperInvariant(), "C", this.folder);
+            string local = Path.Combine(TestHosts.Root, host == "." ? Environment.MachineName : host.ToUpperInvariant(), "C", this.folder);
             Directory.CreateDirectory(Path.Combine(local, "Sub"));
             this.made.Add(local);
             File.WriteAllBytes(Path.Combine(local, "disk.vhdx"), new byte[2048]);

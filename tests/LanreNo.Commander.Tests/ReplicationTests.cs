@@ -29,14 +29,6 @@ namespace LanreNo.Commander.Tests
         private readonly HyperVManager replica = new HyperVManager(ReplicaServer, null, null);
         private string errors;
 
-        public ReplicationTests()
-        {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
-        }
-
         public void Dispose()
         {
             this.primary.Dispose();
@@ -157,7 +149,7 @@ namespace LanreNo.Commander.Tests
             Assert.False(this.replica.ImportInitialReplication(import, out this.errors));
             Assert.Contains("was not found", this.errors);
 
-            string root = Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT");
+            string root = TestHosts.Root;
             string exported = Path.Combine(root, Environment.MachineName, "C", folder);
             string carried = Path.Combine(root, ReplicaServer.ToUpperInvariant(), "D", folder);
             Directory.CreateDirectory(carried);

@@ -13,11 +13,7 @@ namespace LanreNo.Commander.Tests
 
         public SnapshotsAndVirtualDisksTests()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
-            Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT"), Environment.MachineName, "C", this.folder));
+            Directory.CreateDirectory(Path.Combine(TestHosts.Root, Environment.MachineName, "C", this.folder));
         }
 
         internal string HostPath(string name)

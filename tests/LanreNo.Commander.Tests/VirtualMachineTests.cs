@@ -62,11 +62,7 @@ namespace LanreNo.Commander.Tests
         [Fact]
         public void HostFilesAreCheckedCopiedAndDeleted()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT")))
-            {
-                Environment.SetEnvironmentVariable("LANRENO_HOST_ROOT", Path.Combine(Path.GetTempPath(), "LanreNoTests" + Guid.NewGuid().ToString("N")));
-            }
-            string root = Environment.GetEnvironmentVariable("LANRENO_HOST_ROOT");
+            string root = TestHosts.Root;
             Directory.CreateDirectory(Path.Combine(root, "127.0.3.2", "C", "data"));
             File.WriteAllText(Path.Combine(root, "127.0.3.2", "C", "data", "a.txt"), "a");
             using (var manager = new HyperVManager("127.0.3.2", null, null))
