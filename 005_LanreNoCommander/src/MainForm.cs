@@ -76,9 +76,9 @@ namespace LanreNo.Commander
             hostMenu.DropDownItems.Add(networksMenu);
             this.menuStrip.Items.Add(hostMenu);
             ToolStripMenuItem machineMenu = new ToolStripMenuItem("M&achine");
-            machineMenu.DropDownItems.Add("Remove &Drives...", null, this.OnRemoveDrives);
-            machineMenu.DropDownItems.Add("Remove &Network Adapters...", null, this.OnRemoveNetworkAdapters);
-            machineMenu.DropDownItems.Add("Remove &Fibre Channel Adapters...", null, this.OnRemoveFcAdapters);
+            machineMenu.DropDownItems.Add("Remove &Drives...", null, (sender, e) => this.OnRemoveHardware(model => new SelectDrivesDlg { Source = model.IDEControllers.Concat(model.SCSIControllers).ToArray() }, RemoveDrives));
+            machineMenu.DropDownItems.Add("Remove &Network Adapters...", null, (sender, e) => this.OnRemoveHardware(model => new SelectNetworksDlg { Source = model.NetworkAdapters }, RemoveNetworkAdapters));
+            machineMenu.DropDownItems.Add("Remove &Fibre Channel Adapters...", null, (sender, e) => this.OnRemoveHardware(model => new SelectFcAdapterDlg { Source = model.FcAdapters }, RemoveFcAdapters));
             this.menuStrip.Items.Add(machineMenu);
             ToolStripMenuItem replicationMenu = new ToolStripMenuItem("Re&plication");
             replicationMenu.DropDownItems.Add("&Enable Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, this.manager, ui, guest, false)));
@@ -272,73 +272,39 @@ namespace LanreNo.Commander
         }
 
         /// <summary>
-        /// Removes the drives and SCSI controllers the user chooses from the selected machine.
+        /// Removes what the user chooses in the dialog from the selected machine (drives and SCSI
+        /// controllers, network adapters or Fibre Channel adapters), then shows the errors of a
+        /// failed removal and the machine as it now is.
         /// </summary>
-        private void OnRemoveDrives(object sender, EventArgs e)
+        private void OnRemoveHardware<TDialog>(Func<GuestDefinition, TDialog> createDialog, Removal<TDialog> remove) where TDialog : Form
         {
-            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
-            if (model != null)
+            if (this.selectedGuest == null)
             {
-                using (SelectDrivesDlg dialog = new SelectDrivesDlg { Source = model.IDEControllers.Concat(model.SCSIControllers).ToArray() })
+                return;
+            }
+
+            GuestDefinition model = new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
+            UIService uiService = (UIService)this.services.GetService(typeof(UIService));
+            using (TDialog dialog = createDialog(model))
+            {
+                string errors;
+                if (uiService.ShowDialog(this, dialog) == DialogResult.OK && !remove(model, dialog, out errors))
                 {
-                    string errors = null;
-                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveDrives(model, dialog, out errors), errors);
+                    uiService.ShowError(errors);
                 }
             }
-        }
 
-        /// <summary>
-        /// Removes the network adapters the user chooses from the selected machine.
-        /// </summary>
-        private void OnRemoveNetworkAdapters(object sender, EventArgs e)
-        {
-            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
-            if (model != null)
-            {
-                using (SelectNetworksDlg dialog = new SelectNetworksDlg { Source = model.NetworkAdapters })
-                {
-                    string errors = null;
-                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveNetworkAdapters(model, dialog, out errors), errors);
-                }
-            }
-        }
-
-        /// <summary>
-        /// Removes the Fibre Channel adapters the user chooses from the selected machine.
-        /// </summary>
-        private void OnRemoveFcAdapters(object sender, EventArgs e)
-        {
-            GuestDefinition model = this.selectedGuest == null ? null : new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
-            if (model != null)
-            {
-                using (SelectFcAdapterDlg dialog = new SelectFcAdapterDlg { Source = model.FcAdapters })
-                {
-                    string errors = null;
-                    this.OnHardwareRemoved(this.ShowRemoveDialog(dialog) && !RemoveFcAdapters(model, dialog, out errors), errors);
-                }
-            }
-        }
-
-        private bool ShowRemoveDialog(Form dialog)
-        {
-            return ((UIService)this.services.GetService(typeof(UIService))).ShowDialog(this, dialog) == DialogResult.OK;
-        }
-
-        /// <summary>
-        /// Shows the errors of a failed removal, and the machine as it now is.
-        /// </summary>
-        private void OnHardwareRemoved(bool failed, string errors)
-        {
-            if (failed)
-            {
-                ((UIService)this.services.GetService(typeof(UIService))).ShowError(errors);
-            }
             CommanderView details = this.GetView(ViewDesigantion.Right);
             if (details != null && !details.IsMaster)
             {
                 details.OnMasterStateChanged(new ViewStateChangedEventArgs { View = this.GetView(ViewDesigantion.Left), NewState = this.selectedGuest });
             }
         }
+
+        /// <summary>
+        /// Takes off a machine what was chosen in a removal dialog and saves the machine.
+        /// </summary>
+        private delegate bool Removal<TDialog>(GuestDefinition model, TDialog dialog, out string errors);
 
         /// <summary>
         /// Marks the drives and controllers chosen in the dialog deleted and saves the machine's
