@@ -58,9 +58,9 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = false;
                         Tracer.TraceError("HyperVManager.ImportVM failed to obtain import parameters, error code {0}", results[returnValueParam]);
-                        // Only the error description is kept; the caller reads it through
-                        // context.Errors.
-                        errors = results[HyperVManager.errorDescription] as string;
+                        // The method's out-parameters carry no error description, so the return
+                        // code's name is kept; the caller reads it through context.Errors.
+                        errors = ((ReturnCode)results[returnValueParam]).ToString();
                     }
 
                     if (success)
@@ -115,7 +115,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             success = false;
                             Tracer.TraceError("HyperVManager.ImportVM failed, error code {0}", importResults[returnValueParam]);
-                            errors = importResults[errorDescription] as string;
+                            errors = ((ReturnCode)importResults[returnValueParam]).ToString();
                         }
                     }
                 }

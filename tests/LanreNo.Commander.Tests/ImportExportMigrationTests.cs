@@ -176,7 +176,7 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
-        public void ExportFolderIsImportedWithANewIdAsACopyAndNotTwiceInPlace()
+        public void ExportFolderIsImportedWithANewIdButNotTwiceInPlaceNorCopiedOverADisk()
         {
             using (var manager = new HyperVManager("127.0.0.4", null, null))
             {
@@ -190,12 +190,13 @@ namespace LanreNo.Commander.Tests
                 Assert.False(string.IsNullOrEmpty(inPlace.Errors));
 
                 Assert.True(manager.ImportVM(new VMImportContext { Manager = manager, Location = location, CreateNewId = true }));
-                Assert.True(manager.ImportVM(new VMImportContext { Manager = manager, Location = location, CreateNewId = true, CreateDuplicateCopy = true }));
-                var imported = manager.GetGuest().Where(g => g.Name == "Web Server" && g.Id != guest.Id).ToList();
-                Assert.Equal(before + 2, manager.GetGuest().Count);
-                var disks = imported.Select(g => manager.GetVMDiskImages(g.Id).Single().Connection).ToList();
-                Assert.Contains(location + @"Virtual Hard Disks\Web Server.vhdx", disks);
-                Assert.Contains(@"C:\Users\Public\Documents\Hyper-V\Virtual Hard Disks\Web Server.vhdx", disks);
+                // The original's disk is in the host's default disk folder, where a copy would go.
+                var copy = new VMImportContext { Manager = manager, Location = location, CreateNewId = true, CreateDuplicateCopy = true };
+                Assert.False(manager.ImportVM(copy));
+                Assert.Contains(@"Virtual Hard Disks\Web Server.vhdx already exists", copy.Errors);
+                GuestInfo imported = manager.GetGuest().Single(g => g.Name == "Web Server" && g.Id != guest.Id);
+                Assert.Equal(before + 1, manager.GetGuest().Count);
+                Assert.Equal(location + @"Virtual Hard Disks\Web Server.vhdx", manager.GetVMDiskImages(imported.Id).Single().Connection);
             }
         }
 
@@ -384,6 +385,20 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
+        public void FileThatIsNoDefinitionEndsInAnError()
+        {
+            const string host = "127.0.12.1";
+            using (var manager = new HyperVManager(host, null, null))
+            {
+                foreach (string text in new[] { "<notes/>", "<notes>" })
+                {
+                    File.WriteAllText(TestHosts.Local(host, @"C:\" + this.folder + @"\notes.xml"), text);
+                    Assert.False(string.IsNullOrEmpty(ImportCommand.Prepare(manager, @"C:\" + this.folder + @"\notes.xml").Errors));
+                }
+            }
+        }
+
+        [Fact]
         public void ExportFolderIsImportedThroughTheSimpleDialog()
         {
             const string host = "127.0.0.9";
@@ -392,10 +407,14 @@ namespace LanreNo.Commander.Tests
             {
                 GuestInfo guest = manager.GetGuest().First(g => g.Name == "Database");
                 Assert.True(manager.ExportGuestV3(guest, @"C:\" + this.folder));
+                Find<TextBox>(dialog, "txtPath").Text = @"C:\" + this.folder;
+                string errors;
+                Assert.False(ImportCommand.Import(manager, dialog, out errors));
+                Assert.False(string.IsNullOrEmpty(errors));
+
                 Find<TextBox>(dialog, "txtPath").Text = @"C:\" + this.folder + @"\Database";
                 Find<RadioButton>(dialog, "rbutCopy").Checked = true;
                 Find<CheckBox>(dialog, "cbxDuplicate").Checked = true;
-                string errors;
                 Assert.True(ImportCommand.Import(manager, dialog, out errors), errors);
                 Assert.Equal(2, manager.GetGuest().Count(g => g.Name == "Database"));
 
@@ -415,13 +434,13 @@ namespace LanreNo.Commander.Tests
                 using (var dialog = new EditIPAddressDlg())
                 {
                     Find<TextBox>(dialog, "txtAddress").Text = "10.2.0.0/33";
-                    dialog.DialogResult = DialogResult.OK;
                     accept.Invoke(dialog, new object[] { null, EventArgs.Empty });
                     Assert.Equal(DialogResult.None, dialog.DialogResult);
                     Assert.Null(dialog.Settings);
 
                     Find<TextBox>(dialog, "txtAddress").Text = "10.2.0.0/16";
                     accept.Invoke(dialog, new object[] { null, EventArgs.Empty });
+                    Assert.Equal(DialogResult.OK, dialog.DialogResult);
                     Assert.True(MigrationNetworkCommand.Save(manager, null, dialog.Settings, out errors), errors);
                 }
 

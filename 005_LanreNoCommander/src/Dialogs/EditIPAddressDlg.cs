@@ -269,15 +269,15 @@ namespace LanreNo.Commander.Dialogs
             string errors;
             if (!ValidateIPAddress(out errors))
             {
-                // butOK carries DialogResult.OK, which would close the form after this handler.
-                // Resetting it to None keeps the dialog open for correction.
-                this.DialogResult = DialogResult.None;
                 // Without a UIService the dialog still stays open, but no message is shown.
                 if (this.UIService != null && !string.IsNullOrEmpty(errors))
                 {
                     this.UIService.ShowError(errors);
                 }
+                return;
             }
+            // Only an accepted entry closes the dialog; butOK carries no DialogResult of its own.
+            this.DialogResult = DialogResult.OK;
         }
         #endregion
         #region UI Members Cleanup
@@ -340,7 +340,6 @@ namespace LanreNo.Commander.Dialogs
             // 
             // butOK
             // 
-            this.butOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.butOK.FlatStyle = System.Windows.Forms.FlatStyle.System;
             this.butOK.Location = new System.Drawing.Point(188, 15);
             this.butOK.Name = "butOK";

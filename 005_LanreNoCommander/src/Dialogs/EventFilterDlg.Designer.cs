@@ -78,7 +78,6 @@ namespace LanreNo.Commander.Dialogs
             // 
             // butOK
             // 
-            this.butOK.DialogResult = System.Windows.Forms.DialogResult.OK;
             this.butOK.FlatStyle = System.Windows.Forms.FlatStyle.System;
             this.butOK.Location = new System.Drawing.Point(347, 15);
             this.butOK.Name = "butOK";

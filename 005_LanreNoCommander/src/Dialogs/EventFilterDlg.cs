@@ -192,10 +192,10 @@ namespace LanreNo.Commander.Dialogs
                 {
                     this.UIService.ShowError(Resource.CheckEventFilterParams);
                 }
-                // The OK button would otherwise close the dialog with OK, so this keeps it open
-                // for correction.
-                this.DialogResult = DialogResult.None;
+                return;
             }
+            // Only an accepted entry closes the dialog; butOK carries no DialogResult of its own.
+            this.DialogResult = DialogResult.OK;
         }
     }
 }

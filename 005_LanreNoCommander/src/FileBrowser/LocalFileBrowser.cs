@@ -179,10 +179,17 @@ namespace LanreNo.Commander.FileBrowser
                 try
                 {
                     // A folder whose access control cannot be read throws here and is dropped by
-                    // the catch below.
-                    if (((de as DirectoryInfo) != null) &&
-                        (dirInfo = de as DirectoryInfo).GetAccessControl() == null)
-                        continue;
+                    // the catch below; where the platform can't read access control at all, the
+                    // folder stays.
+                    try
+                    {
+                        if (((de as DirectoryInfo) != null) &&
+                            (dirInfo = de as DirectoryInfo).GetAccessControl() == null)
+                            continue;
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                    }
 
                     if (!selectDirectories &&
                         !IsInFilter(de as FileInfo, filters))

@@ -4,6 +4,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using System.Xml.Linq;
 
 namespace System.Management
@@ -190,7 +191,7 @@ namespace System.Management
         /// ImportVirtualSystemEx(ImportDirectory, ImportSettingData, out ComputerSystem, out Job):
         /// a virtual machine (off) from the export in the folder, under a new identifier where
         /// asked; a copy takes its disks to the host's default disk folder, so the export stays
-        /// as it was.
+        /// as it was, and fails the job where a disk of the same name is there already.
         /// </summary>
         [HostMethod("Msvm_VirtualSystemManagementService", "ImportVirtualSystemEx")]
         private static uint ImportVirtualSystemEx(MethodCall call)
@@ -210,14 +211,20 @@ namespace System.Management
             if (true.Equals(settings["CreateCopy"]))
             {
                 string diskFolder = (string)call.InstancesOf("Msvm_VirtualSystemManagementServiceSettingData")[0]["DefaultVirtualHardDiskPath"];
+                Func<CimInstance, string> targetOf = disk => diskFolder.TrimEnd('\\') + @"\" + Path.GetFileName(((string[])disk["HostResource"])[0].Replace('\\', '/'));
+                string existing = definition.Where(IsVirtualDisk).Select(targetOf).FirstOrDefault(target => File.Exists(call.Host.MapPath(target)));
+                if (existing != null)
+                {
+                    return ConcreteJob.Failed(call, "Importing " + definition[0]["ElementName"], new[] { ConcreteJob.Error(call, 32768, "The file " + existing + " already exists.", null) });
+                }
                 foreach (CimInstance disk in definition.Where(IsVirtualDisk))
                 {
                     string source = ((string[])disk["HostResource"])[0];
-                    string target = diskFolder.TrimEnd('\\') + @"\" + Path.GetFileName(source.Replace('\\', '/'));
+                    string target = targetOf(disk);
                     if (File.Exists(call.Host.MapPath(source)))
                     {
                         Directory.CreateDirectory(Path.GetDirectoryName(call.Host.MapPath(target)));
-                        File.Copy(call.Host.MapPath(source), call.Host.MapPath(target), true);
+                        File.Copy(call.Host.MapPath(source), call.Host.MapPath(target));
                     }
                     disk["HostResource"] = new[] { target };
                 }
@@ -430,9 +437,20 @@ namespace System.Management
             return file != null && File.Exists(file) ? ParseDefinition(file) : null;
         }
 
+        /// <summary>
+        /// The instances of a definition file; null for a file that is not XML or holds none.
+        /// </summary>
         private static List<CimInstance> ParseDefinition(string file)
         {
-            return XElement.Load(file).Elements("INSTANCE").Select(e => CimXml.Parse(e.ToString())).ToList();
+            try
+            {
+                List<CimInstance> definition = XElement.Load(file).Elements("INSTANCE").Select(e => CimXml.Parse(e.ToString())).ToList();
+                return definition.Count > 0 ? definition : null;
+            }
+            catch (XmlException)
+            {
+                return null;
+            }
         }
 
         /// <summary>
