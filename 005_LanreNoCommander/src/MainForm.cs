@@ -81,10 +81,11 @@ namespace LanreNo.Commander
             machineMenu.DropDownItems.Add("Remove &Fibre Channel Adapters...", null, (sender, e) => this.OnRemoveHardware(model => new SelectFcAdapterDlg { Source = model.FcAdapters }, RemoveFcAdapters));
             this.menuStrip.Items.Add(machineMenu);
             ToolStripMenuItem replicationMenu = new ToolStripMenuItem("Re&plication");
-            replicationMenu.DropDownItems.Add("&Enable Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, this.manager, ui, guest, false)));
-            replicationMenu.DropDownItems.Add("Re&verse Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, this.manager, ui, guest, true)));
-            replicationMenu.DropDownItems.Add("&Failover...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.Failover(this, this.manager, ui, guest)));
-            replicationMenu.DropDownItems.Add("&Resume Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.ResumeReplication(this, this.manager, ui, guest)));
+            replicationMenu.DropDownItems.Add("&Enable Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, guest.Manager, ui, guest, false, false)));
+            replicationMenu.DropDownItems.Add("Re&verse Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, guest.Manager, ui, guest, true, false)));
+            replicationMenu.DropDownItems.Add("E&xtend Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.EnableReplication(this, guest.Manager, ui, guest, false, true)));
+            replicationMenu.DropDownItems.Add("&Failover...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.Failover(this, guest.Manager, ui, guest)));
+            replicationMenu.DropDownItems.Add("&Resume Replication...", null, (sender, e) => this.OnReplication((ui, guest) => ReplicationCommand.ResumeReplication(this, guest.Manager, ui, guest)));
             this.menuStrip.Items.Add(replicationMenu);
             this.Controls.Add(this.menuStrip);
             this.MainMenuStrip = this.menuStrip;
@@ -261,13 +262,19 @@ namespace LanreNo.Commander
         }
 
         /// <summary>
-        /// Runs a replication command on the selected machine, if one is selected.
+        /// Runs a replication command on the selected machine, if one is selected, then shows the
+        /// machine as it now is: the machine list reads its host again and chooses the machine
+        /// anew, which the details view follows.
         /// </summary>
         private void OnReplication(Action<UIService, GuestInfo> command)
         {
             if (this.selectedGuest != null)
             {
                 command((UIService)this.services.GetService(typeof(UIService)), this.selectedGuest);
+                foreach (HyperVGuestsView list in this.views.OfType<HyperVGuestsView>())
+                {
+                    list.RefreshGuests();
+                }
             }
         }
 

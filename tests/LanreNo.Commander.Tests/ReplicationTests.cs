@@ -313,7 +313,7 @@ namespace LanreNo.Commander.Tests
                 Assert.True(this.primary.RemoveReplication(guest.Id, false, out error), error);
             }
             var ui = new RecordingUIService();
-            using (Wizard wizard = ReplicationCommand.CreateWizard(this.primary, guest, false, ui))
+            using (Wizard wizard = ReplicationCommand.CreateWizard(this.primary, guest, false, false, ui))
             {
                 wizard.Show();
                 var connection = (SpecifyConnectionParameters)wizard.Controls.OfType<Panel>().Single().Controls[0];
@@ -411,6 +411,58 @@ namespace LanreNo.Commander.Tests
             {
                 resume.ForceCheckResynchronize();
                 Assert.True(this.primary.ResumeReplication(id, resume.Resynchronize, out this.errors), this.errors);
+            }
+        }
+
+        [Fact]
+        public void EveryHostStartsAsAReplicaServerThatAcceptsAnyPrimary()
+        {
+            using (var first = new HyperVManager("127.0.15.1", null, null))
+            using (var second = new HyperVManager("127.0.15.2", null, null))
+            {
+                var read = new Hashtable { { "RecoveryServerEnabled", null }, { "AllowedAuthenticationType", null }, { "HttpPort", null } };
+                Assert.True(second.GetReplicationServiceSetting(read));
+                Assert.Equal(new object[] { true, (ushort)1, (ushort)80 }, new[] { read["RecoveryServerEnabled"], read["AllowedAuthenticationType"], read["HttpPort"] });
+                ReplicationAuthorizationSetting entry = second.GetReplicationAuthorizationSettings().Single();
+                Assert.Equal("*", entry.AllowedPrimaryServer);
+                Assert.StartsWith(@"C:", entry.ReplicaStorageLocation);
+                Assert.True(first.IsHostAllowed(second.GetReplicationAuthorizationSettings()));
+
+                string id = first.GetGuest().Single(g => g.Name == "Database").Id;
+                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.15.2", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated };
+                Assert.True(first.EnableReplication(settings, out this.errors), this.errors);
+                Assert.Equal(ReplicationState.Replicating, second.GetGuestReplicationState(id));
+            }
+        }
+
+        [Fact]
+        public void ExtendReplicationWizardReplicatesAReplicaToAThirdServer()
+        {
+            using (var primaryHost = new HyperVManager("127.0.15.3", null, null))
+            using (var replicaHost = new HyperVManager("127.0.15.4", null, null))
+            using (var third = new HyperVManager("127.0.15.5", null, null))
+            {
+                string id = primaryHost.GetGuest().Single(g => g.Name == "Web Server").Id;
+                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.15.4", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated };
+                Assert.True(primaryHost.EnableReplication(settings, out this.errors), this.errors);
+
+                var ui = new RecordingUIService();
+                using (Wizard wizard = ReplicationCommand.CreateWizard(replicaHost, replicaHost.GetGuest().Single(g => g.Id == id), false, true, ui))
+                {
+                    wizard.Show();
+                    Assert.Equal("Extend Replication for Web Server", wizard.Text);
+                    var connection = (SpecifyConnectionParameters)wizard.Controls.OfType<Panel>().Single().Controls[0];
+                    Field<TextBox>(connection, "txtLocation").Text = "127.0.15.5";
+                    Field<Button>(connection, "butVerifyConfig").PerformClick();
+                    Assert.Empty(ui.Errors);
+                    wizard.MoveNext();
+                    wizard.MoveNext();
+                    wizard.MoveNext();
+                    wizard.FinishWizard();
+                    Assert.Equal(DialogResult.OK, wizard.DialogResult);
+                }
+                Assert.Equal(ReplicationState.Replicating, replicaHost.GetReplicationSettings(id, true).ReplicationState);
+                Assert.Equal(ReplicationMode.ExtendedReplica, third.GetReplicationSettings(id, false).ReplicationMode);
             }
         }
 

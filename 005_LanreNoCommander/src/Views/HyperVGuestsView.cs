@@ -14,6 +14,7 @@ namespace LanreNo.Commander.Views
     {
         private readonly Label lHeader;
         private readonly ListView lvGuests;
+        private HyperVManager manager;
         private GuestInfo selectedGuest;
 
         public HyperVGuestsView()
@@ -37,25 +38,38 @@ namespace LanreNo.Commander.Views
         }
 
         /// <summary>
-        /// Lists the virtual machines of the host that <paramref name="context"/> is connected to.
+        /// Lists the virtual machines of the host that <paramref name="context"/> is connected to
+        /// or, without a connection, of the host it names, through a connection of its own.
         /// </summary>
         public override void Initialize(ViewInitializationContext context)
         {
-            if (context == null || context.Manager == null)
+            if (context == null || (context.Manager == null && string.IsNullOrEmpty(context.Target)))
             {
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid context", "context"));
             }
 
+            this.manager = context.Manager ?? new HyperVManager(context.Target, null, null);
             this.lHeader.Text = string.Format("Virtual machines on {0}", context.Target);
+            this.RefreshGuests();
+        }
+
+        /// <summary>
+        /// Lists the host's virtual machines as they now are; the machine chosen before is chosen
+        /// again, and reported as the view's new state.
+        /// </summary>
+        public void RefreshGuests()
+        {
+            string selectedId = this.selectedGuest != null ? this.selectedGuest.Id : null;
             this.lvGuests.BeginUpdate();
             try
             {
                 this.lvGuests.Items.Clear();
-                foreach (GuestInfo guest in context.Manager.GetGuest())
+                foreach (GuestInfo guest in this.manager.GetGuest())
                 {
                     ListViewItem item = new ListViewItem(guest.Name) { Tag = guest };
                     item.SubItems.Add(guest.State.ToString());
                     this.lvGuests.Items.Add(item);
+                    item.Selected = guest.Id == selectedId;
                 }
             }
             finally

@@ -10,17 +10,17 @@ using RalnoTor.UIExtensions.Wizards;
 namespace LanreNo.Commander.Wizards.EnableReplication
 {
     /// <summary>
-    /// The replication commands on a machine: the enable-replication wizard (forward, or reverse
-    /// after a failover), failover of a replica to a recovery point, and resuming replication.
+    /// The replication commands on a machine: the enable-replication wizard (forward, reverse
+    /// after a failover, or extended from a replica onward), failover of a replica to a recovery point, and resuming replication.
     /// </summary>
     internal static class ReplicationCommand
     {
         /// <summary>
         /// Runs the enable-replication wizard for a machine of the manager's host.
         /// </summary>
-        public static void EnableReplication(IWin32Window owner, HyperVManager manager, UIService uiService, GuestInfo guest, bool reverse)
+        public static void EnableReplication(IWin32Window owner, HyperVManager manager, UIService uiService, GuestInfo guest, bool reverse, bool extended)
         {
-            using (Wizard wizard = CreateWizard(manager, guest, reverse, uiService))
+            using (Wizard wizard = CreateWizard(manager, guest, reverse, extended, uiService))
             {
                 uiService.ShowDialog(owner, wizard);
             }
@@ -28,9 +28,10 @@ namespace LanreNo.Commander.Wizards.EnableReplication
 
         /// <summary>
         /// Makes the wizard: the connection parameters, the recovery history, the initial
-        /// replication method and the summary, over new settings for the machine.
+        /// replication method and the summary, over new settings for the machine (extended
+        /// settings replicate a replica onward).
         /// </summary>
-        internal static Wizard CreateWizard(HyperVManager manager, GuestInfo guest, bool reverse, IWizardUIService uiService)
+        internal static Wizard CreateWizard(HyperVManager manager, GuestInfo guest, bool reverse, bool extended, IWizardUIService uiService)
         {
             ReplicationSettings settings = new ReplicationSettings
             {
@@ -38,6 +39,7 @@ namespace LanreNo.Commander.Wizards.EnableReplication
                 VirtualSystemId = guest.Id,
                 VirtualSystemName = guest.Name,
                 IsReverseReplicationSettings = reverse,
+                IsExtendedReplication = extended,
                 RecoveryConnectionPort = 80,
                 AuthenticationType = ReplicationAuthentication.Integrated,
                 CompressData = true,
