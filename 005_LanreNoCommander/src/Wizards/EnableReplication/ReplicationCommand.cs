@@ -11,7 +11,8 @@ namespace LanreNo.Commander.Wizards.EnableReplication
 {
     /// <summary>
     /// The replication commands on a machine: the enable-replication wizard (forward, reverse
-    /// after a failover, or extended from a replica onward), failover of a replica to a recovery point, and resuming replication.
+    /// after a failover, or extended from a replica onward), failover of a replica to a recovery
+    /// point, and resuming replication.
     /// </summary>
     internal static class ReplicationCommand
     {
