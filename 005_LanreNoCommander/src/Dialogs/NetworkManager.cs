@@ -58,7 +58,7 @@ namespace LanreNo.Commander.Dialogs
             this.Controls.Add(this.tree);
             this.Controls.Add(footer);
 
-            this.VirtualNetworkManager.Changed += (sender, e) => this.Rebuild();
+            this.VirtualNetworkManager.Changed += (sender, e) => { this.Rebuild(); this.butApply.Enabled |= this.VirtualNetworkManager.IsDirty; };
             this.Rebuild();
         }
 

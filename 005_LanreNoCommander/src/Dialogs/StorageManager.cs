@@ -54,7 +54,7 @@ namespace LanreNo.Commander.Dialogs
             this.Controls.Add(footer);
 
             this.globalFcSettingsItem = new GlobalFcSettingsItem(this);
-            this.StoragePoolManager.Changed += (sender, e) => this.Rebuild();
+            this.StoragePoolManager.Changed += (sender, e) => { this.Rebuild(); this.butApply.Enabled |= this.StoragePoolManager.IsDirty; };
             this.Rebuild();
         }
 
