@@ -268,18 +268,36 @@ namespace System.Management
 
         /// <summary>
         /// ModifyServiceSettings(SettingData, out Job): sets the values given on the service's
-        /// setting data.
+        /// setting data; a MAC address that is not 12 hexadecimal digits, or a WWPN or WWNN that is
+        /// not 16, fails the job as an invalid parameter and nothing is set.
         /// </summary>
         [HostMethod("Msvm_VirtualSystemManagementService", "ModifyServiceSettings")]
         private static uint ModifyServiceSettings(MethodCall call)
         {
             CimInstance values = CimXml.Parse((string)call.In["SettingData"]);
             CimInstance stored = call.InstancesOf("Msvm_VirtualSystemManagementServiceSettingData").First();
-            foreach (CimProperty property in values.Class.Properties.Where(p => values[p.Name] != null))
+            var given = values.Class.Properties.Where(p => values[p.Name] != null).ToList();
+            CimProperty invalid = given.FirstOrDefault(p => !Fits(p.Name, values[p.Name]));
+            if (invalid != null)
+            {
+                string error = "The value '" + values[invalid.Name] + "' of " + invalid.Name + " is not a valid address.";
+                return ConcreteJob.Failed(call, "Modifying the service settings", new[] { ConcreteJob.Error(call, InvalidParameter, error, stored) }, stored);
+            }
+            foreach (CimProperty property in given)
             {
                 stored[property.Name] = values[property.Name];
             }
             return call.CompletedJob("Modifying the service settings", stored);
+        }
+
+        /// <summary>
+        /// Tells whether a service setting's value fits it: a MAC address takes 12 hexadecimal
+        /// digits, a WWPN or WWNN 16, any other setting any value.
+        /// </summary>
+        private static bool Fits(string name, object value)
+        {
+            int digits = name.EndsWith("MacAddress", StringComparison.Ordinal) ? 12 : (name.Contains("WW") ? 16 : 0);
+            return digits == 0 || (value is string && ((string)value).Length == digits && ((string)value).All(Uri.IsHexDigit));
         }
 
         /// <summary>
