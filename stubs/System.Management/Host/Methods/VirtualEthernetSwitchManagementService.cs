@@ -1,6 +1,6 @@
 // Stand-in for the methods of Msvm_VirtualEthernetSwitchManagementService: the Hyper-V host
-// stand-in creates and removes virtual switches, their ports (with the host's internal ports and
-// LAN endpoints behind them) and the ports' feature settings in its store.
+// stand-in creates and removes virtual switches, their ports (with the host's internal ports, LAN
+// endpoints and host network adapters behind them) and the ports' feature settings in its store.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -219,8 +219,8 @@ namespace System.Management
         /// <summary>
         /// Adds a port to a switch: its allocation settings, the switch port and, where it
         /// connects the host (HostResource names the host's computer system), the host's internal
-        /// port with a MAC address from the host's range, joined through two LAN endpoints. An
-        /// external card it connects is marked bound.
+        /// port with a MAC address from the host's range, joined through two LAN endpoints, and
+        /// the host's network adapter of it. An external card it connects is marked bound.
         /// </summary>
         private static CimInstance AddPort(MethodCall call, CimInstance settings, CimInstance values)
         {
@@ -250,12 +250,68 @@ namespace System.Management
                 internalPort["NetworkAddresses"] = new[] { mac };
                 call.Link("Msvm_SystemDevice", target, internalPort);
                 call.Link("Msvm_ActiveConnection", Endpoint(call, switchPort), Endpoint(call, internalPort));
+                AddHostAdapter(call, internalPort);
             }
             else if (target != null && target.Class.IsA("Msvm_ExternalEthernetPort"))
             {
                 target["IsBound"] = true;
             }
             return port;
+        }
+
+        /// <summary>
+        /// Makes the host's network adapter of an internal port, "vEthernet (port name)" with the
+        /// port's GUID and MAC address, and its IP configuration (no address yet, last in the
+        /// binding order).
+        /// </summary>
+        private static void AddHostAdapter(MethodCall call, CimInstance internalPort)
+        {
+            const string cimv2 = @"root\cimv2";
+            const string name = "Hyper-V Virtual Ethernet Adapter";
+            var adapters = call.Host.InstancesOf(cimv2, "Win32_NetworkAdapter");
+            var configurations = call.Host.InstancesOf(cimv2, "Win32_NetworkAdapterConfiguration");
+            uint index = adapters.Select(a => (uint)a["Index"]).DefaultIfEmpty(0u).Max() + 1;
+            uint interfaceIndex = adapters.Select(a => (uint)a["InterfaceIndex"]).DefaultIfEmpty(0u).Max() + 1;
+            int count = adapters.Count(a => ((string)a["Name"]).StartsWith(name, StringComparison.Ordinal));
+
+            var adapter = new CimInstance(Seed.GetClass("Win32_NetworkAdapter"), call.Host, cimv2);
+            adapter["CreationClassName"] = "Win32_NetworkAdapter";
+            adapter["DeviceID"] = index.ToString(CultureInfo.InvariantCulture);
+            adapter["SystemCreationClassName"] = "Win32_ComputerSystem";
+            adapter["SystemName"] = internalPort["SystemName"];
+            adapter["Name"] = count == 0 ? name : name + " #" + (count + 1);
+            adapter["NetConnectionID"] = "vEthernet (" + internalPort["ElementName"] + ")";
+            adapter["GUID"] = "{" + internalPort["Name"] + "}";
+            adapter["Speed"] = 10000000000UL;
+            adapter["NetConnectionStatus"] = 2;
+            string mac = (string)internalPort["PermanentAddress"];
+            adapter["MACAddress"] = mac == null ? null : string.Join(":", Enumerable.Range(0, 6).Select(i => mac.Substring(2 * i, 2)));
+            adapter["InterfaceIndex"] = interfaceIndex;
+            adapter["Index"] = index;
+            adapter["PhysicalAdapter"] = false;
+            call.Host.Add(adapter);
+
+            var configuration = new CimInstance(Seed.GetClass("Win32_NetworkAdapterConfiguration"), call.Host, cimv2);
+            configuration["InstanceID"] = adapter["DeviceID"];
+            configuration["Index"] = index;
+            configuration["InterfaceIndex"] = interfaceIndex;
+            configuration["IPAddress"] = new string[0];
+            configuration["IPConnectionMetric"] = configurations.Select(c => (uint)c["IPConnectionMetric"]).DefaultIfEmpty(0u).Max() + 10;
+            call.Host.Add(configuration);
+        }
+
+        /// <summary>
+        /// Removes an internal port with the host's network adapter of it and its configuration.
+        /// </summary>
+        private static void RemoveHostAdapter(MethodCall call, CimInstance internalPort)
+        {
+            const string cimv2 = @"root\cimv2";
+            foreach (CimInstance adapter in call.Host.InstancesOf(cimv2, "Win32_NetworkAdapter").Where(a => (string)a["GUID"] == "{" + internalPort["Name"] + "}"))
+            {
+                call.Host.InstancesOf(cimv2, "Win32_NetworkAdapterConfiguration").Where(c => Equals(c["Index"], adapter["Index"])).ToList().ForEach(call.Host.Remove);
+                call.Host.Remove(adapter);
+            }
+            call.Host.Remove(internalPort);
         }
 
         /// <summary>
@@ -269,7 +325,7 @@ namespace System.Management
                 {
                     foreach (CimInstance other in call.Host.Related(endpoint, "Msvm_LANEndpoint", null, null, null))
                     {
-                        call.Host.Related(other, "Msvm_InternalEthernetPort", null, null, null).ForEach(call.Host.Remove);
+                        call.Host.Related(other, "Msvm_InternalEthernetPort", null, null, null).ForEach(internalPort => RemoveHostAdapter(call, internalPort));
                         call.Host.Remove(other);
                     }
                     call.Host.Remove(endpoint);
