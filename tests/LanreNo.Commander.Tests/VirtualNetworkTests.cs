@@ -184,6 +184,22 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
+        public void HostRefusesAMacOrWwpnRangeThatIsNotHexadecimal()
+        {
+            using (var host = new HyperVManager("127.0.14.2", null, null))
+            {
+                string error;
+                Assert.False(host.SetManagementServiceSetting(new Hashtable { { HyperVManager.MinimumMacAddressProperty, "00155D01GG00" } }, out error));
+                Assert.Contains("00155D01GG00", error);
+                Assert.False(host.SetManagementServiceSetting(new Hashtable { { HyperVManager.MinimumWWPNAddressProperty, "ZZ03FF4CFC2E1000" } }, out error));
+                Assert.Contains("ZZ03FF4CFC2E1000", error);
+                var settings = new Hashtable { { HyperVManager.MinimumMacAddressProperty, string.Empty }, { HyperVManager.MinimumWWPNAddressProperty, string.Empty } };
+                host.GetManagementServiceSetting(settings);
+                Assert.Equal(new object[] { "00155D010200", "C003FF4CFC2E0000" }, new[] { settings[HyperVManager.MinimumMacAddressProperty], settings[HyperVManager.MinimumWWPNAddressProperty] });
+            }
+        }
+
+        [Fact]
         public void RefusesAnInvalidBindingOrNetworkList()
         {
             Assert.Throws<ArgumentException>(() => new VirtualNetwork.VirtualNetworkBindingInfo("x", VPortConnectionType.External, false, 0, null, new[] { new SwitchEthernetPort() }));
@@ -273,6 +289,38 @@ namespace LanreNo.Commander.Tests
                 Assert.True(Find<CheckedListBox>(dialog.CurrentView).GetItemChecked(0));
                 Assert.Equal(EnabledState.Enabled, dialog.VirtualNetworkManager.GetVirtualNetworks(DeviceStatus.Existing, DeviceStatus.Unknown)
                     .Single(n => n.Name == "External Switch").Extensions.Single(e => e.Name == "Microsoft NDIS Capture").EnabledState);
+            }
+        }
+
+        [Fact]
+        public void OkKeepsAnAddedSwitchWithItsHostConnectionAndAnAddedPool()
+        {
+            using (var host = new HyperVManager("127.0.14.1", null, null))
+            {
+                using (var dialog = new NetworkManager(host, this.uiService))
+                using (var storage = new StorageManager(host, this.uiService))
+                {
+                    dialog.Show();
+                    dialog.NavigateToItem<NewVirtualNetworkItem>(i => true);
+                    Find<TextBox>(dialog.CurrentView, "txtName").Text = "LabInternal";
+                    Find<RadioButton>(dialog.CurrentView, "rbutInternal").Checked = true;
+                    Find<Button>(dialog.CurrentView, "butAdd").PerformClick();
+                    storage.Show();
+                    storage.NavigateToItem<NewStorageResourcePoolItem>(i => true);
+                    Find<TextBox>(storage.CurrentView, "txtName").Text = "EmptyPool";
+                    Find<Button>(storage.CurrentView, "butAdd").PerformClick();
+                    foreach (Form form in new Form[] { dialog, storage })
+                    {
+                        form.Controls.OfType<Panel>().SelectMany(p => p.Controls.OfType<Button>()).Single(b => b.Text == "OK").PerformClick();
+                        Assert.Equal(DialogResult.OK, form.DialogResult);
+                    }
+                }
+                using (var dialog = new NetworkManager(host, this.uiService))
+                {
+                    Assert.Contains(dialog.VirtualNetworkManager.GetVirtualNetworks(DeviceStatus.Existing, DeviceStatus.Unknown), n => n.Name == "LabInternal");
+                    Assert.True(dialog.CanNavigateToItem("vEthernet (LabInternal)"));
+                    Assert.Contains(new StorageManager(host, this.uiService).StoragePoolManager.GetPools(), p => p.Name == "EmptyPool");
+                }
             }
         }
 
