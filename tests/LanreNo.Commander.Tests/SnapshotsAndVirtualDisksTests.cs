@@ -73,6 +73,24 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
+        public void RenamingASnapshotLeavesTheMachinesName()
+        {
+            using (var manager = new HyperVManager("127.0.13.1", null, null))
+            {
+                GuestInfo info = manager.GetGuest().Single(g => g.Name == "Build Agent");
+                var guest = new GuestDefinition(manager, info.Id, info.Name);
+                string errors;
+                Assert.True(guest.AddSnapshot(out errors), errors);
+                Snapshot first = Tree(manager, guest).Single();
+                first.Name = "Before update";
+                Assert.True(guest.RenameSnapshot(first, out errors), errors);
+                Assert.Equal("Build Agent", manager.GetGuest().Single(g => g.Id == info.Id).Name);
+                Assert.True(guest.AddSnapshot(out errors), errors);
+                Assert.StartsWith("Build Agent - (", Tree(manager, guest).Single().Children.Single().Name);
+            }
+        }
+
+        [Fact]
         public void DisksAreCreatedReadAndChangedThroughTheModel()
         {
             using (var manager = new HyperVManager(".", null, null))

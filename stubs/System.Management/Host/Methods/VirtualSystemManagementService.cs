@@ -195,7 +195,8 @@ namespace System.Management
 
         /// <summary>
         /// ModifySystemSettings(SystemSettings, out Job): copies the values onto the stored
-        /// settings its keys name; the machine takes the settings' name.
+        /// settings its keys name; a machine takes the name of its realized settings (not of a
+        /// snapshot's).
         /// </summary>
         [HostMethod("Msvm_VirtualSystemManagementService", "ModifySystemSettings")]
         private static uint ModifySystemSettings(MethodCall call)
@@ -208,7 +209,7 @@ namespace System.Management
             }
             stored.CopyFrom(settings);
             CimInstance system = call.InstancesOf("CIM_ComputerSystem").FirstOrDefault(s => string.Equals((string)s["Name"], (string)stored["VirtualSystemIdentifier"], StringComparison.OrdinalIgnoreCase));
-            if (system != null && stored["ElementName"] != null)
+            if (system != null && stored["ElementName"] != null && (string)stored["VirtualSystemType"] == VirtualSystemDefinitions.Realized)
             {
                 system["ElementName"] = stored["ElementName"];
             }
