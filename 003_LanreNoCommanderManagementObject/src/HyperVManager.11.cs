@@ -863,6 +863,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         if (resourceData == null)
                         {
                             Tracer.TraceError("HyperVManager.AddNewDiskV3: failed to obtain resource allocation settings for drive.");
+                            errors = string.Format(AssemblyResources.Resource.ErrorNoDefaultSettingsFormat, disk.ResourceSubtypeV2);
                             return false;
                         }
 
@@ -906,6 +907,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         if (resourceData == null)
                         {
                             Tracer.TraceError("HyperVManager.AddNewDiskV3: failed to obtain resource allocation settings for disk.");
+                            errors = string.Format(AssemblyResources.Resource.ErrorNoDefaultSettingsFormat, disk.ExtentResourceSubtypeV2);
                             return false;
                         }
 

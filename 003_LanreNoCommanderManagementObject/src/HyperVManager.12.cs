@@ -103,11 +103,12 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                         if (String.IsNullOrEmpty(disk.ExtentPath))
                         { // create a new extent
-                            using (ManagementObject resourceSettingData = GetResourceAllocationsettingDataDefault(Scope, ResourceType.StorageExtent, disk.ExtentResourceSubtypeV2, null))
+                            using (ManagementObject resourceSettingData = GetResourceAllocationsettingDataDefault(Scope, ResourceType.HardDiskImage, disk.ExtentResourceSubtypeV2, null))
                             {
                                 if (resourceSettingData == null)
                                 {
                                     Tracer.TraceError("HyperVManager.UpdateDiskV3: failed to obtain resource allocation settings for disk.");
+                                    errors = string.Format(AssemblyResources.Resource.ErrorNoDefaultSettingsFormat, disk.ExtentResourceSubtypeV2);
 
                                     return false;
                                 }

@@ -91,6 +91,26 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
+        public void IsoImagesGoIntoNewAndEmptyDvdDrives()
+        {
+            using (var manager = new HyperVManager("127.0.13.2", null, null))
+            {
+                GuestInfo info = manager.GetGuest().Single(g => g.Name == "Build Agent");
+                var guest = new GuestDefinition(manager, info.Id, info.Name) { CanAcceptChanges = true };
+                DiskDrive empty = guest.IDEControllers.SelectMany(c => c.Disks).OfType<GuestDVDDrive>().Single();
+                empty.Connection = @"C:\ISO\Tools.iso";
+                empty.Owner.AddDisk(new GuestDVDDrive { Name = "DVD Drive", Address = "1", Connection = @"C:\ISO\Drivers.iso", Status = DeviceStatus.Added });
+                empty.Owner.Status |= DeviceStatus.Modified;
+                guest.IDEControllers = (Controller[])guest.IDEControllers.Clone();
+                string errors;
+                Assert.True(guest.Save(out errors), errors);
+
+                guest = new GuestDefinition(manager, info.Id, info.Name);
+                Assert.Equal(new[] { @"C:\ISO\Drivers.iso", @"C:\ISO\Tools.iso" }, guest.IDEControllers.SelectMany(c => c.Disks).OfType<GuestDVDDrive>().Select(d => d.Connection).OrderBy(c => c));
+            }
+        }
+
+        [Fact]
         public void DisksAreCreatedReadAndChangedThroughTheModel()
         {
             using (var manager = new HyperVManager(".", null, null))

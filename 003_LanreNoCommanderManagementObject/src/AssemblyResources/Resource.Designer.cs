@@ -131,6 +131,14 @@ namespace LanreNo.Commander.ManagementObjectModel.AssemblyResources {
             }
         }
         /// <summary>
+        ///   Looks up a localized string similar to The host has no default settings for {0}.
+        /// </summary>
+        internal static string ErrorNoDefaultSettingsFormat {
+            get {
+                return ResourceManager.GetString("ErrorNoDefaultSettingsFormat", resourceCulture);
+            }
+        }
+        /// <summary>
         ///   Looks up a localized string similar to The operation timed out.
         /// </summary>
         internal static string ErrorTimeout {

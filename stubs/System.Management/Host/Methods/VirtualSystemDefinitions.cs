@@ -267,7 +267,7 @@ namespace System.Management
         {
             var hostResource = resource["HostResource"] as string[];
             return resource.Class.IsA("Msvm_StorageAllocationSettingData") && 31.Equals(Convert.ToInt32(resource["ResourceType"])) &&
-                hostResource != null && hostResource.Length > 0 && !string.IsNullOrEmpty(hostResource[0]);
+                (string)resource["ResourceSubType"] == "Microsoft:Hyper-V:Virtual Hard Disk" && hostResource != null && hostResource.Length > 0 && !string.IsNullOrEmpty(hostResource[0]);
         }
 
         /// <summary>
