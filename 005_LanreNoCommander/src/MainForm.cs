@@ -283,7 +283,7 @@ namespace LanreNo.Commander
                 return;
             }
 
-            GuestDefinition model = new GuestDefinition(this.selectedGuest) { CanAcceptChanges = true };
+            GuestDefinition model = new GuestDefinition(this.selectedGuest) { CanAcceptChanges = this.selectedGuest.State == GuestState.Off };
             UIService uiService = (UIService)this.services.GetService(typeof(UIService));
             using (TDialog dialog = createDialog(model))
             {
