@@ -273,8 +273,8 @@ namespace LanreNo.Commander
 
         /// <summary>
         /// Removes what the user chooses in the dialog from the selected machine (drives and SCSI
-        /// controllers, network adapters or Fibre Channel adapters), then shows the errors of a
-        /// failed removal and the machine as it now is.
+        /// controllers, network adapters or Fibre Channel adapters) while it is off (the details
+        /// view's rule), then shows the errors of a failed removal and the machine as it now is.
         /// </summary>
         private void OnRemoveHardware<TDialog>(Func<GuestDefinition, TDialog> createDialog, Removal<TDialog> remove) where TDialog : Form
         {
@@ -288,7 +288,7 @@ namespace LanreNo.Commander
             using (TDialog dialog = createDialog(model))
             {
                 string errors;
-                if (uiService.ShowDialog(this, dialog) == DialogResult.OK && !remove(model, dialog, out errors))
+                if (uiService.ShowDialog(this, dialog) == DialogResult.OK && model.CanAcceptChanges && !remove(model, dialog, out errors))
                 {
                     uiService.ShowError(errors);
                 }
