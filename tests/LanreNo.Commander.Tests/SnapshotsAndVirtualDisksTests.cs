@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using LanreNo.Commander.ManagementObjectModel;
+using LanreNo.Commander.Wizards.VirtualDisk;
+using RalnoTor.UIExtensions.Wizards;
 using Xunit;
 
 namespace LanreNo.Commander.Tests
@@ -107,6 +111,28 @@ namespace LanreNo.Commander.Tests
 
                 guest = new GuestDefinition(manager, info.Id, info.Name);
                 Assert.Equal(new[] { @"C:\ISO\Drivers.iso", @"C:\ISO\Tools.iso" }, guest.IDEControllers.SelectMany(c => c.Disks).OfType<GuestDVDDrive>().Select(d => d.Connection).OrderBy(c => c));
+            }
+        }
+
+        [Fact]
+        public void TheNewDiskPageTakesNameFormatTypeAndSize()
+        {
+            var context = new VirtualDiskOperationContext { Action = VirtualDiskOperation.Create, Path = @"C:\Disks\New Virtual Hard Disk.vhdx", Type = VirtualDiskType.Dynamic, Format = VirtualDiskFormat.VHDX, MaxSize = 127UL << 30 };
+            var page = new VHDCreateOptions();
+            using (var wizard = new Wizard(new WizardDefinition(), page) { TransientData = context })
+            {
+                wizard.Show();
+                Func<string, object> field = name => typeof(VHDCreateOptions).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+                Assert.Equal("New Virtual Hard Disk", ((TextBox)field("txtName")).Text);
+                ((TextBox)field("txtName")).Text = "data";
+                ((ComboBox)field("cbFormat")).SelectedIndex = 0;
+                ((ComboBox)field("cbType")).SelectedIndex = 0;
+                ((TextBox)field("txtSize")).Text = "5";
+                Assert.Equal(@"C:\Disks\data.vhd", context.Path);
+                Assert.Equal(new object[] { VirtualDiskFormat.VHD, VirtualDiskType.Fixed, 5UL << 30 }, new object[] { context.Format, context.Type, context.MaxSize });
+
+                ((TextBox)field("txtSize")).Text = "5000";
+                Assert.Equal("Enter a whole number of GB from 1 to 2048.", ((ErrorProvider)field("errorProvider")).GetError((TextBox)field("txtSize")));
             }
         }
 

@@ -14,7 +14,8 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
     internal static class VirtualDiskCommand
     {
         /// <summary>
-        /// Name of a new disk, created dynamic, VHDX and of 127 GB, as the host's own default.
+        /// Name the new disk page starts with, and its other defaults: dynamic, VHDX and 127 GB,
+        /// as the host's own default.
         /// </summary>
         private const string NewDiskName = "New Virtual Hard Disk.vhdx";
 
@@ -65,7 +66,8 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                 }
             }
 
-            WizardPage[] pages = action == VirtualDiskOperation.Convert ? new WizardPage[] { new VHDConvertOptions(), new Summary() }
+            WizardPage[] pages = action == VirtualDiskOperation.Create ? new WizardPage[] { new VHDCreateOptions(), new Summary() }
+                : action == VirtualDiskOperation.Convert ? new WizardPage[] { new VHDConvertOptions(), new Summary() }
                 : action == VirtualDiskOperation.Expand ? new WizardPage[] { new VHDExpandOptions(), new Summary() }
                 : new WizardPage[] { new Summary() };
             WizardDefinition definition = new WizardDefinition { Title = "Virtual Disk Manager", Context = manager, Finish = DiskManager.VDActionFromWizard };
