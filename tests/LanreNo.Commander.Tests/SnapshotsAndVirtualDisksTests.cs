@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
 using LanreNo.Commander.ManagementObjectModel;
+using LanreNo.Commander.Wizards.VirtualDisk;
+using RalnoTor.UIExtensions.Wizards;
 using Xunit;
 
 namespace LanreNo.Commander.Tests
@@ -69,6 +73,66 @@ namespace LanreNo.Commander.Tests
                 Assert.Equal(GuestState.Off, manager.GetGuest().Single(g => g.Id == info.Id).State);
                 Assert.True(guest.DeleteSnapshot(second.InstanceId, out errors), errors);
                 Assert.Null(Tree(manager, guest));
+            }
+        }
+
+        [Fact]
+        public void RenamingASnapshotLeavesTheMachinesName()
+        {
+            using (var manager = new HyperVManager("127.0.13.1", null, null))
+            {
+                GuestInfo info = manager.GetGuest().Single(g => g.Name == "Build Agent");
+                var guest = new GuestDefinition(manager, info.Id, info.Name);
+                string errors;
+                Assert.True(guest.AddSnapshot(out errors), errors);
+                Snapshot first = Tree(manager, guest).Single();
+                first.Name = "Before update";
+                Assert.True(guest.RenameSnapshot(first, out errors), errors);
+                Assert.Equal("Build Agent", manager.GetGuest().Single(g => g.Id == info.Id).Name);
+                Assert.True(guest.AddSnapshot(out errors), errors);
+                Assert.StartsWith("Build Agent - (", Tree(manager, guest).Single().Children.Single().Name);
+            }
+        }
+
+        [Fact]
+        public void IsoImagesGoIntoNewAndEmptyDvdDrives()
+        {
+            using (var manager = new HyperVManager("127.0.13.2", null, null))
+            {
+                GuestInfo info = manager.GetGuest().Single(g => g.Name == "Build Agent");
+                var guest = new GuestDefinition(manager, info.Id, info.Name) { CanAcceptChanges = true };
+                DiskDrive empty = guest.IDEControllers.SelectMany(c => c.Disks).OfType<GuestDVDDrive>().Single();
+                empty.Connection = @"C:\ISO\Tools.iso";
+                empty.Owner.AddDisk(new GuestDVDDrive { Name = "DVD Drive", Address = "1", Connection = @"C:\ISO\Drivers.iso", Status = DeviceStatus.Added });
+                empty.Owner.Status |= DeviceStatus.Modified;
+                guest.IDEControllers = (Controller[])guest.IDEControllers.Clone();
+                string errors;
+                Assert.True(guest.Save(out errors), errors);
+
+                guest = new GuestDefinition(manager, info.Id, info.Name);
+                Assert.Equal(new[] { @"C:\ISO\Drivers.iso", @"C:\ISO\Tools.iso" }, guest.IDEControllers.SelectMany(c => c.Disks).OfType<GuestDVDDrive>().Select(d => d.Connection).OrderBy(c => c));
+            }
+        }
+
+        [Fact]
+        public void TheNewDiskPageTakesNameFormatTypeAndSize()
+        {
+            var context = new VirtualDiskOperationContext { Action = VirtualDiskOperation.Create, Path = @"C:\Disks\New Virtual Hard Disk.vhdx", Type = VirtualDiskType.Dynamic, Format = VirtualDiskFormat.VHDX, MaxSize = 127UL << 30 };
+            var page = new VHDCreateOptions();
+            using (var wizard = new Wizard(new WizardDefinition(), page) { TransientData = context })
+            {
+                wizard.Show();
+                Func<string, object> field = name => typeof(VHDCreateOptions).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(page);
+                Assert.Equal("New Virtual Hard Disk", ((TextBox)field("txtName")).Text);
+                ((TextBox)field("txtName")).Text = "data";
+                ((ComboBox)field("cbFormat")).SelectedIndex = 0;
+                ((ComboBox)field("cbType")).SelectedIndex = 0;
+                ((TextBox)field("txtSize")).Text = "5";
+                Assert.Equal(@"C:\Disks\data.vhd", context.Path);
+                Assert.Equal(new object[] { VirtualDiskFormat.VHD, VirtualDiskType.Fixed, 5UL << 30 }, new object[] { context.Format, context.Type, context.MaxSize });
+
+                ((TextBox)field("txtSize")).Text = "5000";
+                Assert.Equal("Enter a whole number of GB from 1 to 2048.", ((ErrorProvider)field("errorProvider")).GetError((TextBox)field("txtSize")));
             }
         }
 
