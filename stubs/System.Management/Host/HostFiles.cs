@@ -14,7 +14,7 @@ namespace System.Management
     /// </summary>
     internal static class HostFiles
     {
-        private const string Cimv2 = @"root\cimv2";
+        internal const string Cimv2 = @"root\cimv2";
 
         private static readonly string[] fileClasses = { "Win32_LogicalDisk", "CIM_LogicalFile", "Win32_LogicalDiskRootDirectory", "Win32_Subdirectory", "CIM_DirectoryContainsFile" };
 

@@ -266,15 +266,14 @@ namespace System.Management
         /// </summary>
         private static void AddHostAdapter(MethodCall call, CimInstance internalPort)
         {
-            const string cimv2 = @"root\cimv2";
             const string name = "Hyper-V Virtual Ethernet Adapter";
-            var adapters = call.Host.InstancesOf(cimv2, "Win32_NetworkAdapter");
-            var configurations = call.Host.InstancesOf(cimv2, "Win32_NetworkAdapterConfiguration");
+            var adapters = call.Host.InstancesOf(HostFiles.Cimv2, "Win32_NetworkAdapter");
+            var configurations = call.Host.InstancesOf(HostFiles.Cimv2, "Win32_NetworkAdapterConfiguration");
             uint index = adapters.Select(a => (uint)a["Index"]).DefaultIfEmpty(0u).Max() + 1;
             uint interfaceIndex = adapters.Select(a => (uint)a["InterfaceIndex"]).DefaultIfEmpty(0u).Max() + 1;
             int count = adapters.Count(a => ((string)a["Name"]).StartsWith(name, StringComparison.Ordinal));
 
-            var adapter = new CimInstance(Seed.GetClass("Win32_NetworkAdapter"), call.Host, cimv2);
+            var adapter = new CimInstance(Seed.GetClass("Win32_NetworkAdapter"), call.Host, HostFiles.Cimv2);
             adapter["CreationClassName"] = "Win32_NetworkAdapter";
             adapter["DeviceID"] = index.ToString(CultureInfo.InvariantCulture);
             adapter["SystemCreationClassName"] = "Win32_ComputerSystem";
@@ -291,7 +290,7 @@ namespace System.Management
             adapter["PhysicalAdapter"] = false;
             call.Host.Add(adapter);
 
-            var configuration = new CimInstance(Seed.GetClass("Win32_NetworkAdapterConfiguration"), call.Host, cimv2);
+            var configuration = new CimInstance(Seed.GetClass("Win32_NetworkAdapterConfiguration"), call.Host, HostFiles.Cimv2);
             configuration["InstanceID"] = adapter["DeviceID"];
             configuration["Index"] = index;
             configuration["InterfaceIndex"] = interfaceIndex;
@@ -305,10 +304,9 @@ namespace System.Management
         /// </summary>
         private static void RemoveHostAdapter(MethodCall call, CimInstance internalPort)
         {
-            const string cimv2 = @"root\cimv2";
-            foreach (CimInstance adapter in call.Host.InstancesOf(cimv2, "Win32_NetworkAdapter").Where(a => (string)a["GUID"] == "{" + internalPort["Name"] + "}"))
+            foreach (CimInstance adapter in call.Host.InstancesOf(HostFiles.Cimv2, "Win32_NetworkAdapter").Where(a => (string)a["GUID"] == "{" + internalPort["Name"] + "}"))
             {
-                call.Host.InstancesOf(cimv2, "Win32_NetworkAdapterConfiguration").Where(c => Equals(c["Index"], adapter["Index"])).ToList().ForEach(call.Host.Remove);
+                call.Host.InstancesOf(HostFiles.Cimv2, "Win32_NetworkAdapterConfiguration").Where(c => Equals(c["Index"], adapter["Index"])).ToList().ForEach(call.Host.Remove);
                 call.Host.Remove(adapter);
             }
             call.Host.Remove(internalPort);
