@@ -101,7 +101,7 @@ namespace System.Management
 
         /// <summary>
         /// CreateReplicationRelationship(ComputerSystem, ReplicationSettingData): takes the
-        /// settings into the machine's relationship they belong to (the extended one, \1, of a
+        /// settings into the machine's relationship they belong to (the extended one, \1, only of a
         /// replica), makes the machine a primary ready to replicate, and makes its replica machine
         /// on the recovery server, which must accept this host.
         /// </summary>
@@ -117,7 +117,7 @@ namespace System.Management
             CimInstance relationship = Relationships(call.Host, system)
                 .FirstOrDefault(r => string.Equals((string)SettingsOf(call.Host, r)["InstanceID"], (string)wanted["InstanceID"], StringComparison.OrdinalIgnoreCase));
             bool extended = relationship != null && ((string)relationship["InstanceID"]).EndsWith(@"\1", StringComparison.Ordinal);
-            if (relationship == null || (ushort)relationship["ReplicationState"] != 0)
+            if (relationship == null || (ushort)relationship["ReplicationState"] != 0 || (extended && (ushort)system["ReplicationMode"] != 2))
             {
                 return Refused(call, InvalidState);
             }
