@@ -389,15 +389,19 @@ namespace LanreNo.Commander.Tests
         [Fact]
         public void OnlyAReplicaIsExtended()
         {
-            string id = Enable(this.primary, this.replica, "Database", InitialReplicationMethod.Online);
+            string primaryId = Enable(this.primary, this.replica, "Database", InitialReplicationMethod.Online);
+            string idleId = this.primary.GetGuest().Single(g => g.Name == "Build Agent").Id;
             using (var third = new HyperVManager("127.0.7.6", null, null))
             {
                 EnableReplicaServer(third);
-                var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.7.6", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
-                Assert.False(this.primary.EnableReplication(settings, out this.errors));
-                Assert.Equal("The replication state of the virtual machine does not allow this operation.", this.errors);
-                Assert.Equal(ReplicationState.Disabled, this.primary.GetReplicationSettings(id, true).ReplicationState);
-                Assert.DoesNotContain(third.GetGuest(), g => g.Id == id);
+                foreach (string id in new[] { primaryId, idleId })
+                {
+                    var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = "127.0.7.6", RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, IsExtendedReplication = true };
+                    Assert.False(this.primary.EnableReplication(settings, out this.errors));
+                    Assert.Equal("The replication state of the virtual machine does not allow this operation.", this.errors);
+                    Assert.Equal(ReplicationState.Disabled, this.primary.GetReplicationSettings(id, true).ReplicationState);
+                    Assert.DoesNotContain(third.GetGuest(), g => g.Id == id);
+                }
             }
         }
 
