@@ -406,6 +406,30 @@ namespace LanreNo.Commander.Tests
         }
 
         [Fact]
+        public void CreatedAndImportedMachinesReplicate()
+        {
+            EnableReplicaServer(this.replica);
+            using (var host = new HyperVManager("127.0.7.7", null, null))
+            {
+                var created = new VMCreationContext { Manager = host, Name = "New Machine", Generation = 1, Memory = new Memory { VirtualQuantity = 512 }, BIOS = new BIOS { BootOrder = new ushort[] { 1, 2, 3, 0 } }, NetworkAdapters = new NetworkAdapter[] { new GuestNetworkAdapter { Name = "Network Adapter", Status = DeviceStatus.Added } } };
+                Assert.True(host.CreateVM(created), created.Errors);
+                string folder = @"C:\Export" + Guid.NewGuid().ToString("N");
+                GuestInfo original = host.GetGuest().Single(g => g.Name == "Build Agent");
+                Assert.True(host.ExportGuestV3(original, folder));
+                var imported = new VMImportContext { Manager = host, Location = folder + @"\Build Agent\", CreateNewId = true, CreateDuplicateCopy = true };
+                Assert.True(host.ImportVM(imported), imported.Errors);
+                string copyId = host.GetGuest().Single(g => g.Name == "Build Agent" && g.Id != original.Id).Id;
+                foreach (string id in new[] { created.Id, copyId })
+                {
+                    var settings = new ReplicationSettings { VirtualSystemId = id, RecoveryConnection = ReplicaServer, RecoveryConnectionPort = 80, AuthenticationType = ReplicationAuthentication.Integrated, InitialReplicationMethod = InitialReplicationMethod.Online };
+                    Assert.True(host.EnableReplication(settings, out this.errors), this.errors);
+                    Assert.Equal(ReplicationState.Replicating, host.GetGuestReplicationState(id));
+                    Assert.Contains(this.replica.GetGuest(), g => g.Id == id);
+                }
+            }
+        }
+
+        [Fact]
         public void FailoverDialogListsTheRecoveryPointsOfAReplica()
         {
             string id = Enable(this.primary, this.replica, "Database", InitialReplicationMethod.Online);

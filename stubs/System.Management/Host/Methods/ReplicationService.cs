@@ -716,8 +716,13 @@ namespace System.Management
             return new KeyValuePair<WmiHost, CimInstance>(other, other == host ? null : FindSystem(other, system.Namespace, (string)system["Name"]));
         }
 
-        private static CimInstance NewRelationship(WmiHost host, CimInstance system, string suffix)
+        /// <summary>
+        /// Gives a machine (not replicating, where it has no mode yet) a relationship, idle, with
+        /// its settings: \0 primary, \1 extended.
+        /// </summary>
+        internal static CimInstance NewRelationship(WmiHost host, CimInstance system, string suffix)
         {
+            system["ReplicationMode"] = system["ReplicationMode"] ?? 0;
             string id = "Microsoft:" + system["Name"] + suffix;
             var relationship = new CimInstance(Seed.GetClass("Msvm_ReplicationRelationship"), host, system.Namespace);
             relationship["InstanceID"] = id;

@@ -288,7 +288,7 @@ namespace System.Management
         /// <summary>
         /// Stores a system of a type (planned or realized) from a definition: its settings under
         /// the identifier, copies of the resource settings (keys and parents renamed with it) and
-        /// the system itself, off.
+        /// the system itself, off; a virtual machine with its idle replication relationships.
         /// </summary>
         public static CimInstance Define(WmiHost host, string namespaceName, List<CimInstance> definition, string id, string type)
         {
@@ -307,6 +307,11 @@ namespace System.Management
             host.Add(system);
             Link(host, namespaceName, "Msvm_SettingsDefineState", "ManagedElement", system, "SettingData", settings);
             Link(host, namespaceName, "Msvm_ElementSettingData", "ManagedElement", system, "SettingData", settings);
+            if (type == Realized)
+            {
+                ReplicationService.NewRelationship(host, system, @"\0");
+                ReplicationService.NewRelationship(host, system, @"\1");
+            }
             return system;
         }
 

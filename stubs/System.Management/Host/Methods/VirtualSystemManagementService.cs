@@ -47,9 +47,9 @@ namespace System.Management
         /// <summary>
         /// DefineSystem(SystemSettings, ResourceSettings, ReferenceConfiguration, out
         /// ResultingSystem, out Job): stores a new machine, off, with its settings (a new id) and
-        /// the devices a new machine has: processor and memory, and for generation 1 two IDE
-        /// controllers, a diskette drive and two COM ports, each from its pool's default settings;
-        /// then the resources given.
+        /// its idle replication relationships and the devices a new machine has: processor and
+        /// memory, and for generation 1 two IDE controllers, a diskette drive and two COM ports,
+        /// each from its pool's default settings; then the resources given.
         /// </summary>
         [HostMethod("Msvm_VirtualSystemManagementService", "DefineSystem")]
         private static uint DefineSystem(MethodCall call)
@@ -83,6 +83,8 @@ namespace System.Management
             call.Host.Add(settings);
             call.Link("Msvm_SettingsDefineState", system, settings);
             call.Link("Msvm_ElementSettingData", system, settings);
+            ReplicationService.NewRelationship(call.Host, system, @"\0");
+            ReplicationService.NewRelationship(call.Host, system, @"\1");
 
             var devices = new List<string> { "Microsoft:Hyper-V:Processor", "Microsoft:Hyper-V:Memory" };
             if ((string)settings["VirtualSystemSubType"] != "Microsoft:Hyper-V:SubType:2")
