@@ -68,7 +68,7 @@ namespace LanreNo.Commander.Extendibility.Monitor
                 return base.Equals(obj);
 
             if (!(obj is ManagedEntityAddress))
-                throw new InvalidCastException("The 'obj' argument is not a ManagedEntityAddress");
+                return false;
 
             return Equals((ManagedEntityAddress)obj);
         }

@@ -25,7 +25,7 @@ namespace LanreNo.Commander.Tests
             Assert.True(new ManagedEntityAddress(host) == new ManagedEntityAddress(host, Guid.Empty));
             Assert.True(new ManagedEntityAddress(host) != new ManagedEntityAddress(host, guest));
             Assert.True(new ManagedEntityAddress(host, guest) != new ManagedEntityAddress(guest, host));
-            Assert.Throws<InvalidCastException>(() => new ManagedEntityAddress(host).Equals(host));
+            Assert.False(new ManagedEntityAddress(host).Equals(host));
         }
     }
 }
