@@ -56,7 +56,7 @@ namespace LanreNo.Commander.Extendibility.Monitor
                 return base.Equals(obj);
 
             if (!(obj is PolicyState))
-                throw new InvalidCastException("The 'obj' argument is not a PolicyState");
+                return false;
 
             return Equals((PolicyState)obj);
         }

@@ -15,7 +15,7 @@ namespace LanreNo.Commander.Tests
             Assert.True(warning != new PolicyState(Category.Unknown, State.Warning));
             Assert.Equal(warning.GetHashCode(), new PolicyState(Category.Processor, State.Warning).GetHashCode());
             Assert.False(warning.Equals((object)null));
-            Assert.Throws<InvalidCastException>(() => warning.Equals("Warning"));
+            Assert.False(warning.Equals("Warning"));
         }
 
         [Fact]
