@@ -25,6 +25,14 @@ namespace LanreNo.Commander.ManagementObjectModel {
 
         public CPU(CPU cpu)
             : this(cpu.LogicalProcessors, cpu.totalLogicalProcessorsOnHost) {
+            this.Reservation = cpu.Reservation;
+            this.Limit = cpu.Limit;
+            this.Weight = cpu.Weight;
+            this.LimitProcessorFeatures = cpu.LimitProcessorFeatures;
+            this.LimitCPUID = cpu.LimitCPUID;
+            this.MaxCorePerNUMANode = cpu.MaxCorePerNUMANode;
+            this.MaxNodePerSocket = cpu.MaxNodePerSocket;
+            this.PoolID = cpu.PoolID;
         }
         #endregion
 
