@@ -262,7 +262,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             // Errors from the delete are swallowed; if the target still exists, the failure shows
             // up in the Copy return code instead.
-            if (overwrite)
+            if (overwrite && this.FileExists(sourceFileName))
             {
                 try
                 {

@@ -76,6 +76,8 @@ namespace LanreNo.Commander.Tests
                 Assert.False(host.FileExists(@"C:\data\b.txt"));
                 Assert.False(host.DeleteFile(@"C:\data\b.txt"));
                 Assert.ThrowsAny<InvalidOperationException>(() => host.CopyFile(@"C:\data\none.txt", @"C:\data\c.txt", true));
+                Assert.ThrowsAny<InvalidOperationException>(() => host.CopyFile(@"C:\data\none.txt", @"C:\data\a.txt", true));
+                Assert.True(host.FileExists(@"C:\data\a.txt"));
             }
         }
 
