@@ -584,6 +584,10 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     return 1;
                 }
+                else if (i2 == 0)
+                {
+                    return -1;
+                }
                 
                 // This reads the caller's original array, not the copy being sorted, so the result
                 // depends on the first requested boot entry and not on the pair being compared.
@@ -603,9 +607,17 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     return -1;
                 }
+                else if (i2 == 3)
+                {
+                    return 1;
+                }
                 else if (i1 == 2)
                 {
-                    return i2 == 3 ? 1 : -1;
+                    return -1;
+                }
+                else if (i2 == 2)
+                {
+                    return 1;
                 }
 
                 return 0;
