@@ -237,6 +237,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     // The new disk resource is attached under the machine's synthetic floppy
                     // drive, so that drive must already exist.
+                    if (defaultSynthDriveSettings == null)
+                    {
+                        Tracer.TraceError("HyperVManager.UpdateFloppyV3: failed to locate synthetic floppy drive.");
+                        return false;
+                    }
                     newSettings[@"Parent"] = defaultSynthDriveSettings.Path.Path;
                     newSettings[@"HostResource"] = new string[] { floppyImage };
                     resources = new string[] { newSettings.GetText(System.Management.TextFormat.CimDtd20) };
