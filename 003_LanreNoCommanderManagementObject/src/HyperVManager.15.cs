@@ -898,6 +898,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         // and connecting only once binding has worked. The out parameter errors is
                         // reset by ConnectPort.
                         if (string.IsNullOrEmpty(externalConnectionPort) ||
+                            bindings.ExternalInterface == null ||
                             !BindExternalEthernetPort(managementService, bindings.ExternalInterface.Path, ref errors) ||
                             !ConnectPort(managementService, createdSwitch, bindings.ExternalInterface.Path, 
                                 externalConnectionPort, out errors))
