@@ -33,7 +33,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
                 return SystemType.MissingSnapshot;
             if (string.Equals(systemType, "Microsoft:Hyper-V:Snapshot:Replica:Standard", StringComparison.OrdinalIgnoreCase))
                 return SystemType.ReplicaSnapshot;
-            if (string.Equals(systemType, "Microsoft:Hyper-V:Snapshot:Replica:ApplicationCons", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(systemType, "Microsoft:Hyper-V:Snapshot:Replica:ApplicationConsistent", StringComparison.OrdinalIgnoreCase))
                 return SystemType.ApplicationConsistentReplicaSnapshot;
             if (string.Equals(systemType, "Microsoft:Hyper-V:Snapshot:Replica:PlannedFailover", StringComparison.OrdinalIgnoreCase))
                 return SystemType.ReplicaSnapshotWithSyncedData;
