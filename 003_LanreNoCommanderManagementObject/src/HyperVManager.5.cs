@@ -182,16 +182,17 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 Tracer.TraceError("HyperVManager.GetGuestStatus: failed to obtain VirtualSystemManagementService.");
                                 return false;
                             }
-                            // The shared parameter object is changed on each call, so concurrent
-                            // callers on different containers can overwrite each other's input.
-                            // The lock taken here covers only one container.
-                            SummaryInformationMethodParameters[settingDataParam] = new[] { settingDataPath };
+                            // Each call gets its own parameter object, so concurrent callers on
+                            // different containers do not share input.
+                            using (System.Management.ManagementBaseObject summaryParameters = VirtualSystemService.GetMethodParameters(getSummaryInformationMethod))
+                            {
+                            summaryParameters[settingDataParam] = new[] { settingDataPath };
                             // The codes pick the summary fields read below, so any field read
                             // further down must have its code in this list. 108 is the
                             // asynchronous task list, which is also the only code GetAsyncTasks
                             // asks for.
-                            SummaryInformationMethodParameters[requestedInformationParam] = new uint[] { 2, 6, 102, 103, 104, 105, 106, 108, 112 };
-                            using (System.Management.ManagementBaseObject summaryResult = VirtualSystemService.InvokeMethod(getSummaryInformationMethod, SummaryInformationMethodParameters, null))
+                            summaryParameters[requestedInformationParam] = new uint[] { 2, 6, 102, 103, 104, 105, 106, 108, 112 };
+                            using (System.Management.ManagementBaseObject summaryResult = VirtualSystemService.InvokeMethod(getSummaryInformationMethod, summaryParameters, null))
                             {
                                 if ((uint)summaryResult[returnValueParam] != 0)
                                 {
@@ -267,6 +268,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                         break;
                                     }
                                 }
+                            }
                             }
                             // Only the first guest that matches the name is used.
                             break;
