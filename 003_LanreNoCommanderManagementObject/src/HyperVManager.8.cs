@@ -472,6 +472,8 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // import location; "E:\Export" becomes "E:\Export\Virtual Hard Disks\".
                 physicalDiskLocation += @"Virtual Hard Disks\";
 
+                bool settingsFailed = false;
+
                 // update disk image locations
                 using (ManagementObject managementService = GetManagementService("Msvm_VirtualSystemManagementService", Scope))
                 {
@@ -496,6 +498,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             if (!ModifyResourceSettings(managementService, resourceSettings, ref errors))
                             {
                                 Tracer.TraceError("HyperVManager.AdjustImportedStorage: failed to update settings.");
+                                settingsFailed = true;
                                 // continue with next VHD to gather more error flags
                             }
                             else if (!context.RegisterInPlace && !CreateTemporaryVHD(context, vhdLocation, diskImage.Connection, physicalDiskLocation + diskFileInfo.Name, ref errors))
@@ -514,19 +517,19 @@ namespace LanreNo.Commander.ManagementObjectModel
                     UpdateConfigurationLocations(items, sysData);
 
                     // modify the system settings
-                    return ModifySystemSettingsV3(sysData, ref errors);
+                    return ModifySystemSettingsV3(sysData, ref errors) && !settingsFailed;
                 }
             }
             catch (Exception ex)
             {
-                // An exception that the policy does not rethrow still ends with true.
+                // An exception that the policy does not rethrow ends with false.
                 if (ExceptionPolicy.HandleException(ex))
                 {
                     throw;
                 }
             }
 
-            return true;
+            return false;
         }
             
         /// <summary>
