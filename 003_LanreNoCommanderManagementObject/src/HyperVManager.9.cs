@@ -485,7 +485,8 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 settings = new ReplicationSettings();
                             }
 
-                            settings.ReplicationMode = Utils.GetPropertyValue<ReplicationMode>(item, "ReplicationMode");
+                            replMode = Utils.GetPropertyValue<ReplicationMode>(item, "ReplicationMode");
+                            settings.ReplicationMode = replMode;
                             settings.ReplicationState = Utils.GetPropertyValue<ReplicationState>(item, HyperVManager.replicationStateProperty);
                             settings.HasTestReplica = replMode == ReplicationMode.Recovery || replMode == ReplicationMode.ExtendedReplica ? this.GetGuestHasTestReplica(item) : false;
                             container.InitializeProperty("ReplicationSettings", settings);
