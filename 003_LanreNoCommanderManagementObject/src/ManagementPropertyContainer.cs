@@ -195,7 +195,8 @@ namespace LanreNo.Commander.ManagementObjectModel
         public HyperVManager Manager { get; private set; }
 
         /// <summary>
-        /// Unlike the other members, Save takes no lock. Each distinct save callback runs once,
+        /// Save holds the lock while it gathers and clears dirty properties, but not while the
+        /// save callbacks run. Each distinct save callback runs once,
         /// however many dirty properties share it, and is passed a null property.
         /// </summary>
         public bool Save(out string errors)
@@ -203,14 +204,17 @@ namespace LanreNo.Commander.ManagementObjectModel
             errors = string.Empty;
             List<SaveData> saveCallbacks = new List<SaveData>();
             List<ManagementProperty> dirtyProperties = new List<ManagementProperty>();
-            foreach (ManagementProperty managementProperty in this.properties.Values)
+            lock (this.syncLock)
             {
-                if (null != managementProperty && managementProperty.IsDirty && null != managementProperty.SaveDataCallback)
+                foreach (ManagementProperty managementProperty in this.properties.Values)
                 {
-                    dirtyProperties.Add(managementProperty);
-                    if (!saveCallbacks.Contains(managementProperty.SaveDataCallback))
+                    if (null != managementProperty && managementProperty.IsDirty && null != managementProperty.SaveDataCallback)
                     {
-                        saveCallbacks.Add(managementProperty.SaveDataCallback);
+                        dirtyProperties.Add(managementProperty);
+                        if (!saveCallbacks.Contains(managementProperty.SaveDataCallback))
+                        {
+                            saveCallbacks.Add(managementProperty.SaveDataCallback);
+                        }
                     }
                 }
             }
@@ -233,9 +237,12 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // Clearing dirty also strips Modified from contained resources and drops new
                 // resources marked deleted.
-                foreach (var prop in dirtyProperties)
+                lock (this.syncLock)
                 {
-                    prop.IsDirty = false;
+                    foreach (var prop in dirtyProperties)
+                    {
+                        prop.IsDirty = false;
+                    }
                 }
 
                 this.OnModelSaved();
