@@ -84,9 +84,9 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// <returns>A deep-cloned twin of the called instance</returns>
         public MigrationNetworkSetting DeepClone()
         {
-            // MemberwiseClone copies fields shallowly, so the clone shares the same Tags array as
-            // the original.
+            // MemberwiseClone copies fields shallowly, so the Tags array is copied separately.
             var clone = this.MemberwiseClone() as MigrationNetworkSetting;
+            clone.Tags = this.Tags == null ? null : (string[])this.Tags.Clone();
 
             return clone;
         }
