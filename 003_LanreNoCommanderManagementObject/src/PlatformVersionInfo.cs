@@ -28,8 +28,8 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             // A null argument gives false, since this struct is never null.
             if (obj == null) return base.Equals(obj);
-            // Any non-null argument of another type throws rather than returning false.
-            if (!(obj is PlatformVersionInfo)) throw new InvalidCastException("The 'obj' argument is not a PlatformVersionInfo");
+            // Any non-null argument of another type gives false.
+            if (!(obj is PlatformVersionInfo)) return false;
             return Equals((PlatformVersionInfo)obj);
         }
 

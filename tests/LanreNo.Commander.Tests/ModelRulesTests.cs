@@ -19,7 +19,7 @@ namespace LanreNo.Commander.Tests
                 versions.ConvertAll(v => v.MajorVersion + "." + v.MinorVersion + "." + v.ServicePack));
             Assert.True(new PlatformVersionInfo(6, 3) == new PlatformVersionInfo(6, 3, 0));
             Assert.False(new PlatformVersionInfo(6, 3).Equals((object)null));
-            Assert.Throws<InvalidCastException>(() => new PlatformVersionInfo(6, 3).Equals("6.3"));
+            Assert.False(new PlatformVersionInfo(6, 3).Equals("6.3"));
         }
 
         [Fact]
