@@ -501,15 +501,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                 if (this.AllowHostConnection)
                 {
                     // When host connection is allowed but no internal interface is given, a new
-                    // one named after the switch is created, flagged Added. An empty array stays
-                    // empty, because writing index 0 of a zero-length array throws.
+                    // one named after the switch is created, flagged Added. An empty array is
+                    // replaced by a new one-element array.
                     if (this.InternalInterfaces == null || this.InternalInterfaces.Length < 1)
                     {
-                        if (this.InternalInterfaces == null)
-                        {
-                            this.InternalInterfaces = new SwitchEthernetPort[1];
-                        }
-
+                        this.InternalInterfaces = new SwitchEthernetPort[1];
                         this.InternalInterfaces[0] = new SwitchEthernetPort
                         {
                             Name = name,
