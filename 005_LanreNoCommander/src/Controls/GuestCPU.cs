@@ -88,11 +88,11 @@ namespace LanreNo.Commander.Controls
                 InitializeDerivedCPUData();
                 if (Utils.SupportHyperV3(Model.Manager))
                 {
-                    this.nupMaxCorePerNUMANode.Value = model.CPU.MaxCorePerNUMANode;
                     this.nupMaxCorePerNUMANode.Maximum = model.Manager.MaxCorePerNUMANode;
+                    this.nupMaxCorePerNUMANode.Value = Math.Min(model.CPU.MaxCorePerNUMANode, this.nupMaxCorePerNUMANode.Maximum);
 
-                    this.nupMaxNodePerSocket.Value = model.CPU.MaxNodePerSocket;
                     this.nupMaxNodePerSocket.Maximum = model.Manager.MaxNodePerSocket;
+                    this.nupMaxNodePerSocket.Value = Math.Min(model.CPU.MaxNodePerSocket, this.nupMaxNodePerSocket.Maximum);
                 }
 
                 // Enable the editable control only when the vm is editable
