@@ -154,7 +154,7 @@ namespace LanreNo.Commander.FileBrowser
             {
                 // The object is bound by the full WMI path stored when the entry was built, so
                 // that path must come from a Win32_Directory object.
-                using (var rootFolder = new ManagementObject(new ManagementPath(rootEntry.Path)))
+                using (var rootFolder = new ManagementObject(this.scope, new ManagementPath(rootEntry.Path), null))
                 {
                     if ((options & FileBrowserOptions.Directories) == FileBrowserOptions.Directories)
                     {
@@ -374,7 +374,8 @@ namespace LanreNo.Commander.FileBrowser
 
         /// <summary>
         /// CIM DATETIME text starts with yyyymmddHHMMSS, so "20010203040506.000000+000" gives
-        /// 2001-02-03 04:05:06. Only the first 14 characters are read. A field that does not parse
+        /// 2001-02-03 04:05:06. The first 14 characters are read, and the trailing UTC offset in
+        /// minutes is subtracted so the result is UTC. A field that does not parse
         /// becomes 0, and the DateTime constructor then throws for a zero year, month or day.
         /// </summary>
         private static DateTime DateTimeFromCIMDateTime(object cimDateTime)
@@ -416,7 +417,13 @@ namespace LanreNo.Commander.FileBrowser
                 seconds = 0;
             }
 
-            return new DateTime(year, month, day, hours, minutes, seconds, DateTimeKind.Utc);
+            int offsetMinutes;
+            if (raw.Length < 25 || !int.TryParse(raw.Substring(21, 4), out offsetMinutes))
+            {
+                offsetMinutes = 0;
+            }
+
+            return new DateTime(year, month, day, hours, minutes, seconds, DateTimeKind.Utc).AddMinutes(-offsetMinutes);
         }
         #endregion
     }
