@@ -126,10 +126,9 @@ namespace LanreNo.Commander.ManagementObjectModel
             if (obj == null)
                 return base.Equals(obj);
 
-            // Other types go to ExceptionPolicy; false is returned only if that call comes back.
+            // Any other type gives false.
             if (!(obj is AsyncTask))
             {
-                ExceptionPolicy.RaiseException(new InvalidCastException("The 'obj' argument is not a AsyncTask"));
                 return false;
             }
 

@@ -35,7 +35,7 @@ namespace LanreNo.Commander.Tests
             Assert.True(new AsyncTask("Job-1", null, null, null, DateTime.Now, 100, 32768, JobState.Completed).HasErrors);
             Assert.True(AsyncTask.IsComplete(JobState.Exception));
             Assert.False(AsyncTask.IsComplete(JobState.Running));
-            Assert.Throws<InvalidCastException>(() => running.Equals("Job-1"));
+            Assert.False(running.Equals("Job-1"));
             Assert.Throws<ArgumentException>(() => new AsyncTask("", null, null, null, DateTime.Now, 0, 0, JobState.New));
         }
     }
