@@ -302,24 +302,6 @@ namespace LanreNo.Commander.ManagementObjectModel
             }
         }
 
-        /// <summary>
-        /// Gets saved or creates parameters for GetSummaryInformation method;
-        /// </summary>
-        private ManagementBaseObject SummaryInformationMethodParameters
-        {
-            get
-            {
-                if (summaryInformationMethodParameters == null)
-                {
-                    // One parameter object is built once and reused by every summary request;
-                    // callers overwrite its inputs before each call.
-                    summaryInformationMethodParameters = this.VirtualSystemService.GetMethodParameters(HyperVManager.getSummaryInformationMethod);
-                }
-
-                return summaryInformationMethodParameters;
-            }
-        }
-
         #endregion
 
         #region Private Methods
@@ -553,12 +535,14 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 return false;
                             }
 
-                            // The shared parameter object is reassigned on every call, so values
-                            // from the previous VM never leak into this request.
-                            this.SummaryInformationMethodParameters[HyperVManager.settingDataParam] = new string[] { settingsPath };
+                            // Each call gets its own parameter object, so concurrent callers on
+                            // different containers do not share input.
+                            using (ManagementBaseObject summaryParameters = this.VirtualSystemService.GetMethodParameters(HyperVManager.getSummaryInformationMethod))
+                            {
+                            summaryParameters[HyperVManager.settingDataParam] = new string[] { settingsPath };
                             // This fixed list of requested information identifiers determines
                             // which summary properties are present in the result below.
-                            this.SummaryInformationMethodParameters[HyperVManager.requestedInformationParam] =
+                            summaryParameters[HyperVManager.requestedInformationParam] =
                                 new uint[] {
                                 2,
                                 6,
@@ -571,7 +555,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 112,
                             };
 
-                            using (ManagementBaseObject outPars = this.VirtualSystemService.InvokeMethod(HyperVManager.getSummaryInformationMethod, this.SummaryInformationMethodParameters, null))
+                            using (ManagementBaseObject outPars = this.VirtualSystemService.InvokeMethod(HyperVManager.getSummaryInformationMethod, summaryParameters, null))
                             {
                                 // Any nonzero result aborts the method; properties set earlier on
                                 // the container are left as they are.
@@ -659,6 +643,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                         break;
                                     }
                                 }
+                            }
                             }
 
                             // Migration jobs are checked only when no asynchronous task gave a

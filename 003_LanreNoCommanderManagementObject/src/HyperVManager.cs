@@ -245,7 +245,6 @@ namespace LanreNo.Commander.ManagementObjectModel
         private ManagementObject replicationService;
         private ManagementObject switchManagementService;
         private ManagementObject resourcePoolConfigurationService;
-        private ManagementBaseObject summaryInformationMethodParameters;
         private TaskTracker taskTracker;
         private bool? isRemoteFxAvailable;
         private ulong? maxVirtualCPU;
@@ -375,12 +374,6 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 this.virtualSystemService.Dispose();
                 this.virtualSystemService = null;
-            }
-
-            if (this.summaryInformationMethodParameters != null)
-            {
-                this.summaryInformationMethodParameters.Dispose();
-                this.summaryInformationMethodParameters = null;
             }
         }
 
