@@ -740,7 +740,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// <summary>
         /// Returns the default DateTime for null or input shorter than 14 characters. A field that
         /// does not parse becomes 0, and a zero year, month or day makes the DateTime constructor
-        /// throw. The UTC offset after the dot is ignored, and the result is always marked as UTC.
+        /// throw. The trailing UTC offset in minutes is subtracted, so the result is UTC.
         /// </summary>
         private static DateTime DateTimeFromCIMDateTime(object cimDateTime)
         {
@@ -778,7 +778,11 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 seconds = 0;
             }
-            return new DateTime(year, month, day, hours, minutes, seconds, DateTimeKind.Utc);
+            if (dateTimeStr.Length < 25 || !int.TryParse(dateTimeStr.Substring(21, 4), out int offsetMinutes))
+            {
+                offsetMinutes = 0;
+            }
+            return new DateTime(year, month, day, hours, minutes, seconds, DateTimeKind.Utc).AddMinutes(-offsetMinutes);
         }
 
         /// <summary>
