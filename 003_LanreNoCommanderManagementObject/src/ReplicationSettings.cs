@@ -77,11 +77,12 @@ namespace LanreNo.Commander.ManagementObjectModel
         
         public ReplicationSettings DeepClone()
         {
-            // MemberwiseClone copies only the fields, so the copy shares the IncludedDisksPaths
-            // and IncludedDisks arrays and the Manager object with the original. Replacing an
-            // element of either array shows up in both objects. The cast cannot yield null,
-            // because the class is sealed and the clone has the same type.
-            return MemberwiseClone() as ReplicationSettings;
+            // MemberwiseClone copies only the fields, so the IncludedDisksPaths and IncludedDisks
+            // arrays are copied separately; the Manager object stays shared with the original.
+            var clone = MemberwiseClone() as ReplicationSettings;
+            clone.IncludedDisksPaths = this.IncludedDisksPaths == null ? null : (string[])this.IncludedDisksPaths.Clone();
+            clone.IncludedDisks = this.IncludedDisks == null ? null : (GuestHardDiskDrive[])this.IncludedDisks.Clone();
+            return clone;
         }
     }
 }
