@@ -96,15 +96,13 @@ namespace LanreNo.Commander.FileBrowser
                 {
                     foreach (ManagementObject item in searcher.Get())
                     {
-                        var entry = new FileSystemEntry
+                        return new FileSystemEntry
                         {
                             IsDirectory = true,
                             Name = Utils.GetPropertyValue<string>(item, "FileName"),
                             FullName = Utils.GetPropertyValue<string>(item, "Name"),
                             Path = item.Path.Path,
                         };
-
-                        return entry;
                     }
                 }
             }

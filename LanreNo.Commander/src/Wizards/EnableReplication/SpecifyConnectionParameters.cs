@@ -184,7 +184,7 @@ namespace LanreNo.Commander.Wizards.EnableReplication
                         // check below reads them. Without stored settings, the values already in
                         // Settings are used.
                         Settings.PrimaryConnection = guestDefinition.ReplicationSettings.PrimaryConnection;
-                        Settings.RecoveryConnectionPort = (UInt16)guestDefinition.ReplicationSettings.RecoveryConnectionPort;
+                        Settings.RecoveryConnectionPort = guestDefinition.ReplicationSettings.RecoveryConnectionPort;
                         Settings.AuthenticationType = guestDefinition.ReplicationSettings.AuthenticationType;
                         Settings.CertificateThumbPrint = guestDefinition.ReplicationSettings.CertificateThumbPrint;
                     }
@@ -343,7 +343,7 @@ namespace LanreNo.Commander.Wizards.EnableReplication
             this.UpdateControlsState();
         }
 
-        private void RetreiveConfiguration()
+        private void RetrieveConfiguration()
         {
             if ((this.Wizard == null) || (this.Wizard.UIService == null) || (txtLocation.Text.Length == 0))
                 return;
@@ -412,8 +412,8 @@ namespace LanreNo.Commander.Wizards.EnableReplication
                     UInt16 authenticationType = Utils.GetPropertyValue<UInt16>(properties, "AllowedAuthenticationType");
                     // Bit 1 is integrated and bit 2 is certificate. For example, 3 enables both,
                     // and the HTTP port is then preferred.
-                    bool enableIntegratedAuthentication = (authenticationType & 1) != 0;         // Kerberos authentication type
-                    bool enableCertificateAuthentication = (authenticationType & 2) != 0;     // Certificate authentication type
+                    bool enableIntegratedAuthentication = (authenticationType & (int)ReplicationAuthentication.Integrated) != 0;         // Kerberos authentication type
+                    bool enableCertificateAuthentication = (authenticationType & (int)ReplicationAuthentication.Certificate) != 0;     // Certificate authentication type
 
                     // Integrated authentication and its HTTP port are tried first. The code falls
                     // back to HTTPS only when no HTTP port is available and the certificate bit is
@@ -513,7 +513,7 @@ namespace LanreNo.Commander.Wizards.EnableReplication
 
         private void OnVerifyConfiguration(object sender, EventArgs e)
         {
-            this.RetreiveConfiguration();
+            this.RetrieveConfiguration();
         }
         #endregion
 

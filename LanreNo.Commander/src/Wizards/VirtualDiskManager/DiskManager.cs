@@ -122,21 +122,21 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                     new ArgumentException("Invalid VHD definition"));
             }
 
-            bool initOK = false;
+            bool succeeded = false;
 
             // handle different types of actions
             switch (vhdContext.Action)
             {
                 case VirtualDiskOperation.Compact:
-                    initOK = vhdContext.Manager.CompactVirtualDiskV3(vhdContext);
+                    succeeded = vhdContext.Manager.CompactVirtualDiskV3(vhdContext);
                     break;
 
                 case VirtualDiskOperation.Convert:
-                    initOK = vhdContext.Manager.ConvertVirtualDiskV3(vhdContext);
+                    succeeded = vhdContext.Manager.ConvertVirtualDiskV3(vhdContext);
                     break;
 
                 case VirtualDiskOperation.Expand:
-                    initOK = vhdContext.Manager.ExpandVirtualDiskV3(vhdContext);
+                    succeeded = vhdContext.Manager.ExpandVirtualDiskV3(vhdContext);
                     break;
 
                 // A non-null Target selects conversion; otherwise the disk is merged. Neither
@@ -145,18 +145,18 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                     if (vhdContext.Target != null)
                     {
                         // convert
-                        initOK = vhdContext.Manager.ConvertVirtualDiskV3(vhdContext);
+                        succeeded = vhdContext.Manager.ConvertVirtualDiskV3(vhdContext);
                     }
                     else
                     {
                         // merge
-                        initOK = vhdContext.Manager.MergeVirtualDiskV3(vhdContext);
+                        succeeded = vhdContext.Manager.MergeVirtualDiskV3(vhdContext);
                     }
                    
                     break;
 
                 case VirtualDiskOperation.Reconnect:
-                    initOK = vhdContext.Manager.ReconnectVirtualDiskV3(vhdContext);
+                    succeeded = vhdContext.Manager.ReconnectVirtualDiskV3(vhdContext);
                     break;
 
                 // An unknown action comes back as an error status instead of a raised exception,
@@ -165,7 +165,7 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                     return CommandStatus.Error("Invalid action");
             }
 
-            if (initOK == false)
+            if (succeeded == false)
             {
                 // A cancel request turns a false result into NoError, as with creation.
                 if (vhdContext.BackgroundJob != null && vhdContext.BackgroundJob.WasCancelRequested)
@@ -193,7 +193,6 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
             if (vhdContext == null)
                 return string.Empty;
 
-            string message = string.Empty;
             switch (vhdContext.Action)
             {
                 case VirtualDiskOperation.Compact:
@@ -213,7 +212,7 @@ namespace LanreNo.Commander.Wizards.VirtualDiskManager
                     return Resource.ReconnectVHDMessage;
 
                 default:
-                    return message;
+                    return string.Empty;
             }
         }
     }
