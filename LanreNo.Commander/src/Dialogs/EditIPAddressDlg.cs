@@ -105,15 +105,15 @@ namespace LanreNo.Commander.Dialogs
             String[] ipArray = txtAddress.Text.Split('/');
 
             string subnet;
-            string sPrefexLength;
+            string prefixLengthText;
 
             if(null != ipArray && ipArray.Length == 2)
             {
                 subnet = ipArray[0];
-                sPrefexLength = ipArray[1];
+                prefixLengthText = ipArray[1];
             }else{
                 subnet = txtAddress.Text;
-                sPrefexLength = null;
+                prefixLengthText = null;
             }
 
             IPAddress internalSubnet;
@@ -124,14 +124,14 @@ namespace LanreNo.Commander.Dialogs
             if(null == internalSubnet)
                 return false;
 
-            byte totalbits;
+            byte prefixLength;
             // A missing prefix, including a trailing slash with nothing after it, means the full
             // address length: 32 for IPv4, 128 for IPv6.
-            if(String.IsNullOrEmpty(sPrefexLength))
+            if(String.IsNullOrEmpty(prefixLengthText))
             {
-                totalbits = (byte)(internalSubnet.GetAddressBytes().Length * 8);
+                prefixLength = (byte)(internalSubnet.GetAddressBytes().Length * 8);
             }
-            else if(!Byte.TryParse(sPrefexLength, out totalbits))
+            else if(!Byte.TryParse(prefixLengthText, out prefixLength))
             {
                 // Reached for prefixes that are not a number from 0 to 255, such as "-1" or "300".
                 // Prefixes longer than the address are caught after the bit array is built.
@@ -141,10 +141,10 @@ namespace LanreNo.Commander.Dialogs
 
             //The address family of IPv4 address is InterNetwork -- please refer to:
             //http://msdn.microsoft.com/en-us/library/system.net.sockets.addressfamily.aspx
-            if (internalSubnet.AddressFamily == AddressFamily.InterNetwork && 32 == totalbits)
+            if (internalSubnet.AddressFamily == AddressFamily.InterNetwork && 32 == prefixLength)
             {
                 // Set the subnet
-                ConstractNewSettings(subnet, totalbits);
+                ConstructNewSettings(subnet, prefixLength);
                 // A /32 IPv4 entry has no host bits, so no mask check is needed.
                 return true;
             }
@@ -165,16 +165,16 @@ namespace LanreNo.Commander.Dialogs
             int my_BitArrayLength = my_BitArray.Length;
 
             // A prefix longer than the address fails here, e.g. IPv4 with /33 gives 32 < 33.
-            if(null == my_Address || my_BitArrayLength < totalbits)
+            if(null == my_Address || my_BitArrayLength < prefixLength)
             {
                 errors = Resource.InvalidIPAddress;
                 return false;
             }
 
             //Create the mask BitArray
-            if(my_BitArrayLength == totalbits)
+            if(my_BitArrayLength == prefixLength)
             {
-                ConstractNewSettings(subnet, totalbits);
+                ConstructNewSettings(subnet, prefixLength);
                 return true;
             }
             else
@@ -182,7 +182,7 @@ namespace LanreNo.Commander.Dialogs
                 BitArray my_BitArrayMask = new BitArray(my_BitArrayLength, true);
 
                 int count;
-                for(count = totalbits; count < my_BitArrayLength; count++)
+                for(count = prefixLength; count < my_BitArrayLength; count++)
                 {
                     my_BitArrayMask[count] = false;
                 }
@@ -198,7 +198,7 @@ namespace LanreNo.Commander.Dialogs
                     }
                 }
 
-                ConstractNewSettings(subnet, totalbits);
+                ConstructNewSettings(subnet, prefixLength);
                 return true;
             }
         }
@@ -243,7 +243,7 @@ namespace LanreNo.Commander.Dialogs
             return true;
         }
 
-        private void ConstractNewSettings(string subnet, byte prefixLength)
+        private void ConstructNewSettings(string subnet, byte prefixLength)
         {
             // The address part is stored as typed, without the prefix; the prefix length is kept
             // separately.

@@ -342,17 +342,17 @@ namespace LanreNo.Commander.Dialogs
                 {
                     this.descriptors = new List<FixupPropertyDescriptor>();
 
-                    Boolean outOfVmemory = false;
+                    Boolean snapshotConflictAdded = false;
                     foreach (CompatibilityConflict conflict in context.Conflicts)
                     {
                         // Only the first Snapshots conflict gets an entry. Later ones are
                         // skipped, so the grid shows a single snapshot row.
                         if (conflict.Category == CompatibilityCategory.Snapshots)
                         {
-                            if (outOfVmemory)
+                            if (snapshotConflictAdded)
                                 continue;
 
-                            outOfVmemory = true;
+                            snapshotConflictAdded = true;
                         }
 
                         var descriptor = GetPropertyDescriptorForConflict(conflict, context);

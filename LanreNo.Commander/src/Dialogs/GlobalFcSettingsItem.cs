@@ -25,13 +25,13 @@ namespace LanreNo.Commander.Dialogs
             storageManager.Manager.GetManagementServiceSetting(this.values);
         }
 
-        public string MinWWNP
+        public string MinWWPN
         {
             get { return this.values[HyperVManager.MinimumWWPNAddressProperty] as string; }
             set { this.Set(HyperVManager.MinimumWWPNAddressProperty, value); }
         }
 
-        public string MaxWWNP
+        public string MaxWWPN
         {
             get { return this.values[HyperVManager.MaximumWWPNAddressProperty] as string; }
             set { this.Set(HyperVManager.MaximumWWPNAddressProperty, value); }

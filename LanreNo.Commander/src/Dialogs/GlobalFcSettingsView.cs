@@ -70,8 +70,8 @@ namespace LanreNo.Commander.Dialogs
 
             // Setting Text raises TextChanged. With tracking off, binding is not counted as a user
             // edit.
-            mtxtWWPNMin.Text = this.StorageManagerItem.MinWWNP;
-            mtxtWWPNMax.Text = this.StorageManagerItem.MaxWWNP;
+            mtxtWWPNMin.Text = this.StorageManagerItem.MinWWPN;
+            mtxtWWPNMax.Text = this.StorageManagerItem.MaxWWPN;
             mtxtWWNN.Text = this.StorageManagerItem.WWNN;
 
             this.trackChanges = oldTracking;
@@ -84,7 +84,7 @@ namespace LanreNo.Commander.Dialogs
 
             // The mask holds eight pairs, and the item gets them without separators. For example,
             // "12:34:56:78:9A:BC:DE:F0" is stored as "123456789ABCDEF0".
-            this.StorageManagerItem.MinWWNP = this.mtxtWWPNMin.Text.Replace(":", "");
+            this.StorageManagerItem.MinWWPN = this.mtxtWWPNMin.Text.Replace(":", "");
 
             // Tells the manager this page has unsaved changes. The same step follows each of the
             // three fields.
@@ -97,7 +97,7 @@ namespace LanreNo.Commander.Dialogs
             if (this.trackChanges == false || this.StorageManagerItem == null)
                 return;
 
-            this.StorageManagerItem.MaxWWNP = this.mtxtWWPNMax.Text.Replace(":", "");
+            this.StorageManagerItem.MaxWWPN = this.mtxtWWPNMax.Text.Replace(":", "");
 
             if (this.StorageManager != null)
                 this.StorageManager.OnViewModified(this);

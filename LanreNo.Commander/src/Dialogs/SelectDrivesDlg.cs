@@ -15,7 +15,7 @@ namespace LanreNo.Commander.Dialogs
         {
             None = 0,
             SCSIController = 1,
-            IDIController = 2,
+            IDEController = 2,
             HardDrive = 3,
             DVDDrive = 4
         }
@@ -115,7 +115,7 @@ namespace LanreNo.Commander.Dialogs
         private static int GetControllerImageIndex(Controller controller)
         {
             if (controller is GuestIDEController)
-                return (int)ImageIndexes.IDIController;
+                return (int)ImageIndexes.IDEController;
 
             if (controller is GuestSCSIController)
                 return (int)ImageIndexes.SCSIController;

@@ -70,18 +70,18 @@ namespace LanreNo.Commander.Dialogs
 		{
 			int[] UnitWidths = new int[] { 3, 2 };
 
-			int freeSpace = UnitWidths.Sum();
+			int totalWeight = UnitWidths.Sum();
 
 			// The weights must match the column count, and a zero total would divide by zero.
-			if (listView.Columns.Count != UnitWidths.Length || freeSpace == 0) return;
+			if (listView.Columns.Count != UnitWidths.Length || totalWeight == 0) return;
 
-			int freeSpaceWidth = listView.ClientSize.Width - 4;
+			int availableWidth = listView.ClientSize.Width - 4;
 			listView.SuspendLayout();
 			for (int i = 0; i < UnitWidths.Length; ++i)
 			{
 				// Example: a client width of 424 leaves 420, giving 420*3/5 = 252 and 420*2/5 =
 				// 168.
-				listView.Columns[i].Width = freeSpaceWidth * UnitWidths[i] / freeSpace;
+				listView.Columns[i].Width = availableWidth * UnitWidths[i] / totalWeight;
 			}
 			listView.ResumeLayout(true);
 		}

@@ -71,17 +71,17 @@ namespace LanreNo.Commander.Dialogs
             // = 259 and 432*2/5 = 172, since integer division drops the remainder. Nothing changes
             // if the column count differs from the number of weights.
             var weight = new[] { 3, 2 };
-            var series = weight.Sum();
-            if ((this.listView.Columns.Count != weight.Length) || (series == 0))
+            var totalWeight = weight.Sum();
+            if ((this.listView.Columns.Count != weight.Length) || (totalWeight == 0))
                 return;
 
             // 4 = borders+scrollbar buffer
-            var unitSize = (this.listView.ClientSize.Width - 4);
+            var availableWidth = (this.listView.ClientSize.Width - 4);
 
             this.listView.SuspendLayout();
             for (var i = 0; i < weight.Length; i++)
             {
-                this.listView.Columns[i].Width = (unitSize * weight[i]) / series;
+                this.listView.Columns[i].Width = (availableWidth * weight[i]) / totalWeight;
             }
             this.listView.ResumeLayout(true);
         }

@@ -153,7 +153,7 @@ namespace LanreNo.Commander.FileBrowser
     // out, as are drives with no media.
     if (info.IsReady && info.DriveType == DriveType.Fixed)
     {
-     if (null != (entry = FileSytemEntryFromDriveInfo(info)))
+     if (null != (entry = FileSystemEntryFromDriveInfo(info)))
      {
       entries.Add(entry);
      }
@@ -168,7 +168,7 @@ namespace LanreNo.Commander.FileBrowser
   /// </summary>
   /// <param name="di">The di.</param>
   /// <returns></returns>
-  private FileSystemEntry FileSytemEntryFromDriveInfo(DriveInfo di)
+  private FileSystemEntry FileSystemEntryFromDriveInfo(DriveInfo di)
   {
    string driveName;
 
@@ -204,7 +204,7 @@ namespace LanreNo.Commander.FileBrowser
    {
    }
 
-   // Any failure while reading the name gives an empty string. FileSytemEntryFromDriveInfo then
+   // Any failure while reading the name gives an empty string. FileSystemEntryFromDriveInfo then
    // returns null, and the drive is skipped.
    return string.Empty;
   }

@@ -92,7 +92,7 @@ namespace LanreNo.Commander.FileBrowser
                 // is not ready.
                 if (di.IsReady && di.DriveType == DriveType.Fixed)
                 {
-                    if ((fe = FileSytemEntryFromDriveInfo(di)) != null)
+                    if ((fe = FileSystemEntryFromDriveInfo(di)) != null)
                     {
                         entries.Add(fe);
                     }
@@ -104,21 +104,19 @@ namespace LanreNo.Commander.FileBrowser
         /// <summary>
         /// Returns null when no name can be read, which drops the drive from the roots.
         /// </summary>
-        private FileSystemEntry FileSytemEntryFromDriveInfo(DriveInfo di)
+        private FileSystemEntry FileSystemEntryFromDriveInfo(DriveInfo di)
         {
             string name;
             if ((di == null) || string.IsNullOrEmpty(name = GetDriveName(di)))
                 return null;
 
-            var entry = new FileSystemEntry
+            return new FileSystemEntry
             {
                 Name = name,
                 FullName = di.RootDirectory.FullName,
                 IsRoot = true,
                 Size = di.TotalSize
             };
-
-            return entry;
         }
 
         /// <summary>
@@ -174,7 +172,7 @@ namespace LanreNo.Commander.FileBrowser
 
             FileSystemEntry fsEntry;
 
-            foreach (var de in list)
+            foreach (var info in list)
             {
                 try
                 {
@@ -183,8 +181,8 @@ namespace LanreNo.Commander.FileBrowser
                     // folder stays.
                     try
                     {
-                        if (((de as DirectoryInfo) != null) &&
-                            (dirInfo = de as DirectoryInfo).GetAccessControl() == null)
+                        if (((info as DirectoryInfo) != null) &&
+                            (dirInfo = info as DirectoryInfo).GetAccessControl() == null)
                             continue;
                     }
                     catch (PlatformNotSupportedException)
@@ -192,24 +190,24 @@ namespace LanreNo.Commander.FileBrowser
                     }
 
                     if (!selectDirectories &&
-                        !IsInFilter(de as FileInfo, filters))
+                        !IsInFilter(info as FileInfo, filters))
                         continue;
 
                     fsEntry = new FileSystemEntry
                     {
-                        Name = de.Name,
+                        Name = info.Name,
                         IsDirectory = selectDirectories,
-                        FullName = de.FullName,
+                        FullName = info.FullName,
                         Parent = root,
-                        MTime = de.LastWriteTime,
-                        Size = ((de is FileInfo) ? ((FileInfo)de).Length : 0),
-                        IsHidden = (de.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden,
-                        IsSystem = (de.Attributes & FileAttributes.System) == FileAttributes.System
+                        MTime = info.LastWriteTime,
+                        Size = ((info is FileInfo) ? ((FileInfo)info).Length : 0),
+                        IsHidden = (info.Attributes & FileAttributes.Hidden) == FileAttributes.Hidden,
+                        IsSystem = (info.Attributes & FileAttributes.System) == FileAttributes.System
                     };
 
-                    if (!selectDirectories && (de is FileInfo))
+                    if (!selectDirectories && (info is FileInfo))
                     {
-                        fsEntry.Extension = ExtractExtension(((FileInfo)de).Extension);
+                        fsEntry.Extension = ExtractExtension(((FileInfo)info).Extension);
                     }
 
                     children.Add(fsEntry);

@@ -10,7 +10,7 @@ namespace LanreNo.Commander.Controls.Monitor
 	/// </summary>
 	internal class ActionsConfigurator : MonitorSettingConfigurator
 	{
-		private bool ignoreNotifcations;
+		private bool ignoreNotifications;
 		private TabControl tabControl;
 		private TabPage tabWarnings;
 		private CheckBox chkSendWarningEMail;
@@ -63,7 +63,7 @@ namespace LanreNo.Commander.Controls.Monitor
 		private void InitializeFromConfig()
 		{
 			if (this.MonitorConfiguration == null) return;
-			this.ignoreNotifcations = true;
+			this.ignoreNotifications = true;
 			this.chkPostWarningEventLog.Checked = ((this.MonitorConfiguration.WarningActions & AlertActions.CreateEvent) == AlertActions.CreateEvent);
 			this.chkSendWarningEMail.Checked = ((this.MonitorConfiguration.WarningActions & AlertActions.SendEMail) == AlertActions.SendEMail);
 			this.chkPostErrorEventLog.Checked = ((this.MonitorConfiguration.ErrorActions & AlertActions.CreateEvent) == AlertActions.CreateEvent);
@@ -90,7 +90,7 @@ namespace LanreNo.Commander.Controls.Monitor
 			{
 				this.txtPort.Text = "25";
 			}
-			this.ignoreNotifcations = false;
+			this.ignoreNotifications = false;
 		}
 		private void AdjustAuthenticationControls()
 		{
@@ -113,7 +113,7 @@ namespace LanreNo.Commander.Controls.Monitor
 		/// </summary>
 		private void OnConfigChanged(object sender, EventArgs e)
 		{
-			if (this.ignoreNotifcations || this.MonitorConfiguration == null) return;
+			if (this.ignoreNotifications || this.MonitorConfiguration == null) return;
 			AlertActions actions = AlertActions.None;
 			// Each group starts at None; with both boxes checked it becomes CreateEvent |
 			// SendEMail.

@@ -97,29 +97,29 @@ namespace LanreNo.Commander.Controls.Monitor
             // Only the newest sample counts. For example, guest 55 plus hypervisor 10 gives 65,
             // which is above the default warning of 60.
             float newCpu = 0;
-            float[] logicalValues = (float[])newData[MonitoredIndicators.HypervisorLogicalProcessorGuest];
-            if (logicalValues != null && logicalValues.Length > 0)
+            float[] values = (float[])newData[MonitoredIndicators.HypervisorLogicalProcessorGuest];
+            if (values != null && values.Length > 0)
             {
-                newCpu += logicalValues[logicalValues.Length - 1];
+                newCpu += values[values.Length - 1];
             }
 
-            logicalValues = (float[])newData[MonitoredIndicators.HypervisorLogicalProcessorHypervisor];
-            if (logicalValues != null && logicalValues.Length > 0)
+            values = (float[])newData[MonitoredIndicators.HypervisorLogicalProcessorHypervisor];
+            if (values != null && values.Length > 0)
             {
-                newCpu += logicalValues[logicalValues.Length - 1];
+                newCpu += values[values.Length - 1];
             }
             
             float newVirtualCpu = 0;
-            logicalValues = (float[])newData[MonitoredIndicators.HypervisorVirtualProcessorGuest];
-            if (logicalValues != null && logicalValues.Length > 0)
+            values = (float[])newData[MonitoredIndicators.HypervisorVirtualProcessorGuest];
+            if (values != null && values.Length > 0)
             {
-                newVirtualCpu += logicalValues[logicalValues.Length - 1];
+                newVirtualCpu += values[values.Length - 1];
             }
 
-            logicalValues = (float[])newData[MonitoredIndicators.HypervisorVirtualProcessorHypervisor];
-            if (logicalValues != null && logicalValues.Length > 0)
+            values = (float[])newData[MonitoredIndicators.HypervisorVirtualProcessorHypervisor];
+            if (values != null && values.Length > 0)
             {
-                newVirtualCpu += logicalValues[logicalValues.Length - 1];
+                newVirtualCpu += values[values.Length - 1];
             }
             
             float warningThreshold = 60f;
@@ -291,7 +291,7 @@ namespace LanreNo.Commander.Controls.Monitor
 
         private void UpdateCharts()
         {
-            float[] totalData = this.GetNormolizedTotals(MonitoredIndicators.HypervisorLogicalProcessorGuest,
+            float[] totalData = this.GetNormalizedTotals(MonitoredIndicators.HypervisorLogicalProcessorGuest,
                 MonitoredIndicators.HypervisorLogicalProcessorHypervisor, 100);
             // If there is no data, the label is blanked so an old value is not left on screen.
             if (totalData != null && totalData.Length > 0)
@@ -309,7 +309,7 @@ namespace LanreNo.Commander.Controls.Monitor
             // indicator and is taken to match the guest one.
             this.chLogicalProcessor.DisplayData(totalData, 0, 100, data.Start, data.End, data.Period);
 
-            totalData = this.GetNormolizedTotals(MonitoredIndicators.HypervisorVirtualProcessorGuest,
+            totalData = this.GetNormalizedTotals(MonitoredIndicators.HypervisorVirtualProcessorGuest,
                 MonitoredIndicators.HypervisorVirtualProcessorHypervisor, 100);
             if (totalData != null && totalData.Length > 0)
             {
@@ -325,7 +325,7 @@ namespace LanreNo.Commander.Controls.Monitor
             this.chVirtualProcessor.DisplayData(totalData, 0, 100, data.Start, data.End, data.Period);
         }
 
-        private float[] GetNormolizedTotals(Guid indicatorGuestRuntime, Guid indicatorHyperVRuntime, int maxEntries)
+        private float[] GetNormalizedTotals(Guid indicatorGuestRuntime, Guid indicatorHyperVRuntime, int maxEntries)
         {
             if (this.monitorModel == null || !this.monitorModel.ContainsKey(indicatorGuestRuntime)
                 || !this.monitorModel.ContainsKey(indicatorHyperVRuntime))

@@ -543,7 +543,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                 {
                     // Each descriptor carries the item's SourceObject and exposes it through
                     // ISourceObjectProvider.
-                    propCollection.Add(new CustomerPropertyDescriptor(
+                    propCollection.Add(new LocationPropertyDescriptor(
                         typeof(string),
                         propName,
                         lp.properties[propName].Description,
@@ -614,12 +614,12 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                 }
             }
 
-            #region CustomerPropertyDescriptor
+            #region LocationPropertyDescriptor
 
             /// <summary>
             /// Custom implementation of PropertyDescriptor.
             /// </summary>
-            sealed class CustomerPropertyDescriptor : PropertyDescriptor, ISourceObjectProvider
+            sealed class LocationPropertyDescriptor : PropertyDescriptor, ISourceObjectProvider
             {
                 /// <summary>
                 /// Name doubles as the lookup key into the shim's map, and GetValue and SetValue
@@ -631,7 +631,7 @@ namespace LanreNo.Commander.Wizards.ImportGuest
                 readonly Type propertyType;
                 readonly UITypeEditor editor;
 
-                public CustomerPropertyDescriptor(Type propertyType, string name, string description, UITypeEditor editor, object contextObject)
+                public LocationPropertyDescriptor(Type propertyType, string name, string description, UITypeEditor editor, object contextObject)
                     : base(name, null)
                 {
                     this.propertyType = propertyType;

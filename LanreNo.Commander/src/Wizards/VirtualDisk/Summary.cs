@@ -151,31 +151,31 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
         private static string GetActionName(VirtualDiskOperation action)
         {
             // An action without a case stays empty, and AddItem then skips its row.
-            string item = string.Empty;
+            string name = string.Empty;
 
             switch (action)
             {
                 case VirtualDiskOperation.Create:
-                    item = Resource.CreateVirtualDiskAction;
+                    name = Resource.CreateVirtualDiskAction;
                     break;
                 case VirtualDiskOperation.Compact:
-                    item = Resource.CompactAction;
+                    name = Resource.CompactAction;
                     break;
                 case VirtualDiskOperation.Convert:
-                    item = Resource.ConvertAction;
+                    name = Resource.ConvertAction;
                     break;
                 case VirtualDiskOperation.Expand:
-                    item = Resource.ExpandAction;
+                    name = Resource.ExpandAction;
                     break;
                 case VirtualDiskOperation.Merge:
-                    item = Resource.MergeAction;
+                    name = Resource.MergeAction;
                     break;
                 case VirtualDiskOperation.Reconnect:
-                    item = Resource.ReconnectAction;
+                    name = Resource.ReconnectAction;
                     break;
             }
 
-            return item;
+            return name;
         }
 
         /// <summary>
@@ -186,25 +186,25 @@ namespace LanreNo.Commander.Wizards.VirtualDisk
         private static string GetTypeName(VirtualDiskType type)
         {
             // A type without a case stays empty and is dropped by AddItem.
-            string item = string.Empty;
+            string name = string.Empty;
 
             switch (type)
             {
                 case VirtualDiskType.Floppy:
-                    item = Resource.FloppyDiskTypeName;
+                    name = Resource.FloppyDiskTypeName;
                     break;
                 case VirtualDiskType.Fixed:
-                    item = Resource.FixedDiskTypeName;
+                    name = Resource.FixedDiskTypeName;
                     break;
                 case VirtualDiskType.Dynamic:
-                    item = Resource.DynamicDiskTypeName;
+                    name = Resource.DynamicDiskTypeName;
                     break;
                 case VirtualDiskType.Differencing:
-                    item = Resource.DifferencingDiskTypeName;
+                    name = Resource.DifferencingDiskTypeName;
                     break;
             }
 
-            return item;
+            return name;
         }
 
         /// <summary>
