@@ -84,8 +84,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             // MemberwiseClone copies fields one level deep; reference-type fields stay shared with
             // the original.
-            GuestDVDDrive cloned = this.MemberwiseClone() as GuestDVDDrive;
-            return cloned;
+            return this.MemberwiseClone() as GuestDVDDrive;
         }
 
         #endregion

@@ -69,8 +69,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// <returns>A copy of the object.</returns>
         public GuestHardDiskDrive DeepClone()
         {
-            GuestHardDiskDrive cloned = this.MemberwiseClone() as GuestHardDiskDrive;
-            return cloned;
+            return this.MemberwiseClone() as GuestHardDiskDrive;
         }
 
         #endregion

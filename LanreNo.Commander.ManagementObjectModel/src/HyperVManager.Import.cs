@@ -486,7 +486,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         diskImage.Connection = vhdLocation + diskFileInfo.Name;
 
                         // get resource settings for this disk
-                        ManagementObject vhdSettings = (ManagementObject)new ManagementObject(diskImage.Path);
+                        ManagementObject vhdSettings = new ManagementObject(diskImage.Path);
                         using(vhdSettings)
                         {
                             vhdSettings[hostResourceProperty] = new string[] { diskImage.Connection };

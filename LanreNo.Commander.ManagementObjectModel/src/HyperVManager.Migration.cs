@@ -102,7 +102,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     // Each enumerated object is disposed once its values have been copied, so the
                     // returned settings hold only plain values and the object path.
-                    using (ManagementObject managementObject = obj)
+                    using (obj)
                     {
                         settings.Add(new MigrationNetworkSetting 
                         {
@@ -580,7 +580,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 foreach (ManagementObject obj in searcher.Get())
                 {
-                    using (ManagementObject managementObject = obj)
+                    using (obj)
                     {
                         gpus.Add(new Physical3DGraphicsProcessor
                         {
@@ -714,7 +714,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // through GetPropertyValue below are read without that risk. The second argument
                 // is this host's physical core count, not the core count of the conflict's source
                 // host.
-                return new CPU((ulong)errorSource["VirtualQuantity"], (ulong)GetTotalPhysicalCores())
+                return new CPU((ulong)errorSource["VirtualQuantity"], GetTotalPhysicalCores())
                 {
                     Limit = (ulong)errorSource[HyperVManager.limitProperty],
                     Reservation = (ulong)errorSource[HyperVManager.reservationProperty],
@@ -870,7 +870,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 foreach (ManagementObject obj in searcher.Get())
                 {
-                    using (ManagementObject managementObject = obj)
+                    using (obj)
                     {
                         // Keys are copied to an array first, because a Hashtable cannot have its
                         // entries assigned while its key collection is being enumerated.
@@ -972,7 +972,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 foreach (ManagementObject obj in searcher.Get())
                 {
-                    using (ManagementObject managementObject = obj)
+                    using (obj)
                     {
                         settings.Add(new ReplicationAuthorizationSetting
                         {

@@ -503,13 +503,12 @@ namespace LanreNo.Commander.ManagementObjectModel
 
 					if (succeeded)
 					{
-						string[] resulting = outParams.GetPropertyValue<string[]>("ResultingResourceSettings");
-						string[] newSettings = resulting;
+						string[] newSettings = outParams.GetPropertyValue<string[]>("ResultingResourceSettings");
 						// If the provider returns no resulting settings, the new setting is looked
 						// up through objects related to the job, which finds it when the job ran
 						// asynchronously. A synchronous completion with no job leaves the result
 						// null although succeeded is true.
-						if (resulting != null && newSettings.Length > 0) 
+						if (newSettings != null && newSettings.Length > 0) 
 						{
 							result = newSettings[0];
 						}

@@ -325,7 +325,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     return null;
                 }
                 ManagementObjectCollection relatedInstances;
-                if ((int)FunctionalityLevel.Level >= (int)HyperVVersion.HV20012R2)
+                if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                 {
                     using (var replicationService = GetReplicationRelationship(computerSystem, isExtended))
                     {
@@ -733,8 +733,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         public string CIMDateTimeFromSeconds(long seconds)
         {
             var timeSpan = TimeSpan.FromSeconds(seconds);
-            var retVal = string.Format("000000{0:00}{1:00}{2:00}{3:00}.000000:000", timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
-            return retVal;
+            return string.Format("000000{0:00}{1:00}{2:00}{3:00}.000000:000", timeSpan.Days, timeSpan.Hours, timeSpan.Minutes, timeSpan.Seconds);
         }
 
         /// <summary>
@@ -936,7 +935,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                             hardDisk.PoolID = Utils.GetPropertyValue<string>(queryObj, poolIDProperty);
                             // These extra disk properties are read only from R2012 onward.
-                            if ((int)FunctionalityLevel.Level >= (int)HyperVVersion.HV20012R2)
+                            if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                             {
                                 hardDisk.PersistentReservationsSupported = Utils.GetPropertyValue<bool>(queryObj, persistentReservationsSupportedProperty);
                                 hardDisk.IOPSLimit = Utils.GetPropertyValue<ulong>(queryObj, IOPSLimitProperty);

@@ -65,9 +65,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             // MemberwiseClone copies fields shallowly, but every field here is a string, so the
             // clone can be changed without affecting the original.
-            var clone = this.MemberwiseClone() as ReplicationAuthorizationSetting;
-
-            return clone;
+            return this.MemberwiseClone() as ReplicationAuthorizationSetting;
         }
     }
 }
