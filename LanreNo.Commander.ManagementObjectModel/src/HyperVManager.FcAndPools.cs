@@ -80,7 +80,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     flag = manager.JobCompleted(outParams, ref errors);
                                 }
-                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Completed)
+                                else if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Completed)
                                 {
                                     flag = false;
                                     Tracer.TraceError("HyperVManager.FixupSnapshotError failed, error code {0}", outParams[returnValueParam]);
@@ -105,7 +105,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     flag = manager.JobCompleted(outParams, ref errors);
                                 }
-                                else if ((uint)(ReturnCode)outParams[returnValueParam] != (uint)ReturnCode.Completed)
+                                else if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Completed)
                                 {
                                     flag = false;
                                     // InvalidState is replaced with a readable resource message,
@@ -216,7 +216,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             success = this.JobCompleted(outParams, ref errors);
                         }
-                        else if ((uint)(ReturnCode)outParams[HyperVManager.returnValueParam] == (uint)ReturnCode.Completed)
+                        else if ((ReturnCode)outParams[HyperVManager.returnValueParam] == ReturnCode.Completed)
                         {
                             success = true;
                         }
@@ -563,7 +563,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outputParams[returnValueParam] == ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -630,7 +630,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outputParams[returnValueParam] == ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -680,7 +680,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outputParams[returnValueParam] == ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }
@@ -708,7 +708,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         isSuccessful = this.JobCompleted(outputParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outputParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outputParams[returnValueParam] == ReturnCode.Completed)
                     {
                         isSuccessful = true;
                     }

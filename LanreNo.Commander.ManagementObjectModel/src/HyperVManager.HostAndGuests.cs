@@ -55,7 +55,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             result = JobCompleted(outParams, ref errors);
                         }
-                        else if ((UInt32)((ReturnCode)outParams[returnValueParam]) == (UInt32)ReturnCode.Completed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -96,7 +96,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             result = JobCompleted(outParams, ref errors);
                         }
-                        else if ((UInt32)((ReturnCode)outParams[returnValueParam]) == (UInt32)ReturnCode.Completed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -250,7 +250,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             result = JobCompleted(outParams, ref errors);
                         }
-                        else if ((UInt32)((ReturnCode)outParams[returnValueParam]) == (UInt32)ReturnCode.Completed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             result = true;
                         }
@@ -724,7 +724,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         result = true;
                     }
-                    else if ((UInt32)((ReturnCode)outParams[returnValueParam]) == (UInt32)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }
@@ -777,7 +777,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                         result = true;
                     }
-                    else if ((UInt32)((ReturnCode)outParams[returnValueParam]) == (UInt32)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }

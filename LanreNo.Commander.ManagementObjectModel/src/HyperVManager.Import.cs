@@ -50,7 +50,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(results, ref errors);
                     }
-                    else if ((uint)((ReturnCode)results[returnValueParam]) == 0)
+                    else if ((ReturnCode)results[returnValueParam] == ReturnCode.Completed)
                     {
                         success = true;
                     }
@@ -107,7 +107,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 success = true;
                             }
                         }
-                        else if ((uint)((ReturnCode)importResults[returnValueParam]) == 0)
+                        else if ((ReturnCode)importResults[returnValueParam] == ReturnCode.Completed)
                         {
                             success = true;
                         }
@@ -321,7 +321,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             success = true;
                         }
                     }
-                    else if ((uint)((ReturnCode)results[returnValueParam]) == 0)
+                    else if ((ReturnCode)results[returnValueParam] == ReturnCode.Completed)
                     {
                         // On synchronous completion the planned system is returned as a path, not
                         // through job outputs.
@@ -570,7 +570,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(results, ref errors);
                     }
-                    else if ((uint)((ReturnCode)results[returnValueParam]) == 0)
+                    else if ((ReturnCode)results[returnValueParam] == ReturnCode.Completed)
                     {
                         success = true;
                     }
@@ -734,7 +734,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(results, ref errors);
                     }
-                    else if ((uint)((ReturnCode)results[returnValueParam]) == 0)
+                    else if ((ReturnCode)results[returnValueParam] == ReturnCode.Completed)
                     {
                         success = true;
                     }

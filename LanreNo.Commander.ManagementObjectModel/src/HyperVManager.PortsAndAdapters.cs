@@ -407,7 +407,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 retValue = JobCompleted(outParams, ref errors);
                             }
-                            else if ((UInt32)outParams[returnValueParam] == 0)
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                             {
                                 retValue = true;
                             }
@@ -483,7 +483,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             retValue = JobCompleted(outParams, ref errors);
                         }
-                        else if ((UInt32)outParams[returnValueParam] == 0)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             retValue = true;
                         }
@@ -529,7 +529,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         result = JobCompleted(outParams, ref errors);
                     }
-                    else if ((UInt32)outParams[returnValueParam] == 0)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         result = true;
                     }
@@ -1095,7 +1095,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     {
                                         result = JobCompleted(outParams, ref errors);
                                     }
-                                    else if ((UInt32)outParams[returnValueParam] == 0)
+                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                     {
                                         result = true;
                                     }

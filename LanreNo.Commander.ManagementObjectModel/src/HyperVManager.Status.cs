@@ -544,7 +544,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 success = JobCompleted(invokeResult, ref jobPath);
                             }
-                            else if ((uint)(HyperVManager.ReturnCode)invokeResult[returnValueParam] == 0)
+                            else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                             {
                                 success = true;
                             }
@@ -638,7 +638,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 success = JobCompleted(invokeResult, ref jobPath);
                             }
-                            else if ((uint)(HyperVManager.ReturnCode)invokeResult[returnValueParam] == 0)
+                            else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                             {
                                 success = true;
                             }
@@ -727,7 +727,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(invokeResult, ref jobPath);
                     }
-                    else if ((uint)(HyperVManager.ReturnCode)invokeResult[returnValueParam] == 0)
+                    else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                     {
                         success = true;
                     }

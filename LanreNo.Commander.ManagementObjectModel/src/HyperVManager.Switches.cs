@@ -223,7 +223,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     {
                                         completed = JobCompleted(outParams, ref jobPath);
                                     }
-                                    else if ((uint)(ReturnCode)outParams[returnValueParam] == (uint)ReturnCode.Completed)
+                                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                     {
                                         completed = true;
                                     }
@@ -288,7 +288,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             FormatErrors(outParams, ref errors);
                         }
                     }
-                    else if ((uint)(ReturnCode)outParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         setupSucceeded = true;
                     }
@@ -380,7 +380,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             FormatErrors(outParams, ref errors);
                         }
                     }
-                    else if ((uint)(ReturnCode)outParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         tearDownSucceeded = true;
                     }
@@ -1014,7 +1014,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             completed = JobCompleted(outParams, ref error);
                         }
-                        else if ((uint)(ReturnCode)outParams[returnValueParam] == (uint)ReturnCode.Completed)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             completed = true;
                         }
@@ -1077,7 +1077,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         completed = JobCompleted(outParams, ref errors);
                     }
-                    else if ((uint)(ReturnCode)outParams[returnValueParam] == (uint)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         completed = true;
                     }

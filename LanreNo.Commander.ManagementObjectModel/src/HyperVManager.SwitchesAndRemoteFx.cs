@@ -164,7 +164,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         returnValue = JobCompleted(outParams, ref errors);
                     }
-                    else if ((uint)((ReturnCode)outParams[returnValueParam]) == 0)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         returnValue = true;
                     }
@@ -904,7 +904,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         returnValue = JobCompleted(outParams, ref errors);
                     }
-                    else if ((uint)((ReturnCode)outParams[returnValueParam]) == 0)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         returnValue = true;
                     }
@@ -948,7 +948,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         returnValue = JobCompleted(outParams, ref errors);
                     }
-                    else if ((uint)((ReturnCode)outParams[returnValueParam]) == 0)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         returnValue = true;
                     }
@@ -992,7 +992,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         {
                             returnValue = JobCompleted(outParams, ref errors);
                         }
-                        else if ((uint)((ReturnCode)outParams[returnValueParam]) == 0)
+                        else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
                             returnValue = true;
                         }

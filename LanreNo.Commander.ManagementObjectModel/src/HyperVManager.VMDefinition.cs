@@ -201,7 +201,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(outParams, ref errors);
                     }
-                    else if ((UInt32)(ReturnCode)outParams[returnValueParam] == (UInt32)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         success = true;
                     }
@@ -278,7 +278,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         success = JobCompleted(outParams, ref errors);
                     }
-                    else if ((UInt32)(ReturnCode)outParams[returnValueParam] == (UInt32)ReturnCode.Completed)
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                     {
                         success = true;
                     }
@@ -334,7 +334,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started) {
                                 success = JobCompleted(outParams, ref errors);
                             }
-                            else if ((UInt32)(ReturnCode)outParams[returnValueParam] == (UInt32)ReturnCode.Completed) {
+                            else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed) {
                                 success = true;
                             }
                             else {
@@ -362,7 +362,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started) {
                         success = JobCompleted(outParams, ref errors);
                     }
-                    else if ((UInt32)(ReturnCode)outParams[returnValueParam] == (UInt32)ReturnCode.Completed) {
+                    else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed) {
                         success = true;
                     }
                     else {
