@@ -155,7 +155,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                     // The IOPS and persistent reservation properties are only set
                                     // on functionality level 4 or higher, unlike the create branch
                                     // above which always sets them.
-                                    if ((int)FunctionalityLevel.Level >= 4)
+                                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                                     {
                                         extent[IOPSLimitProperty] = guestDisk.IOPSLimit;
                                         extent[IOPSReservationProperty] = guestDisk.IOPSReservation;
@@ -440,7 +440,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 using (ManagementObject resourceSettingsData = GetResourceAllocationsettingDataDefault(Scope, adapter.ResourceType, adapter.ResourceSubtypeV2, adapter.OtherResourceType))
                 {
                     resourceSettingsData["ElementName"] = adapter.Name;
-                    if ((int)FunctionalityLevel.Level >= 4)
+                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     { // Cluster Monitored does not apply to older hyper-V
                         resourceSettingsData[clusterMonitoredProperty] = adapter.IsClusterMonitored;
                     }
@@ -622,7 +622,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 using (ManagementObject networkAdapter = new ManagementObject(adapter.Path))
                 {
-                    if ((int)FunctionalityLevel.Level >= 4)
+                    if (FunctionalityLevel.Level >= HyperVVersion.HV20012R2)
                     { // Cluster Monitored does not apply to older hyper-V
                         networkAdapter[clusterMonitoredProperty] = adapter.IsClusterMonitored;
                     }

@@ -847,7 +847,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                         if (classPath.Contains(HyperVManager.integrationComponentData[i]))
                                         { 
                                             // 2 means enabled, 3 - disabled.
-                                            bool available = (ushort)rasd["EnabledState"] == 2;
+                                            bool available = (ushort)rasd["EnabledState"] == (ushort)EnabledState.Enabled;
                                             availableComponents.Set(i, available);
                                         }
                                     }

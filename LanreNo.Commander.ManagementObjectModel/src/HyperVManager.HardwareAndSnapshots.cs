@@ -28,7 +28,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
             using (svc) {
               // Only the first instance per integration component class is examined; EnabledState
               // 2 and OperationalStatus[0] 2 together mark the service as installed.
-              bool installed = (((ushort)svc["EnabledState"]) == 2)
+              bool installed = (((ushort)svc["EnabledState"]) == (ushort)EnabledState.Enabled)
                 && (((ushort[])svc["OperationalStatus"])[0] == 2);
               result.Set(i, installed);
               break;

@@ -872,7 +872,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                                 {
                                                     // EnabledState 2 is treated as enabled. Any other
                                                     // value clears the bit.
-                                                    bool enabled = (UInt16)nac["EnabledState"] == 2;
+                                                    bool enabled = (UInt16)nac["EnabledState"] == (ushort)EnabledState.Enabled;
                                                     bitArray.Set(i, enabled);
                                                 }
                                             }

@@ -765,7 +765,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     // id removes the feature settings.
                     if (adapter.VLanId > 0)
                     {
-                        vlanSettings["OperationMode"] = 1;
+                        vlanSettings["OperationMode"] = (int)VlanOperationMode.Access;
                         vlanSettings["AccessVlanId"] = adapter.VLanId;
                         if (!SetFeatureSettings(managementService,
                                                 resourceAllocationsPath,

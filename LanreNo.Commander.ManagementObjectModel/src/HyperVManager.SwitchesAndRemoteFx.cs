@@ -828,7 +828,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         ushort resType = Utils.GetPropertyValue<ushort>(settings, "ResourceType");
                         // Only records whose ResourceType is 20 are compared by subtype. Other
                         // records are disposed and skipped.
-                        if (resType == 20)
+                        if (resType == (ushort)ResourceType.GraphicsController)
                         {
                             string actualSubtype = Utils.GetPropertyValue<string>(settings, "ResourceSubtype");
                             if (string.Equals(actualSubtype, subtype, StringComparison.OrdinalIgnoreCase))
