@@ -388,7 +388,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     migrationContext.TargetManager.MigrationService["MigrationServiceListenerIPAddressList"];
 
                 // We create the planned VM if it is not already planned. 
-                // Planned VM Settings and Planned VM Resources must be specified too (ignored from step 4, used in step 3).
+                // Planned VM Settings and Planned VM Resources must be specified too (used when the planned VM is created, ignored by the later migration).
                 bool migrationSetToPlanned = false;
                 if (!string.IsNullOrEmpty(migrationContext.PlannedSystemId))
                 {
@@ -416,7 +416,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 else
                 {
                     // We don't have a planned VM, so we attempt to differ it by enabling a special migration type. 
-                    // Step 3 only: Migration should set up the planned system using both the Source Computer System Settings 
+                    // Migration should set up the planned system using both the Source Computer System Settings 
                     // and the Resource Allocation Setting Data.
                     jobTracker.BackgroundJob.Status = LanreNo.Commander.ManagementObjectModel.AssemblyResources.Resource.CreatingPannedSystemForMigration;
                     if (!ReportBackgroundJobProgress(jobTracker.BackgroundJob, 0))
