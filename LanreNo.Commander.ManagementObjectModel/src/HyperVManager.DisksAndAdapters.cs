@@ -46,13 +46,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                     // Only the first host resource entry is compared; a null or empty array counts
                     // as no host resource.
                     string existingDiskHostResource = (exHostResource != null && exHostResource.Length > 0) ? exHostResource[0] : null;
-                    string currentHostResource = Utils.GetPropertyValue<string>(existingDisk, "AddressOnParent");
+                    string currentAddress = Utils.GetPropertyValue<string>(existingDisk, "AddressOnParent");
 
                     // A physical pass-through disk, an existing VHD host resource, or a changed
                     // controller address cannot be edited in place, so the extent and drive are
                     // both removed and the disk is added again.
                     if ((disk.IsPhysicalDisk && disk is GuestHardDiskDrive)
-                        || (!String.IsNullOrEmpty(existingDiskHostResource) || !String.Equals(disk.Address, currentHostResource, StringComparison.OrdinalIgnoreCase)))
+                        || (!String.IsNullOrEmpty(existingDiskHostResource) || !String.Equals(disk.Address, currentAddress, StringComparison.OrdinalIgnoreCase)))
                     { // For V3, adding a differential disk requires adding a new disk drive resource and seetin the appropriate parent i dthe .vhdx file
                         //
                         // readd the disk and extend path 

@@ -144,9 +144,9 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return null;
             }
 
-            using(ManagementObject dev = new ManagementObject(this.Scope, new ManagementPath(path), null))
+            using(ManagementObject pool = new ManagementObject(this.Scope, new ManagementPath(path), null))
             {
-                return GetAllocatedResourcePath(dev, out allocationSettingsPath);    
+                return GetAllocatedResourcePath(pool, out allocationSettingsPath);    
             }           
         }
 
@@ -681,7 +681,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             string statusDescription = String.Empty;
 
-            bool has_tasks = false;
+            bool hasTasks = false;
 
             // The first running migration job supplies the description, and the loop stops at it.
             using (ManagementObjectCollection jobCollection = computerSystemObj.GetRelated(HyperVManager.migrationJobClass))
@@ -690,7 +690,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     using (obj)
                     {
-                        has_tasks = has_tasks || true;
+                        hasTasks = hasTasks || true;
                         if (obj != null && Utils.GetPropertyValue<JobState>(obj, HyperVManager.jobStateProperty) == JobState.Running)
                         {
                             ushort percentComplete = Utils.GetPropertyValue<ushort>(obj, "PercentComplete");
@@ -712,7 +712,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // HasAsyncTasks is only ever set to true here, never reset to false, so an earlier
             // value stays in place when there are no jobs.
-            if (has_tasks)
+            if (hasTasks)
             {
                 container.InitializeProperty("HasAsyncTasks", true);
             }

@@ -76,21 +76,21 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             errors = string.Empty;
             bool result = false;
-            ManagementObject vssd = null;
-            // GetReplicationRelationship also hands back the settings object through vssd. The
-            // change request is invoked on that object, not on the computer system, and vssd is
+            ManagementObject computerSystem = null;
+            // GetReplicationRelationship also hands back the computer system through
+            // computerSystem. The change request is invoked on that object, and computerSystem is
             // disposed by the using block below.
-            using (ManagementObject replicationRelationship = GetReplicationRelationship(guestId, isExtended, out vssd))
+            using (ManagementObject replicationRelationship = GetReplicationRelationship(guestId, isExtended, out computerSystem))
             {
-                using (vssd)
-                using (ManagementBaseObject inParams = vssd.GetMethodParameters(requestReplicationStateChangeExMethod))
+                using (computerSystem)
+                using (ManagementBaseObject inParams = computerSystem.GetMethodParameters(requestReplicationStateChangeExMethod))
                 {
                     inParams["RequestedState"] = newState;
                     // The relationship is passed as embedded CIM-DTD 2.0 XML text, not as an
                     // object reference. The isExtended flag therefore decides which relationship's
                     // state gets changed.
                     inParams[replicationRelationshipParam] = replicationRelationship.GetText(TextFormat.CimDtd20);
-                    using (ManagementBaseObject outParams = vssd.InvokeMethod(requestReplicationStateChangeExMethod, inParams, null))
+                    using (ManagementBaseObject outParams = computerSystem.InvokeMethod(requestReplicationStateChangeExMethod, inParams, null))
                     {
                         if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                         {

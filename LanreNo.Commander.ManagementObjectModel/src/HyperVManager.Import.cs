@@ -97,13 +97,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         if ((ReturnCode)importResults[returnValueParam] == ReturnCode.Started)
                         {
-                            UInt16 jobState;
-                            success = JobCompleted(importResults, ref errors, out jobState);
-                            // A job that reports failure but leaves a zero job state is treated as
-                            // success; any other state keeps the failure.
-                            if (!success && jobState == 0)
+                            UInt16 errorCode;
+                            success = JobCompleted(importResults, ref errors, out errorCode);
+                            // A job that reports failure but leaves a zero error code is treated as
+                            // success; any other code keeps the failure.
+                            if (!success && errorCode == 0)
                             {
-                                // even if the job has ended with errors, a zero job state counts as success
+                                // even if the job has ended with errors, a zero error code counts as success
                                 success = true;
                             }
                         }
@@ -308,15 +308,15 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     if ((ReturnCode)results[returnValueParam] == ReturnCode.Started)
                     {
-                        ushort jobState;
-                        success = JobCompleted(results, ref errors, out jobState, outputParams);
+                        ushort errorCode;
+                        success = JobCompleted(results, ref errors, out errorCode, outputParams);
                         if (!success)
                         {
                             Tracer.TraceWarning("HyperVManager.ImportSystemDefinition: import definition ended with errors.");
                         }
 
-                        // even if the job has ended with errors, a zero job state counts as success
-                        if (jobState == 0)
+                        // even if the job has ended with errors, a zero error code counts as success
+                        if (errorCode == 0)
                         {
                             success = true;
                         }
@@ -960,24 +960,24 @@ namespace LanreNo.Commander.ManagementObjectModel
             ObjectQuery q = new ObjectQuery("SELECT * FROM Msvm_VirtualFcSwitch");
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Scope, q))
             {
-                foreach (ManagementObject ep in searcher.Get())
+                foreach (ManagementObject fcSwitch in searcher.Get())
                 {
-                    using(ep)
+                    using(fcSwitch)
                     { 
-                        FcPort w = new FcPort();
-                        w.Path = ep.Path.Path;
+                        FcPort port = new FcPort();
+                        port.Path = fcSwitch.Path.Path;
 
                         // The settings of a switch are found by an InstanceID of "Microsoft:"
                         // followed by the switch Name.
-                        q = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualFcSwitchSettingData WHERE InstanceID='Microsoft:{0}'", ep["Name"]));
+                        q = new ObjectQuery(string.Format("SELECT * FROM Msvm_VirtualFcSwitchSettingData WHERE InstanceID='Microsoft:{0}'", fcSwitch["Name"]));
                         using (ManagementObjectSearcher settingsSearcher = new ManagementObjectSearcher(Scope, q))
                         {
-                            foreach (ManagementObject so in settingsSearcher.Get())
+                            foreach (ManagementObject switchSettings in settingsSearcher.Get())
                             {
-                                using (so)
+                                using (switchSettings)
                                 {
-                                    string[] notes = Utils.GetPropertyValue<string[]>(so, propertyNotes);
-                                    w.StatusNotes = notes != null && notes.Length > 0 ? notes[0] : null;
+                                    string[] notes = Utils.GetPropertyValue<string[]>(switchSettings, propertyNotes);
+                                    port.StatusNotes = notes != null && notes.Length > 0 ? notes[0] : null;
                                     // Only the first settings object is read, and only the first
                                     // note is kept.
                                     break;
@@ -985,30 +985,30 @@ namespace LanreNo.Commander.ManagementObjectModel
                             }
                         }
 
-                        using (ManagementObjectCollection coll = ep.GetRelated("Msvm_FcSwitchPort"))
+                        using (ManagementObjectCollection switchPorts = fcSwitch.GetRelated("Msvm_FcSwitchPort"))
                         {
-                            foreach (ManagementObject so2 in coll)
+                            foreach (ManagementObject switchPort in switchPorts)
                             {
-                                using (so2)
+                                using (switchPort)
                                 {
-                                    using (ManagementObjectCollection coll2 = so2.GetRelated("Msvm_FcEndpoint"))
+                                    using (ManagementObjectCollection endpoints = switchPort.GetRelated("Msvm_FcEndpoint"))
                                     {
-                                        foreach (ManagementBaseObject ep2 in coll2)
+                                        foreach (ManagementBaseObject endpoint in endpoints)
                                         {
-                                            using (ep2)
+                                            using (endpoint)
                                             {
                                                 // When a switch has several endpoints, the last one
                                                 // read gives the WWNN and WWPN.
-                                                w.WWNN = Utils.GetPropertyValue<string>(ep2, "WWNN");
-                                                w.WWPN = Utils.GetPropertyValue<string>(ep2, "WWPN");
+                                                port.WWNN = Utils.GetPropertyValue<string>(endpoint, "WWNN");
+                                                port.WWPN = Utils.GetPropertyValue<string>(endpoint, "WWPN");
                                             }
                                         }
                                     }
                                 }
                             }
                         }
-                        w.Status = DeviceStatus.Existing;
-                        ports.Add(w);
+                        port.Status = DeviceStatus.Existing;
+                        ports.Add(port);
                     }
                 }
             }

@@ -241,13 +241,13 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                         // When several VLAN setting objects are related, the last one read wins
                         // because the loop does not break.
-                        using (var vlanSetting = allocData.GetRelated(ethernetPortSwitchPortVlanSettingDataClassName))
+                        using (var vlanSettings = allocData.GetRelated(ethernetPortSwitchPortVlanSettingDataClassName))
                         {
-                            if (vlanSetting != null)
+                            if (vlanSettings != null)
                             {
-                                foreach (ManagementBaseObject vm in vlanSetting)
+                                foreach (ManagementBaseObject setting in vlanSettings)
                                 {
-                                    using (var vlanSettingData = (ManagementObject)vm)
+                                    using (var vlanSettingData = (ManagementObject)setting)
                                     {
                                         adapter.VLanId = Utils.GetPropertyValue<ushort>(vlanSettingData, "AccessVlanId");
                                     }
@@ -289,15 +289,15 @@ namespace LanreNo.Commander.ManagementObjectModel
                     ExceptionPolicy.RaiseException(new InvalidOperationException("Failed to find virtual machine"));
                 }
 
-                using (var currentSetting = virtualSystem.GetMethodParameters(requestStateChangeMethod))
+                using (var inParams = virtualSystem.GetMethodParameters(requestStateChangeMethod))
                 {
                     var state = (GuestState)container.GetProperty("State");
 
                     // Hyper-V 3 hosts expect a different numbering of requested states, so the
                     // legacy value stored on the container is converted before it is sent.
-                    currentSetting["RequestedState"]  = (int)(IsHyperV3() ? (GuestState)ConvertFromLegacyState(state) : state);
+                    inParams["RequestedState"]  = (int)(IsHyperV3() ? (GuestState)ConvertFromLegacyState(state) : state);
 
-                    using (var outParams = virtualSystem.InvokeMethod(requestStateChangeMethod, currentSetting, null))
+                    using (var outParams = virtualSystem.InvokeMethod(requestStateChangeMethod, inParams, null))
                     {
                         switch ((ReturnCode)outParams[returnValueParam])
                         {
@@ -525,7 +525,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         private ManagementObject GetResourceAllocationsettingDataDefault(ManagementScope scope, ResourceType resourceType,
             string resourceSubtype, string otherResourceType)
         {
-            ManagementObject currentSettings = null;
+            ManagementObject defaultSettings = null;
 
             string query;
             if (resourceType == ResourceType.Other)
@@ -545,13 +545,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                 query = string.Format("select * from {2} where ResourceType='{0}' and ResourceSubType='{1}' and OtherResourceType=null", (ushort)resourceType, escapedSubtype, resourceClass);
             } 
 
-            using (ManagementObjectSearcher msQuery = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query)))
             {
-                using (ManagementObjectCollection objs = msQuery.Get())
+                using (ManagementObjectCollection objs = searcher.Get())
                 {
-                    foreach (ManagementObject queryObj in objs)
+                    foreach (ManagementObject pool in objs)
                     {
-                        using (ManagementObjectCollection allocationCapabilities = queryObj.GetRelated("Msvm_AllocationCapabilities"))
+                        using (ManagementObjectCollection allocationCapabilities = pool.GetRelated("Msvm_AllocationCapabilities"))
                         {
                             foreach (ManagementObject alloCaps in allocationCapabilities)
                             {
@@ -563,7 +563,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                         {
                                             if (Convert.ToInt16(set["ValueRole"]) == (int)ValueRole.Default)
                                             {
-                                                currentSettings = new ManagementObject(scope, new ManagementPath(set["PartComponent"].ToString()), null);
+                                                defaultSettings = new ManagementObject(scope, new ManagementPath(set["PartComponent"].ToString()), null);
                                                 // The break only leaves the innermost loop; later
                                                 // capabilities or pools can still replace the
                                                 // result, and the object found before is then not
@@ -578,11 +578,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                             }
                         }
 
-                        queryObj.Dispose();
+                        pool.Dispose();
                     }
                 }
             }
-            return currentSettings;
+            return defaultSettings;
         }
 
         private Dictionary<string, PortConnection> BuildPortMap()
@@ -667,10 +667,10 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // On Hyper-V 3 the ports are picked by their default ElementName, which differs
             // between synthetic and legacy adapters.
-            string settingsInstanceId = string.Equals(settingsClassName, syntheticEthernetPortSettingDataName, StringComparison.OrdinalIgnoreCase)
+            string portElementName = string.Equals(settingsClassName, syntheticEthernetPortSettingDataName, StringComparison.OrdinalIgnoreCase)
                 ? "Network Adapter" : "Legacy Network Adapter";
 
-            var query = new ObjectQuery(string.Format("SELECT * FROM {0} WHERE ElementName='{1}'", settingsClassName, settingsInstanceId));
+            var query = new ObjectQuery(string.Format("SELECT * FROM {0} WHERE ElementName='{1}'", settingsClassName, portElementName));
             using (var searcher = new ManagementObjectSearcher(Scope, query))
             {
                 foreach (ManagementObject finds in searcher.Get())
@@ -755,15 +755,15 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // the branch for them and the hyperV3 block below are never reached from here.
                 if (!hyperV3)
                 {
-                    using (var currentSetting = managementService.GetMethodParameters(createSwitchMethod))
+                    using (var inParams = managementService.GetMethodParameters(createSwitchMethod))
                     {
                         // The switch gets a fresh GUID as its internal name, while the network
                         // name is only the friendly name.
-                        currentSetting["Name"]         = Guid.NewGuid().ToString();
-                        currentSetting["FriendlyName"] = network.Name;   //UUI friendly network name
-                        currentSetting["NumLearnableAddresses"] = 1024;
+                        inParams["Name"]         = Guid.NewGuid().ToString();
+                        inParams["FriendlyName"] = network.Name;   //UUI friendly network name
+                        inParams["NumLearnableAddresses"] = 1024;
 
-                        using (var response = managementService.InvokeMethod(createSwitchMethod, currentSetting, null))
+                        using (var response = managementService.InvokeMethod(createSwitchMethod, inParams, null))
                         {
                             if ((ReturnCode)response[returnValueParam] != ReturnCode.Completed)
                             {
@@ -992,13 +992,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return null;
             }
 
-            using (var currentSetting = managementService.GetMethodParameters(createInternalEthernetPortDynamicMacMethod))
+            using (var inParams = managementService.GetMethodParameters(createInternalEthernetPortDynamicMacMethod))
             {
                 // The port also gets a fresh GUID as its internal name, with the given name as its
                 // friendly name; its MAC address is assigned dynamically by the method used.
-                currentSetting["Name"]         = Guid.NewGuid().ToString();
-                currentSetting["FriendlyName"] = portName;
-                using (var response = managementService.InvokeMethod(createInternalEthernetPortDynamicMacMethod, currentSetting, null))
+                inParams["Name"]         = Guid.NewGuid().ToString();
+                inParams["FriendlyName"] = portName;
+                using (var response = managementService.InvokeMethod(createInternalEthernetPortDynamicMacMethod, inParams, null))
                 {
                     if ((ReturnCode)response[returnValueParam] != ReturnCode.Completed)
                     {

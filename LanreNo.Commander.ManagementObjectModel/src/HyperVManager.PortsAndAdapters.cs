@@ -671,11 +671,11 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // The flag is reused for each feature. Each call to GetSwitchFeatureSettingsObject
                 // overwrites it before it is passed on.
-                bool existingFeatureSettings;
+                bool isNewFeatureSettings;
                 using (var hardwareAckSettings = GetSwitchFeatureSettingsObject(resAllocSettingsObject,
                                                                        "Msvm_EthernetSwitchPortOffloadSettingData",
                                                                        "Ethernet Switch Port Offload Settings",
-                                                                       out existingFeatureSettings))
+                                                                       out isNewFeatureSettings))
                 {
                     // Offload and security settings abort on a missing settings object. Bandwidth
                     // and VLAN dereference theirs without this check.
@@ -692,7 +692,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     if (!SetFeatureSettings(managementService,
                                        resourceAllocationsPath,
                                        hardwareAckSettings,
-                                       existingFeatureSettings,
+                                       isNewFeatureSettings,
                                        ref errors))
                     {
                         return false;
@@ -706,7 +706,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 using (var portSecuritySettings = GetSwitchFeatureSettingsObject(resAllocSettingsObject,
                                                                        "Msvm_EthernetSwitchPortSecuritySettingData",
                                                                        "Ethernet Switch Port Security Settings",
-                                                                       out existingFeatureSettings))
+                                                                       out isNewFeatureSettings))
                 {
                     if (portSecuritySettings == null)
                     {
@@ -724,7 +724,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     if (!SetFeatureSettings(managementService,
                                        resourceAllocationsPath,
                                        portSecuritySettings,
-                                       existingFeatureSettings,
+                                       isNewFeatureSettings,
                                        ref errors))
                     {
                         return false;
@@ -738,14 +738,14 @@ namespace LanreNo.Commander.ManagementObjectModel
                 using (var bandwidthSettings = GetSwitchFeatureSettingsObject(resAllocSettingsObject,
                                                                        "Msvm_EthernetSwitchPortBandwidthSettingData",
                                                                        "Ethernet Switch Port Bandwidth Settings",
-                                                                       out existingFeatureSettings))
+                                                                       out isNewFeatureSettings))
                 {
                     bandwidthSettings[limitProperty] = adapter.BandwidthLimit;
                     bandwidthSettings[reservationProperty] = adapter.BandwidthReservation;
                     if (!SetFeatureSettings(managementService,
                                        resourceAllocationsPath,
                                        bandwidthSettings,
-                                       existingFeatureSettings,
+                                       isNewFeatureSettings,
                                        ref errors))
                     {
                         return false;
@@ -759,7 +759,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 using (var vlanSettings = GetSwitchFeatureSettingsObject(resAllocSettingsObject,
                                                                        ethernetPortSwitchPortVlanSettingDataClassName,
                                                                        "Ethernet Switch Port VLAN Settings",
-                                                                       out existingFeatureSettings))
+                                                                       out isNewFeatureSettings))
                 {
                     // A VLAN id above zero switches the port to mode 1 with that access id. A zero
                     // id removes the feature settings.
@@ -770,13 +770,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                         if (!SetFeatureSettings(managementService,
                                                 resourceAllocationsPath,
                                                 vlanSettings,
-                                                existingFeatureSettings,
+                                                isNewFeatureSettings,
                                                 ref errors))
                         {
                             return false;
                         }
                     }
-                    else if (!existingFeatureSettings &&
+                    else if (!isNewFeatureSettings &&
                              !DeleteFeatureSettings(managementService, vlanSettings, ref errors))
                     {
                         return false;

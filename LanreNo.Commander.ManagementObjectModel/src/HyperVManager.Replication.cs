@@ -591,14 +591,14 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             errors = String.Empty;
             bool jobSucceeded;
-            ManagementObject replicationObject = null;
+            ManagementObject computerSystem = null;
             // GetReplicationRelationship returns the handle to the relationship.
             // Make sure we get the relationship path from the replication object and not the replication object itself.
-            using (ManagementObject replicationRelationship = GetReplicationRelationship(guestId, true, out replicationObject))
+            using (ManagementObject replicationRelationship = GetReplicationRelationship(guestId, true, out computerSystem))
             {
-                using (replicationObject)
+                using (computerSystem)
                 {
-                    ReplicationState state = Utils.GetPropertyValue<ReplicationState>(replicationObject, replicationStateProperty);
+                    ReplicationState state = Utils.GetPropertyValue<ReplicationState>(computerSystem, replicationStateProperty);
                     // An uncommitted failover is committed first, because switching to primary
                     // requires a committed state. If the commit fails, the method aborts before
                     // the mode change.
@@ -609,7 +609,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     }
                     using (ManagementBaseObject changeReplicationToPrimaryParams = ReplicationService.GetMethodParameters(changeReplicationToPrimaryMethod))
                     {
-                        changeReplicationToPrimaryParams["ComputerSystem"] = replicationObject;
+                        changeReplicationToPrimaryParams["ComputerSystem"] = computerSystem;
                         changeReplicationToPrimaryParams[replicationRelationshipParam] =
                             replicationRelationship.GetText(TextFormat.CimDtd20);
                         using (ManagementBaseObject outParams = ReplicationService.InvokeMethod(changeReplicationToPrimaryMethod,

@@ -186,14 +186,14 @@ namespace LanreNo.Commander.ManagementObjectModel
 		ManagementObject GetSettingDefineCapabilities(ResourceType resourceType, ValueRole role, ValueRange range)
 		{
 			string queryString = string.Format("SELECT * FROM Msvm_AllocationCapabilities WHERE ResourceType={0}", (ushort)resourceType);
-			ObjectQuery poolsQuery = new ObjectQuery(queryString);
-			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Scope, poolsQuery))
+			ObjectQuery capabilitiesQuery = new ObjectQuery(queryString);
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(Scope, capabilitiesQuery))
 			{
-				foreach (ManagementObject pool in searcher.Get())
+				foreach (ManagementObject capabilities in searcher.Get())
 				{
-					using (pool)
+					using (capabilities)
 					{
-						using (ManagementObjectCollection relations = pool.GetRelationships("Msvm_SettingsDefineCapabilities"))
+						using (ManagementObjectCollection relations = capabilities.GetRelationships("Msvm_SettingsDefineCapabilities"))
 						{
 							foreach (ManagementObject relation in relations)
 							{
@@ -204,11 +204,11 @@ namespace LanreNo.Commander.ManagementObjectModel
 									// used.
 									if (relation.GetPropertyValue<ValueRole>("ValueRole") == role && relation.GetPropertyValue<ValueRange>("ValueRange") == range)
 									{
-										string trial = relation.GetPropertyValue<string>("PartComponent");
+										string settingPath = relation.GetPropertyValue<string>("PartComponent");
 										// The new ManagementObject is built from the path alone,
 										// with no scope, so it binds to the default namespace
 										// rather than Scope.
-										return string.IsNullOrEmpty(trial) ? null : new ManagementObject(trial);
+										return string.IsNullOrEmpty(settingPath) ? null : new ManagementObject(settingPath);
 									}
 								}
 							}

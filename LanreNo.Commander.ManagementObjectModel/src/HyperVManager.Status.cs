@@ -536,13 +536,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                         parameters["ComputerSystem"] = vm;
                         using (System.Management.ManagementBaseObject invokeResult = ReplicationService.InvokeMethod(getReplicationStatisticsMethod, parameters, null))
                         {
-                            string jobPath = string.Empty;
+                            string jobErrors = string.Empty;
                             // Started means the work runs as a job, and success depends on
                             // JobCompleted. A code of 0 means it finished right away. Any other
                             // code is traced and counts as failure.
                             if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Started)
                             {
-                                success = JobCompleted(invokeResult, ref jobPath);
+                                success = JobCompleted(invokeResult, ref jobErrors);
                             }
                             else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                             {
@@ -633,10 +633,10 @@ namespace LanreNo.Commander.ManagementObjectModel
                         
                         using (System.Management.ManagementBaseObject invokeResult = ReplicationService.InvokeMethod(getReplicationStatisticsExMethod, parameters, null))
                         {
-                            string jobPath = string.Empty;
+                            string jobErrors = string.Empty;
                             if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Started)
                             {
-                                success = JobCompleted(invokeResult, ref jobPath);
+                                success = JobCompleted(invokeResult, ref jobErrors);
                             }
                             else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                             {
@@ -722,10 +722,10 @@ namespace LanreNo.Commander.ManagementObjectModel
                 parameters["ComputerSystem"] = vm;
                 using (System.Management.ManagementBaseObject invokeResult = ReplicationService.InvokeMethod(resetReplicationStatisticsMethod, parameters, null))
                 {
-                    string jobPath = string.Empty;
+                    string jobErrors = string.Empty;
                     if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Started)
                     {
-                        success = JobCompleted(invokeResult, ref jobPath);
+                        success = JobCompleted(invokeResult, ref jobErrors);
                     }
                     else if ((HyperVManager.ReturnCode)invokeResult[returnValueParam] == HyperVManager.ReturnCode.Completed)
                     {

@@ -193,7 +193,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// </summary>
         private void FormatErrors(ManagementBaseObject jobParams, ref string errors)
         {
-            string jobPath = String.Empty;
+            string ignoredJobErrors = String.Empty;
             bool completed = false;
             // Any exception while reading or formatting the job errors is ignored, and errors
             // keeps whatever it held before.
@@ -217,11 +217,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                                             parameters, 
                                             null))
                                 {
-                                    // The job path filled in by JobCompleted is discarded; only
+                                    // The job errors filled in by JobCompleted are discarded; only
                                     // the formatted message matters here.
                                     if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                                     {
-                                        completed = JobCompleted(outParams, ref jobPath);
+                                        completed = JobCompleted(outParams, ref ignoredJobErrors);
                                     }
                                     else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                                     {

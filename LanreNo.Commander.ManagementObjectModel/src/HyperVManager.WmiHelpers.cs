@@ -558,13 +558,13 @@ namespace LanreNo.Commander.ManagementObjectModel
         private bool JobCompleted(ManagementBaseObject outParams, ref string errors, out ushort errorCode, List<ManagementObject> affectedElements)
         {
             errorCode = 0;
-            var jobState = new BackgroundJob(outParams) { GetAffectedElements = affectedElements != null, AffectedElements = affectedElements };
-            bool retVal = JobCompleted(jobState);
-            if (!string.IsNullOrEmpty(jobState.Errors))
+            var backgroundJob = new BackgroundJob(outParams) { GetAffectedElements = affectedElements != null, AffectedElements = affectedElements };
+            bool retVal = JobCompleted(backgroundJob);
+            if (!string.IsNullOrEmpty(backgroundJob.Errors))
             {
-                errors += jobState.Errors;
+                errors += backgroundJob.Errors;
             }
-            errorCode = jobState.ErrorCode;
+            errorCode = backgroundJob.ErrorCode;
             return retVal;
         }
 
@@ -574,9 +574,9 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// pending, a stop request is sent on each pass and progress is not reported. Any end state
         /// other than Completed is treated as a failure.
         /// </summary>
-        private bool JobCompleted(BackgroundJob jobState)
+        private bool JobCompleted(BackgroundJob backgroundJob)
         {
-            if (jobState == null)
+            if (backgroundJob == null)
             {
                 Tracer.TraceError("HyperVManager.JobCompleted: invalid jobState");
                 return false;
@@ -584,23 +584,23 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // The "Job" out parameter holds the path of the job object. The job is opened without
             // a scope, so its path must be complete enough to resolve on its own.
-            var jobPath = (string)jobState.OutParams["Job"];
+            var jobPath = (string)backgroundJob.OutParams["Job"];
             using (var job = new ManagementObject(new ManagementPath(jobPath), null))
             {
                 job.Get();
                 while ((JobState)job[jobStateProperty] == JobState.Starting ||
                         (JobState)job[jobStateProperty] == JobState.Running)
                 {
-                    if (jobState.WasCancelRequested && !jobState.PendingTermination)
+                    if (backgroundJob.WasCancelRequested && !backgroundJob.PendingTermination)
                     {
                         RequestJobTermination(job);
                     }
                     else
                     {
-                        jobState.PercentComplete = (ushort)job["PercentComplete"];
-                        if (jobState.Worker != null)
+                        backgroundJob.PercentComplete = (ushort)job["PercentComplete"];
+                        if (backgroundJob.Worker != null)
                         {
-                            jobState.Worker.ReportProgress(jobState.PercentComplete);
+                            backgroundJob.Worker.ReportProgress(backgroundJob.PercentComplete);
                         }
                     }
                     System.Threading.Thread.Sleep(1000);
@@ -609,33 +609,33 @@ namespace LanreNo.Commander.ManagementObjectModel
 
                 // Progress is set to 100 after the loop even when the job failed, so a caller
                 // reading PercentComplete cannot tell success from failure.
-                jobState.PercentComplete = 100;
+                backgroundJob.PercentComplete = 100;
 
                 bool retVal = true;
                 if ((JobState)job[jobStateProperty] != JobState.Completed)
                 {
-                    jobState.ErrorCode = (ushort)job["ErrorCode"];
+                    backgroundJob.ErrorCode = (ushort)job["ErrorCode"];
                     var jobErrorDescription = job[errorDescription] as string;
-                    Tracer.TraceError("HyperVManager.JobCompleted failed, error code: {0}, description: {1}", jobState.ErrorCode, jobErrorDescription);
+                    Tracer.TraceError("HyperVManager.JobCompleted failed, error code: {0}, description: {1}", backgroundJob.ErrorCode, jobErrorDescription);
                     // The description is appended, not assigned, so text already in Errors is
                     // kept.
-                    jobState.Errors += jobErrorDescription;
+                    backgroundJob.Errors += jobErrorDescription;
                     retVal = false;
                 }
 
                 // The affected elements are added to the caller's list and are not disposed here,
                 // so the caller owns them.
-                if (jobState.GetAffectedElements)
+                if (backgroundJob.GetAffectedElements)
                 {
-                    if (jobState.AffectedElements == null)
+                    if (backgroundJob.AffectedElements == null)
                     {
-                        jobState.AffectedElements = new List<ManagementObject>();
+                        backgroundJob.AffectedElements = new List<ManagementObject>();
                     }
                     using (var elements = job.GetRelated(null, "Msvm_AffectedJobElement", null, null, null, null, false, null))
                     {
                         foreach (ManagementObject element in elements)
                         {
-                            jobState.AffectedElements.Add(element);
+                            backgroundJob.AffectedElements.Add(element);
                         }
                     }
                 }

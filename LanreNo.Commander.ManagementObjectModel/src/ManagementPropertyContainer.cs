@@ -93,12 +93,12 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             get
             {
-                bool manipulated;
+                bool accepts;
                 lock (this.syncLock)
                 {
-                    manipulated = this.canAcceptChanges;
+                    accepts = this.canAcceptChanges;
                 }
-                return manipulated;
+                return accepts;
             }
             set
             {
