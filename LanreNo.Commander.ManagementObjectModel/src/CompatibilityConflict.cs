@@ -9,7 +9,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
         /// <summary>
         /// Returns true on success. On failure it passes error text back through errors.
         /// </summary>
-        internal delegate bool FixUp(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors);
+        internal delegate bool FixUp(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors);
 
         public CompatibilityCategory Category { get; set; }
 

@@ -230,7 +230,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 // virtual floppy drive missing, create it
 
                 using (System.Management.ManagementObject defaultSynthDriveSettings = this.GetResourceSettings(id,
-                    resourceAllocationSettingData, syntheticFlopyDriveResourceSubType))
+                    resourceAllocationSettingData, syntheticFloppyDriveResourceSubType))
                 using (System.Management.ManagementObject systemSettings = this.GetSystemSettingsDataV3(id))
                 using (System.Management.ManagementObject newSettings = this.GetResourceAllocationsettingDataDefault(
                     Scope, ResourceType.HardDiskImage, virtualFloppySubTypeV2, null))

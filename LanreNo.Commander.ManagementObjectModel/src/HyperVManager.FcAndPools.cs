@@ -33,7 +33,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// snapshot named by the conflict Source is destroyed only if the import succeeded or no
         /// import was requested. Returns false on any failure, with details in errors.
         /// </summary>
-        static bool FixupSnapshotError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        static bool FixupSnapshotError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             // This is an as-cast, so a context that is not a VMImportContext becomes null here,
             // but the null check below tests context instead of importContext.
@@ -41,14 +41,14 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             errors = string.Empty;
 
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.Snapshots || context == null || string.IsNullOrEmpty(confict.Source))
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.Snapshots || context == null || string.IsNullOrEmpty(conflict.Source))
             {
                 Tracer.TraceError("HyperVManager.FixupSnapshotError: invalid compatibility entity.");
                 return false;
             }
 
             bool flag = true;
-            string value = confict.ProposedValue as string;
+            string value = conflict.ProposedValue as string;
 
             using (ManagementObject vsms = manager.GetManagementService(@"Msvm_VirtualSystemManagementService", manager.Scope))
             {
@@ -97,7 +97,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         using (ManagementBaseObject inParams = virMgmtSnapshotService.GetMethodParameters(destroySnapshotMethod))
                         {
-                            inParams["AffectedSnapshot"] = confict.Source;
+                            inParams["AffectedSnapshot"] = conflict.Source;
 
                             using (ManagementBaseObject outParams = virMgmtSnapshotService.InvokeMethod(destroySnapshotMethod, inParams, null))
                             {

@@ -336,8 +336,8 @@ namespace LanreNo.Commander.ManagementObjectModel
                     CompatibilityConflict row;
                     foreach (var result in errors)
                     {
-                        var confict = ParseError(result);
-                        if (confict == null)
+                        var conflict = ParseError(result);
+                        if (conflict == null)
                         {
                             Tracer.TraceError("HyperVManager.GetConflicts: failed to parse error");
                             continue;
@@ -350,17 +350,17 @@ namespace LanreNo.Commander.ManagementObjectModel
                         if ((row = conflicts.Find(
                             delegate(CompatibilityConflict c)
                             {
-                                return c.Category == confict.Category
-                                    && String.Equals(c.Source, confict.Source, StringComparison.OrdinalIgnoreCase);
+                                return c.Category == conflict.Category
+                                    && String.Equals(c.Source, conflict.Source, StringComparison.OrdinalIgnoreCase);
                             })) != null)
                         {
                             // The space is added only when the row already has text, so a merged
                             // message never starts with a separator.
                             if (!String.IsNullOrEmpty(row.Message)) row.Message += " ";
-                            row.Message += confict.Message;                            
+                            row.Message += conflict.Message;                            
                         }
                         else
-                            conflicts.Add(confict);
+                            conflicts.Add(conflict);
                     }
 
                     return true;
@@ -549,19 +549,19 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// Each fixup checks that the conflict has the matching category and a proposed value of
         /// the expected type. It then writes that value to the resource named by the source path.
         /// </summary>
-        private static bool FixupNetworkError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupNetworkError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
             NetworkAdapter newValue;
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.Network || (newValue = confict.ProposedValue as NetworkAdapter) == null)
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.Network || (newValue = conflict.ProposedValue as NetworkAdapter) == null)
             {
                 Tracer.TraceError("HyperVManager.FixupNetworkError: invalid compatibility entity.");
                 return false;
             }
 
             using (var manSvc = manager.GetManagementService("Msvm_VirtualSystemManagementService", manager.Scope))
-            using (var diskObject = new ManagementObject(confict.Source))
+            using (var diskObject = new ManagementObject(conflict.Source))
             {
                 // A null pool ID is sent as an empty string.
                 diskObject[HyperVManager.poolIDProperty] = newValue.PoolID ?? String.Empty;
@@ -591,19 +591,19 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        private static bool FixupMemoryError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupMemoryError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
             Memory newValue;
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.Memory || (newValue = confict.ProposedValue as Memory) == null)
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.Memory || (newValue = conflict.ProposedValue as Memory) == null)
             {
                 Tracer.TraceError("HyperVManager.FixupMemoryError: invalid compatibility entity.");
                 return false;
             }
 
             using (var manSvc = manager.GetManagementService("Msvm_VirtualSystemManagementService", manager.Scope))
-            using (var memoryObject = new ManagementObject(confict.Source))
+            using (var memoryObject = new ManagementObject(conflict.Source))
             {
                 memoryObject["DynamicMemoryEnabled"] = newValue.DynamicMemoryEnabled;
                 memoryObject["VirtualQuantity"] = newValue.VirtualQuantity;
@@ -646,19 +646,19 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        private static bool FixupProcessorError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupProcessorError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
             CPU newValue;
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.Processor || (newValue = confict.ProposedValue as CPU) == null)
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.Processor || (newValue = conflict.ProposedValue as CPU) == null)
             {
                 Tracer.TraceError("HyperVManager.FixupProcessorError: invalid compatibility entity.");
                 return false;
             }
 
             using (var manSvc = manager.GetManagementService("Msvm_VirtualSystemManagementService", manager.Scope))
-            using (var processorObject = new ManagementObject(confict.Source))
+            using (var processorObject = new ManagementObject(conflict.Source))
             {
                 processorObject["VirtualQuantity"] = newValue.LogicalProcessors;
                 processorObject[HyperVManager.limitProperty] = newValue.Limit;
@@ -681,12 +681,12 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        private static bool FixupStorageError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupStorageError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
             GuestHardDiskDrive newValue;
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.Storage || (newValue = confict.ProposedValue as GuestHardDiskDrive) == null)
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.Storage || (newValue = conflict.ProposedValue as GuestHardDiskDrive) == null)
             {
                 Tracer.TraceError("HyperVManager.FixupStorageError: invalid compatibility entity.");
                 return false;
@@ -698,7 +698,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return manager.DeleteDiskV3(newValue, ref errors);
 
             using (var manSvc = manager.GetManagementService("Msvm_VirtualSystemManagementService", manager.Scope))
-            using (var diskObject = new ManagementObject(confict.Source))
+            using (var diskObject = new ManagementObject(conflict.Source))
             {
                 diskObject[HyperVManager.hostResourceProperty] = new String[] { newValue.Connection };
                 diskObject[HyperVManager.poolIDProperty] = (newValue.PoolID ?? String.Empty);
@@ -714,12 +714,12 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        private static bool FixupSynthFcError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupSynthFcError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
             FcAdapter newValue;
-            if (manager == null || confict == null || confict.Category != CompatibilityCategory.SynthFc || (newValue = confict.ProposedValue as FcAdapter) == null)
+            if (manager == null || conflict == null || conflict.Category != CompatibilityCategory.SynthFc || (newValue = conflict.ProposedValue as FcAdapter) == null)
             {
                 Tracer.TraceError("HyperVManager.FixupSynthFcError: invalid compatibility entity.");
                 return false;
@@ -731,7 +731,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return manager.RemoveResourceSettings(newValue.Path, ref errors);
 
             using (var manSvc = manager.GetManagementService("Msvm_VirtualSystemManagementService", manager.Scope))
-            using (var systemResourceObject = new ManagementObject(confict.Source))
+            using (var systemResourceObject = new ManagementObject(conflict.Source))
             {
                 systemResourceObject[HyperVManager.poolIDProperty] = newValue.FcSwitchName;
                 var adapterResourceSettingData = new string[] { systemResourceObject.GetText(TextFormat.CimDtd20) };
@@ -745,12 +745,12 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        private static bool FixupSavedStateError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupSavedStateError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
-            if (manager == null || confict == null
-                || confict.Category != CompatibilityCategory.SavedState
+            if (manager == null || conflict == null
+                || conflict.Category != CompatibilityCategory.SavedState
                 || context == null)
             {
                 Tracer.TraceError("HyperVManager.FixupSavedStateError: invalid compatibility entity.");
@@ -784,7 +784,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             if (!success)
                 return false;
 
-            using (var computerSystemSettings = new ManagementObject(confict.Source))
+            using (var computerSystemSettings = new ManagementObject(conflict.Source))
             {
                 // The source must be a virtual system settings object. Any other class is rejected
                 // before the snapshot service is called with it.
@@ -825,20 +825,20 @@ namespace LanreNo.Commander.ManagementObjectModel
             return success;
         }
 
-        private static bool FixupRemoteFxError(HyperVManager manager, CompatibilityConflict confict, PlannedSystem context, out string errors)
+        private static bool FixupRemoteFxError(HyperVManager manager, CompatibilityConflict conflict, PlannedSystem context, out string errors)
         {
             errors = String.Empty;
 
-            if (manager == null || confict == null
-                || confict.Category != CompatibilityCategory.RemoteFx
-                || context == null || String.IsNullOrEmpty(confict.Source))
+            if (manager == null || conflict == null
+                || conflict.Category != CompatibilityCategory.RemoteFx
+                || context == null || String.IsNullOrEmpty(conflict.Source))
             {
                 Tracer.TraceError("HyperVManager.FixupRemoteFxError: invalid compatibility entity.");
                 return false;
             }
 
             // The conflicting RemoteFX resource named by the source path is removed.
-            return manager.RemoveResourceSettings(confict.Source, ref errors);
+            return manager.RemoveResourceSettings(conflict.Source, ref errors);
         }
 
     }

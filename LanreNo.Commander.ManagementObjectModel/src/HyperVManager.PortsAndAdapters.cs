@@ -999,10 +999,10 @@ namespace LanreNo.Commander.ManagementObjectModel
             var MAC = Utils.GetPropertyValue<string>(portObj, "PermanentAddress");
             if (string.IsNullOrEmpty(MAC))
             {
-                var adddress = Utils.GetPropertyValue<string[]>(portObj, "NetworkAddresses");
-                if (adddress != null && adddress.Length > 0)
+                var addresses = Utils.GetPropertyValue<string[]>(portObj, "NetworkAddresses");
+                if (addresses != null && addresses.Length > 0)
                 {
-                    MAC = adddress[0];
+                    MAC = addresses[0];
                 }
             }
             connection.Address = MAC;

@@ -649,7 +649,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             if (settings == null || String.IsNullOrEmpty(settings.VirtualSystemId))
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid settings", "settings"));
 
-            Boolean jobSucceded = false;
+            Boolean jobSucceeded = false;
             using (ManagementObject guestObject = GetComputerSystem(settings.VirtualSystemId))
             {
                 using (ManagementObjectCollection guests =
@@ -685,15 +685,15 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                         {
-                            jobSucceded = JobCompleted(outParams, ref errors);
+                            jobSucceeded = JobCompleted(outParams, ref errors);
                         }
                         else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
-                            jobSucceded = true;
+                            jobSucceeded = true;
                         }
                         else
                         {
-                            jobSucceded = false;
+                            jobSucceeded = false;
                             errors = Utils.GetPropertyValue<String>(outParams, errorDescription);
                             Tracer.TraceError("HyperVManager.Failover failed to apply recovry point image, error code {0}",
                                 outParams[returnValueParam]);
@@ -701,7 +701,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     }
                 }
                 // The VM is not started if the recovery point could not be applied.
-                if (!jobSucceded)
+                if (!jobSucceeded)
                     return false;
 
                 using (ManagementBaseObject requestStateChangeParams = guestObject.GetMethodParameters(requestStateChangeMethod))
@@ -715,21 +715,21 @@ namespace LanreNo.Commander.ManagementObjectModel
                         // by earlier steps.
                         if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                         {
-                            jobSucceded = true;
+                            jobSucceeded = true;
                         }
                         else if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Completed)
                         {
-                            jobSucceded = true;
+                            jobSucceeded = true;
                         }
                         else
                         {
-                            jobSucceded = false;
+                            jobSucceeded = false;
                             Tracer.TraceError("HyperVManager.Failover: failed to start VM, error code {0}", outParams[returnValueParam]);
                         }
                     }
                 }
             }
-            return jobSucceded;
+            return jobSucceeded;
         }
 
         /// <summary>

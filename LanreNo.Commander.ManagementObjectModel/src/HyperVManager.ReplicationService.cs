@@ -362,9 +362,9 @@ namespace LanreNo.Commander.ManagementObjectModel
             return result;
         }
 
-        private static bool IsHostAllowed(string fdnsName, string netbiosName, ReadOnlyCollection<ReplicationAuthorizationSetting> authorizationSettings)
+        private static bool IsHostAllowed(string fqdn, string netbiosName, ReadOnlyCollection<ReplicationAuthorizationSetting> authorizationSettings)
         {
-            if (authorizationSettings == null || string.IsNullOrEmpty(fdnsName))
+            if (authorizationSettings == null || string.IsNullOrEmpty(fqdn))
             {
                 return false;
             }
@@ -381,17 +381,17 @@ namespace LanreNo.Commander.ManagementObjectModel
             // This builds the domain wildcard. For example, host1.contoso.com gives *.contoso.com.
             // A name with no dot, or with a leading dot, keeps a bare "*", which is already
             // handled by the all-hosts check above.
-            int dotPos = fdnsName.IndexOf('.');
+            int dotPos = fqdn.IndexOf('.');
             if (dotPos > 0)
             {
-                wildCardDomain += fdnsName.Substring(dotPos);
+                wildCardDomain += fqdn.Substring(dotPos);
             }
 
             foreach (ReplicationAuthorizationSetting setting in authorizationSettings)
             {
                 // Names are compared ordinal and case-insensitive. The NetBIOS name is tested only
                 // when one is supplied.
-                if (string.Equals(setting.AllowedPrimaryServer, fdnsName, StringComparison.OrdinalIgnoreCase) ||
+                if (string.Equals(setting.AllowedPrimaryServer, fqdn, StringComparison.OrdinalIgnoreCase) ||
                     (netbiosName != null && string.Equals(setting.AllowedPrimaryServer, netbiosName, StringComparison.OrdinalIgnoreCase)) ||
                     string.Equals(setting.AllowedPrimaryServer, wildCardDomain, StringComparison.OrdinalIgnoreCase))
                 {

@@ -153,7 +153,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             return false;
         }
 
-        private bool SetPortVlanId(ManagementObject managementService, string portPath, UInt16 vlandId)
+        private bool SetPortVlanId(ManagementObject managementService, string portPath, UInt16 vlanId)
         {
             if (managementService == null || String.IsNullOrEmpty(portPath))
             {
@@ -174,7 +174,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 using (setting)
                                 {
-                                    setting["AccessVLAN"] = vlandId;
+                                    setting["AccessVLAN"] = vlanId;
                                     setting.Put();
                                     return true;
                                 }

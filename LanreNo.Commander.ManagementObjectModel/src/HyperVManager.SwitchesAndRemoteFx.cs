@@ -984,7 +984,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     obj["AllowedPrimaryHostSystem"] = setting.AllowedPrimaryServer;
                     obj[HyperVManager.replicaStorageLocationProperty] = setting.ReplicaStorageLocation;
                     obj[HyperVManager.recoveryTagProperty] = setting.RecoveryTag;
-                    inParams[athorizationEntryParam] = obj.GetText(TextFormat.CimDtd20);
+                    inParams[authorizationEntryParam] = obj.GetText(TextFormat.CimDtd20);
 
                     using (ManagementBaseObject outParams = ReplicationService.InvokeMethod(method, inParams, null))
                     {

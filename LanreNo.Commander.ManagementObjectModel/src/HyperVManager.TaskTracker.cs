@@ -158,7 +158,7 @@ namespace LanreNo.Commander.ManagementObjectModel {
             /// <summary>
             /// Once the queue goes over this count, the oldest five entries are dropped.
             /// </summary>
-            private const int maxErorrCount = 10;
+            private const int maxErrorCount = 10;
             private readonly List<JobStatusDescriptor> errors;
 
             private class TrackingContext {
@@ -256,8 +256,8 @@ namespace LanreNo.Commander.ManagementObjectModel {
             private void AddError(JobStatusDescriptor descriptor) {
                 lock (this.syncRoot) {
                     this.errors.Add(descriptor);
-                    if (this.errors.Count > maxErorrCount) {
-                        this.errors.RemoveRange(0, Math.Min(5, maxErorrCount));
+                    if (this.errors.Count > maxErrorCount) {
+                        this.errors.RemoveRange(0, Math.Min(5, maxErrorCount));
                     }
                 }
             }

@@ -137,7 +137,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         private const string settingDataParam = "SettingData";
         private const string returnValueParam = "ReturnValue";
         private const string networkSettingsParam = "NetworkSettings";
-        private const string athorizationEntryParam = "AuthorizationEntry";
+        private const string authorizationEntryParam = "AuthorizationEntry";
         private const string allowedPrimaryServerParam = "AllowedPrimaryHostSystem";
         private const string resourceSettingsParam = "ResourceSettings";
         private const string affectedConfigurationParam = "AffectedConfiguration";
@@ -237,7 +237,7 @@ namespace LanreNo.Commander.ManagementObjectModel
 
         private const string virtualFloppySubTypeV2 = "Microsoft:Hyper-V:Virtual Floppy Disk";
 
-        private const string syntheticFlopyDriveResourceSubType = "Microsoft:Hyper-V:Synthetic Diskette Drive";
+        private const string syntheticFloppyDriveResourceSubType = "Microsoft:Hyper-V:Synthetic Diskette Drive";
 
         private readonly string hostUrl;
         private ManagementObject virtualSystemService;

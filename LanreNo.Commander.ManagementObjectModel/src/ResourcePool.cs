@@ -262,7 +262,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// </summary>
         private class Property<T> where T : class
         {
-            private T orignalValue;
+            private T originalValue;
             private T currentValue;
 
             private bool isInitialized;
@@ -292,7 +292,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         // Assigning null still counts as initialized, so a lazy load that returns
                         // null is never retried.
-                        this.currentValue = this.orignalValue = value;
+                        this.currentValue = this.originalValue = value;
                         this.isInitialized = true;
                     }
                 }
@@ -302,7 +302,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             {
                 get
                 {
-                    return this.orignalValue;
+                    return this.originalValue;
                 }
             }
 
