@@ -688,16 +688,16 @@ namespace LanreNo.Commander.ManagementObjectModel
 
             // Keeps going after a failed deletion, so every flagged disk is attempted, and reports
             // failure if any one failed.
-            bool result1 = true;
+            bool allDeleted = true;
              // remove controller's disk drives
             foreach (DiskDrive disk in controller.Disks.Where(d => (d.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted))
             {
                 if (!this.DeleteDisk(definedSystem, managementService, disk, ref errors))
                 {
-                    result1 = false;
+                    allDeleted = false;
                 }
             }
-            return result1;
+            return allDeleted;
         }
 
         private bool UpdateControllerDisks(System.Management.ManagementObject definedSystem,

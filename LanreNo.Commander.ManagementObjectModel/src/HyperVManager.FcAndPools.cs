@@ -47,7 +47,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return false;
             }
 
-            bool flag = true;
+            bool success = true;
             string value = conflict.ProposedValue as string;
 
             using (ManagementObject vsms = manager.GetManagementService(@"Msvm_VirtualSystemManagementService", manager.Scope))
@@ -78,11 +78,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 // except Success counts as failure.
                                 if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                                 {
-                                    flag = manager.JobCompleted(outParams, ref errors);
+                                    success = manager.JobCompleted(outParams, ref errors);
                                 }
                                 else if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Completed)
                                 {
-                                    flag = false;
+                                    success = false;
                                     Tracer.TraceError("HyperVManager.FixupSnapshotError failed, error code {0}", outParams[returnValueParam]);
                                 }
                             }
@@ -91,7 +91,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 }
 
                 // Destroy all broken snapshots
-                if (flag)
+                if (success)
                 {
                     using (ManagementObject virMgmtSnapshotService = manager.GetManagementService(snapshotServiceClassName, manager.Scope))
                     {
@@ -103,11 +103,11 @@ namespace LanreNo.Commander.ManagementObjectModel
                             {
                                 if ((ReturnCode)outParams[returnValueParam] == ReturnCode.Started)
                                 {
-                                    flag = manager.JobCompleted(outParams, ref errors);
+                                    success = manager.JobCompleted(outParams, ref errors);
                                 }
                                 else if ((ReturnCode)outParams[returnValueParam] != ReturnCode.Completed)
                                 {
-                                    flag = false;
+                                    success = false;
                                     // InvalidState is replaced with a readable resource message,
                                     // while other codes are only traced and leave errors
                                     // unchanged.
@@ -123,7 +123,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 }
             }
 
-            return flag;
+            return success;
         }
 
         /// <summary>
@@ -133,9 +133,9 @@ namespace LanreNo.Commander.ManagementObjectModel
         /// </summary>
         static ManagementObject GetRelatedSystemSettings(ManagementObject conflict)
         {
-            using (ManagementObjectCollection l_settingsCollection = conflict.GetRelated("MsVM_VirtualSystemSettingData"))
+            using (ManagementObjectCollection settingsCollection = conflict.GetRelated("MsVM_VirtualSystemSettingData"))
             {
-                foreach (ManagementObject obj in l_settingsCollection)
+                foreach (ManagementObject obj in settingsCollection)
                 {
                     return obj;
                 }

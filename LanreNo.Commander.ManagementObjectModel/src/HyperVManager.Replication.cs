@@ -505,19 +505,19 @@ namespace LanreNo.Commander.ManagementObjectModel
                         Boolean jobSucceeded = false;
 
                         //Check the replication state
-                        ReplicationState state1 = Utils.GetPropertyValue<ReplicationState>(guestObject, replicationStateProperty);
+                        ReplicationState replicationState = Utils.GetPropertyValue<ReplicationState>(guestObject, replicationStateProperty);
 
                         if (isExtended)
                         {
                             // A committed or recovered extended replica must be switched to
                             // primary mode before it can resynchronize. The state is then re-read,
                             // because that switch changes it.
-                            if (state1 == ReplicationState.Committed || state1 == ReplicationState.Recovered)
+                            if (replicationState == ReplicationState.Committed || replicationState == ReplicationState.Recovered)
                             {
                                 // Change the replication mode to primary
                                 if (!ChangeReplicationModeToPrimary(guestId, out errors))
                                     return false;
-                                state1 = Utils.GetPropertyValue<ReplicationState>(guestObject, replicationStateProperty);
+                                replicationState = Utils.GetPropertyValue<ReplicationState>(guestObject, replicationStateProperty);
                             }
                             // if the virtual machine hasnt yet failed over use the replication state from the Msvm_ReplicationRelationship itself.
                             else
@@ -529,7 +529,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                                 {
                                     if (replication != null)
                                     {
-                                        state1 = Utils.GetPropertyValue<ReplicationState>(replication, replicationStateProperty);
+                                        replicationState = Utils.GetPropertyValue<ReplicationState>(replication, replicationStateProperty);
                                     }
                                 }
                             }
@@ -538,7 +538,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                         // ResynchronizeSuspended skips the resynchronize call and falls through to
                         // setting the state to Replicating, which resumes the suspended
                         // resynchronization.
-                        if (state1 == ReplicationState.ResynchronizeSuspended)
+                        if (replicationState == ReplicationState.ResynchronizeSuspended)
                         {
                             jobSucceeded = true;
                             startResynchronizing = true;

@@ -756,13 +756,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                     // entries at or after i. Paths are compared ignoring case.
                     for (int i = 0; i < bootOrder.Length; i++)
                     {
-                        string oldBsdOrder = bootOrder[i];
-                        int x = bootDevices.FindIndex((BootDevice d) => string.Equals(d.Path, oldBsdOrder, StringComparison.OrdinalIgnoreCase));
-                        if (x >= 0)
+                        string bootSourcePath = bootOrder[i];
+                        int matchIndex = bootDevices.FindIndex((BootDevice d) => string.Equals(d.Path, bootSourcePath, StringComparison.OrdinalIgnoreCase));
+                        if (matchIndex >= 0)
                         {
                             tmp = bootDevices[i];
-                            bootDevices[i] = bootDevices[x];
-                            bootDevices[x] = tmp;
+                            bootDevices[i] = bootDevices[matchIndex];
+                            bootDevices[matchIndex] = tmp;
                         }
                     }
                 }

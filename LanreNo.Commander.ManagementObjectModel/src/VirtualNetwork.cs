@@ -297,21 +297,21 @@ namespace LanreNo.Commander.ManagementObjectModel
                 ExceptionPolicy.RaiseException(new ArgumentException("Invalid port", "port"));
             }
 
-            VirtualSwitchPort tmp = this.ports.Find(p => p.Id == port.Id);
+            VirtualSwitchPort existingPort = this.ports.Find(p => p.Id == port.Id);
 
-            if (tmp == null)
+            if (existingPort == null)
             {
                 ExceptionPolicy.RaiseException(new ArgumentOutOfRangeException("port"));
             }
 
             // Ports that were never saved are removed outright. Existing ports stay in the list,
             // flagged Deleted, so a later save can remove them from the host.
-            if ((tmp.Status & DeviceStatus.Existing) != DeviceStatus.Existing)
+            if ((existingPort.Status & DeviceStatus.Existing) != DeviceStatus.Existing)
             {
-                this.ports.Remove(tmp);
+                this.ports.Remove(existingPort);
             }
 
-            tmp.Status |= DeviceStatus.Deleted;
+            existingPort.Status |= DeviceStatus.Deleted;
             this.Status |= DeviceStatus.Modified;
         }
 
@@ -331,13 +331,13 @@ namespace LanreNo.Commander.ManagementObjectModel
                 ExceptionPolicy.RaiseException(new ArgumentNullException("port"));
             }
 
-            VirtualSwitchPort tmp = this.ports.Find(p => p.Id == port.Id);
+            VirtualSwitchPort existingPort = this.ports.Find(p => p.Id == port.Id);
 
             int idx;
 
             // IndexOf uses the instance Find just returned, so it cannot be negative here. The
             // return only matters if RaiseException does not throw.
-            if ((tmp == null) || ((idx = this.ports.IndexOf(tmp)) < 0))
+            if ((existingPort == null) || ((idx = this.ports.IndexOf(existingPort)) < 0))
             {
                 ExceptionPolicy.RaiseException(new ArgumentOutOfRangeException("port"));
                 return;
@@ -631,16 +631,16 @@ namespace LanreNo.Commander.ManagementObjectModel
                 return;
             }
 
-            ReadOnlyCollection<VirtualSwitchExtension> tmp = this.manager.GetVirtualNetworkExtensions(this);
+            ReadOnlyCollection<VirtualSwitchExtension> hostExtensions = this.manager.GetVirtualNetworkExtensions(this);
 
-            if (tmp == null)
+            if (hostExtensions == null)
             {
                 this.extensions = new List<VirtualSwitchExtension>();
             }
             else
             {
                 // The collection is copied so that AddExtension can append to it.
-                this.extensions = new List<VirtualSwitchExtension>(tmp);
+                this.extensions = new List<VirtualSwitchExtension>(hostExtensions);
             }
         }
 
