@@ -528,7 +528,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                     {
                         poolSetting[propertyNotes] = pool.Name;
                         poolSetting[poolIDProperty] = pool.PoolID;
-                        poolSetting["ResourceType"] = (int)(ushort)pool.ResourceType;
+                        poolSetting["ResourceType"] = (int)pool.ResourceType;
                         poolSetting["ResourceSubType"] = pool.ResourceSubtype;
 
                         inputParams[poolSettingsParam] = poolSetting.GetText(TextFormat.CimDtd20);
@@ -731,7 +731,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         string GetPrimordialPoolPath(ResourceType resourceType)
         {
             ObjectQuery poolQuery = new ObjectQuery(string.Format(CultureInfo.InvariantCulture,
-                "SELECT * FROM Msvm_ResourcePool WHERE ResourceType='{0}' AND Primordial='True'", (int)(ushort)resourceType));
+                "SELECT * FROM Msvm_ResourcePool WHERE ResourceType='{0}' AND Primordial='True'", (int)resourceType));
             using (ManagementObjectSearcher poolSearcher = new ManagementObjectSearcher(this.Scope, poolQuery))
             {
                 foreach (ManagementObject pool in poolSearcher.Get())
@@ -753,7 +753,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         ManagementObject GetPrimordialPool(ResourceType resourceType)
         {
             ObjectQuery poolQuery = new ObjectQuery(string.Format(CultureInfo.InvariantCulture,
-                "SELECT * FROM Msvm_ResourcePool WHERE ResourceType='{0}' AND Primordial='True'", (int)(ushort)resourceType));
+                "SELECT * FROM Msvm_ResourcePool WHERE ResourceType='{0}' AND Primordial='True'", (int)resourceType));
             using (ManagementObjectSearcher poolSearcher = new ManagementObjectSearcher(this.Scope, poolQuery))
             {
                 foreach (ManagementObject pool in poolSearcher.Get())
@@ -866,7 +866,7 @@ namespace LanreNo.Commander.ManagementObjectModel
         {
             allocationSetting[poolIDProperty] = pool.PoolID;
             allocationSetting["ElementName"] = pool.Name;
-            allocationSetting["ResourceType"] = (int)(ushort)pool.ResourceType;
+            allocationSetting["ResourceType"] = (int)pool.ResourceType;
             allocationSetting["ResourceSubType"] = pool.ResourceSubtype;
             // CFR 279202
             // NULL for empty arrays. It causes problems when deserializing PoolResource objects

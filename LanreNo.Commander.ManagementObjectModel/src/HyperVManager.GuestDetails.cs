@@ -690,7 +690,7 @@ namespace LanreNo.Commander.ManagementObjectModel
                 {
                     using (obj)
                     {
-                        hasTasks = hasTasks || true;
+                        hasTasks = true;
                         if (obj != null && Utils.GetPropertyValue<JobState>(obj, HyperVManager.jobStateProperty) == JobState.Running)
                         {
                             ushort percentComplete = Utils.GetPropertyValue<ushort>(obj, "PercentComplete");

@@ -750,7 +750,7 @@ namespace LanreNo.Commander.ManagementObjectModel
             return success;
         }
 
-        #region Vitualization
+        #region Virtualization
 
         /// <summary>
         /// Get Synthetic 3D relevant information from a specific VM
@@ -1138,6 +1138,6 @@ namespace LanreNo.Commander.ManagementObjectModel
             return true;
         }
 
-        #endregion Vitualization
+        #endregion Virtualization
     }
 }
