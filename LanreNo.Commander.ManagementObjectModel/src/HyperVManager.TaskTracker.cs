@@ -294,10 +294,10 @@ namespace LanreNo.Commander.ManagementObjectModel {
 
                     // Set to 100 whatever the outcome, including timeouts and failures.
                     trackContext.Descriptor.PercentComplete = 100;
-                    // A timeout sets the error text but is not added to the error queue. Only a
-                    // job that ends in a non-Completed state is queued.
+                    // A timeout and a job that ends in a non-Completed state are both queued.
                     if (DateTime.Now - trackContext.Descriptor.StartTime >= maxTrackTime) {
                         trackContext.Descriptor.ErrorDescription = Resource.ErrorTimeout;
+                        trackContext.TaskTracker.AddError(trackContext.Descriptor);
                     } else if (trackContext.Descriptor.JobState != JobState.Completed) {
                         trackContext.Descriptor.ErrorCode = Utils.GetPropertyValue<UInt16>(jobInstance, "ErrorCode");
                         trackContext.Descriptor.ErrorDescription = Utils.GetPropertyValue<string>(jobInstance, errorDescription);

@@ -160,18 +160,32 @@ namespace LanreNo.Commander.Tests
 
                 object tracker = typeof(HyperVManager).GetField("taskTracker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
                 string path = @"\\127.0.3.6\root\virtualization\v2:Msvm_ConcreteJob.InstanceID=""" + merge.InstanceId + @"""";
+                JobStatusDescriptor[] WaitForErrors()
+                {
+                    JobStatusDescriptor[] found = null;
+                    for (int i = 0; i < 50 && (found == null || found.Length == 0); i++)
+                    {
+                        System.Threading.Thread.Sleep(100);
+                        found = manager.GetAsyncErrors();
+                    }
+                    return found;
+                }
+
+                // A job still running when the tracking time runs out is reported as a timeout.
+                FieldInfo maxTrackTime = tracker.GetType().GetField("maxTrackTime", BindingFlags.NonPublic | BindingFlags.Instance);
+                maxTrackTime.SetValue(tracker, TimeSpan.Zero);
+                Assert.True((bool)tracker.GetType().GetMethod("TrackJob").Invoke(tracker, new object[] { path, id, "Merge" }));
+                JobStatusDescriptor timedOut = WaitForErrors().Single();
+                Assert.Equal(JobState.Running, timedOut.JobState);
+                Assert.False(string.IsNullOrEmpty(timedOut.ErrorDescription));
+                maxTrackTime.SetValue(tracker, TimeSpan.FromMinutes(5));
+
                 Assert.True((bool)tracker.GetType().GetMethod("TrackJob").Invoke(tracker, new object[] { path, id, "Merge" }));
                 Assert.True(manager.CancelAsyncTask(merge, out errors), errors);
                 Assert.Empty(manager.GetAsyncTasks(id));
                 Assert.False(manager.CancelAsyncTask(merge, out errors));
 
-                JobStatusDescriptor[] failed = null;
-                for (int i = 0; i < 50 && (failed == null || failed.Length == 0); i++)
-                {
-                    System.Threading.Thread.Sleep(100);
-                    failed = manager.GetAsyncErrors();
-                }
-                Assert.Equal(JobState.Terminated, failed.Single().JobState);
+                Assert.Equal(JobState.Terminated, WaitForErrors().Single().JobState);
                 Assert.Empty(manager.GetAsyncErrors());
             }
         }
@@ -330,9 +344,11 @@ namespace LanreNo.Commander.Tests
                     adapters.Controls.OfType<Button>().Single(b => b.Text == "Remove").PerformClick();
                     Assert.True(MainForm.RemoveNetworkAdapters(build, adapters, out errors), errors);
                 }
-                using (var fc = new SelectFcAdapterDlg { Source = build.FcAdapters })
+                using (var fc = new SelectFcAdapterDlg { Source = new[] { new FcAdapter { Name = string.Empty } }.Concat(build.FcAdapters).ToArray() })
                 {
                     fc.Show();
+                    // An adapter with no name is skipped and the ones after it are still listed.
+                    Assert.Equal(build.FcAdapters.Length, fc.Controls.OfType<ListView>().Single().Items.Count);
                     Assert.Equal(DialogResult.Cancel, fc.Controls.OfType<Button>().Single(b => b.Text == "Cancel").DialogResult);
                     fc.Controls.OfType<ListView>().Single().Items[0].Checked = true;
                     fc.Controls.OfType<Button>().Single(b => b.Text == "Remove").PerformClick();

@@ -237,6 +237,13 @@ namespace LanreNo.Commander.Tests
                 Find<RadioButton>(dialog.CurrentView, "rbutInternal").Checked = true;
                 Find<Button>(dialog.CurrentView, "butAdd").PerformClick();
                 Assert.IsType<VirtualNetworkView>(dialog.CurrentView);
+                // A switch not yet created has no ports or extensions to edit, and SR-IOV can be
+                // chosen only now, for an external connection.
+                Assert.False(Find<Button>(dialog.CurrentView, "butPorts").Enabled);
+                Assert.False(Find<Button>(dialog.CurrentView, "butExtensions").Enabled);
+                Find<RadioButton>(dialog.CurrentView, "rbutExternal").Checked = true;
+                Assert.True(Find<CheckBox>(dialog.CurrentView, "cbxEnableSRIOV").Enabled);
+                Find<RadioButton>(dialog.CurrentView, "rbutInternal").Checked = true;
                 Assert.True(dialog.Apply());
 
                 dialog.NavigateToItem<NewNetworkResourcePoolItem>(i => true);

@@ -97,7 +97,7 @@ namespace LanreNo.Commander.Dialogs
 				if (Source == null) return;
 				foreach (FcAdapter fcAdapter in Source)
 				{
-					if (string.IsNullOrEmpty(fcAdapter.Name)) return;
+					if (string.IsNullOrEmpty(fcAdapter.Name)) continue;
 
 					// Adapters flagged Deleted are not listed.
 					if ((fcAdapter.Status & DeviceStatus.Deleted) != DeviceStatus.Deleted)

@@ -453,7 +453,7 @@ namespace LanreNo.Commander.Dialogs
 			try
 			{
 				if ((VirtualNetwork == null) ||
-					  ((VirtualNetwork.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted))
+					  ((VirtualNetwork.Status & DeviceStatus.Added) == DeviceStatus.Added))
 				{
 					butPorts.Enabled							= false;
 					butExtensions.Enabled					= false;

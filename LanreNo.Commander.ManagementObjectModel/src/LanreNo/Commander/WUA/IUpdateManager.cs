@@ -41,7 +41,9 @@ namespace LanreNo.Commander.WUA
         /// COM server uses.
         /// </summary>
         [DispId(0x60020001)] void DetectNow();
-        [DispId(60020004)] void ShowSettingsDialog();
+        [DispId(0x60020002)] void Pause();
+        [DispId(0x60020003)] void Resume();
+        [DispId(0x60020004)] void ShowSettingsDialog();
 
         [DispId(0x60020005)] IAutomaticUpdatesSettings Settings { get; }
 
@@ -53,9 +55,6 @@ namespace LanreNo.Commander.WUA
         /// This id is in the 0x6003 range, unlike the other members, which are in 0x6002.
         /// </summary>
         [DispId(0x60030001)] IAutomaticUpdatesResults Results { get; }
-
-        [DispId(0x60020002)] void Pause();
-        [DispId(0x60020003)] void Resume();
     }
 
     // TYPE INFO: http://msdn.microsoft.com/en-us/library/aa385430%28VS.85%29.aspx
@@ -66,8 +65,8 @@ namespace LanreNo.Commander.WUA
         /// The dates are returned as object because COM passes them as a VARIANT. Convert them
         /// before use.
         /// </summary>
-        [DispId(0x60020002)] object LastInstallationSuccessDate { get; }
         [DispId(0x60020001)] object LastSearchSuccessDate { get; }
+        [DispId(0x60020002)] object LastInstallationSuccessDate { get; }
     }
 
     // IAutomaticUpdatesSettings: http://msdn.microsoft.com/en-us/library/aa385403%28v=VS.85%29.aspx
