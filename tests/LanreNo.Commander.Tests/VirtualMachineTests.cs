@@ -337,9 +337,11 @@ namespace LanreNo.Commander.Tests
                     remove.PerformClick();
                     Assert.True(MainForm.RemoveDrives(build, drives, out errors), errors);
                 }
-                using (var adapters = new SelectNetworksDlg { Source = build.NetworkAdapters })
+                // In both adapter lists, an adapter with no name is skipped and the ones after it are listed.
+                using (var adapters = new SelectNetworksDlg { Source = new NetworkAdapter[] { new GuestNetworkAdapter { Name = string.Empty } }.Concat(build.NetworkAdapters).ToArray() })
                 {
                     adapters.Show();
+                    Assert.Equal(build.NetworkAdapters.Length, adapters.Controls.OfType<ListView>().Single().Items.Count);
                     adapters.Controls.OfType<ListView>().Single().Items[0].Checked = true;
                     adapters.Controls.OfType<Button>().Single(b => b.Text == "Remove").PerformClick();
                     Assert.True(MainForm.RemoveNetworkAdapters(build, adapters, out errors), errors);
@@ -347,7 +349,6 @@ namespace LanreNo.Commander.Tests
                 using (var fc = new SelectFcAdapterDlg { Source = new[] { new FcAdapter { Name = string.Empty } }.Concat(build.FcAdapters).ToArray() })
                 {
                     fc.Show();
-                    // An adapter with no name is skipped and the ones after it are still listed.
                     Assert.Equal(build.FcAdapters.Length, fc.Controls.OfType<ListView>().Single().Items.Count);
                     Assert.Equal(DialogResult.Cancel, fc.Controls.OfType<Button>().Single(b => b.Text == "Cancel").DialogResult);
                     fc.Controls.OfType<ListView>().Single().Items[0].Checked = true;

@@ -103,7 +103,7 @@ namespace LanreNo.Commander.Dialogs
                 foreach (var adapter in Source)
                 {
                     if (string.IsNullOrEmpty(adapter.Name))
-                        return;
+                        continue;
                     if ((adapter.Status & DeviceStatus.Deleted) == DeviceStatus.Deleted)
                         continue;
 
